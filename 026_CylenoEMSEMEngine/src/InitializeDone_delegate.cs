@@ -1,0 +1,4 @@
+namespace Cyleno.EMS.EMEngine
+{
+    public delegate void InitializeDone(System.Exception ex);
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Cyleno.EMS.ClientAPI
+{
+    /// <summary>
+    /// Names the contract type a provider serves.
+    /// </summary>
+    public interface IProviderMeta
+    {
+        Type DataContract { get; }
+
+        string DataContractName { get; }   
+    }
+}

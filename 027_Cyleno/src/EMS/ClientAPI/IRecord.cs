@@ -1,0 +1,10 @@
+namespace Cyleno.EMS.ClientAPI
+{
+    /// <summary>
+    /// Reads a value by the server's column name.
+    /// </summary>
+    public interface IRecord
+    {
+        object GetValue(string classRowName);
+    }
+}

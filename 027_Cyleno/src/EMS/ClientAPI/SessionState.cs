@@ -1,0 +1,13 @@
+namespace Cyleno.EMS.ClientAPI
+{
+    /// <summary>
+    /// Lists the states a connection session can be in.
+    /// </summary>
+    public enum SessionState
+    {
+        Connected,
+        Disconnected,
+        Expired,
+        Destroyed
+    }
+}

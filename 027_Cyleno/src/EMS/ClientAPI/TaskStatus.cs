@@ -1,0 +1,13 @@
+namespace Cyleno.EMS.ClientAPI
+{   
+        /// <summary>
+        /// Lists the task states from creation through completion.
+        /// </summary>
+        public enum TaskStatus
+        {
+            Created,
+            Accepted,
+            Completed
+        }
+   
+}

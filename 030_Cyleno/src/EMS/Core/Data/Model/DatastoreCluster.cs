@@ -1,0 +1,3 @@
+namespace Cyleno.EMS.Core.Data.Model
+{
+}

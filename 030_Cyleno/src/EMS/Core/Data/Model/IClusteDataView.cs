@@ -1,0 +1,15 @@
+namespace Cyleno.EMS.Core.Data.Model
+{
+    public interface IClusteDataView
+    {
+        /// <summary>
+        /// Total Resource Pool's in this cluster.
+        /// </summary>
+        int ResourcePools { get; }
+
+        /// <summary>
+        /// Total Resource Pool's ( and Virtual App's ) in this cluster.
+        /// </summary>
+        int VirtualApps { get; }
+    }
+}

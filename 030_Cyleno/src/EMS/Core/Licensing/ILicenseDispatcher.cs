@@ -1,0 +1,14 @@
+using Cyleno.EMS.Core.EventLogProcessing;
+using Cyleno.EMS.Licensing;
+
+namespace Cyleno.EMS.Core.Licensing
+{
+    public interface ILicenseDispatcher : ILicenseLocator<Cyleno.ZentaRia.HyperV.Licensing.IHVLicense>
+    {
+        /// <summary>
+        /// Pushes a license out to consumers.
+        /// </summary>
+        void DistributeLicense(License lic);
+        License ActualLicense { get; }
+    }
+}

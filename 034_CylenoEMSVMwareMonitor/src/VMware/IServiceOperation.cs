@@ -1,0 +1,7 @@
+namespace Cyleno.EMS.VMwareMonitor.VMware
+{
+	internal interface IServiceOperation
+	{
+		VimApi50.ObjectContent[] Do( VimApi50.VimService service );
+	}
+}
