@@ -6,7 +6,10 @@ namespace Cyleno.Dev.ADT.AbstractTree
     public enum TraversalType
     {
         DFS,
-        BFS
+        BFS,
+        Preorder = DFS,
+        PreOrder = DFS,
+        Postorder = 2
     }
 
     public static class GNodeTraversal
@@ -24,6 +27,8 @@ namespace Cyleno.Dev.ADT.AbstractTree
                     return DepthFirst(node);
                 case TraversalType.BFS:
                     return BreadthFirst(node);
+                case TraversalType.Postorder:
+                    return PostOrder(node);
                 default:
                     // Reached only by a value that is not one of the defined TraversalType
                     // members.
@@ -43,6 +48,18 @@ namespace Cyleno.Dev.ADT.AbstractTree
             foreach (var child in node.GNodeChildren)
                 foreach (var descendant in DepthFirst(child))
                     yield return descendant;
+        }
+
+        /// <summary>
+        /// Traverse descendant nodes, then the current one: a node comes after its children.
+        /// </summary>
+        private static IEnumerable<TNode> PostOrder<TNode>(TNode node)
+           where TNode : GNode<TNode>
+        {
+            foreach (var child in node.GNodeChildren)
+                foreach (var descendant in PostOrder(child))
+                    yield return descendant;
+            yield return node;
         }
 
         /// <summary>

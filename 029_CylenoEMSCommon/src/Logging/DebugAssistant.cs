@@ -5,7 +5,7 @@ namespace Cyleno.EMS.Common.Logging
     using System.IO;
     using System.IO.Pipes;
 
-    public sealed class DebugAssistant
+    public sealed class DebugAssistant : IDebugAssistant
     {
         private Process _debugOutputAssistantProcess;
         private AnonymousPipeServerStream _pipeServerStream;

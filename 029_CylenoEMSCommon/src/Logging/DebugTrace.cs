@@ -8,21 +8,21 @@ namespace Cyleno.EMS.Common.Logging
     /// <summary>
     /// Hook that replaces OutputDebugString, for example to show output in tests or in a UI.
     /// </summary>
-    public interface DebugAssistant
+    public interface IDebugAssistant
     {
         void WriteLine( string message );
     }
 
     public static class DebugTrace
     {
-        private static DebugAssistant DebugAssistant;
+        private static IDebugAssistant DebugAssistant;
 
         #region Methods
         [DllImport( @"kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, BestFitMapping = true )]
         static extern void OutputDebugString( [MarshalAs( UnmanagedType.LPTStr )] string message );
 
 
-        public static void SetDebugAssistant( DebugAssistant debugAssistant )
+        public static void SetDebugAssistant( IDebugAssistant debugAssistant )
         {
             // Atomic swap, so a writer reads either the old assistant or the new one, never a torn
             // value; null restores OutputDebugString.
@@ -77,7 +77,7 @@ namespace Cyleno.EMS.Common.Logging
         {
             // Read once into a local so a concurrent SetDebugAssistant cannot null it between the
             // check and the call.
-            DebugAssistant da = DebugAssistant;
+            IDebugAssistant da = DebugAssistant;
             if( da != null )
             {
                 da.WriteLine( category + ": " + message );

@@ -3,6 +3,8 @@ using System.Threading;
 
 namespace Cyleno.EMS.Common.Threading
 {
+    public delegate void ThreadStartWrapperTerminated( ThreadStartWrapper sender, Exception exception );
+
     public class ThreadStartWrapper
     {
         public ThreadStartWrapper( ThreadStart worker )

@@ -1,0 +1,11 @@
+namespace Cyleno.EMS.Common.Logging
+{
+    /// <summary>
+    /// Trace category tag.
+    /// </summary>
+    public interface ITid
+    {
+        string FullName { get; }
+        string ShortName { get; }
+    }
+}
