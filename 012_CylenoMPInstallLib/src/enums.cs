@@ -19,7 +19,8 @@ namespace Cyleno.MPInstallLib
     public enum ManagementPackInstallStep
     {
         BeginInstall = 0,
-        EndInstall = 1
+        EndInstall = 1,
+        MPImportCompleted = EndInstall
     };
 
     // description:
