@@ -10,6 +10,7 @@ namespace LandaRia
         RevokeJob,
         EnableHost,
         DisableHost,
-        GenerateTopology
+        GenerateTopology,
+        UPDATE_COLLECTOR_SETTINGS
     }
 }

@@ -62,7 +62,16 @@ namespace LandaRia
                 channel = new TcpClientChannel(properties, null);
                 // Registered with security enabled, so calls are authenticated and the caller is
                 // impersonated at the server.
-                ChannelServices.RegisterChannel(channel, true);
+                try
+                {
+                    ChannelServices.RegisterChannel(channel, true);
+                }
+                catch (RemotingException) when (Type.GetType("Mono.Runtime") != null)
+                {
+                    // Platform adaptation: Mono cannot secure a TCP channel ("not securable"),
+                    // so there the channel is registered without security.
+                    ChannelServices.RegisterChannel(channel, false);
+                }
             }
             catch (RemotingException e)
             {

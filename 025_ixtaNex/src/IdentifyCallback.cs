@@ -1,4 +1,3 @@
-using lorbetiaAssetProviderApi;
 
 namespace ixtaNex
 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections;
+using ixtaNex.Collections;
 
 ///<summary>
 /// class to hold values to track "side bar" data, placed in a side location

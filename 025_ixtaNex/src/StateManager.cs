@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
 
-using NTrace = ixtaNex.Trace;
 using ixtaNex.Listeners;
 using ixtaNex.Utils;
 

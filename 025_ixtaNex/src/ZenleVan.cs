@@ -1,17 +1,6 @@
-using console;
-using hypervisorServices.common;
-using hypervisorServices.vmware;
-using hypervisorServices.hyperv;
-using LsCollector.Formatter;
-using LsCollector.Frames;
-using LsCollector.Protocols;
-using LsCollector.Protocols.Common;
 using LsCommon;
-using LsCommon.JsonModel;
-using LsCommon.Utils;
 using ixtaNex.FrontEnds;
 using ixtaNex.Listeners;
-using LorbeTiaFrontEnd;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,10 +9,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Management.Instrumentation;
 using System.Text;
-using Vem.Lorbetia59.v450;
-using Vem.Lorbetia59.v500;
-using Vem.Lorbetia59.v600;
-using static LorbeTiaFrontEnd.HypervCollectionMgr;
 
 namespace ixtaNex
 {

@@ -1,10 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 
-using ixtaNex.AppData;
 using ixtaNex.Collectors;
-using ixtaNex.CmdServer.VimData;
 using ixtaNex.CmdServer.Tasks;
 using ixtaNex.Ipc;
 

@@ -12,6 +12,10 @@ namespace ixtaNex.CmdServer
         public const int RUNNING = 1;
         public const int SUCCESS = 2;
         public const int FAILURE = 3;
+        // The names the server code uses for the same states.
+        public const int STATE_SEG = RUNNING;
+        public const int STATE_IDLE = SUCCESS;
+        public const int STATE_ERROR = FAILURE;
 
         public string[] args;
         public int state;

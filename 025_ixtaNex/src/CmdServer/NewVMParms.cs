@@ -1,3 +1,5 @@
+using ixtaNex.Collections;
+
 namespace ixtaNex.CmdServer
 {
 	public class NewVMParms : XmlContainer

@@ -3,7 +3,6 @@ using System;
 using LandaRia;
 
 using ixtaNex;
-using ixtaNex.Triggers;
 using ixtaNex.FrontEnds;
 using ixtaNex.Listeners;
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 
-using Vim25Api;
 using LsCommon;
 using LsCollectorFrame;
 

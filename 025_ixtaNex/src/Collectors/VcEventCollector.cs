@@ -971,7 +971,7 @@ namespace ixtaNex.Collectors
             _okToRun = false;
             _threadSleep.Set();
 
-            ixtaNex.Listeners.Notify.removeSettingsListener(this);
+            Notify.removeSettingsListener(this);
             try
             {
                 if (_daemon != null)

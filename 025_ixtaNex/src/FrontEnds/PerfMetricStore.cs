@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using nC;
 
 namespace ixtaNex.FrontEnds
 {
@@ -91,7 +90,7 @@ namespace ixtaNex.FrontEnds
             }
             else
             {
-                NTrace.post((int)nC.NTrace.LEVEL_WARN, TID, "No handler found for metric instance. Type: " + typeof(T).FullName + ".");
+                NTrace.post((int)NTrace.LEVEL_WARN, TID, "No handler found for metric instance. Type: " + typeof(T).FullName + ".");
             }
         }
 
@@ -108,7 +107,7 @@ namespace ixtaNex.FrontEnds
             }
             else
             {
-                NTrace.post((int)nC.NTrace.LEVEL_WARN, TID, "No handler found for metric instance. Type: " + metricInst.GetType().FullName + ".");
+                NTrace.post((int)NTrace.LEVEL_WARN, TID, "No handler found for metric instance. Type: " + metricInst.GetType().FullName + ".");
             }
         }
 
@@ -154,7 +153,7 @@ namespace ixtaNex.FrontEnds
             }
             catch (Exception ex)
             {
-                NTrace.post((int)nC.NTrace.LEVEL_ERROR, TID, ex.ToString());
+                NTrace.post((int)NTrace.LEVEL_ERROR, TID, ex.ToString());
             }
         }
         #endregion

@@ -37,7 +37,7 @@ namespace ixtaNex.FrontEnds
 					if (autorecoverMofs != null)
 					{
 						// mark almost changes happen, in case of any unexpected permission issue.
-						key.SetValue("Autorecover MOFs timestamp", DateTimeUtil.Now().ToFileTime().ToString(CultureInfo.InvariantCulture.GetFormat(typeof(long))));
+						key.SetValue("Autorecover MOFs timestamp", DateTimeUtil.Now().ToFileTime().ToString(CultureInfo.InvariantCulture));
 
 						// Entries that do not match are kept in their original order; matched
 						// entries are dropped even when deleting the file fails.
@@ -85,7 +85,7 @@ namespace ixtaNex.FrontEnds
 							key.SetValue("Autorecover MOFs", remaining.ToArray());
 							LogWriteLine("New reg value was written. " + autorecoverMofs.Length + " <- " + remaining.Count);
 							// mark any changes
-							key.SetValue("Autorecover MOFs timestamp", DateTimeUtil.Now().ToFileTime().ToString(CultureInfo.InvariantCulture.GetFormat(typeof(long))));
+							key.SetValue("Autorecover MOFs timestamp", DateTimeUtil.Now().ToFileTime().ToString(CultureInfo.InvariantCulture));
 						}
 						else
 						{

@@ -12,7 +12,12 @@ namespace ixtaNex.Utils
         static DateTimeUtil()
         {
             // Held as delegates so callers always go through one source of current time.
-            Now = () => NativeTime.Now;
+            // Platform adaptation: kernel32 does not exist on Mono, where the framework's clock
+            // gives the same local time.
+            if (Type.GetType("Mono.Runtime") != null)
+                Now = () => DateTime.Now;
+            else
+                Now = () => NativeTime.Now;
             UtcNow = () => DateTime.UtcNow;
         }
     }

@@ -87,7 +87,7 @@ namespace lansaNix
                     }
                     else
                     {
-                        ixtaNex.NTrace.post(ixtaNex.NTrace.LEVEL_CONFIG, "CND", "Fild " + fields[i].Name + " don't have set method");
+                        NTrace.post(NTrace.LEVEL_CONFIG, "CND", "Fild " + fields[i].Name + " don't have set method");
                     }
                 }
             }

@@ -1,7 +1,5 @@
 using System;
 
-using Vem.ClientApi;
-using Vem.ClientApi.Ext.View;
 
 using ixtaNex.State.StateMMode;
 

@@ -1,5 +1,3 @@
-using Vem.ClientApi;
-using Vem.ClientApi.Ext.View;
 
 using ixtaNex.State.StateAbstraction;
 
