@@ -33,12 +33,9 @@ namespace Cyleno.Virt.Extensions.HyperV.Modules.DataItems
         {
             try
             {
-                reader.ReadStartElement("AvgValue");
-                this.m_avgValue = reader.ReadElementContentAsDouble();
-                reader.ReadStartElement("SampleValue");
-                this.m_sampleValue = reader.ReadElementContentAsDouble();
-                reader.ReadStartElement("NumSamples");
-                this.m_numSamples = reader.ReadElementContentAsInt();
+                this.m_avgValue = reader.ReadElementContentAsDouble("AvgValue", "");
+                this.m_sampleValue = reader.ReadElementContentAsDouble("SampleValue", "");
+                this.m_numSamples = reader.ReadElementContentAsInt("NumSamples", "");
             }
             catch (XmlException e)
             {

@@ -60,18 +60,14 @@ namespace Cyleno.Virt.Extensions.HyperV.Modules.DataItems
                 this.m_type = reader.ReadElementString("Type");
                 this.m_ID = reader.ReadElementString("ID");
 
-                // ReadStartElement followed by ReadElementContentAsDouble reads the element text;
+                // ReadElementContentAsDouble with the element name reads the element text;
                 // a missing or misnamed element raises XmlException, which becomes
                 // MalformedDataItemException.
-                reader.ReadStartElement("AvgValue");
-                this.m_avgValue = reader.ReadElementContentAsDouble();
-                reader.ReadStartElement("MaxValue");
-                this.m_maxValue = reader.ReadElementContentAsDouble();
+                this.m_avgValue = reader.ReadElementContentAsDouble("AvgValue", "");
+                this.m_maxValue = reader.ReadElementContentAsDouble("MaxValue", "");
 
-                reader.ReadStartElement("AveragedValue");
-                this.m_averagedValue = reader.ReadElementContentAsDouble();
-                reader.ReadStartElement("NumSamples");
-                this.m_numSamples = reader.ReadElementContentAsInt();
+                this.m_averagedValue = reader.ReadElementContentAsDouble("AveragedValue", "");
+                this.m_numSamples = reader.ReadElementContentAsInt("NumSamples", "");
             }
             catch (XmlException e)
             {

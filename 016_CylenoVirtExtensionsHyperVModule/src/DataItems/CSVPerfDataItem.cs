@@ -44,8 +44,7 @@ namespace Cyleno.Virt.Extensions.HyperV.Modules.DataItems
 
                 // Value is parsed as xs:double content; text that is not a valid double raises an
                 // XmlException and so becomes MalformedDataItemException.
-                reader.ReadStartElement("Value");
-                this.m_value = reader.ReadElementContentAsDouble();
+                this.m_value = reader.ReadElementContentAsDouble("Value", "");
 
                 this.m_diskID = reader.ReadElementString("DiskID");
                 this.m_volumeID = reader.ReadElementString("VolumeID");

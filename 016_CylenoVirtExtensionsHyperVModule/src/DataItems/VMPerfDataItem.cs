@@ -40,8 +40,7 @@ namespace Cyleno.Virt.Extensions.HyperV.Modules.DataItems
                 this.m_instanceName = reader.ReadElementString("InstanceName");
 
                 // Positions on the Value start tag before reading its content as a double.
-                reader.ReadStartElement("Value");
-                this.m_value = reader.ReadElementContentAsDouble();
+                this.m_value = reader.ReadElementContentAsDouble("Value", "");
 
                 this.m_vmID = reader.ReadElementString("VMID");
             }

@@ -40,12 +40,9 @@ namespace Cyleno.Virt.Extensions.HyperV.Modules.DataItems
                 this.m_instanceName = reader.ReadElementString("InstanceName");
                 // Each numeric element is read as xs:double content; invalid text raises
                 // XmlException and is wrapped below.
-                reader.ReadStartElement("UsedStorage");
-                this.m_usedStorage = reader.ReadElementContentAsDouble();
-                reader.ReadStartElement("SnapshotSize");
-                this.m_snapshotSize = reader.ReadElementContentAsDouble();
-                reader.ReadStartElement("SnapshotAge");
-                this.m_snapshotAge = reader.ReadElementContentAsDouble();
+                this.m_usedStorage = reader.ReadElementContentAsDouble("UsedStorage", "");
+                this.m_snapshotSize = reader.ReadElementContentAsDouble("SnapshotSize", "");
+                this.m_snapshotAge = reader.ReadElementContentAsDouble("SnapshotAge", "");
             }
             catch (XmlException e)
             {

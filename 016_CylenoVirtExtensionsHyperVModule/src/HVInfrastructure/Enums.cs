@@ -7,7 +7,7 @@ namespace Cyleno.Virt.Extensions.HyperV.Modules.HVInfrastructure
         /// </summary>
         public enum PathType
         {
-            VM, Snapshot
+            VM, Snapshot, Base
         }
 
         public enum HVPerfVersion

@@ -1,6 +1,6 @@
 using System;
 using Cyleno.Virt.Extensions.HyperV.Modules.HVInfrastructure;
-using Cyleno.Virt.Extensions.HyperV.Modules.HVInfrastructure.Enums;
+using static Cyleno.Virt.Extensions.HyperV.Modules.HVInfrastructure.Enums;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Management;

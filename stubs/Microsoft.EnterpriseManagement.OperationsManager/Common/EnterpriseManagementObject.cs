@@ -42,7 +42,7 @@ namespace Microsoft.EnterpriseManagement.Common
     }
 
     /// <summary>An object of a class, with its property values by property name.</summary>
-    public class EnterpriseManagementObject
+    public partial class EnterpriseManagementObject
     {
         internal readonly Dictionary<string, object> Values;
         internal readonly ManagementPackClass Class;

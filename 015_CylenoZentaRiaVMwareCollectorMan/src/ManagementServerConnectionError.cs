@@ -1,0 +1,12 @@
+namespace Cyleno.ZentaRia.VMware.CollectorManagement
+{
+	public enum ManagementServerConnectionError
+	{
+		/// <summary>
+		/// Unknown error is value 0, the default for an unset field.
+		/// </summary>
+		ManagementServerUnknownError,
+		ManagementServerNotRunning,
+		ManagementServerUnauthorizedAccess
+	}
+}

@@ -1,0 +1,8 @@
+namespace Cyleno.Virt.Extensions.HyperV.Modules
+{
+    public enum AggregationMode
+    {
+        Sum,
+        Average
+    }
+}
