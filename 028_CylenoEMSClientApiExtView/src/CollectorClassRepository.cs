@@ -57,8 +57,6 @@ namespace Cyleno.EMS.ClientApi.Ext.View
 		/// <returns>Returns the require instance of a Collector class.</returns>
 		public RalvovelCollector GetCollector(string guid)
 		{
-			// The argument is still null-coalesced below, so the query text is built from an empty
-			// string rather than null.
 			ThrowHelper.CheckArgumenNotEmptyOrNull(guid, nameof(guid));
 
 			var connector = _collectorRepository.Value;

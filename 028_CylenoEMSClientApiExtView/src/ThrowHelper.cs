@@ -74,8 +74,7 @@ namespace Cyleno.EMS.ClientApi.Ext.View
 		/// <param name="argumentName">A name of method argument.</param>
 		internal static void CheckArgumenNotEmptyOrNull(string arg, string argumentName)
 		{
-			// Only the string.IsNullOrEmpty test on argumentName decides whether this throws.
-			if (string.IsNullOrEmpty(argumentName))
+			if (string.IsNullOrEmpty(arg))
 			{
 				throw new ArgumentException(string.Format(Properties.Resources.ArgNotNullOrEmpty, argumentName));
 			}

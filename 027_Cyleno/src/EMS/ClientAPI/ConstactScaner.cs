@@ -9,8 +9,8 @@ namespace Cyleno.EMS.ClientAPI
     public static class ConstactScaner
 	{
 		/// <summary>
-		/// Returns public, top-level interfaces that carry DataContractClassAttribute directly, not
-		/// through inheritance.
+		/// Returns public, top-level interfaces and abstract classes that carry
+		/// DataContractClassAttribute directly, not through inheritance.
 		/// </summary>
 		public static Type[] ScanAssembly(Assembly assembly)
 		{
@@ -25,7 +25,7 @@ namespace Cyleno.EMS.ClientAPI
 			foreach (Type type in types)
 			{
 				customAttribute = ReflexIL.GetCustomAttribute<DataContractClassAttribute>(type, inherit: false);
-				if (customAttribute != null && type.IsInterface && !type.IsNested && type.IsPublic)
+				if (customAttribute != null && type.IsAbstract && !type.IsNested && type.IsPublic)
 				{
 					list.Add(type);
 				}

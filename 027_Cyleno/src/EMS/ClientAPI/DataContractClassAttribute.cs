@@ -2,7 +2,7 @@ using System;
 
 namespace Cyleno.EMS.ClientAPI
 {
-   [AttributeUsage(AttributeTargets.Interface, AllowMultiple = false)]
+   [AttributeUsage(AttributeTargets.Interface | AttributeTargets.Class, AllowMultiple = false)]
    public class DataContractClassAttribute : Attribute
    {
       private string m_name;

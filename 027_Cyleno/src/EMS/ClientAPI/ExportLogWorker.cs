@@ -128,7 +128,7 @@ namespace Cyleno.EMS.ClientAPI
                     case ClApiJobStatus.COMPLETED_NOERROR:
                         {
                             WindowsIdentity winIdentity = m_session.ImpersonateAs;
-                            IdentityInjection identity = winIdentity != null ? new IdentityInjection(winIdentity) : IdentityInjection.Dummy;
+                            IRemoteMethodInjection identity = winIdentity != null ? new IdentityInjection(winIdentity) : IdentityInjection.Dummy;
                             RemoteMethodInterceptor interceptor = new RemoteMethodInterceptor(identity);
                             IFileHandle hfile = new RealProxyWrapper<IFileHandle>((IFileHandle)job.GetResult(), interceptor).TransparentProxy;
                             saveFile = DownloadFile(hfile, folder, eventArgs);

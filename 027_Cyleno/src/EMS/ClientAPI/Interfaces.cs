@@ -11,12 +11,21 @@ namespace Cyleno.EMS.ClientAPI
         TERMINATED,
         COMPLETED_NOERROR,
         COMPLETED_ERROR,
-        CANCELLATION_PENDING
+        CANCELLATION_PENDING,
+        Running = RUNNING,
+        Canceled = CANCELED,
+        Aborted = TERMINATED,
+        Completed = COMPLETED_NOERROR,
+        Result = COMPLETED_NOERROR,
+        Stopped = COMPLETED_NOERROR,
+        Failed = COMPLETED_ERROR,
+        Aborting = CANCELLATION_PENDING
     }
 
     public enum ExportLogStage
     {
         MAKE_ARCHIVE,
-        COPY_ARCHIVE
+        COPY_ARCHIVE,
+        ARCHIVE_LOGS = MAKE_ARCHIVE
     }
 }

@@ -7,74 +7,74 @@ namespace Cyleno.EMS.ClientAPI
     /// A licence record keyed by Id; every property is read-only.
     /// </summary>
     [DataContractClass("RALVOVEL_License")]
-    public interface LicenseDataContract : IContract
+    public abstract class LicenseDataContract : DataContract, IContract
     {
         [Id("Id")]
-        String Id { get; }
+        public abstract String Id { get; }
 
         [Property("Company")]
-        String Company { get; }
+        public abstract String Company { get; protected set; }
 
         [Property("Product")]
-        String Product { get; }
+        public abstract String Product { get; protected set; }
 
         [Property("Description")]
-        String Description { get; }
+        public abstract String Description { get; protected set; }
 
         [Property("Email")]
-        String Email { get; }
+        public abstract String Email { get; protected set; }
 
         /// <summary>
         /// ExpirationDate is the licence end, while SupExprDate is the end of support, which
         /// SupportExpired reflects.
         /// </summary>
         [Property("ExpirationDate")]
-        DateTime ExpirationDate { get; }
+        public abstract DateTime ExpirationDate { get; protected set; }
 
         [Property("SupExprDate")]
-        DateTime SupExprDate { get; }
+        public abstract DateTime SupExprDate { get; protected set; }
 
         [Property("FirstName")]
-        String FirstName { get; }
+        public abstract String FirstName { get; protected set; }
 
         [Property("LastName")]
-        String LastName { get; }
+        public abstract String LastName { get; protected set; }
 
         [Property("Version")]
-        String Version { get; }
+        public abstract String Version { get; protected set; }
 
         [Property("LicenseType")]
-        String LicenseType { get; }
+        public abstract String LicenseType { get; protected set; }
 
         [Property("Expired")]
-        Boolean Expired { get; }
+        public abstract Boolean Expired { get; protected set; }
 
         [Property("Expiring")]
-        Boolean Expiring { get; }
+        public abstract Boolean Expiring { get; protected set; }
 
         [Property("SupportExpired")]
-        Boolean SupportExpired { get; }
+        public abstract Boolean SupportExpired { get; protected set; }
 
         /// <summary>
         /// The CPU fields come in count and used pairs, one pair for physical hosts and one for
         /// Hyper-V.
         /// </summary>
         [Property("CpuNumber")]
-        Int32 CpuNumber { get; }
+        public abstract Int32 CpuNumber { get; protected set; }
 
         [Property("UsedCPUs")]
-        Int32 UsedCPUs { get; }
+        public abstract Int32 UsedCPUs { get; protected set; }
 
         [Property("HypervCpuNumber")]
-        Int32 HypervCpuNumber { get; }
+        public abstract Int32 HypervCpuNumber { get; protected set; }
 
         [Property("HypervUsedCPUs")]
-        Int32 HypervUsedCPUs { get; }
+        public abstract Int32 HypervUsedCPUs { get; protected set; }
 
         [Property("SupportID")]
-        String SupportID { get; }
+        public abstract String SupportID { get; protected set; }
 
         [Property("Edition")]
-        String Edition { get; }
+        public abstract String Edition { get; protected set; }
     }
 }

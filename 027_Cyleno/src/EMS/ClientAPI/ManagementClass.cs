@@ -59,7 +59,7 @@ namespace Cyleno.EMS.ClientAPI
 
          Type contractType = moMap.ContractInfo.Contract;
 
-         Dictionary<string, object> values = dataMap.ReadManagedObjectContract(moMap, managementObject);
+         IEnumerable<KeyValuePair<string, object>> values = dataMap.ReadManagedObjectContract(moMap, managementObject);
 
 			// Each value is stored through the indexer, so every name returned by the contract map
 			// must be known to ContractInfo.

@@ -6,12 +6,12 @@ namespace Cyleno.EMS.ClientAPI
     /// The server manager record, exposing only its Id and Version.
     /// </summary>
     [DataContractClass("RALVOVEL_Manager")]
-    public interface ManagerDataContract : IContract
+    public abstract class ManagerDataContract : DataContract, IContract
     {
         [Id("Id")]
-        string Id { get; }
+        public abstract string Id { get; }
 
         [Property("Version")]
-        string Version { get; }
+        public abstract string Version { get; protected set; }
     }
 }

@@ -8,6 +8,10 @@ namespace Cyleno.EMS.ClientAPI
         Connected,
         Disconnected,
         Expired,
-        Destroyed
+        Destroyed,
+        Alive = Connected,
+        Open = Connected,
+        Closed = Disconnected,
+        Terminated = Destroyed
     }
 }

@@ -7,7 +7,10 @@ namespace Cyleno.EMS.ClientAPI
         {
             Created,
             Accepted,
-            Completed
+            Completed,
+            Initialize = Created,
+            Pending = Created,
+            Running = Accepted
         }
    
 }

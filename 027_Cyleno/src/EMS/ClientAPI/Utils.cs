@@ -27,7 +27,7 @@ namespace Cyleno.EMS.ClientAPI
 
    public static class ClApiConverter
    {
-      public static ManagementClass ContractInst2ManagementClass(IContract contractInst)
+      public static ManagementClass ContractInst2ManagementClass(this IContract contractInst)
       {
          if (contractInst == null)
          {
@@ -66,7 +66,7 @@ namespace Cyleno.EMS.ClientAPI
 
       internal static void CheckArgumenNotEmptyOrNull(String arg, String argumentName)
       {
-         if (String.IsNullOrEmpty(argumentName))
+         if (String.IsNullOrEmpty(arg))
          {
             throw new ArgumentException(String.Format(Resources.ArgNotNullOrEmpty, argumentName));
          }
