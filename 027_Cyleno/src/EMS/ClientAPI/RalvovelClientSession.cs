@@ -214,9 +214,8 @@ namespace Cyleno.EMS.ClientAPI
                 {
                     ChannelServices.RegisterChannel(channel, true);
                 }
-                catch (RemotingException ex)
+                catch (RemotingException) when (Type.GetType("Mono.Runtime") != null)
                 {
-                    Trace.WriteLine("Secure channel not available: " + ex.Message, typeof(RalvovelClientSession).FullName);
                     properties.Remove("secure");
                     properties.Remove("protectionLevel");
                     properties.Remove("tokenImpersonationLevel");
