@@ -6,6 +6,30 @@ namespace VimApi50
 
     // Base types of the vim25 data objects and faults, in the shape the generated client gives them.
 
+    [XmlInclude(typeof(AboutInfo))]
+    [XmlInclude(typeof(ClusterAction))]
+    [XmlInclude(typeof(DatastoreSummary))]
+    [XmlInclude(typeof(Description))]
+    [XmlInclude(typeof(Extension))]
+    [XmlInclude(typeof(ExtensionClientInfo))]
+    [XmlInclude(typeof(ExtensionServerInfo))]
+    [XmlInclude(typeof(FaultToleranceConfigInfo))]
+    [XmlInclude(typeof(HostHostBusAdapter))]
+    [XmlInclude(typeof(HostNumericSensorInfo))]
+    [XmlInclude(typeof(HostVirtualSwitch))]
+    [XmlInclude(typeof(LocalizedMethodFault))]
+    [XmlInclude(typeof(MethodFault))]
+    [XmlInclude(typeof(MissingProperty))]
+    [XmlInclude(typeof(ObjectContent))]
+    [XmlInclude(typeof(ObjectSpec))]
+    [XmlInclude(typeof(PhysicalNic))]
+    [XmlInclude(typeof(PropertyFilterSpec))]
+    [XmlInclude(typeof(PropertySpec))]
+    [XmlInclude(typeof(SelectionSpec))]
+    [XmlInclude(typeof(ServiceContent))]
+    [XmlInclude(typeof(UserSession))]
+    [XmlInclude(typeof(VirtualDevice))]
+    [XmlInclude(typeof(VirtualHardware))]
     [XmlType(Namespace = "urn:vim25")]
     [Serializable]
     public partial class DynamicData
@@ -36,6 +60,8 @@ namespace VimApi50
         public string Value { get; set; }
     }
 
+    [XmlInclude(typeof(RuntimeFault))]
+    [XmlInclude(typeof(VimFault))]
     [XmlType(Namespace = "urn:vim25")]
     [Serializable]
     public partial class MethodFault : DynamicData
@@ -48,6 +74,7 @@ namespace VimApi50
     {
     }
 
+    [XmlInclude(typeof(ClusterHostPowerAction))]
     [XmlType(Namespace = "urn:vim25")]
     [Serializable]
     public partial class ClusterAction : DynamicData
