@@ -60,13 +60,13 @@ namespace Stubs.VCenter
                         extensionManager = new ManagedObjectReference { type = "ExtensionManager", Value = "ExtensionManager" },
                     } },
                 { "Login", Login },
-                { "Logout", c => sessions.Remove(c.Session) ? null : null },
+                { "Logout", c => { sessions.Remove(c.Session); return null; } },
                 { "RetrieveProperties", c => RetrieveProperties((PropertyFilterSpec[])c.Args[1]) },
                 { "AcquireCimServicesTicket", c => new HostServiceTicket { host = Get(c.Args[0]).Name, sessionId = Guid.NewGuid().ToString() } },
                 { "SearchDatastoreSubFolders_Task", c => SearchDatastoreSubFolders(Get(c.Args[0]), (string)c.Args[1], (HostDatastoreBrowserSearchSpec)c.Args[2]) },
                 { "FindExtension", c => extensions.TryGetValue((string)c.Args[1], out var e) ? e : null },
-                { "RegisterExtension", c => extensions[((VimApi50.Extension)c.Args[1]).key] = (VimApi50.Extension)c.Args[1] },
-                { "UnregisterExtension", c => extensions.Remove((string)c.Args[1]) ? null : null },
+                { "RegisterExtension", c => { var e = (VimApi50.Extension)c.Args[1]; extensions[e.key] = e; return null; } },
+                { "UnregisterExtension", c => { extensions.Remove((string)c.Args[1]); return null; } },
             };
         }
 
