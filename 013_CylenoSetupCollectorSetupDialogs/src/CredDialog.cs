@@ -66,7 +66,7 @@ namespace Cyleno.Setup.CollectorSetup.Dialogs
             if (m_dialogEngineParameter.SetupConfiguration.Repair || m_dialogEngineParameter.SetupConfiguration.Upgrade)
             {
                 UserAccount account = ServiceManager.GetServiceStartupName(CollectorSevice);
-                if(account.IsValid && (account.AccountType == AccountType.Username))
+                if(account.IsValid && (account.AccountType == AccountType.User))
                 {
                     // Setting SelectedIndex raises SelectedIndexChanged, which clears the password
                     // when the index differs from the last one.

@@ -81,7 +81,7 @@ namespace Cyleno.Setup.GaltaZo
                 cylenoLicense = m_licenseStore.GetLicenseForProduct(m_licenseSection);
 
                 checkResult = cylenoLicense.CheckVersion(majorVersion, minorVersion);
-                if (checkResult.Status != CylenoCommonStatus.CylenoOk)
+                if (checkResult.Status != CheckStatus.csSuccess)
                 {
                     status = LicenseCheckStatus.Invalid;
                     return status;
@@ -92,7 +92,7 @@ namespace Cyleno.Setup.GaltaZo
                 ReleaseLicenseObject(checkResult);
 
                 checkResult = cylenoLicense.CheckExpDate();
-                if (checkResult.Status != CylenoCommonStatus.CylenoOk)
+                if (checkResult.Status != CheckStatus.csSuccess)
                 {
                     status = LicenseCheckStatus.Expired;
                     return status;

@@ -166,6 +166,9 @@ namespace Cyleno.Setup.GaltaZo.Dialogs
         /// </summary>
         private void ConstructDataGrid()
         {
+            // Mono's DataGridView cannot size an inserted column while the new-row placeholder
+            // exists, so that row goes before the columns come (it is turned off below anyway).
+            dataGridViewPools.AllowUserToAddRows = false;
 
             DataGridViewColumn poolNameColumn = new DataGridViewColumn(new DataGridViewTextBoxCell())
             {
@@ -248,7 +251,8 @@ namespace Cyleno.Setup.GaltaZo.Dialogs
 
         private void dataGridViewPools_RowStateChanged(object sender, DataGridViewRowStateChangedEventArgs e)
         {
-            if (e.StateChanged == DataGridViewElementStates.Selected)
+            // Mono reports the row's whole state as the change, so the Selected flag is tested.
+            if ((e.StateChanged & DataGridViewElementStates.Selected) != 0)
             {
                 // This must match the same resource string that GetPoolStatus wrote into the cell.
                 if (e.Row.Cells[1].Value.ToString().Equals(Resources.IDS_RES_POOL_TABLE_STATUS_OK))

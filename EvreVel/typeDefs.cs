@@ -5,7 +5,6 @@ namespace EvreVel {
     /// <summary>
     /// COM interop type embedded by identifier, so its name and values must match the type library.
     /// </summary>
-    [System.Runtime.InteropServices.TypeIdentifierAttribute("00B2A12C-5076-44D8-8CEF-D6B4E965E17B", "EvreVel.CheckStatus")]
     public enum CheckStatus {
         
         csSuccess = 0,
@@ -24,7 +23,6 @@ namespace EvreVel {
     /// </summary>
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("627BB9DA-1AA5-494A-B522-F23BA5A4DC48")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICheckResult {
         
         CheckStatus Status {
@@ -35,7 +33,6 @@ namespace EvreVel {
     
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("EDF04440-BDF9-430F-BC52-6F8E1EFF7071")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICylenoLicenseStore {
         
         /// <summary>
@@ -48,7 +45,6 @@ namespace EvreVel {
     
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("A9D80C30-CD75-4EF2-B73E-DD6A50565A29")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICylenoLicense {
         
         /// <summary>
@@ -72,7 +68,6 @@ namespace EvreVel {
     
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("9637024E-5028-4A41-8C14-E95B372CA51D")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICylenoLicenseManager {
         
         /// <summary>
