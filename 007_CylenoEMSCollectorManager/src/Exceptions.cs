@@ -48,11 +48,11 @@ namespace Cyleno.EMS.CollectorManager
 		/// Passes an empty reason so the resource's second placeholder still gets a value.
 		/// </summary>
 		public AccessDeniedException(string user)
-			: base(LsCommon.Properties.Resources.AccessDenied, user, string.Empty)
+			: base(Properties.Resources.AccessDenied, user, string.Empty)
 		{
 		}
 		public AccessDeniedException(string user, string error)
-			: base(LsCommon.Properties.Resources.AccessDenied, user, error)
+			: base(Properties.Resources.AccessDenied, user, error)
 		{
 		}
 
@@ -66,7 +66,7 @@ namespace Cyleno.EMS.CollectorManager
 	public sealed class EvaliationFinishedException : LsException
 	{
 		public EvaliationFinishedException()
-			: base(LsCommon.Properties.Resources.LicenseEvalFinished)
+			: base(Properties.Resources.LicenseEvalFinished)
 		{
 		}
 
@@ -80,7 +80,7 @@ namespace Cyleno.EMS.CollectorManager
 	public sealed class ExpirationDateElapsedException : LsException
 	{
 		public ExpirationDateElapsedException()
-			: base(LsCommon.Properties.Resources.LicenseExpirationElapsed)
+			: base(Properties.Resources.LicenseExpirationElapsed)
 		{
 		}
 

@@ -12,6 +12,7 @@
 //     </object>
 //   </inventory>
 // A prop's type is a VimApi60 type (T or T[]) or int, long, short, boolean, dateTime, string.
+// Performance values, CIM instances and events: see Inventory.Collector.cs.
 namespace Stubs.VCenter
 {
     using System;
@@ -68,7 +69,7 @@ namespace Stubs.VCenter
         }
     }
 
-    public sealed class Inventory
+    public sealed partial class Inventory
     {
         public const string Vim = "urn:vim25";
 
@@ -140,6 +141,7 @@ namespace Stubs.VCenter
                 foreach (var prop in e.Elements(ns + "prop"))
                     mo.Props[(string)prop.Attribute("name")] = inv.Value(prop);
             }
+            inv.LoadCollectorParts(root);
             return inv;
         }
 

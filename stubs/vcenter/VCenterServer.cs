@@ -27,7 +27,7 @@ namespace Stubs.VCenter
         }
     }
 
-    public sealed class VCenterServer
+    public sealed partial class VCenterServer
     {
         const string Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         const string Cookie = "vmware_soap_session";
@@ -58,25 +58,29 @@ namespace Stubs.VCenter
                         propertyCollector = new ManagedObjectReference { type = "PropertyCollector", Value = "propertyCollector" },
                         sessionManager = new ManagedObjectReference { type = "SessionManager", Value = "SessionManager" },
                         extensionManager = new ManagedObjectReference { type = "ExtensionManager", Value = "ExtensionManager" },
+                        perfManager = inv.Ref("PerformanceManager"), eventManager = inv.Ref("EventManager"), customFieldsManager = inv.Ref("CustomFieldsManager"),
                     } },
                 { "Login", Login },
                 { "Logout", c => { sessions.Remove(c.Session); return null; } },
                 { "RetrieveProperties", c => RetrieveProperties((PropertyFilterSpec[])c.Args[1]) },
-                { "AcquireCimServicesTicket", c => new HostServiceTicket { host = Get(c.Args[0]).Name, sessionId = Guid.NewGuid().ToString() } },
+                { "AcquireCimServicesTicket", c => Ticket(Get(c.Args[0])) },
                 { "SearchDatastoreSubFolders_Task", c => SearchDatastoreSubFolders(Get(c.Args[0]), (string)c.Args[1], (HostDatastoreBrowserSearchSpec)c.Args[2]) },
                 { "FindExtension", c => extensions.TryGetValue((string)c.Args[1], out var e) ? e : null },
                 { "RegisterExtension", c => { var e = (VimApi50.Extension)c.Args[1]; extensions[e.key] = e; return null; } },
                 { "UnregisterExtension", c => { extensions.Remove((string)c.Args[1]); return null; } },
             };
+            AddCollectorOperations();
         }
 
         public string Url { get; private set; }
 
-        public void Start(int port)
+        // With https, over TLS with the stand-in's certificate (Https.cs).
+        public void Start(int port, bool https = false)
         {
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            var root = (https ? Https.Install(port) : "http") + "://127.0.0.1:" + port + "/";
+            listener.Prefixes.Add(root);
             listener.Start();
-            Url = "http://127.0.0.1:" + port + "/sdk";
+            Url = root + "sdk";
             new Thread(() =>
             {
                 while (listener.IsListening)
@@ -97,6 +101,7 @@ namespace Stubs.VCenter
         public void Stop()
         {
             listener.Close();
+            Https.Remove(Url);
         }
 
         static MethodInfo Operation(string name)

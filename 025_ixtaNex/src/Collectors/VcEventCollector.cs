@@ -615,7 +615,7 @@ namespace ixtaNex.Collectors
 
             // Standby state is tracked only for API 3.0 and later. suppressEvent reads that same
             // state to hide events from standby hosts.
-            if (_client.getVersionApi() >= VcVersion.VMAPI30)
+            if (_client.getVersionApi() >= VcVersion.VMAPI40)
                 try
                 {
                     if (String.Compare(vcEvent.eventId, "EnteredStandbyModeEvent", true) == 0 || String.Compare(vcEvent.eventId, "DrsEnteredStandbyModeEvent", true) == 0)
@@ -683,7 +683,7 @@ namespace ixtaNex.Collectors
                 Tally.addToCounter("VcVerbose events surpressed", 1);
                 return true;
             }
-            if (_client.getVersionApi() >= VcVersion.VMAPI30)
+            if (_client.getVersionApi() >= VcVersion.VMAPI40)
             {
                 if (HostEvent == false)
                     return false;

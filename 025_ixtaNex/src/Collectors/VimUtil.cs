@@ -327,7 +327,7 @@ namespace ixtaNex.Collectors
                 foreach (TopologyNode child in childList)
                 {
                     child.Type = TopologyNode.NodeTypeEnum.DSFolder;
-                    child.Properties[Topology.Property.serviceId.ToString()] = 
+                    child.Properties[Topology.Property.serviceId.Name] = 
                         child.GetProperty(Topology.Property.serviceId).Replace("VMFOLDER", "VMDSFOLDER");
                 }
                 return topo;

@@ -64,7 +64,7 @@ namespace ixtaNex.FrontEnds
             List<TopologyNode> children = topo.GetDirectChildren(node);
 
             //don't save local host
-            if (node.Type == TopologyNode.NodeTypeEnum.Host && null != children)
+            if (node.Type == TopologyNode.NodeTypeEnum.ComputeResource && null != children)
             {
                 foreach (TopologyNode child in children)
                     saveTree(writer, topo, parent, child);

@@ -415,7 +415,7 @@ namespace ixtaNex.LicenseServer
                 {
                     session.Connect();
                     CollectorClassRepository repo = new CollectorClassRepository(session);
-                    VemCollector collector = repo.GetCollector(collectorGuid);
+                    RalvovelCollector collector = repo.GetCollector(collectorGuid);
                     SettingDataWrapper[] settings = collector.GetEffectiveSetting();
 
                     // One extra slot holds MonitoringGroup, appended after the server settings.

@@ -27,7 +27,7 @@ namespace ixtaNex.CmdServer.VIClientManagement
             TaskInfo taskInfo = (TaskInfo)client.getObjectProperty((ManagedObjectReference)taskId, "info");
             message = string.Empty;
             if(taskInfo != null)
-                status = taskInfo.state;
+                status = (TaskStatus)taskInfo.state;
             else
             {
                 status = TaskStatus.Error;
