@@ -30,21 +30,7 @@ namespace Stubs.VCenter
             root = Https.Install(port) + "://+:" + port + "/cimom/";
             listener.Prefixes.Add(root);
             listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                }
-            }) { IsBackground = true }.Start();
+            VCenterServer.Serve(listener, Handle);
         }
 
         public void Stop()

@@ -7,6 +7,8 @@ namespace Stubs.VCenter
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Net;
+    using System.Threading;
     using VimApi60;
 
     public sealed partial class VCenterServer
@@ -15,6 +17,26 @@ namespace Stubs.VCenter
         readonly Dictionary<string, int> eventCollectors = new Dictionary<string, int>();
         readonly Dictionary<string, Tuple<string, ManagedObjectReference[]>> filters = new Dictionary<string, Tuple<string, ManagedObjectReference[]>>();
         int clones;
+
+        // Hands each request of the listener to the handler on the thread pool until it is closed.
+        internal static void Serve(HttpListener listener, Action<HttpListenerContext> handle)
+        {
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var context = listener.GetContext();
+                        ThreadPool.QueueUserWorkItem(_ => handle(context));
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
 
         void AddCollectorOperations()
         {

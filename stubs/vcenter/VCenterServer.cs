@@ -81,21 +81,7 @@ namespace Stubs.VCenter
             listener.Prefixes.Add(root);
             listener.Start();
             Url = root + "sdk";
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                }
-            }) { IsBackground = true }.Start();
+            Serve(listener, Handle);
         }
 
         public void Stop()

@@ -78,6 +78,18 @@ namespace Collector.Tests
         }
 
         [Fact]
+        public void IdentifyNamesTheServerTypeAndAWrongPasswordFailsTheLogin()
+        {
+            using (StandIn standIn = new StandIn())
+            {
+                Assert.Equal("VC:api6", new Identify(null).getSystemType(standIn.Target, false));
+                standIn.Target.password = "wrong";
+                Exception e = Assert.ThrowsAny<Exception>(() => new Identify(null).getSystemType(standIn.Target, false));
+                Assert.StartsWith("Login failed for collector@vsphere.local@127.0.0.1", e.Message);
+            }
+        }
+
+        [Fact]
         public void HostSensorsAreReadFromTheHostsCimServer()
         {
             using (StandIn standIn = new StandIn())

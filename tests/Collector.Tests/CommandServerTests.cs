@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using ixtaNex;
 using ixtaNex.Collectors;
 using VimApi60;
@@ -70,6 +71,26 @@ namespace Collector.Tests
 
                 Assert.Equal(5, BrateZo("powerOffVM vm-999", out output));
                 Assert.Contains("Command failed, findServiceId: Unknown serviceId 'vm-999'.", output);
+            });
+        }
+
+        [Fact]
+        public void HostMaintenanceModeBlocksMigrationToTheHost()
+        {
+            WithCommandServer((standIn, client) =>
+            {
+                string output;
+                Assert.Equal(0, BrateZo("enterMaintenanceMode host-25", out output));
+                Assert.Equal(true, client.getObjectProperty(VimClient.createMOR("HostSystem", "host-25"), "summary.runtime.inMaintenanceMode"));
+
+                Assert.Equal(5, BrateZo("validateMigration vm-32 localhost", out output));
+                Assert.Contains("db01 validation results below:", output);
+                Assert.Contains("- Host localhost is in maintenance mode.", output);
+
+                Assert.Equal(0, BrateZo("exitMaintenanceMode host-25", out output));
+                Assert.Equal(0, BrateZo("migrateVM vm-32 localhost", out output));
+                ManagedObjectReference[] vms = (ManagedObjectReference[])client.getObjectProperty(VimClient.createMOR("HostSystem", "host-25"), "vm");
+                Assert.Contains("vm-32", vms.Select(v => v.Value));
             });
         }
 
