@@ -26,6 +26,12 @@ namespace Collector.Tests
         {
             public readonly List<VirtualCenterEvent> Events = new List<VirtualCenterEvent>();
             public readonly List<VMwareStatsCollection> Stats = new List<VMwareStatsCollection>();
+            public readonly List<CollectorEvent> CollectorEvents = new List<CollectorEvent>();
+
+            public override void internalEventCollector(CollectorEvent evt, ixtaNex.Event.Flavor flavor)
+            {
+                CollectorEvents.Add(evt);
+            }
 
             public override void externalEventVC(VirtualCenterEvent evt)
             {
@@ -175,11 +181,18 @@ namespace Collector.Tests
             recorded.vmStats["vc1:vm-31"] = new VMwareVMStats { vmUniqueId = "vc1:vm-31", vmName = "web01", hostName = "esx01", cpuUsageMhz = 420, powerState = "poweredOn" };
             string file = PlayBack.intervalPath(0, StandIn.Dir, target.hostname);
             Directory.CreateDirectory(Path.GetDirectoryName(file.Replace('\\', Path.DirectorySeparatorChar)));
-            File.WriteAllText(file.Replace('\\', Path.DirectorySeparatorChar), "<interval>\r\n" + recorded + "</interval>\r\n");
+            // An event as the XML front end records it: the front-end method, then one param a field.
+            string recordedEvent = "<event type='internalEventCollector' time='1'>\r\n" + string.Concat(new[] { "VP210", "1", "Connection lost to vc1", "VC", "VC", "", "vc1", "", "", "downFirst" }
+                .Select(p => "    <param>" + p + "</param>\r\n")) + "</event>\r\n";
+            File.WriteAllText(file.Replace('\\', Path.DirectorySeparatorChar), "<interval>\r\n" + recordedEvent + recorded + "</interval>\r\n");
 
             Capture frontEnd = new Capture();
             PlayBack playBack = new PlayBack(target, frontEnd, new Configuration(), null);
+            playBack.setEventDelay(0);
             playBack.startPerformanceInterval(frontEnd);
+
+            CollectorEvent replayedEvent = frontEnd.CollectorEvents.Single();
+            Assert.Equal(new object[] { "VP210", 1, "Connection lost to vc1", "vc1" }, new object[] { replayedEvent.eventId, replayedEvent.severity, replayedEvent.eventMsg, replayedEvent.hostName });
 
             VMwareStatsCollection replayed = frontEnd.Stats.Single();
             Assert.Equal("Cluster01", replayed.cluster.clusterName);
