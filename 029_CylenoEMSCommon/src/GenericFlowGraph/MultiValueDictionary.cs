@@ -14,7 +14,7 @@ namespace Cyleno.EMS.Common.GenericFlowGraph
     ///          Assert.AreEqual(2, dic.Get(exampleObj).Count);
     ///          Assert.AreEqual(1, dic.Count);
     /// </summary>
-    internal class MultiValueDictionary<K, V>
+    public class MultiValueDictionary<K, V>
     {
         /// <summary>
         /// One list per key; a key is present only after its first Add, so a stored list is never

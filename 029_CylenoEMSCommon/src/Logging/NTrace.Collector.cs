@@ -28,7 +28,11 @@ namespace Cyleno.EMS.Common.Logging
         public enum Level
         {
             Med = traceInfo,
-            High = traceVerbose
+            High = traceVerbose,
+            Error = traceError,
+            Info = traceInfo,
+            Verbose = traceVerbose,
+            Debug = traceVerbose
         }
 
         public enum EventLevel

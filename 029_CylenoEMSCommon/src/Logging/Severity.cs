@@ -9,6 +9,13 @@ namespace Cyleno.EMS.Common.Logging
         Error = 1,
         Warning = 2,
         Info = 3,
-        Verbose = 4
+        Verbose = 4,
+
+        // Names the enterprise manager (026, 030) uses.
+        Critical = Always,
+        ERROR = Error,
+        DEBUG = Verbose,
+        DETAIL = Verbose,
+        Max = Verbose
     }
 }

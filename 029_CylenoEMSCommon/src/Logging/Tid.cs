@@ -46,7 +46,7 @@ namespace Cyleno.EMS.Common.Logging
     /// by accessibility of the internal types of declaring assemblies.
     /// Freedom of XTid classes pollutes XTid pools.
     /// </summary>
-    public sealed class Tid
+    public sealed partial class Tid
     {
         public Tid( System.Type type, string shortName = null )
         {

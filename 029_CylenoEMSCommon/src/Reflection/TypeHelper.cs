@@ -25,7 +25,7 @@ namespace Cyleno.EMS.Common.Reflection
             return new CastSpecificator( typeof( T ) );
         }
 
-        public static CastSpecificator CanCast( object obj )
+        public static CastSpecificator CanCast( this object obj )
         {
             // Throws NullReferenceException for a null obj.
             return new CastSpecificator( obj.GetType() );

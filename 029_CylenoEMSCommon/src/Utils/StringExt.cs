@@ -1,11 +1,11 @@
 namespace Cyleno.EMS.Common.Utils
 {
-    public static class StringExt
+    public static partial class StringExt
     {
         /// <summary>
         /// ToString that never throws on null.
         /// </summary>
-        public static string Save( object value )
+        public static string Save( this object value )
         {
             return value == null ? "<NULL>" : value.ToString();
         }

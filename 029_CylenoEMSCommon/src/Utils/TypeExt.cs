@@ -13,7 +13,7 @@ namespace Cyleno.EMS.Common.Utils
         /// Nested arrays are formatted recursively: {1, {2, 3}} gives "[1, [2, 3]]"; an empty array
         /// gives "[]".
         /// </summary>
-        public static string ArrayToString( Array array )
+        public static string ArrayToString( this Array array )
         {
             ArrayToStringHelper converter = new ArrayToStringHelper( array );
 
@@ -24,7 +24,7 @@ namespace Cyleno.EMS.Common.Utils
         /// Strips brackets and splits on commas: "[a, b]" gives {"a","b"}. Nested arrays or commas
         /// inside values do not survive the round trip.
         /// </summary>
-        public static string[] StringToArray( string array )
+        public static string[] StringToArray( this string array )
         {
             StringToArrayHelper converter = new StringToArrayHelper( array );
 

@@ -145,7 +145,7 @@ namespace Cyleno.EMS.Core
             }
         }
 
-        public void WriteLicenseInfoToProductKey(License lic)
+        public void WriteLicenseInfoToProductKey(Licensing.License lic)
         {
             if (lic == null) throw new ArgumentNullException("lic");
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(this.RegPath, true))

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Cyleno.EMS.Common.Logging;
+using static Cyleno.EMS.Common.Logging.NTrace;
 using Cyleno.EMS.Common.Threading;
 using Cyleno.EMS.Common.Utils;
 

@@ -41,36 +41,36 @@ namespace Cyleno.EMS.Core
         /// </summary>
         internal static void ThrowClApiOperationTimeout(int timeoutMs)
         {
-            throw new ClientAPI.ClApiException<ClientAPI.OperationTimeout>(new ClientAPI.OperationTimeout(timeoutMs),
+            throw new EMS.ClientAPI.ClApiException<EMS.ClientAPI.OperationTimeout>(new EMS.ClientAPI.OperationTimeout(timeoutMs),
                                         string.Format(CultureInfo.InvariantCulture, OperationTimeoutMsg, timeoutMs));
         }
 
         internal static void ThrowClApiUnknownError(Exception error)
         {
-            throw new ClientAPI.ClApiException<ClientAPI.UnknownError>(new ClientAPI.UnknownError(), error.Message);
+            throw new EMS.ClientAPI.ClApiException<EMS.ClientAPI.UnknownError>(new EMS.ClientAPI.UnknownError(), error.Message);
         }
 
         internal static void ThrowClApiDataProviderNotFound(string providerName)
         {
             // The fault code is always 0 here.
-            throw new ClientAPI.ClApiException<ClientAPI.UnknownProvider>(new ClientAPI.UnknownProvider(providerName, default(int)), ClApiDataProviderNotFound);
+            throw new EMS.ClientAPI.ClApiException<EMS.ClientAPI.UnknownProvider>(new EMS.ClientAPI.UnknownProvider(providerName, default(int)), ClApiDataProviderNotFound);
         }
 
         internal static void ThrowClApiMethodNotFound(string methodName)
         {
-            throw new ClientAPI.ClApiException<ClientAPI.MethodNotFound>(new ClientAPI.MethodNotFound(methodName, default(int)), ClApiDataProvideMethodrNotFound);
+            throw new EMS.ClientAPI.ClApiException<EMS.ClientAPI.MethodNotFound>(new EMS.ClientAPI.MethodNotFound(methodName, default(int)), ClApiDataProvideMethodrNotFound);
         }
 
         internal static void ThrowClApiMethodFault(string methodName, Exception error, int errorCode = 0)
         {
             // Keeps the original exception as the inner exception. A null message becomes an empty
             // string.
-            throw new ClientAPI.ClApiException<ClientAPI.MethodFault>(new ClientAPI.MethodFault(methodName, errorCode), error.Message ?? string.Empty, error);
+            throw new EMS.ClientAPI.ClApiException<EMS.ClientAPI.MethodFault>(new EMS.ClientAPI.MethodFault(methodName, errorCode), error.Message ?? string.Empty, error);
         }
 
         internal static void ThrowClApiMethodFault(string methodName, string message, int errorCode = 0)
         {
-            throw new ClientAPI.ClApiException<ClientAPI.MethodFault>(new ClientAPI.MethodFault(methodName, errorCode), message ?? string.Empty);
+            throw new EMS.ClientAPI.ClApiException<EMS.ClientAPI.MethodFault>(new EMS.ClientAPI.MethodFault(methodName, errorCode), message ?? string.Empty);
         }
 
         internal static void ThrowClApiMonitoringTargetInstanceNotFound(string instanceName)
@@ -94,7 +94,7 @@ namespace Cyleno.EMS.Core
         /// </summary>
         internal static void ThrowClApiInstanceNotFound(string instance, string message = null)
         {
-            throw new ClientAPI.ClApiException<ClientAPI.MethodNotFound>(new ClientAPI.MethodNotFound(instance, default(int)),
+            throw new EMS.ClientAPI.ClApiException<EMS.ClientAPI.MethodNotFound>(new EMS.ClientAPI.MethodNotFound(instance, default(int)),
                                         message ?? ClApiInstanceNotFound);
         }
 

@@ -1,11 +1,8 @@
 using System;
 using Cyleno.EMS.Common.Reflection;
 using Cyleno.EMS.Core.Data.Model;
-using Cyleno.EMS.Core.Resources;
 using Cyleno.EMS.Common.Logging;
-using Cyleno.EMS.Core.VIF;
 using System.Net;
-using Cyleno.EMS.Core.Serialization;
 
 namespace Cyleno.EMS.Core
 {
@@ -95,7 +92,7 @@ namespace Cyleno.EMS.Core
 
                 default:
                     // Any platform other than ESX or vCenter is rejected.
-                    throw new PlatformNotSupportedException(platform);
+                    throw new PlatformNotSupportedException(platform.ToString());
             }
         }
 

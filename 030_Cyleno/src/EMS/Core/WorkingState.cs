@@ -5,7 +5,6 @@ using System.Threading;
 using Cyleno.EMS.Common.Utils;
 using Cyleno.EMS.Core.Data.Repository;
 using Cyleno.EMS.Core.Data.Model;
-using Cyleno.EMS.Core.Data.Model.Dispatchers;
 using Cyleno.EMS.Core.Licensing;
 using Cyleno.EMS.Core.HealthManagement;
 using Cyleno.EMS.Core.Helpers;

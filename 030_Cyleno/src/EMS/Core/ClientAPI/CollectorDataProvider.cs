@@ -129,7 +129,7 @@ namespace Cyleno.EMS.Core.ClientAPI {
                 if (setting != null) {
                     workflowMaxCount = Convert.ToInt32(setting.Value);
                 } else {
-                    workflowMaxCount = Convert.ToInt32(RalvovelConfig.Instance.CollectorSettings.GetByName("WorkflowsPerCollector").DefaultValue);
+                    workflowMaxCount = Convert.ToInt32(VemConfig.Instance.CollectorSettings.GetByName("WorkflowsPerCollector").DefaultValue);
                 }
             }
             NTrace.post(3, TID, "GetWorkflowData leave.");

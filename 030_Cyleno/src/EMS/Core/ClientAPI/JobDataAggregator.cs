@@ -34,7 +34,7 @@ namespace Cyleno.EMS.Core.ClientAPI
          // A null argument is replaced by the shared empty instance. SelectTopoElemByCollectorProp
          // detects "no filter" by reference to that instance, so a caller's own empty array
          // selects nothing.
-         if (collectors == null) collectors = Utils.EmptyArray<Collector>.Instance;
+         if (collectors == null) collectors = Common.Utils.EmptyArray<Collector>.Instance;
          if (targets == null) throw new ArgumentNullException(nameof(targets));
          if(collectorComparer == null) throw new ArgumentNullException(nameof(collectorComparer));
 
@@ -63,7 +63,7 @@ namespace Cyleno.EMS.Core.ClientAPI
                   Target target = elem.Target;
 
                   // OpenStack datastore containers get no job.
-                  if(target.Platform != MonitoringPlatformType.OpenStack)
+                  if(target.Platform == VirtualizationPlatform.ESX || target.Platform == VirtualizationPlatform.vCenter)
                   {
                      result.Add(new CollectorJob
                      {
@@ -179,7 +179,7 @@ namespace Cyleno.EMS.Core.ClientAPI
       {
          // With no collector filter, any node that has a collector is selected, and nodes without
          // one are dropped.
-         if (ReferenceEquals(_collectors, Utils.EmptyArray<Collector>.Instance) && node.Collector != null)
+         if (ReferenceEquals(_collectors, Common.Utils.EmptyArray<Collector>.Instance) && node.Collector != null)
          {
             return true;
          }

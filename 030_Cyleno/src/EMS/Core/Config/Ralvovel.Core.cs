@@ -1,9 +1,7 @@
 namespace Cyleno.EMS.Core.Config {
   using System;
-  using Cyleno.EMS.Core.Utils;
   using System.Configuration;
   using Cyleno.EMS.Common;
-  using Cyleno.EMS.Common.CommonUtils;
   using Cyleno.EMS.Common.Utils;
   using System.Runtime.Serialization;
 

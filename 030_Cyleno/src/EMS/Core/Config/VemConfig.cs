@@ -25,7 +25,7 @@ namespace Cyleno.EMS.Core.Config
         public static VemConfig Instance { get => instance; }
 
         /// <summary>Контейнер параметров коллекторов</summary>
-        private VemCollectorSettings _collectorSettings = new VemCollectorSettings(
+        private RalvovelCollectorSettings _collectorSettings = new RalvovelCollectorSettings(
             "configuration",
             "collectorSettings"
             );
@@ -92,7 +92,7 @@ namespace Cyleno.EMS.Core.Config
             }
         }
 
-        public VemCollectorSettings CollectorSettings
+        public RalvovelCollectorSettings CollectorSettings
         {
             get
             {
@@ -358,7 +358,7 @@ namespace Cyleno.EMS.Core.Config
                 // Returns null when the type cannot be resolved. ToString writes only FullName,
                 // with no assembly name, so reading it back only works for types GetType can find
                 // from that name.
-                return Type.GetType(value);
+                return System.Type.GetType(value);
             }
 
             public string ToString(Type value)

@@ -1,4 +1,3 @@
-using Cyleno.EMS.Licensing;
 
 namespace Cyleno.EMS.Core.Licensing
 {

@@ -1,5 +1,4 @@
 using Cyleno.EMS.Core.EventLogProcessing;
-using Cyleno.EMS.Licensing;
 
 namespace Cyleno.EMS.Core.Licensing
 {

@@ -1,9 +1,7 @@
 using System;
 
-using Cyleno.Common.Licensing;
 using Cyleno.EMS.Common.Logging;
 using Cyleno.EMS.Common.Utils;
-using Cyleno.EMS.Core.Licensing.ZentaRia;
 using EvreVel;
 using Cyleno.ZentaRia.HyperV.Licensing;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Cyleno.EMS.Common.Logging;
-using Cyleno.Common.Licensing;
 using Cyleno.EMS.Common.Utils;
 using EvreVel;
 

@@ -177,6 +177,13 @@ namespace Cyleno.EMS.Core.Data.Model
             }
         }
 
+        private enum Flags
+        {
+            Checked = 0x01,
+            Split = 0x02,
+            Virtual = 0x04
+        }
+
         protected override int GetFlags()
         {
             return (Checked ? (int)Flags.Checked : 0)

@@ -304,7 +304,7 @@ namespace Cyleno.EMS.Core.Data.Model
 		{
 			// Throws if the SplitClusters value is not a boxed bool.
 			var isSplitClusters = (bool)WorkingState.EMSettings.Get("SplitClusters").Value;
-			return JobDataAggregator.GetJobs(WorkingState.Targets, isSplitClusters, this);
+			return JobDataAggregator.GetJobs(WorkingState.Targets, isSplitClusters, new[] { this });
 		}
 
 		public List<TopologyElement> TopologyElements

@@ -38,7 +38,7 @@ namespace Cyleno.EMS.Core.Data.Model
 
             // Filter(level) decides which settings exist; any name it leaves out makes a later Set
             // or SetStringValue throw.
-            foreach (SettingInfo info in RalvovelConfig.Instance.CollectorSettings.Filter(level))
+            foreach (SettingInfo info in VemConfig.Instance.CollectorSettings.Filter(level))
             {
                 setting = new CollectorSetting(info.Name, info.GetDefaultValue());
                 Settings<ICollectorSetting>.AddToDictionary(this._settings, setting);
@@ -95,7 +95,7 @@ namespace Cyleno.EMS.Core.Data.Model
                 get {
 
                     if (_settingInfo == null){
-                        _settingInfo = RalvovelConfig.Instance.CollectorSettings.GetByName(this.Name);
+                        _settingInfo = VemConfig.Instance.CollectorSettings.GetByName(this.Name);
                     }
                     return _settingInfo; 
                 }

@@ -11,6 +11,13 @@ namespace Cyleno.EMS.Core.Data.Model
         TopologyContainer = 0,
         Cluster = 1,
         Host = 2,
-        DatastoreContainer = 3
+        DatastoreContainer = 3,
+
+        /// <summary>
+        /// The container stands for the target and has no stored data of its own.
+        /// </summary>
+        Container = TopologyContainer,
+        Target = TopologyContainer,
+        Undefined = TopologyContainer
     }
 }

@@ -22,7 +22,7 @@ namespace Cyleno.EMS.Core.Data.Model
             _settings = new Dictionary<string, IEMSetting>();
             EMSetting setting;
 
-            foreach (ManagerSettingInfo info in RalvovelConfig.Instance.ManagerSettings)
+            foreach (ManagerSettingInfo info in VemConfig.Instance.ManagerSettings)
             {
                 setting = new EMSetting(info.Name, info.GetDefaultValue());
                 Settings<IEMSetting>.AddToDictionary(this._settings, setting);
@@ -105,7 +105,7 @@ namespace Cyleno.EMS.Core.Data.Model
                 get {
 
                     if (_settingInfo == null){
-                        _settingInfo = RalvovelConfig.Instance.ManagerSettings.GetByName(this.Name);
+                        _settingInfo = VemConfig.Instance.ManagerSettings.GetByName(this.Name);
                     }
                     return _settingInfo; 
                 }

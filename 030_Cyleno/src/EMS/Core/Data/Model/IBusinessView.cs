@@ -122,7 +122,7 @@ namespace Cyleno.EMS.Core.Data.Model
                 return base.Parent.DbId;
             } 
         }
-        internal virtual int TargetID { get { return base.ParentNode.TargetID; } }
+        internal virtual int TargetID { get { return base.Parent.TargetID; } }
         internal void EntityInstanceSetCollector(Collector collector) { _collector = collector; }
 
         int? _collectorDbId;
@@ -224,7 +224,7 @@ namespace Cyleno.EMS.Core.Data.Model
                 // if that collector supports datastore jobs.
                 if (GetDataType() == DataType.Cluster &&
                     this.Target != null &&
-                    this.Target.Platform == ConnectionSettings.Platforms.Vmware &&
+                    (this.Target.Platform == VirtualizationPlatform.ESX || this.Target.Platform == VirtualizationPlatform.vCenter) &&
                     this.Target.DatastoreContainer != null &&
                     _collector.IsDatastoreJobSupported)
                     this.Target.DatastoreContainer.Collector = _collector;
@@ -263,7 +263,7 @@ namespace Cyleno.EMS.Core.Data.Model
 
                 if (GetDataType() == DataType.Cluster &&
                     this.Target != null && 
-                    this.Target.Platform == ConnectionSettings.Platforms.Vmware &&
+                    (this.Target.Platform == VirtualizationPlatform.ESX || this.Target.Platform == VirtualizationPlatform.vCenter) &&
                     this.Target.DatastoreContainer != null)
                     this.Target.DatastoreContainer.MonitoringGroup = _monitoringGroup;
             }

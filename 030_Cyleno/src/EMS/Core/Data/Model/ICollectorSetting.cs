@@ -1,40 +1,34 @@
 using System;
+using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Core.Data.Repository;
 
 namespace Cyleno.EMS.Core.Data.Model
 {
-    /// <summary>
-    /// A single collector setting together with the level and object it applies to.
-    /// </summary>
-    public interface ICollectorSetting : Repository.IDataEntity, INamedSetting, ICloneable
+    public interface ICollectorSetting : IDataEntity, INamedSetting
     {
-        #region Scope Levels
+        /// <summary>
+        /// Boxed value; ValueType gives its runtime type for conversion.
+        /// </summary>
+        object Value { get; }
         /// <summary>
         /// Set when the value was written explicitly for this scope instead of being inherited.
         /// </summary>
-        bool Overriden { 
-            get;
-            set;
-        }
-
-        bool RequireRestart { 
-            get;
-        }
-
-        int Object_ID { 
-            get;
-        }
-        #endregion
-        SettingsLevel Level { 
-            get;
-            set;
-        }
-
+        bool Overriden { get; set; }
+        object DefaultValue { get; }
+        /// <summary>Determines if setting override requires service restart.</summary>
+        bool RequireRestart { get; }
         /// <summary>
-        /// True when the current value equals the configured default.
+        /// Type used to convert and validate entered values.
         /// </summary>
-        bool IsDefaultValue { 
-            get;
-        }
+        System.Type ValueType { get; }
+        string Description { get; }
+        /// <summary>Getter and Setter for override level.</summary>
+        SettingsLevel Level { get; set; }
+        /// <summary>Attribute to get default value.</summary>
+        bool IsDefaultValue { get; }
+        /// <summary> id of monitoring group or collector observed</summary>
+        int Object_ID { get; set; }
+        /// <summary>String used for entered value validation (Regular Expression).</summary>
+        string ValidateRegex { get; }
     }
 }

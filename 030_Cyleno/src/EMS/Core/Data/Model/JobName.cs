@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Cyleno.EMS.ClientAPI;
 using Cyleno.EMS.Common;
 using Cyleno.EMS.Common.Utils;

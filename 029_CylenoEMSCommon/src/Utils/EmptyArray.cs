@@ -1,0 +1,10 @@
+namespace Cyleno.EMS.Common.Utils
+{
+    /// <summary>
+    /// One shared empty array per element type.
+    /// </summary>
+    public static class EmptyArray<T>
+    {
+        public static readonly T[] Instance = new T[0];
+    }
+}
