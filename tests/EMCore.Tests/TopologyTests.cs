@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Cyleno.EMS.Core;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Core.Licensing;
@@ -102,13 +104,13 @@ namespace EMCore.Tests
         }
 
         [Fact]
-        public void BalanceSpreadsClustersOverTheGroupsCollectorsAndNoHostIsLicensedWithoutALicence()
+        public void BalanceJobSpreadsClustersOverTheGroupsCollectorsAndNoHostIsLicensedWithoutALicence()
         {
             string file = EmState.NewDbFile();
             MonitoringGroup group;
-            var a = new Collector("collector-a", "guid-a", true, "6.0", "/opt/a");
-            var b = new Collector("collector-b", "guid-b", true, "5.5", "/opt/b");
-            var state = NewState(file, out group, a, b);
+            var state = NewState(file, out group,
+                new Collector("collector-a", "guid-a", true, "6.0", "/opt/a"),
+                new Collector("collector-b", "guid-b", true, "5.5", "/opt/b"));
             var target = EmState.NewTarget("vc2.lab");
             var cluster8 = target.Topology.Container.CreateCluster("domain-c8", "Cluster C");
             cluster8.Attributes.Add("MORType", "ClusterComputeResource");
@@ -117,15 +119,26 @@ namespace EMCore.Tests
             state.Targets.Add(target);
             foreach (var el in target.Topology.GetTopologyElements(false))
                 el.MonitoringGroup = group;
-            var table = target.Topology.TopoElementsTable;
+            state.Save();
 
-            state.Balance(target.Topology.GetAllTopologyElements().Where(el => el.GetDataType() == DataType.Host));
+            // A balance job for the hosts, queued in the database as the installer queues it.
+            var hosts = target.Topology.GetAllTopologyElements().Where(el => el.GetDataType() == DataType.Host);
+            var doc = XDocument.Load(file);
+            var ns = doc.Root.Name.Namespace;
+            doc.Root.Add(new XElement(ns + "MaintenanceJobs", new XElement(ns + "Action", "BalanceTopology"),
+                new XElement(ns + "CommandLine", string.Join(" x ", hosts.Select(h => h.DbId)))));
+            doc.Save(file);
 
+            var loaded = EmState.Restore(file);
+            loaded.ExcecuteMaintenanceJobs();
+
+            var table = Assert.Single(loaded.Targets).Topology.TopoElementsTable;
             Assert.Equal(new[] { "guid-a", "guid-a", "guid-a", "guid-a", "guid-b", "guid-b" },
                          new[] { "domain-c7", "host-9", "host-10", "DatastoreContainer", "domain-c8", "host-20" }.Select(id => table[id].Collector.Guid));
+            Assert.DoesNotContain("BalanceTopology", File.ReadAllText(file));
             // The licence engine refuses every licence, so the checked hosts stay unlicensed.
             Assert.Throws<LicenseException>(() => LicenseManager.Instance.LoadFromRegistry());
-            Assert.All(state.Targets.GetHosts(target), host => Assert.False(host.Monitored));
+            Assert.All(loaded.Targets.GetHosts(loaded.Targets.Single()), host => Assert.False(host.Monitored));
         }
     }
 }

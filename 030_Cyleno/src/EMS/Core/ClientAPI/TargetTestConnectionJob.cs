@@ -60,7 +60,7 @@ namespace Cyleno.EMS.Core.ClientAPI
 
 		private string GetMessage(Exception ex)
 		{
-			Exception vex = ex as ViScannerException<Cyleno.EMS.Core.ContractProtocol.UnsupportedVersionFault>;
+			Exception vex = ex as ViScannerException<UnsupportedVersionFault>;
 
 			if (vex != null)
 				return "Cannot connect to '" + this._targetComputerName + "'." + vex.Message;
