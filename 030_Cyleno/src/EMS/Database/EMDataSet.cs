@@ -8,13 +8,15 @@ namespace Cyleno.EMS.Database
     /// <summary>
     /// The enterprise manager's state database: one XML file of these tables (WriteXml/ReadXml),
     /// each keyed by an auto-numbered integer ID. Foreign keys are plain nullable int columns
-    /// named Table_ID.
+    /// named Table_ID. The file has a default namespace, which the installer's upgrade binds to
+    /// a prefix.
     /// </summary>
     public class EMDataSet : DataSet
     {
         public EMDataSet()
             : base("EMDataSet")
         {
+            Namespace = "http://tempuri.org/EMDataSet.xsd";
             MonitoringGroup = AddTable(new DataTable("MonitoringGroup"), "Name");
             Collector = AddTable(new DataTable("Collector"), "Name", "GUID", "MonitoringGroup_ID:int", "Available:bool", "Version", "InstallDir");
             Target = AddTable(new DataTable("Target"), "Type", "AutoBalance:bool", "Available:bool", "Notes", "Version", "Collector_ID:int", "MonitoringGroup_ID:int");
