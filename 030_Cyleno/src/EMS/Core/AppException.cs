@@ -4,6 +4,23 @@ using System.Runtime.Serialization;
 namespace Cyleno.EMS.Core
 {
     /// <summary>
+    /// Base of the errors that carry typed arguments (AbstractException).
+    /// </summary>
+    [Serializable]
+    public class ZentaRiaException : Exception
+    {
+        public ZentaRiaException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
+        protected ZentaRiaException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
+
+    /// <summary>
     /// Base of the enterprise manager's errors; a subclass may append details to the message.
     /// </summary>
     [Serializable]
