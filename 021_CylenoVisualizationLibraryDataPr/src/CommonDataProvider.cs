@@ -1,6 +1,6 @@
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Microsoft.EnterpriseManagement.Presentation.Security;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 

@@ -4,7 +4,7 @@
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Instrumentation.ErrorHandling;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Threading;

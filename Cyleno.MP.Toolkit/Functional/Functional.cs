@@ -6,7 +6,7 @@ namespace Cyleno.MP.Toolkit.Functional
     /// <summary>
     /// Sequence helpers of the monitoring-pack toolkit.
     /// </summary>
-    public static class Functional
+    public static partial class Functional
     {
         /// <summary>
         /// The item, then the items of the sequence.

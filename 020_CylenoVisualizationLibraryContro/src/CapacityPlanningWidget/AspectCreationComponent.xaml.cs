@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Presentation.Controls.CommonControls;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
-using Microsoft.Practices.Unity;
+using Unity;
 using Cyleno.MP.Toolkit;
 using Cyleno.Visualization.Library.Controls.CommonControls;
 using Cyleno.Visualization.Library.Controls.Utils;

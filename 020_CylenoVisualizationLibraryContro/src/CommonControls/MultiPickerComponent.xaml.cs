@@ -10,7 +10,7 @@ using Microsoft.EnterpriseManagement.Presentation.Controls.DataGrid;
 using Microsoft.EnterpriseManagement.Presentation.Controls.DataGrid.CollectionView;
 using Microsoft.EnterpriseManagement.Presentation.Controls.CommonControls;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
-using Microsoft.Practices.Unity;
+using Unity;
 using IFilter = Microsoft.EnterpriseManagement.Presentation.Controls.CommonControls.IFilter;
 using Microsoft.EnterpriseManagement.Presentation.Framework;
 using System.Windows.Media.Imaging;

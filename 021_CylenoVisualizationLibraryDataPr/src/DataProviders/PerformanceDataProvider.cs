@@ -1,7 +1,7 @@
 using Microsoft.EnterpriseManagement.Monitoring.DataProviders.Utilities;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Microsoft.EnterpriseManagement.Presentation.Security;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using Microsoft.EnterpriseManagement.Common;

@@ -6,7 +6,7 @@ using Microsoft.EnterpriseManagement.Monitoring.DataProviders;
 using Microsoft.EnterpriseManagement.Presentation;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Microsoft.EnterpriseManagement.Presentation.Security;
-using Microsoft.Practices.Unity;
+using Unity;
 using Cyleno.MP.Toolkit;
 
 namespace Cyleno.Visualization.Library.DataProviders.DataProviders

@@ -10,7 +10,7 @@ using Microsoft.EnterpriseManagement.Presentation.Collections;
 using Microsoft.EnterpriseManagement.Presentation.Controls;
 using Microsoft.EnterpriseManagement.Presentation.Controls.Diagram;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
-using Microsoft.Practices.Unity;
+using Unity;
 using Cyleno.MP.Toolkit.Logging;
 
 namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget

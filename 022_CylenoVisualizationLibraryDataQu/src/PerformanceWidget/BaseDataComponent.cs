@@ -11,7 +11,7 @@ namespace Cyleno.Visualization.Library.DataQueries.PerformanceWidget
     using Microsoft.EnterpriseManagement.Monitoring.DataProviders;
     using Microsoft.EnterpriseManagement.Monitoring.UnitComponents.SmartObjects;
     using Microsoft.EnterpriseManagement.Presentation.DataAccess;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Cyleno.Visualization.Library.Common.SCOM;
 
     /// <summary>
