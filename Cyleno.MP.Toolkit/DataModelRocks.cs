@@ -105,7 +105,7 @@ namespace Cyleno.MP.Toolkit
         /// A one-item collection (typed "&lt;type&gt;[]") of the object; settable: of a copy of it
         /// in the model, which can be changed without changing the object.
         /// </summary>
-        public static IDataObjectCollection ToDataObjectCollection(this IDataObject dataObject, IDataModel dataModel, bool settable)
+        public static IDataObjectCollection ToDataObjectCollection(this IDataObject dataObject, IDataModel dataModel, bool settable = false)
         {
             var result = dataModel.CreateCollection(dataObject.Type.Name + "[]");
             result.Add(settable ? dataObject.Clone(dataModel) : dataObject);
@@ -113,7 +113,7 @@ namespace Cyleno.MP.Toolkit
         }
 
         /// <summary>A collection of the items, of the same type name as the source collection; settable: of copies in the model.</summary>
-        public static IDataObjectCollection ToDataObjectCollection(this IEnumerable<IDataObject> items, IDataModel dataModel, bool settable)
+        public static IDataObjectCollection ToDataObjectCollection(this IEnumerable<IDataObject> items, IDataModel dataModel, bool settable = false)
         {
             var collection = items as IDataObjectCollection;
             var first = items.FirstOrDefault(i => i != null);

@@ -12,6 +12,7 @@ using System.Text;
 using System.Xml.Linq;
 using Cyleno.MP.Toolkit;
 using Cyleno.MP.Toolkit.Logging;
+using Cyleno.EMS.Common.Logging;
 using Functional = Cyleno.MP.Toolkit.Functional.Functional;
 
 namespace Cyleno.Visualization.Library.DataProviders
@@ -879,7 +880,7 @@ namespace Cyleno.Visualization.Library.DataProviders
          var hierarchies = new List<HierarchyNode<T>>(targetEntities.Count);
          for (int i = 0; i < targetEntities.Count; ++i)
          {
-            var hierarchyBuilder = new MonitoringObjectHierarchyBuilder<T>(recursionClasses.ToArray(), projectionProperties, includeRootNode: true);
+            var hierarchyBuilder = new MonitoringObjectHierarchyBuilder<T>(recursionClasses.ToArray(), projectionProperties, drillDownThroughRealatedClasses: true);
             var hierarchy = hierarchyBuilder.GetHierarchy(targetEntities[i], TraversalDepth.Recursive);
             hierarchies.Add(hierarchy);
          }

@@ -2,7 +2,6 @@ using System;
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.Monitoring;
-using Microsoft.EnterpriseManagement.Subscriptions;
 
 namespace Cyleno.Visualization.Library.DataProviders
 {

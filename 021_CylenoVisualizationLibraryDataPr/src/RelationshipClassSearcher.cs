@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement;
+using Microsoft.EnterpriseManagement.Common;
 using Cyleno.MP.Toolkit;
 
 

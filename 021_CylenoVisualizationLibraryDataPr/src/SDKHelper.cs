@@ -4,6 +4,7 @@ using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Cyleno.MP.Toolkit;
 using Cyleno.Visualization.Library.Common;
+using Cyleno.Visualization.Library.Common.Extensions;
 
 namespace Cyleno.Visualization.Library.DataProviders
 {
@@ -16,7 +17,7 @@ namespace Cyleno.Visualization.Library.DataProviders
 				/// Throws ArgumentException for a null or blank name, and ObjectNotFoundException
 				/// when no pack matches, so this never returns null.
 				/// </summary>
-				internal static ManagementPack GetManagementPackByName(Microsoft.EnterpriseManagement.ManagementGroup managementGroup, string managmentPackName)
+				internal static ManagementPack GetManagementPackByName(this Microsoft.EnterpriseManagement.ManagementGroup managementGroup, string managmentPackName)
 				{
 						if (string.IsNullOrWhiteSpace(managmentPackName))
 						{

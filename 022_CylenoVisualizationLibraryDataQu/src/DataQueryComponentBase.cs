@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Threading;
 using Cyleno.MP.Toolkit;
-using Cyleno.MP.Toolkit.Extensions.Version30;
+using Cyleno.ZentaRia.VMware.CollectorManagement;
 using Cyleno.MP.Toolkit.Logging;
 using Cyleno.Visualization.Library.Common.SCOM;
 

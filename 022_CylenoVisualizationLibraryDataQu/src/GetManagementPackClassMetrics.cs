@@ -8,6 +8,7 @@ using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Cyleno.MP.Toolkit;
 using Cyleno.MP.Toolkit.Functional;
 using Cyleno.MP.Toolkit.Logging;
+using Cyleno.EMS.Common.Logging;
 using Cyleno.Visualization.Library.Common;
 using Cyleno.Visualization.Library.Common.SCOM;
 

@@ -3,11 +3,11 @@ using System.ComponentModel.Composition;
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Cyleno.MP.Toolkit;
+using Cyleno.ZentaRia.VMware.CollectorManagement;
 using Cyleno.MP.Toolkit.Logging;
 using Cyleno.Visualization.Library.Common.GenericConfiguration;
 using System.ComponentModel;
 using System.Globalization;
-using Cyleno.Visualization.Library.Common.Utilities;
 
 namespace Cyleno.Visualization.Library.DataQueries
 {

@@ -8,7 +8,6 @@ using Cyleno.MP.Toolkit;
 
 using Cyleno.Visualization.Library.Common.SCOM;
 
-using Cyleno.Visualization.Library.Common.SCOMStructures;
 
 namespace Cyleno.Visualization.Library.DataQueries
 {

@@ -22,7 +22,7 @@ namespace Microsoft.EnterpriseManagement
         public SecureString Password { get; set; }
     }
 
-    public abstract class EnterpriseManagementGroup : IDisposable
+    public abstract partial class EnterpriseManagementGroup : IDisposable
     {
         internal readonly ManagementGroupStore Store;
         bool _disposed;
@@ -71,7 +71,7 @@ namespace Microsoft.EnterpriseManagement
         }
     }
 
-    public class ManagementGroup : EnterpriseManagementGroup
+    public partial class ManagementGroup : EnterpriseManagementGroup
     {
         public ManagementGroup(string serverName)
             : this(new ManagementGroupConnectionSettings(serverName))

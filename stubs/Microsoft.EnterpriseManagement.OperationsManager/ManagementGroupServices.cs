@@ -51,7 +51,7 @@ namespace Microsoft.EnterpriseManagement
         }
     }
 
-    public sealed class EntityTypeManagement
+    public sealed partial class EntityTypeManagement
     {
         readonly EnterpriseManagementGroup _group;
 
@@ -76,7 +76,7 @@ namespace Microsoft.EnterpriseManagement
         }
     }
 
-    public sealed class EntityObjectManagement
+    public sealed partial class EntityObjectManagement
     {
         readonly EnterpriseManagementGroup _group;
 

@@ -32,7 +32,7 @@ using Microsoft.EnterpriseManagement.Configuration;
 
 namespace Microsoft.EnterpriseManagement
 {
-    internal sealed class ManagementGroupStore
+    internal sealed partial class ManagementGroupStore
     {
         internal const string SettingName = "OpsMgrData";
         internal const string SettingVariable = "OPSMGR_DATA";

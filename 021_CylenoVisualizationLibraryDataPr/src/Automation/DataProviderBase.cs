@@ -2,6 +2,7 @@ using System;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using System.Text;
 using Cyleno.MP.Toolkit.Logging;
+using Cyleno.EMS.Common.Logging;
 using Cyleno.MP.Toolkit;
 using Cyleno.Visualization.Library.Common.GNodeDataModel;
 

@@ -4,10 +4,7 @@ using System.Text;
 using System.Xml;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;
-using Microsoft.EnterpriseManagement.ManagementPacks;
-using Microsoft.EnterpriseManagement.OperationsManager.Common;
 using Microsoft.EnterpriseManagement.Warehouse;
-using Cyleno.Visualization.Library.Common.Serializers;
 
 namespace Cyleno.Visualization.Library.DataProviders.DataProviders
 {

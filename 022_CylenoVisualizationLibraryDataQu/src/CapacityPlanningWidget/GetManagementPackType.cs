@@ -3,7 +3,6 @@ using System.ComponentModel.Composition;
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Cyleno.MP.Toolkit;
-using Cyleno.Visualization.Library.DataProviders;
 
 namespace Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget
 {

@@ -5,10 +5,10 @@ using System.Linq;
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Cyleno.MP.Toolkit;
+using Cyleno.ZentaRia.VMware.CollectorManagement;
 using Cyleno.MP.Toolkit.Functional;
 using Cyleno.MP.Toolkit.Logging;
 using Cyleno.Visualization.Library.Common;
-using Cyleno.Visualization.Library.Common.DataProvider;
 using Cyleno.Visualization.Library.Common.GenericConfiguration;
 using Cyleno.Visualization.Library.Common.SCOM;
 

@@ -5,6 +5,7 @@ using System.ComponentModel.Composition;
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Cyleno.MP.Toolkit;
+using Cyleno.ZentaRia.VMware.CollectorManagement;
 using Cyleno.MP.Toolkit.Logging;
 using Cyleno.Visualization.Library.Common.GenericConfiguration;
 

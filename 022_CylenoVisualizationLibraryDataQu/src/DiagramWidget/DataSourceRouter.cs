@@ -12,6 +12,7 @@ using Microsoft.EnterpriseManagement.Presentation.Controls.Diagram;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Unity;
 using Cyleno.MP.Toolkit.Logging;
+using Cyleno.Visualization.Library.Common.SCOM;
 
 namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
 {
@@ -60,7 +61,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                 {
                     IRunResult result = ErrorService.Run(() =>
                     {
-                        IsBusy = CommonXsdTypes.GetBusyDataObject(true);
+                        IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(true);
 
                         dataSource.Merge(value);
 
@@ -68,7 +69,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
 
                     // This runs outside ErrorService.Run, so the busy flag is cleared even when
                     // the merge throws. The same holds for the other ItemsTo* setters.
-                    IsBusy = CommonXsdTypes.GetBusyDataObject(false);
+                    IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(false);
 
                     if (result.Failed)
                     {
@@ -87,13 +88,13 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                 {
                     IRunResult result = ErrorService.Run(() =>
                     {
-                        IsBusy = CommonXsdTypes.GetBusyDataObject(true);
+                        IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(true);
 
                         dataSource.Remove(value);
 
                     });
 
-                    IsBusy = CommonXsdTypes.GetBusyDataObject(false);
+                    IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(false);
 
                     if (result.Failed)
                     {
@@ -114,13 +115,13 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                 {
                     IRunResult result = ErrorService.Run(() =>
                     {
-                        IsBusy = CommonXsdTypes.GetBusyDataObject(true);
+                        IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(true);
 
                         dataSource.Snapshot(SnapshotScope.Global, value);
 
                     });
 
-                    IsBusy = CommonXsdTypes.GetBusyDataObject(false);
+                    IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(false);
 
                     if (result.Failed)
                     {
@@ -139,13 +140,13 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                 {
                     IRunResult result = ErrorService.Run(() =>
                     {
-                        IsBusy = CommonXsdTypes.GetBusyDataObject(true);
+                        IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(true);
 
                         dataSource.Snapshot(SnapshotScope.Item, value);
 
                     });
 
-                    IsBusy = CommonXsdTypes.GetBusyDataObject(false);
+                    IsBusy = SCOMCommonXsdTypes.GetBusyDataObject(false);
 
                     if (result.Failed)
                     {
@@ -353,7 +354,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
         /// Unity must inject this before any setter below runs, since they all call
         /// ErrorService.Run. A null injection throws.
         /// </summary>
-        [Microsoft.Practices.Unity.DependencyAttribute]
+        [Unity.DependencyAttribute]
         public IDisplayErrorService ErrorService
         {
             get

@@ -6,7 +6,6 @@ using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Presentation.Controls.Diagram;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Cyleno.MP.Toolkit;
-using Cyleno.MP.Toolkit.DataAccess.Queries.OperationsManager;
 
 namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
 {

@@ -10,7 +10,6 @@ using Cyleno.MP.Toolkit;
 using Cyleno.MP.Toolkit.Functional;
 using Cyleno.MP.Toolkit.Logging;
 using Cyleno.Visualization.Library.Common;
-using Cyleno.Visualization.Library.Common.DataProvider;
 using Cyleno.Visualization.Library.Common.SCOM;
 
 namespace Cyleno.Visualization.Library.DataQueries.HeatmapWidget

@@ -21,7 +21,7 @@ namespace Microsoft.EnterpriseManagement.Common
         Recursive
     }
 
-    public class ObjectQueryOptions
+    public partial class ObjectQueryOptions
     {
         public static ObjectQueryOptions Default
         {
@@ -42,7 +42,7 @@ namespace Microsoft.EnterpriseManagement.Common
     }
 
     /// <summary>An object of a class, with its property values by property name.</summary>
-    public class EnterpriseManagementObject
+    public partial class EnterpriseManagementObject
     {
         internal readonly Dictionary<string, object> Values;
         internal readonly ManagementPackClass Class;
@@ -106,7 +106,7 @@ namespace Microsoft.EnterpriseManagement.Common
         }
     }
 
-    public class EnterpriseManagementSimpleObject
+    public partial class EnterpriseManagementSimpleObject
     {
         readonly EnterpriseManagementObject _owner;
 

@@ -12,7 +12,7 @@ using Microsoft.EnterpriseManagement.Common;
 
 namespace Microsoft.EnterpriseManagement.Configuration
 {
-    public class ManagementPack : IDisposable
+    public partial class ManagementPack : IDisposable
     {
         internal readonly XElement Source;
         internal readonly ManagementGroupStore Store;

@@ -69,7 +69,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
         }
     }
 
-    public class ManagementPackClass : ManagementPackType
+    public partial class ManagementPackClass : ManagementPackType
     {
         internal ManagementPackClass(ManagementPack managementPack, XElement definition)
             : base(managementPack, definition)
@@ -87,7 +87,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
         }
     }
 
-    public class ManagementPackRelationship : ManagementPackType
+    public partial class ManagementPackRelationship : ManagementPackType
     {
         internal ManagementPackRelationship(ManagementPack managementPack, XElement definition)
             : base(managementPack, definition)
@@ -95,7 +95,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
         }
     }
 
-    public class ManagementPackProperty : ManagementPackElement
+    public partial class ManagementPackProperty : ManagementPackElement
     {
         static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
         {

@@ -5,7 +5,7 @@ using Microsoft.EnterpriseManagement.Common;
 
 namespace Microsoft.EnterpriseManagement.Monitoring
 {
-    public class PartialMonitoringObject : EnterpriseManagementObject
+    public partial class PartialMonitoringObject : EnterpriseManagementObject
     {
         internal PartialMonitoringObject(ManagementGroup managementGroup, ManagementGroupStore.ObjectRecord record)
             : base(managementGroup, record.Class, record.Id, new Dictionary<string, object>(record.Values), false)

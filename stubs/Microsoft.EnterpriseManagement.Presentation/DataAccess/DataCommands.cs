@@ -43,6 +43,10 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
 
     public class AsyncDataCommand<T> : DataCommand
     {
+        protected AsyncDataCommand() : this(null)
+        {
+        }
+
         public AsyncDataCommand(string commandName) : this(commandName, null, null)
         {
         }
@@ -65,6 +69,10 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
 
     public class AsyncDataCommandScalar<T> : DataCommand
     {
+        protected AsyncDataCommandScalar() : this(null)
+        {
+        }
+
         public AsyncDataCommandScalar(string commandName) : this(commandName, null, null)
         {
         }

@@ -44,6 +44,9 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
     public interface IDataType
     {
         string Name { get; }
+
+        /// <summary>The type this one extends (its properties are this one's too); null for none.</summary>
+        IDataType BaseType { get; }
         IDataPropertyCollection Properties { get; }
     }
 
@@ -52,6 +55,7 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
         /// <summary>Null when the model has no type of that name.</summary>
         IDataType this[string name] { get; }
         IDataType Create(string name);
+        IDataType Create(string name, string baseTypeName);
     }
 
     public interface IDataModel
@@ -104,13 +108,19 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
 
             public IDataType Create(string name)
             {
+                return Create(name, null);
+            }
+
+            public IDataType Create(string name, string baseTypeName)
+            {
                 if (string.IsNullOrEmpty(name))
                     throw new ArgumentNullException("name");
                 lock (_types)
                 {
                     if (this[name] != null)
                         throw new ArgumentException("The data type " + name + " exists.");
-                    var type = new DataType(name);
+                    var baseType = baseTypeName == null ? null : this[baseTypeName] ?? throw new ArgumentException("No data type " + baseTypeName + ".");
+                    var type = new DataType(name, baseType);
                     _types.Add(type);
                     return type;
                 }
@@ -132,12 +142,14 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
         {
             readonly List<IDataProperty> _properties = new List<IDataProperty>();
 
-            public DataType(string name)
+            public DataType(string name, IDataType baseType)
             {
                 Name = name;
+                BaseType = baseType;
             }
 
             public string Name { get; private set; }
+            public IDataType BaseType { get; private set; }
 
             public IDataPropertyCollection Properties
             {
@@ -152,7 +164,7 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
             public IDataProperty FindProperty(string name)
             {
                 lock (_properties)
-                    return _properties.FirstOrDefault(p => p.Name == name);
+                    return _properties.FirstOrDefault(p => p.Name == name) ?? BaseType?.Properties.FindProperty(name);
             }
 
             public IDataProperty Create(string name, Type type)
@@ -172,7 +184,7 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
             public IEnumerator<IDataProperty> GetEnumerator()
             {
                 lock (_properties)
-                    return _properties.ToList().GetEnumerator();
+                    return (BaseType == null ? _properties : BaseType.Properties.Concat(_properties)).ToList().GetEnumerator();
             }
 
             System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()

@@ -76,7 +76,7 @@ namespace Microsoft.EnterpriseManagement.Monitoring.DataProviders
 
     /// <summary>
     /// A point of a time interval: &lt;Base&gt;Now, Today or a date and time&lt;/Base&gt; and
-    /// &lt;Offset Type="Seconds|Minutes|Hours|Days|Weeks|Months|Years"&gt;number&lt;/Offset&gt;
+    /// &lt;Offset Type="Second|Minute|Hour|Day|Week|Month|Year"&gt;number&lt;/Offset&gt; (plural too)
     /// (optional) added to it.
     /// </summary>
     public class ParameterTimeIntervalPoint
@@ -112,16 +112,16 @@ namespace Microsoft.EnterpriseManagement.Monitoring.DataProviders
                 value = now.Date;
             else
                 value = DateTime.Parse(_base, FormatProvider, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal).ToLocalTime();
-            switch ((_offsetType ?? "").ToLowerInvariant())
+            switch ((_offsetType ?? "").ToLowerInvariant().TrimEnd('s'))
             {
                 case "": return value;
-                case "seconds": return value.AddSeconds(_offset);
-                case "minutes": return value.AddMinutes(_offset);
-                case "hours": return value.AddHours(_offset);
-                case "days": return value.AddDays(_offset);
-                case "weeks": return value.AddDays(7 * _offset);
-                case "months": return value.AddMonths((int)_offset);
-                case "years": return value.AddYears((int)_offset);
+                case "second": return value.AddSeconds(_offset);
+                case "minute": return value.AddMinutes(_offset);
+                case "hour": return value.AddHours(_offset);
+                case "day": return value.AddDays(_offset);
+                case "week": return value.AddDays(7 * _offset);
+                case "month": return value.AddMonths((int)_offset);
+                case "year": return value.AddYears((int)_offset);
                 default: throw new FormatException("Unknown offset type " + _offsetType + ".");
             }
         }

@@ -1,0 +1,142 @@
+// Stand-in for the Operations Manager data warehouse: its stored procedures run over the in-memory
+// management group. Those of performance data, state history and maintenance mode that the
+// dashboards call are answered from the group's performance samples, state changes and
+// maintenance windows; the licence procedures of the product (service availability, performance
+// forecast) always refuse; any other procedure returns the rows that the data file gives it
+// (<StoredProcedure Name="...">, ManagementGroupStore.cs), and one it does not name does not exist.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Microsoft.EnterpriseManagement.Common;
+
+namespace Microsoft.EnterpriseManagement.Warehouse
+{
+    public class StoredProcedureParameter
+    {
+        public StoredProcedureParameter(string name, object value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; private set; }
+        public object Value { get; private set; }
+    }
+
+    public class StoredProcedureParameterCollection : Collection<StoredProcedureParameter>
+    {
+    }
+
+    public class DataWarehouse
+    {
+        const string NotLicensed = "The product is not licensed for this management group: ";
+        readonly EnterpriseManagementGroup _group;
+
+        internal DataWarehouse(EnterpriseManagementGroup group)
+        {
+            _group = group;
+        }
+
+        public ResultSet GetDataWarehouseData(string storedProcedureName, StoredProcedureParameterCollection parameters)
+        {
+            return GetDataWarehouseData(storedProcedureName, parameters, 0);
+        }
+
+        public ResultSet GetDataWarehouseData(string storedProcedureName, StoredProcedureParameterCollection parameters, int timeout)
+        {
+            var store = _group.Store;
+            Func<string, object> p = name => parameters.Where(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)).Select(x => x.Value).FirstOrDefault();
+            List<object[]> rows;
+            lock (store)
+                switch (storedProcedureName.Substring(storedProcedureName.IndexOf('.') + 1).ToLowerInvariant())
+                {
+                    case "cyleno_ve_checkserviceavailability":
+                        store.StoredProcedureResults.TryGetValue(storedProcedureName, out rows);
+                        return new ResultSet(rows != null && rows.Count > 0 ? rows
+                            : new List<object[]> { new object[] { NotLicensed, "licensing", "http://localhost/licensing" } });
+                    case "cyleno_ve_widget_performanceforecastget":
+                        return new ResultSet(new[] { new object[] { new XElement("PerformanceForecast",
+                            new XElement("LicenseCheck", new XAttribute("Succeed", false), new XAttribute("Message", NotLicensed + "capacity planning"))).ToString() } });
+                    case "cyleno_systemcenter_visualization_library_stategetbymanagedentityandmonitor":
+                        {
+                            var objects = Ids(p("ContainerManagedEntityXml"));
+                            var monitors = Ids(p("ContainerMonitorXml"));
+                            DateTime start = Time(p("StartTime")), end = Time(p("EndTime"));
+                            return new ResultSet(store.StateChanges.Where(c => objects.Contains(c.ObjectId) && monitors.Contains(c.MonitorId) && c.Time >= start && c.Time <= end)
+                                .Select(c => new object[] { c.ObjectId, c.MonitorId, c.OldState, c.NewState, c.Time }));
+                        }
+                    case "cyleno_systemcenter_visualization_library_maintenancemodegetbymanagedentity":
+                        {
+                            var objects = Ids(p("ContainerManagedEntityXml"));
+                            DateTime start = Time(p("StartTime")), end = Time(p("EndTime"));
+                            return new ResultSet(store.Maintenance.Where(m => objects.Contains(m.ObjectId) && m.Start <= end && (m.End == null || m.End >= start))
+                                .Select(m => new object[] { m.ObjectId, m.Start, m.End.HasValue ? (object)m.End.Value : DBNull.Value }));
+                        }
+                    case "cyleno_systemcenter_visualization_library_perfgetbymanagedentityandrule":
+                        {
+                            var objects = Ids(p("ContainerManagedEntityXml"));
+                            var rules = XElement.Parse((string)p("ContainerRuleXml")).Elements().Select(e => e.Value.Trim()).ToList();
+                            DateTime start = Time(p("StartTime")), end = Time(p("EndTime"));
+                            var last = Convert.ToInt32(p("NumberOfLastPoints") ?? int.MaxValue);
+                            return new ResultSet(store.PerformanceSamples
+                                .Where(s => objects.Contains(s.ObjectId) && s.Time >= start && s.Time <= end && rules.Any(r => IsRule(store, s.Rule, r)))
+                                .GroupBy(s => new { s.ObjectId, s.Rule, s.InstanceName })
+                                .SelectMany(g => g.OrderByDescending(s => s.Time).Take(last))
+                                .Select(s => new object[] { s.ObjectId, RuleId(store, s.Rule), s.ObjectName, s.CounterName, s.InstanceName, s.Time, s.Value }));
+                        }
+                    case "microsoft_systemcenter_visualization_library_topnentitiesbyperfget":
+                        {
+                            var scope = Ids(p("ScopedContainerEntityListXml"));
+                            var members = new HashSet<Guid>(scope.SelectMany(id => store.Related(id, null, true).Select(r => r.Id)).Concat(scope));
+                            DateTime start = Time(p("StartTime")), end = Time(p("EndTime"));
+                            Regex objectName = Like(p("ObjectNamePattern")), counterName = Like(p("CounterNamePattern")), instanceName = Like(p("InstanceNamePattern"));
+                            var averages = store.PerformanceSamples
+                                .Where(s => members.Contains(s.ObjectId) && s.Time >= start && s.Time <= end
+                                            && objectName.IsMatch(s.ObjectName ?? "") && counterName.IsMatch(s.CounterName ?? "") && instanceName.IsMatch(s.InstanceName ?? ""))
+                                .GroupBy(s => new { s.ObjectId, s.ObjectName, s.CounterName, s.InstanceName })
+                                .Select(g => new object[] { g.Key.ObjectId, ManagementGroupStore.DisplayName(store.Get(g.Key.ObjectId)), g.Average(s => s.Value), g.Key.ObjectName, g.Key.CounterName, g.Key.InstanceName });
+                            var bottom = Convert.ToInt32(p("ReturnBottomEntities") ?? 0) != 0;
+                            averages = bottom ? averages.OrderBy(r => (double)r[2]) : averages.OrderByDescending(r => (double)r[2]);
+                            return new ResultSet(averages.Take(Convert.ToInt32(p("NumEntities") ?? int.MaxValue)).ToList());
+                        }
+                    default:
+                        if (!store.StoredProcedureResults.TryGetValue(storedProcedureName, out rows))
+                            throw new EnterpriseManagementException("Could not find stored procedure '" + storedProcedureName + "'.");
+                        return new ResultSet(rows);
+                }
+        }
+
+        /// <summary>The ids listed in an XML parameter (its elements' texts).</summary>
+        static HashSet<Guid> Ids(object xml)
+        {
+            return new HashSet<Guid>(XElement.Parse((string)xml).Descendants().Where(e => !e.HasElements).Select(e => Guid.Parse(e.Value.Trim())));
+        }
+
+        static DateTime Time(object value)
+        {
+            return value == null ? DateTime.UtcNow : ((DateTime)value).ToUniversalTime();
+        }
+
+        /// <summary>A SQL LIKE pattern (% and _); null matches everything.</summary>
+        static Regex Like(object pattern)
+        {
+            return new Regex("^" + Regex.Escape((string)pattern ?? "%").Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        }
+
+        static Guid RuleId(ManagementGroupStore store, string rule)
+        {
+            var element = store.RuleOf(rule);
+            return element != null ? element.Id : ManagementGroupStore.NameId(rule);
+        }
+
+        /// <summary>Whether the sample's rule is the one given by id or name.</summary>
+        static bool IsRule(ManagementGroupStore store, string sampleRule, string rule)
+        {
+            Guid id;
+            return Guid.TryParse(rule, out id) ? RuleId(store, sampleRule) == id : string.Equals(sampleRule, rule, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}
