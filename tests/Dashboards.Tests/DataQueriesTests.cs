@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Cyleno.MP.Toolkit;
+using Cyleno.Visualization.Library.Common.SCOM;
+using Cyleno.Visualization.Library.DataQueries;
+using Microsoft.EnterpriseManagement.Presentation.DataAccess;
+using Xunit;
+
+namespace Dashboards.Tests
+{
+    /// <summary>022's components, bound and notified as the composition engine does, querying 021 through the gateway.</summary>
+    public class DataQueriesTests
+    {
+        static IDataObject Type(IDataModel model, string fqn)
+        {
+            return model.BuildDataObject(SCOMMPConstants.BaseManagementPackTypeXSD, c => c.Prop("FullyQualifiedName", fqn));
+        }
+
+        internal static List<IDataObject> VmMetrics()
+        {
+            var metrics = Dashboard.Component<GetManagementPackClassMetrics>();
+            metrics.ManagementPackClass = Type(new ObservableDataModel(), "Cyleno.Virt.Library!Cyleno.Virt.VM");
+            Dashboard.WaitFor(metrics, "Metrics", metrics.Notify);
+            return metrics.Metrics.ToList();
+        }
+
+        [Fact]
+        public void ClassMetricsListThePerformanceCountersAndNumericProperties()
+        {
+            var metrics = VmMetrics();
+
+            Assert.Equal(new[] { "CPU Usage %", "Memory Usage %", "Memory (MB)" }, metrics.Select(m => m.Property<string>("DisplayName")));
+            Assert.Equal(new[] { "Performance Counter Instance: _Total", "Performance Counter Instance: _Total", "Property" }, metrics.Select(m => m.Property<string>("MetricType")));
+            Assert.Equal(new[] { "VM", "VM", "" }, metrics.Select(m => m.Property<string>("ObjectName")));
+            Assert.Equal(3, metrics.Select(m => Guid.Parse(m.Property<string>("TargetElementId"))).Distinct().Count());
+        }
+
+        /// <summary>The heat map of the cluster's virtual machines by CPU (size) and memory (colour), as configured by the consolidator.</summary>
+        internal static IEnumerable<IDataObject> ClusterHeatmap()
+        {
+            var model = new ObservableDataModel();
+            var metrics = VmMetrics();
+            var consolidator = new HeatmapWidgetConfigurationConsolidator
+            {
+                ScopeTargetEntities = new[]
+                {
+                    model.BuildDataObject(SCOMMPConstants.MPInstanceWithRecursionLevelXSD, c => c
+                        .Prop("MPInstance", model.BuildDataObject("mpinstance://Cyleno.Virt.Library!Cyleno.Virt.Cluster", i => i.Prop("Id", Dashboard.Cluster.ToString())))
+                        .Prop("RecursionLevel", -1))
+                }.MakeCollection(model, true),
+                ScopeManagementPackTypes = new[] { Type(model, "Cyleno.Virt.Library!Cyleno.Virt.Host"), Type(model, "Cyleno.Virt.Library!Cyleno.Virt.VM") }.MakeCollection(model, true),
+                CellSizeMetric = metrics[0],
+                CellColorMetric = metrics[1],
+                ColorBoundMin = "0",
+                ColorBoundMax = "100",
+                TimeInterval = model.BuildDataObject("TimeInterval", c => c.Prop("Value", 3600)),
+                ShowColorRangeBar = true
+            };
+            consolidator.Notify();
+
+            var heatmap = Dashboard.Component<HeatmapWidgetGetTreemapData>();
+            heatmap.Configuration = consolidator.ConfigurationOut;
+            heatmap.Personalization = consolidator.PersonalizationOut;
+            Dashboard.WaitFor(heatmap, "TreeMap", heatmap.Notify);
+            Assert.Equal("TotalMetricConfiguration", heatmap.ActiveConfigurationName);
+            return heatmap.TreeMap;
+        }
+
+        [Fact]
+        public void HeatmapGivesTheHostsWithTheirMachinesMetrics()
+        {
+            Func<IDataObject, string> print = null;
+            print = node =>
+            {
+                var data = (IDataObject)node["Data"];
+                return data["DisplayText"] + (data["TreemapNodeSize"] == null ? "" : "[" + data["TreemapNodeSize"] + "/" + data["TreemapNodeColour"] + "]")
+                       + (node["Children"] == null ? "" : "(" + string.Join(",", ((IEnumerable<IDataObject>)node["Children"]).Select(print)) + ")");
+            };
+
+            var tree = ClusterHeatmap().ToList();
+
+            Assert.Equal("esx1.lab.local(web01[30/40],web02[75/60]);esx2.lab.local(db01[90/85],app01[5/10])", string.Join(";", tree.Select(print)));
+            var web01 = (IDataObject)((IDataObject)((IEnumerable<IDataObject>)tree[0]["Children"]).First()["Data"])["MPInstance"];
+            Assert.Equal(Dashboard.Web01.ToString(), web01["Id"]);
+            Assert.Equal("mpinstance://Cyleno.Virt.Library!Cyleno.Virt.VM", web01.Type.Name);
+        }
+    }
+}
