@@ -81,6 +81,6 @@ namespace Cyleno.Visualization.Library.DataQueries
         private bool IsReadyToFetchData => this.Initialized
                                            && (null != this._entityClass)
                                            && (null != this._entityClass["FullyQualifiedName"])
-                                           && (this._entityClass["FullyQualifiedName"].ToString() != SCOMMPConstants.SystemEntity);
+                                           && (this._entityClass["FullyQualifiedName"].ToString() != SCOMMPConstants.SystemEntityFQN);
     }
 }

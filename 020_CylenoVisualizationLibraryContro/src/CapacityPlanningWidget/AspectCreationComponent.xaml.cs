@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Presentation.Controls.CommonControls;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
+using IDataObject = Microsoft.EnterpriseManagement.Presentation.DataAccess.IDataObject;
 using Unity;
 using Cyleno.MP.Toolkit;
 using Cyleno.Visualization.Library.Controls.CommonControls;
@@ -301,7 +302,7 @@ namespace Cyleno.Visualization.Library.Controls.CapacityPlanningWidget
                     Alias = m_aspect.Property<string>("AliasName");
                     // Threshold is stored as an invariant-culture string; the cast truncates
                     // toward zero, e.g. "42.9" gives 42 and "-1.5" gives -1.
-                    Threshold = (int) m_aspect.Property<string>("Threshold").StrToDoubleInvariant();
+                    Threshold = (int) DoubleToStringConverter.StrToDoubleInvariant(m_aspect.Property<string>("Threshold"));
                     IsFloorThreshold = m_aspect.Property<bool>("IsFloorThreshold");
                     PickerSelectedItems = m_aspect.Property<IDataObject>("Metric").ToDataObjectCollection(ObservableDataModel, false);
                 }

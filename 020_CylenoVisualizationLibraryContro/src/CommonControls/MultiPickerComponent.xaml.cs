@@ -10,9 +10,9 @@ using Microsoft.EnterpriseManagement.Presentation.Controls.DataGrid;
 using Microsoft.EnterpriseManagement.Presentation.Controls.DataGrid.CollectionView;
 using Microsoft.EnterpriseManagement.Presentation.Controls.CommonControls;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
+using IDataObject = Microsoft.EnterpriseManagement.Presentation.DataAccess.IDataObject;
 using Unity;
 using IFilter = Microsoft.EnterpriseManagement.Presentation.Controls.CommonControls.IFilter;
-using Microsoft.EnterpriseManagement.Presentation.Framework;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using System.Linq;
@@ -20,7 +20,6 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Microsoft.EnterpriseManagement.Presentation.Core;
 using System.Collections.Specialized;
 
 namespace Cyleno.Visualization.Library.Controls.CommonControls

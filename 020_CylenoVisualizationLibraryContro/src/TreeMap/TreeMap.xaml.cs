@@ -1,5 +1,6 @@
 using Microsoft.EnterpriseManagement.Presentation.Controls;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
+using IDataObject = Microsoft.EnterpriseManagement.Presentation.DataAccess.IDataObject;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -12,6 +13,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Cyleno.MP.Toolkit;
 using Cyleno.MP.Toolkit.Logging;
+using Cyleno.EMS.Common.Logging;
+using Microsoft.EnterpriseManagement.Monitoring.DataProviders.Utilities;
 using Cyleno.Visualization.Library.Common;
 using Cyleno.Visualization.Library.Common.GenericConfiguration;
 using Cyleno.Visualization.Library.Controls.Utils;

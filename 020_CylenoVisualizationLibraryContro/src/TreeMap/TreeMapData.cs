@@ -5,6 +5,7 @@ namespace Cyleno.Visualization.Library.Controls.TreeMap
    using System.Linq;
    using Dev.ADT.AbstractTree;
    using MP.Toolkit.Logging;
+   using EMS.Common.Logging;
    using MP.Toolkit.Functional;
    using MP.Toolkit.ThrowAssistant;
 

@@ -16,3 +16,22 @@ namespace Microsoft.EnterpriseManagement.CompositionEngine
     {
     }
 }
+
+namespace Microsoft.EnterpriseManagement.CompositionEngine
+{
+    /// <summary>The values the engine holds for a part of a dashboard, by key, inside those of its parent.</summary>
+    public class DataContext : System.Collections.Generic.Dictionary<string, object>
+    {
+        public DataContext ParentDataContext { get; set; }
+    }
+
+    /// <summary>The engine's type system, injected into components that build data types.</summary>
+    public interface ITypeSystem
+    {
+    }
+
+    /// <summary>The composition engine itself, injected into components that compose others.</summary>
+    public interface ICompositionEngine
+    {
+    }
+}
