@@ -87,23 +87,5 @@ namespace Dashboards.Tests
             Assert.Equal(new[] { "db01=90,16384,Windows", "web02=75,4096,Linux" }, topN(true, 2));
             Assert.Equal(new[] { "app01=5,8192,Windows", "web01=25,4096,Linux", "web02=75,4096,Linux" }, topN(false, 3));
         }
-
-        [Fact]
-        public void CapacityPlanningForecastStopsAtTheLicenceCheck()
-        {
-            var model = new ObservableDataModel();
-            var aspects = new[]
-            {
-                model.BuildDataObject("xsd://Cyleno.Visualization.Library!CapacityPlanningWidgetType/Aspect", c => c
-                    .Prop("AliasName", "CPU").Prop("Threshold", "80").Prop("IsFloorThreshold", "false")
-                    .Prop("Metric", model.BuildDataObject("Metric", m => m.Prop("TargetElementId", Guid.NewGuid().ToString()).Prop("ObjectName", "VM"))))
-            }.MakeCollection(model, true);
-
-            var error = Fault(() => new GetCapacityPlanningForecastQuery(new[] { Dashboard.Db01 }, aspects, DateTime.UtcNow.AddDays(-14), DateTime.UtcNow.AddDays(30))
-                .InvokeAsync<IDataObject>(Dashboard.Gateway).Wait());
-
-            Assert.IsType<DataProviderException>(error);
-            Assert.Contains("not licensed", error.Message);
-        }
     }
 }

@@ -85,5 +85,30 @@ namespace Dashboards.Tests
             Assert.Equal(Dashboard.Web01.ToString(), web01["Id"]);
             Assert.Equal("mpinstance://Cyleno.Virt.Library!Cyleno.Virt.VM", web01.Type.Name);
         }
+
+        [Fact]
+        public void CapacityPlanningScopeIsListedAndTheForecastStopsAtTheLicenceCheck()
+        {
+            var model = new ObservableDataModel();
+            Func<string, string, int, IDataObject> target = (type, id, level) => model.BuildDataObject(SCOMMPConstants.MPInstanceWithRecursionLevelXSD, c => c
+                .Prop("MPInstance", model.BuildDataObject("mpinstance://Cyleno.Virt.Library!Cyleno.Virt." + type, i => i.Prop("Id", id))).Prop("RecursionLevel", level));
+            Func<string, IDataObject> range = unit => model.BuildDataObject("TimeRange", c => c.Prop("StartPoint", model.BuildDataObject("Point", p => p.Prop("Offset", -2).Prop("OffsetType", unit))));
+            var scope = Dashboard.Component<Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget.GetScopeObjectsList>();
+            scope.TargetEntities = new[] { target("Cluster", Dashboard.Cluster.ToString(), -1), target("VM", Dashboard.App01.ToString(), 0) }.MakeCollection(model, true);
+            scope.BaseManagementPackType = Type(model, "Cyleno.Virt.Library!Cyleno.Virt.VM");
+            scope.DateFromTimeRange = range("Week");
+            scope.HorisontTimeRange = range("Month");
+            scope.AspectList = new[]
+            {
+                model.BuildDataObject("xsd://Cyleno.Visualization.Library!CapacityPlanningWidgetType/Aspect", c => c
+                    .Prop("AliasName", "CPU").Prop("Threshold", "80").Prop("IsFloorThreshold", "false").Prop("Metric", VmMetrics()[0]))
+            }.MakeCollection(model, true);
+
+            Dashboard.WaitFor(scope, "ShowMessage", scope.Notify);
+
+            Assert.Equal(new[] { "web01", "web02", "db01", "app01", "app01" }, scope.ScopeObjects.Select(o => o["DisplayName"]));
+            Assert.Null(scope.CapacityPlanningForecast);
+            Assert.Contains("not licensed", scope.ShowMessage);
+        }
     }
 }
