@@ -61,7 +61,7 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
                 }
                 catch (Exception ex)
                 {
-                    error = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+                    error = ex;
                 }
                 if (context != null)
                     context.Post(__ => command.Complete(result, error), null);
@@ -104,7 +104,14 @@ namespace Microsoft.EnterpriseManagement.Presentation.DataAccess
             if (attribute.ExecutionStrategyType == null)
                 return call();
             var strategy = Activator.CreateInstance(attribute.ExecutionStrategyType, attribute.ExecutionStrategyParameters ?? new object[0]);
-            return attribute.ExecutionStrategyType.GetMethod("Execute").Invoke(strategy, new object[] { call });
+            try
+            {
+                return attribute.ExecutionStrategyType.GetMethod("Execute").Invoke(strategy, new object[] { call });
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
         }
 
         static object Bind(ParameterInfo parameter, IDictionary<string, object> parameters)
