@@ -4,13 +4,13 @@
 using Microsoft.EnterpriseManagement.CompositionEngine;
 using Microsoft.EnterpriseManagement.Instrumentation.ErrorHandling;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Threading;
 using Cyleno.MP.Toolkit;
-using Cyleno.MP.Toolkit.Extensions.Version30;
+using Cyleno.ZentaRia.VMware.CollectorManagement;
 using Cyleno.MP.Toolkit.Logging;
 using Cyleno.Visualization.Library.Common.SCOM;
 

@@ -21,7 +21,7 @@ namespace Microsoft.EnterpriseManagement.Common
         Recursive
     }
 
-    public class ObjectQueryOptions
+    public partial class ObjectQueryOptions
     {
         public static ObjectQueryOptions Default
         {
@@ -106,7 +106,7 @@ namespace Microsoft.EnterpriseManagement.Common
         }
     }
 
-    public class EnterpriseManagementSimpleObject
+    public partial class EnterpriseManagementSimpleObject
     {
         readonly EnterpriseManagementObject _owner;
 
