@@ -1,4 +1,5 @@
 using System;
+using Cyleno.Visualization.Library.Common.Extensions;
 
 namespace Cyleno.Virt.Extensions.VMware.UI
 {

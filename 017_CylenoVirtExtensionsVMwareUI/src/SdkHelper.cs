@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Cyleno.MP.Toolkit;
 
 using Microsoft.EnterpriseManagement.Configuration;
 

@@ -69,7 +69,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
         }
     }
 
-    public class ManagementPackClass : ManagementPackType
+    public partial class ManagementPackClass : ManagementPackType
     {
         internal ManagementPackClass(ManagementPack managementPack, XElement definition)
             : base(managementPack, definition)
