@@ -7,7 +7,7 @@ using Microsoft.SystemCenter.VirtualMachineManager.UIAddIns.PowerShell;
 using ContextTypes = Microsoft.SystemCenter.VirtualMachineManager.UIAddIns.ContextTypes;
 using System.Collections.Generic;
 using VC = Cyleno.Virt.WPF.UIControlLib;
-using Tid = Cyleno.MP.Toolkit.Logging.Tid<Cyleno.Virt.HyperV.TaskManagerAddIn.HyperVTaskManagerViewAddIn>;
+using Tid = Cyleno.EMS.Common.Logging.Tid<Cyleno.Virt.HyperV.TaskManagerAddIn.HyperVTaskManagerViewAddIn>;
 using static Cyleno.MP.Toolkit.Logging.LoggingProvider;
 
 namespace Cyleno.Virt.HyperV.TaskManagerAddIn
