@@ -200,9 +200,9 @@ namespace Setup.Tests
                 ProgressEventFunc record = e => { if (e.Text != null) progress.Add(e.Text); };
 
                 Assert.Empty(Answering(() => wizard.Engine.InstallExtension(record, 2)));
-                Assert.Equal(new[] { "9.1.0.0", null }, InstalledVersions("Cyleno.Virt.Extensions.VMware.Library", "Cyleno.Virt.Extensions.VMware.CollectorManagement"));
+                Assert.Equal(new[] { "9.1.0.0", null }, InstalledVersions("Cyleno.Virt.Extensions.VMware.Monitoring", "Cyleno.Virt.Extensions.VMware.CollectorManagement"));
                 Assert.Empty(Answering(() => wizard.Engine.PostInstallAction(record)));
-                Assert.Equal(new[] { "9.1.0.0", "9.1.0.0" }, InstalledVersions("Cyleno.Virt.Extensions.VMware.Library", "Cyleno.Virt.Extensions.VMware.CollectorManagement"));
+                Assert.Equal(new[] { "9.1.0.0", "9.1.0.0" }, InstalledVersions("Cyleno.Virt.Extensions.VMware.Monitoring", "Cyleno.Virt.Extensions.VMware.CollectorManagement"));
                 Assert.Equal(4, progress.Count);
                 Assert.True(MpImportManager.GetMpImportFlag());
             }
