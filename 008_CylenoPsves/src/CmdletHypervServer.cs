@@ -27,11 +27,12 @@ namespace Cyleno.Psves
         // Cmdlet metods
         void HyperVServerDataContractRefresh()
         {
-            // Passes 0 as the refresh options value.
+            // The server's Hyper-V discovery, with the topology updated and 0 as the options value.
             ExcecutionContext.
                 ClApiInterface.
-                GetInvoker<HyperVServerDataContract>("Refresh").
-                    Arg("refreshOptions", 0).
+                GetInvoker<HyperVServerDataContract>("DiscoverHyperVData").
+                    Arg("updateTopology", true).
+                    Arg("options", 0).
                     Invoke();
         }
     }

@@ -23,7 +23,7 @@ namespace Cyleno.Psves
         protected override void ProcessRecord()
         {
             DebugLog.Assert(ConnectionSession != null, "Connection object is not specified", true);
-            WriteVerbose(Resources.DisconnectVEHeaderMsg, ConnectionSession.ComputerName);
+            WriteVerbose(Resources.DisconnectVEHeaderMsg, ConnectionSession.ComputerName, ConnectionSession.Port);
             try
             {
                 // Any failure while closing ends the cmdlet as a lost connection.

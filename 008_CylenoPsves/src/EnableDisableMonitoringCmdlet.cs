@@ -137,7 +137,7 @@ namespace Cyleno.Psves
 
       private void ShowSelectedItems(string serverName, IList<TopologyNode> selectedNodes)
       {
-        m_cmdlet.WriteObject(string.Format(ShowSelectedItemsText, serverName));
+        m_cmdlet.WriteObject(string.Format(ShowSelectedItemsText, serverName, selectedNodes.Count, string.Empty));
         for (int i = 0; i < selectedNodes.Count; i++)
         {
           m_cmdlet.WriteObject(new SelectedTopologyNode(selectedNodes[i]));

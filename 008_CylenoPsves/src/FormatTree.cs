@@ -7,7 +7,7 @@ namespace Cyleno.Psves
     /// <summary>
     /// This command formats str representation of the topology tree
     /// </summary>
-    [Cmdlet(VerbsCommon.Out, "TopologyTree")]
+    [Cmdlet(VerbsData.Out, "TopologyTree")]
     public sealed class FormatTree : PsvesBaseCmdlet
     {
         #region Parameters

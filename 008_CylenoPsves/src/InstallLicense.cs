@@ -8,7 +8,7 @@ namespace Cyleno.Psves
 {
 	
 
-	[Cmdlet(VerbsData.Install, "License", DefaultParameterSetName = "LocalhostServerParamSet")]
+	[Cmdlet(VerbsLifecycle.Install, "License", DefaultParameterSetName = "LocalhostServerParamSet")]
 	public sealed class InstallLicense : CommonConnectionParametersCmdlet
 	{
 		

@@ -26,7 +26,7 @@ namespace Cyleno.Psves
     public readonly string ProviderName;
 
     internal ClApiObjectNotFoundException(string objName, string provider)
-      : base(string.Format(Resources.ClApiObjectNotFoundException, objName))
+      : base(string.Format(Resources.ClApiObjectNotFoundException, objName, provider))
     {
       ObjectName = objName;
       ProviderName = provider;
@@ -45,11 +45,10 @@ namespace Cyleno.Psves
     public readonly string ProviderName;
 
     /// <summary>
-    /// The message shows only the name and pattern; the rejected value is kept in PropertyValue
-    /// only.
+    /// The message shows the property, the rejected value, the provider and the pattern.
     /// </summary>
     internal ClApiPropertyValueValidationException(string propertyName, string value, string pattern, string provider)
-      : base(string.Format(Resources.ClApiPropertyValueValidationException, propertyName, pattern))
+      : base(string.Format(Resources.ClApiPropertyValueValidationException, value, provider, propertyName, pattern))
     {
       PropertyName = propertyName;
       PropertyValue = value;

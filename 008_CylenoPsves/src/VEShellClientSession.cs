@@ -26,9 +26,9 @@ namespace Cyleno.Psves
             ConnectionStatus connState = conn.State;
             debugLog.WriteDebug("VEShellClientSession: connection status = " + connState);
 
-            // Any state other than Opened rebuilds the connection from the old one's computer name
+            // Any state other than Open rebuilds the connection from the old one's computer name
             // and port, with global scope.
-            if (connState != ConnectionStatus.Opened)
+            if (connState != ConnectionStatus.Open)
             {
                 conn = new VesConnection(conn.ComputerName, conn.Port, ConnectionScope.Global);
                 debugLog.WriteDebug("VEShellClientSession: recreate connection");

@@ -8,7 +8,7 @@ namespace Cyleno.Psves
     /// </summary>
     public sealed class VesConnection
     {
-        private const string ClApiClientUUID = "CLIENT_UUID_PLACEHOLDER";
+        private const string ClApiClientUUID = Constants.ClApiClientUUid;
 
         private VemClientSession _conn;
         private string _compuperName;
@@ -68,11 +68,12 @@ namespace Cyleno.Psves
         }
 
         /// <summary>
-        /// Gets connection status of a connection session
+        /// Gets connection status of a connection session; Open, Closed and Expired have the
+        /// values of the session's Connected, Disconnected and Expired.
         /// </summary>
         public ConnectionStatus State
         {
-            get { return _conn.State; }
+            get { return (ConnectionStatus)_conn.State; }
         }
 
         internal void Open()
