@@ -175,10 +175,9 @@ namespace Cyleno.EMS.VMwareMonitor
 
 			this.m_infoAboutConnection["ServiceApiVersion"] = connection.GetApiVersion();
 
-			// A "vpx" product line id is treated as VMware; any other value is reported as
-			// Hyper_V.
+			// A "vpx" product line id is a vCenter; any other value is reported as an ESX host.
 			bool isVirtualCenterConnection = "vpx".Equals(connection.ProductLineId, StringComparison.OrdinalIgnoreCase);
-			Platform = isVirtualCenterConnection ? VirtualizationPlatform.VMware : VirtualizationPlatform.Hyper_V;
+			Platform = isVirtualCenterConnection ? VirtualizationPlatform.vCenter : VirtualizationPlatform.ESX;
 
 			NTrace.post(0, TID, @"Connection acquired successful.");
 		}

@@ -89,7 +89,7 @@ namespace Microsoft.EnterpriseManagement
         }
     }
 
-    public sealed class MonitoringManagement
+    public sealed partial class MonitoringManagement
     {
         readonly EnterpriseManagementGroup _group;
 

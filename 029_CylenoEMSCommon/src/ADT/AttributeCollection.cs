@@ -109,6 +109,12 @@ namespace Cyleno.EMS.Common.ADT
             return value;
         }
 
+        public bool Remove(string name)
+        {
+            var attr = Find(name);
+            return attr != null && Remove(attr);
+        }
+
         public List<TOutput> ConvertAll<TOutput>(Converter<NodeAttribute<T>, TOutput> converter)
         {
             var result = new List<TOutput>(Count);

@@ -34,6 +34,21 @@ namespace Cyleno.EMS.Common.Logging
             PostInternal((int)severity, codeModule.SName, msg);
         }
 
+        public static void post(Severity severity, ITid codeModule, string msg)
+        {
+            PostInternal((int)severity, codeModule.ShortName, msg);
+        }
+
+        public static void post(Severity severity, Tid codeModule, Func<string> msg)
+        {
+            PostInternalOnDemand((int)severity, codeModule.SName, msg);
+        }
+
+        public static void post(Level level, ITid codeModule, string msg)
+        {
+            PostInternal((int)level, codeModule.ShortName, msg);
+        }
+
         public static void post(Level level, Tid codeModule, string msg)
         {
             PostInternal((int)level, codeModule.SName, msg);

@@ -11,6 +11,7 @@ namespace Cyleno.EMS.Common.Logging
         public static class TidValues
         {
             public const int Trace = NTrace.traceVerbose;
+            public const int Verbose = NTrace.traceVerbose;
         }
     }
 }

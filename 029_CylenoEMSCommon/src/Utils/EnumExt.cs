@@ -15,7 +15,7 @@ namespace Cyleno.EMS.Common.Utils
         /// <summary>
         /// Parses a member name (case-sensitive) or number; throws ArgumentException otherwise.
         /// </summary>
-        public static T Parse<T>(string value) where T : struct
+        public static T Parse<T>(this string value) where T : struct
         {
             return (T)Enum.Parse(typeof(T), value);
         }

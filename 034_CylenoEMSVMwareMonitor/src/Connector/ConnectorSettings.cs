@@ -19,7 +19,7 @@ namespace Cyleno.EMS.VMwareMonitor.Connector
 			Proxy = proxy;
 			UserName = username;
 			Password = pasw;
-			m_url = new System.Uri(@"https://" + Host + ":" + Port + @"/sdk");
+			m_url = new System.Uri(Cyleno.EMS.Core.Data.Model.ConnectionSettings.SdkScheme + "://" + Host + ":" + Port + @"/sdk");
 		}
 
 		#region public Host

@@ -13,6 +13,9 @@ using Cyleno.EMS.Common.Utils;
 using Cyleno.EMS.Core;
 using Cyleno.EMS.VMwareMonitor.VMware;
 using VimApi50;
+using NoPermission = Cyleno.EMS.Core.NoPermission;
+using RuntimeFault = Cyleno.EMS.Core.RuntimeFault;
+using ParallelExtensions = Cyleno.EMS.Core.ParallelExtensions;
 
 namespace Cyleno.EMS.VMwareMonitor.Connector
 {

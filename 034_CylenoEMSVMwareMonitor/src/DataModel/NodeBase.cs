@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Cyleno.EMS.Common.ADT;
-using Cyleno.EMS.Common.Name;
-using Cyleno.EMS.Common.Types;
 using Cyleno.EMS.Common.Utils;
 using VimApi50;
 

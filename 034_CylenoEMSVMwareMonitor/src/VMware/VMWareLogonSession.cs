@@ -102,7 +102,7 @@ namespace Cyleno.EMS.VMwareMonitor.VMware
 
 			try
 			{
-				var serviceUri = new Uri( "https://" + _computerName + ":" + _port + "/sdk" );
+				var serviceUri = new Uri( Cyleno.EMS.Core.Data.Model.ConnectionSettings.SdkScheme + "://" + _computerName + ":" + _port + "/sdk" );
 				ManagedObjectReference serviceInstance = MorFactory.Create( "ServiceInstance", "ServiceInstance" );
 
 				// !!! TLS 1.3 may not be supported by VIM !

@@ -7,6 +7,8 @@ using Cyleno.EMS.Common.Utils;
 using Cyleno.EMS.Core;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.VMwareMonitor.Connector;
+using NoPermission = Cyleno.EMS.Core.NoPermission;
+using RuntimeFault = Cyleno.EMS.Core.RuntimeFault;
 
 namespace Cyleno.EMS.VMwareMonitor.VMware
 {
@@ -17,6 +19,9 @@ namespace Cyleno.EMS.VMwareMonitor.VMware
 	{
 		// log identifier
 		private static readonly String TID = "VMCON";
+
+		// Servers above this label use the API 4.0 traversal.
+		internal const ApiVersionLabel API_25_VERSION_LABEL = ApiVersionLabel.V_25;
 
 		public ManagedObjectReference m_serviceInstanceRef;
 

@@ -15,7 +15,7 @@ namespace Microsoft.EnterpriseManagement.Common
     }
 
     /// <summary>An object with its values; Overwrite stores the values that it holds now.</summary>
-    public class EnterpriseManagementObjectProjection
+    public partial class EnterpriseManagementObjectProjection
     {
         readonly EnterpriseManagementObject _object;
 

@@ -33,7 +33,7 @@ namespace Cyleno.EMS.ClientAPI
             }
         }
 
-        public static void Forwarding64KBuffer(Stream source, Stream dest)
+        public static void Forwarding64KBuffer(this Stream source, Stream dest)
         {
             Forwarding(source, dest, _64K);
         }

@@ -83,6 +83,11 @@ namespace Cyleno.EMS.Core
     [Serializable]
     public class LockTimeoutException : AppException
     {
+        public LockTimeoutException(int millisecondsTimeout)
+            : this(millisecondsTimeout, null)
+        {
+        }
+
         public LockTimeoutException(int millisecondsTimeout, Exception innerException)
             : base(string.Format(Resources.OperationTimeoutMsg, millisecondsTimeout), innerException)
         {

@@ -87,7 +87,16 @@ namespace Cyleno.EMS.Core
 			if (_remotingChannels.IndexOf(channel) != -1)
 				throw new ArgumentException("channel");
 
-			ChannelServices.RegisterChannel(channel, true);
+			try
+			{
+				ChannelServices.RegisterChannel(channel, true);
+			}
+			catch (RemotingException) when (Type.GetType("Mono.Runtime") != null)
+			{
+				// Platform adaptation: Mono cannot secure a TCP channel ("not securable"), so
+				// there the channel is registered without security.
+				ChannelServices.RegisterChannel(channel, false);
+			}
 			_remotingChannels.Add(channel);
 		}
 

@@ -114,7 +114,9 @@ namespace Cyleno.EMS.Core
 
 			public static void RevertToSelf()
 			{
-				if (!Native.RevertToSelf())
+				// Platform adaptation: on Mono nothing impersonates the client (and advapi32 does
+				// not exist), so there is nothing to revert.
+				if (Type.GetType("Mono.Runtime") == null && !Native.RevertToSelf())
 					throw new Win32Exception();
 
 				/* Rebuilding of the principal is necessary to avoid wrong role detection 

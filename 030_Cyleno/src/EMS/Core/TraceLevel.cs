@@ -12,4 +12,14 @@ namespace Cyleno.EMS.Core
         public const int Info = NTrace.traceInfo;
         public const int Debug = NTrace.traceVerbose;
     }
+
+    internal static class Static
+    {
+        internal static class TraceLvl
+        {
+            public const int Warning = NTrace.traceWarning;
+            public const int Info = NTrace.traceInfo;
+            public const int Verbose = NTrace.traceVerbose;
+        }
+    }
 }

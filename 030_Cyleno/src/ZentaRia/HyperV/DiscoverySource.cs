@@ -193,12 +193,12 @@ namespace Cyleno.ZentaRia.HyperV
 			return	result;
 		}	//	internal	EnterpriseManagementObject	CreateHealthServiceInstance(string principalName)
 
-		internal	CreatableEnterpriseManagementRelationshipObject	CreateRelationship(SystemRelationship systemRelationship)
+		internal	CreatableEnterpriseManagementRelationshipObject	CreateRelationship(Guid systemRelationship)
 		{
 			ManagementPackRelationship	relationship	=	this.m_managementGroup.EntityTypes.GetRelationshipClass(systemRelationship);
 
 			return	new CreatableEnterpriseManagementRelationshipObject(this.m_managementGroup, relationship);
-		}	//	internal	CreatableEnterpriseManagementRelationshipObject	CreateRelationship(SystemRelationship systemRelationship)
+		}	//	internal	CreatableEnterpriseManagementRelationshipObject	CreateRelationship(Guid systemRelationship)
 
 		internal	CreatableEnterpriseManagementRelationshipObject	CreateHealthServiceShouldManageEntityRelationship()
 		{

@@ -1,6 +1,5 @@
 using System;
 using Cyleno.EMS.Core.HyperV;
-using Cyleno.EMS.Core.Instrumentation;
 using Cyleno.ZentaRia.HyperV.Topology;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Common;

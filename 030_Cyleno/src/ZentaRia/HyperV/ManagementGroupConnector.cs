@@ -8,7 +8,6 @@ using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
 using Cyleno.ZentaRia.HyperV.Topology;
 using Cyleno.EMS.Core.Helpers;
-using Cyleno.EMS.Core.Instrumentation;
 using Microsoft.EnterpriseManagement.Monitoring;
 using System.Linq.Expressions;
 

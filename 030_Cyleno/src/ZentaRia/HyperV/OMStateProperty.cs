@@ -10,6 +10,7 @@ namespace Cyleno.ZentaRia.HyperV
 	public enum OMStateProperty
 	{
 		None = 0,
+		NotLicensed = None,
 		Licensed = 0x01,
 		Managed = 0x80
 	}

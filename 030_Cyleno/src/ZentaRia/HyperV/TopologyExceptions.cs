@@ -32,6 +32,15 @@ namespace Cyleno.ZentaRia.HyperV
         }
     }
     [Serializable]
+    public sealed class VirtualInfrastructureDataCommitException : ZentaRiaException
+    {
+        public VirtualInfrastructureDataCommitException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+
+    [Serializable]
     public class ManagementServerConnectionException : ZentaRiaException
     {
         /// <summary>

@@ -672,7 +672,7 @@ namespace Cyleno.EMS.Core.ClientAPI
         internal static DataContractClassAttribute GetTypeDataContract(Type type)
         {
             DataContractClassAttribute attr = null;
-            if (!type.IsInterface || (attr = type.GetAttribute<DataContractClassAttribute>()) == null)
+            if (!type.IsAbstract || (attr = type.GetAttribute<DataContractClassAttribute>()) == null)
             {
                 throw new InvalidOperationException() { Data = { { "typeFullName", type.FullName } } };
             }

@@ -110,7 +110,7 @@ namespace Cyleno.EMS.Core.ClientAPI
             ReportProgress(100, "Done");
 
             // Reached only when nothing was cancelled. CreateZip has set m_archivePath by then.
-            Error result = m_fileSharingService.ShareFile(m_archivePath, new SharedFileOptions(FileShareType.OneTime), true);
+            FileDescriptor result = m_fileSharingService.ShareFile(m_archivePath, new SharedFileOptions(FileShareType.OneTime), true);
             SetResult(result);
          }
       }

@@ -207,7 +207,7 @@ namespace Cyleno.EMS.Core.ClientAPI
 				+ $"licenseByteArray[{licenseByteArray.Length}]");
 
 			License newLicense = LicenseManager.Instance.Instantiate(licenseByteArray);
-			if (newLicense.LicenseEdition == LicenseEdition.Standard
+			if (newLicense.LicenseEdition == LicenseEdition.Enterprise
 				&& m_licenseDispatcher.ActualLicense.LicenseEdition == LicenseEdition.EnterprisePlus
 				&& m_licenseDispatcher.ActualLicense.IsFullLicense)
 			{

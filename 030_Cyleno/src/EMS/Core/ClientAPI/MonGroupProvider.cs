@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cyleno.EMS.ClientAPI;
-using Cyleno.EMS.Common.Interfaces;
 using Cyleno.EMS.Common.Logging;
 using Cyleno.EMS.Common.Utils;
 using Cyleno.EMS.Core.Data.Model;

@@ -5,7 +5,6 @@ using Cyleno.EMS.Common.Utils;
 using Cyleno.EMS.Core.ClientAPI;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Common.Logging;
-using Cyleno.EMS.Common.Interfaces;
 using Cyleno.EMS.ClientAPI;
 using System.Linq;
 

@@ -6,19 +6,12 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Cyleno.EMS.ClientAPI;
-using Cyleno.EMS.Common.EnsureExtensions;
 using Cyleno.EMS.Common.Logging;
-using Cyleno.EMS.Common.ManagementObjectExtentions;
 using Cyleno.EMS.Common.Utils;
 using Cyleno.EMS.Core.Certificate;
-using Cyleno.EMS.Core.Common.Utils;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Core.Helpers;
-using Cyleno.EMS.Core.Settings;
-using Cyleno.EMS.VMwareMonitor.Configuration;
-using Cyleno.EMS.VMwareMonitor.Deployment;
-using Cyleno.EMS.VMwareMonitor.Deployment.InnerUtils;
-using Cyleno.EMS.VMwareMonitor.Deployment.InnerUtils.Branding;
+using Cyleno.EMS.VMwareMonitor.VMware;
 
 namespace Cyleno.EMS.Core.ClientAPI
 {
@@ -189,7 +182,7 @@ namespace Cyleno.EMS.Core.ClientAPI
                         // Only tasks that ran to completion take part in the store decision.
                         // Faulted and cancelled tasks are reported as failures later by
                         // PrepareResults.
-                        if (tasks[i].Status == TaskStatus.RanToCompletion)
+                        if (tasks[i].Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                         {
                             target.SetConnectorResult(tasks[i].Result);
                             connectedTargets.Add(target);

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Cyleno.EMS.Common.Interfaces;
 using Cyleno.EMS.Common.Logging;
 using Cyleno.EMS.ClientAPI;
 using Cyleno.EMS.Core.Data.Model;

@@ -5,7 +5,6 @@ using System.Linq;
 using Cyleno.EMS.ClientAPI;
 using Cyleno.EMS.Common.Logging;
 using Cyleno.EMS.Core.Data.Model;
-using Cyleno.EMS.Core.EMStore;
 using Cyleno.EMS.Common.Utils;
 
 

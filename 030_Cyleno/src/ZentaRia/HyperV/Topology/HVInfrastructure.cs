@@ -342,7 +342,7 @@ namespace Cyleno.ZentaRia.HyperV.Topology
             // 4 sockets give SocketsRequired 6. Exactly one of the two alerts is raised on each
             // call, both under the same health-state object name.
             var socketsRequired = 0;
-            foreach (var hyperVServer in TraverseSubNodes(HVNodeType.HyperVServer))
+            foreach (HyperVServer hyperVServer in TraverseSubNodes(HVNodeType.HyperVServer))
             {
                 if (hyperVServer.MonitoringStatus == MonitoringStatus.Exceed)
                 {

@@ -50,7 +50,16 @@ namespace Cyleno.EMS.Core.Data.Model
             m_webProxyInfo = webProxyInfo;
             m_credential = credential;
 
-            m_url = new Uri("https://" + this.Host + ":" + this.Port.ToString() + "/sdk");
+            m_url = new Uri(SdkScheme + "://" + this.Host + ":" + this.Port.ToString() + "/sdk");
+        }
+
+        /// <summary>
+        /// Scheme of the vSphere SDK endpoint: https, unless the setting VIM_SDK_SCHEME (an
+        /// environment variable) names another, e.g. http for the vCenter stand-in.
+        /// </summary>
+        public static string SdkScheme
+        {
+            get { return Environment.GetEnvironmentVariable("VIM_SDK_SCHEME") ?? Uri.UriSchemeHttps; }
         }
 
         /// <summary>

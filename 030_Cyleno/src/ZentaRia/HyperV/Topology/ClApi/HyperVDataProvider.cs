@@ -4,12 +4,12 @@ using System.Linq;
 using Cyleno.ZentaRia.HyperV.Topology;
 using Cyleno.EMS.ClientAPI;
 using Cyleno.EMS.Core;
-using Cyleno.EMS.Core.Licensing;
 using Cyleno.EMS.Core.HyperV;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Common.Utils;
 using Cyleno.EMS.Common.Logging;
 using Microsoft.EnterpriseManagement;
+using ThrowHelper = Cyleno.EMS.Core.ThrowHelper;
 
 namespace Cyleno.ZentaRia.HyperV.Topology.ClApi
 {
@@ -230,7 +230,7 @@ namespace Cyleno.ZentaRia.HyperV.Topology.ClApi
          {
             // Takes an upgradeable read lock so lookup and sorting run before the write lock is
             // taken.
-            using (hvInfrastructure.ReadLock(allowUpgrade: true))
+            using (hvInfrastructure.ReadLock(true))
             {
                List<KeyValuePair<Int32, HyperVServer>> upgradeServers = new List<KeyValuePair<Int32, HyperVServer>>();
                List<KeyValuePair<Int32, HyperVServer>> fillServers = new List<KeyValuePair<Int32, HyperVServer>>();

@@ -1,15 +1,14 @@
 using System.Text;
-using VimApi50;
 
 namespace Cyleno.EMS.VMwareMonitor.VMware
 {
-    internal static class VimClientUtils
+    public static class VimClientUtils
 	{
 		/// <summary>
 		/// Keeps at most four dot-separated parts and drops non-digit characters in each, for
 		/// example "4.1.0" gives 4.1.0.
 		/// </summary>
-		internal static System.Version VimApiVer2Version(string apiVersionStr)
+		public static System.Version VimApiVer2Version(string apiVersionStr)
 		{
 			//Matrix
 			//Product-    Server Version-                             API version-
