@@ -19,7 +19,7 @@ namespace Microsoft.EnterpriseManagement
             lock (_group.Store)
                 return _group.Store.Packs.Where(p => managementPack != null && p.Id == managementPack.Id).SelectMany(p => p.Elements)
                            .OfType<ManagementPackRelationship>().FirstOrDefault(r => r.Name == name)
-                       ?? throw new ObjectNotFoundException("Relationship class " + name + " is not in " + managementPack + ".");
+                       ?? throw new ObjectNotFoundException("Relationship class " + name + " is not in " + managementPack?.Name + ".");
         }
     }
 
