@@ -15,6 +15,12 @@ namespace EvreVel {
         /// Values 0 to 2 are a severity ranking from success to error.
         /// </summary>
         csError = 2,
+
+        CS_OK = csSuccess,
+
+        CS_WARNING = csWarning,
+
+        CS_EXPIRED = csError,
     }
     
     /// <summary>
@@ -27,6 +33,12 @@ namespace EvreVel {
         
         CheckStatus Status {
             [System.Runtime.InteropServices.DispIdAttribute(1)]
+            get;
+        }
+
+        string Message {
+            [System.Runtime.InteropServices.DispIdAttribute(2)]
+            [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)]
             get;
         }
     }
@@ -64,6 +76,17 @@ namespace EvreVel {
         [System.Runtime.InteropServices.DispIdAttribute(21)]
         [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
         CheckResult CheckExpDate();
+
+        [System.Runtime.InteropServices.DispIdAttribute(22)]
+        [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
+        CheckResult CheckSuppExpDate();
+
+        /// <summary>
+        /// Like FindProperty, for a property that must be present.
+        /// </summary>
+        [System.Runtime.InteropServices.DispIdAttribute(11)]
+        [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Struct)]
+        object GetProperty([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_Name);
     }
     
     [System.Runtime.InteropServices.ComImportAttribute()]
@@ -80,5 +103,15 @@ namespace EvreVel {
         [System.Runtime.InteropServices.DispIdAttribute(3)]
         [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
         CylenoLicenseStore OpenFromFile([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_FileName);
+
+        [System.Runtime.InteropServices.DispIdAttribute(4)]
+        [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
+        CylenoLicenseStore OpenFromByteStream([System.Runtime.InteropServices.InAttribute()] byte[] i_Bytes);
+
+        /// <summary>
+        /// Writes the store under the key and value that OpenFromRegistry reads.
+        /// </summary>
+        [System.Runtime.InteropServices.DispIdAttribute(5)]
+        void SaveToRegistry([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)] CylenoLicenseStore i_Store, [System.Runtime.InteropServices.InAttribute()] bool i_ForCurrentUser, [System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_KeyName, [System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_ValueName);
     }
 }

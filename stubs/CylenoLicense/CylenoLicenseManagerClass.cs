@@ -1,6 +1,6 @@
 // Stand-in for the licence engine's COM class (native CylenoLicense.dll, type library EvreVel).
 // COM and the native engine do not exist here, so this class always refuses: every open of a
-// licence, from a file or from the registry, fails with the COM error "class not registered".
+// licence, from a file, a byte stream or the registry, and every save fails with the COM error "class not registered".
 // No licence passes it.
 using System.Runtime.InteropServices;
 
@@ -17,6 +17,16 @@ namespace EvreVel
         }
 
         public CylenoLicenseStore OpenFromFile(string i_FileName)
+        {
+            throw Refused();
+        }
+
+        public CylenoLicenseStore OpenFromByteStream(byte[] i_Bytes)
+        {
+            throw Refused();
+        }
+
+        public void SaveToRegistry(CylenoLicenseStore i_Store, bool i_ForCurrentUser, string i_KeyName, string i_ValueName)
         {
             throw Refused();
         }
