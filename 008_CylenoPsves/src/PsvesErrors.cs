@@ -237,7 +237,7 @@ namespace Cyleno.Psves
 			
 			internal static ErrorRecord FileNotFound(string filePath)
 			{
-				return new ErrorRecord(new FileNotFoundException(Resources.InstallLicenseCmdletFileSizeTooLarge), "FileNotFound", ErrorCategory.InvalidArgument, filePath);
+				return new ErrorRecord(new FileNotFoundException(null, filePath), "FileNotFound", ErrorCategory.InvalidArgument, filePath);
 			}
 
 			internal static ErrorRecord FileSizeTooLarge(string filePath, long actualSizeBytes)
