@@ -31,12 +31,12 @@ namespace Cyleno.Psves
 
 
 		/// <summary>
-		/// The verification exception is passed as the target object, not as the inner exception,
-		/// so the message comes only from the resource text.
+		/// The verification exception is passed as the target object, not as the inner exception;
+		/// its message goes into the resource text.
 		/// </summary>
 		internal static ErrorRecord ClientVerificationFailed(ClientVerificationFailedException ex)
 		{
-			var error = new InvalidOperationException(Resources.LicenseClientVerificationFailed);
+			var error = new InvalidOperationException(string.Format(Resources.LicenseClientVerificationFailed, ex.Message));
 			return new ErrorRecord(error, "ClientVerificationFailed", ErrorCategory.PermissionDenied, ex);
 		}
 

@@ -109,7 +109,7 @@ namespace Cyleno.Psves
     static readonly string c_Message = Resources.ClApiOpenConnectionException;
 
     internal ClApiOpenConnectionException(VesConnection conn, Exception cause)
-      : base(c_Message, conn, cause)
+      : base(string.Format(c_Message, conn.ComputerName), conn, cause)
     {
     }
   }
