@@ -23,7 +23,6 @@ namespace Cyleno.EMS.InstallExtension
         const string TID = "INSTL";
         const string NTRACE_APP_NAME = "VEM Installer";
         const string OM_SERVER_NAME = "localhost";
-        const string VEM_STATEBD_RELATIVE_PATH = @"Cyleno\Cyleno Virtualization Extensions for VMware\vemState.db.xml";
 
         string m_installPath;
 
@@ -235,13 +234,12 @@ namespace Cyleno.EMS.InstallExtension
             return context;
         }
 
+        /// <summary>The state database the EM reads (Branding), the one the registry is given.</summary>
         private static string ZentariaDbFileFullPath
         {
             get
             {
-                return System.IO.Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    VEM_STATEBD_RELATIVE_PATH);
+                return Branding.Instance.GetDefaultDbFileFullPath();
             }
         }
         /// <summary>
@@ -366,11 +364,6 @@ namespace Cyleno.EMS.InstallExtension
                 regKey.SetValue("dbFilePath", instance.GetDefaultDbFileFullPath(), RegistryValueKind.String);
             }
         }
-    }
-
-    static class Constants
-    {
-        internal const string CustomDBPathParameterName = "NWORKSMCS.EXE.CONFIG.DBPATH";
     }
 
 }

@@ -195,7 +195,8 @@ namespace Cyleno.EMS.EMEngine
             {
                 MinQuartz = new Quartz();
 
-                VemConfig.Instance.Load(CONFIG_NAME);
+                // Platform adaptation: Mono's MONO_IOMAP maps the backslashes of a full path only.
+                VemConfig.Instance.Load(Path.GetFullPath(CONFIG_NAME));
 
                 var license = LicenseManager.Instance.LoadFromRegistry();
 

@@ -22,20 +22,22 @@ namespace EMCore.Tests
     {
         private readonly Dictionary<string, object> m_values;
 
-        private TestLicense(int vSphereSockets, int hyperVSockets, string edition)
+        private TestLicense(int vSphereSockets, int hyperVSockets, string edition, DateTime expires, string type)
         {
             m_values = new Dictionary<string, object>
             {
                 { "CPU sockets (vSphere)", vSphereSockets },
                 { "CPU sockets (Hyper-V)", hyperVSockets },
                 { "Edition", edition },
-                { "License type", "Full License" },
+                { "License type", type },
+                { "Expiration date", expires },
             };
         }
 
-        public static License Create(int vSphereSockets, int hyperVSockets, string edition = "Enterprise Plus")
+        public static License Create(int vSphereSockets, int hyperVSockets, string edition = "Enterprise Plus",
+            DateTime? expires = null, string type = "Full License")
         {
-            var license = new TestLicense(vSphereSockets, hyperVSockets, edition);
+            var license = new TestLicense(vSphereSockets, hyperVSockets, edition, expires ?? DateTime.Now.AddDays(365), type);
             return new License(license, license, "LSIG-" + Guid.NewGuid().ToString("N"));
         }
 
@@ -45,7 +47,7 @@ namespace EMCore.Tests
         public CheckResult CheckExpDate() { return this; }
         public CheckResult CheckSuppExpDate() { return this; }
         public CylenoLicense GetLicenseForProduct(string productName) { return this; }
-        public CheckStatus Status { get { return CheckStatus.CS_OK; } }
+        public CheckStatus Status { get { return (DateTime)m_values["Expiration date"] < DateTime.Now ? CheckStatus.CS_EXPIRED : CheckStatus.CS_OK; } }
         public string Message { get { return null; } }
     }
 
