@@ -4,7 +4,6 @@ using System.Linq;
 
 using Cyleno.EMS.ClientAPI;
 using Cyleno.EMS.ClientApi.Ext.View;
-using Cyleno.Ves.UI.Net.NetworkOperations;
 using Cyleno.Ves.UI.Utils;
 
 namespace Cyleno.Ves.UI.Operations
@@ -764,7 +763,7 @@ namespace Cyleno.Ves.UI.Operations
                 id = group.Name,
                 text = group.Name,
                 fgStatus = VemApi.GetMonGroupStatus(group),
-                canRemove = VemApi.GetMonGroupStatus(group) == TopologyNodeStatus.Monitored &&
+                canRemove = VemApi.GetMonGroupStatus(group) == MonGroupStatus.Offline &&
                             !VemApi.Collectors.Any((c) => c.MonitoringGroup == group.Name && !c.Available),
                 type = ItemType.MonitoringGroup,
                 children = children

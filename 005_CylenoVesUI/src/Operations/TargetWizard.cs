@@ -5,11 +5,8 @@ using System.Linq;
 using Cyleno.EMS.ClientAPI;
 using Cyleno.EMS.ClientApi.Ext.View;
 using Cyleno.Ves.UI.Utils;
-using Cyleno.Ves.UI.Controls;
 using System.Net.Sockets;
 using log4net;
-using Cyleno.EMS.ClientAPI.Ext;
-using Cyleno.Ves.UI.Operations.License;
 
 namespace Cyleno.Ves.UI.Operations
 {

@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="Cyleno.Ves.UI.Application" %>
