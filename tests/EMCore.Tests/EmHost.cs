@@ -30,6 +30,16 @@ namespace EMCore.Tests
                 { "CPU sockets (Hyper-V)", hyperVSockets },
                 { "Edition", edition },
                 { "License type", "Full License" },
+                { "Company", "Test Company" },
+                { "Product", "Cyleno Management Pack" },
+                { "Description", "Test licence" },
+                { "E-mail", "admin@test.lab" },
+                { "First name", "Ada" },
+                { "Last name", "Tester" },
+                { "Version", "8.0" },
+                { "SupportID", "S-1" },
+                { "Expiration date", DateTime.UtcNow.AddYears(1) },
+                { "Support expiration date", DateTime.UtcNow.AddYears(1) },
             };
         }
 

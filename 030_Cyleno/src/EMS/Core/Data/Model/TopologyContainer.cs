@@ -72,7 +72,7 @@ namespace Cyleno.EMS.Core.Data.Model
 
         public override string ID
         {
-            get { return "Topology"; }
+            get { return "TopologyRoot"; }
         }
 
         public override string Name
