@@ -31,6 +31,15 @@ namespace EMCore.Tests
                 { "Edition", edition },
                 { "License type", type },
                 { "Expiration date", expires },
+                { "Company", "Test Company" },
+                { "Product", "Cyleno Management Pack" },
+                { "Description", "Test licence" },
+                { "E-mail", "admin@test.lab" },
+                { "First name", "Ada" },
+                { "Last name", "Tester" },
+                { "Version", "8.0" },
+                { "SupportID", "S-1" },
+                { "Support expiration date", expires },
             };
         }
 
