@@ -146,7 +146,7 @@ namespace Cyleno.EMS.Core.SelfManagement
 				var counter = PerfCountersHelper.GetPerfCounter(Category, CounterName, InstanseName);
 				if (counter == null)
 				{
-					throw new PerfCounterException(string.Format(Resources.PerfCounterNotFound, InstanseName));
+					throw new PerfCounterException(string.Format(Resources.PerfCounterNotFound, Category, CounterName, InstanseName));
 				}
 				using (counter)
 					counter.RemoveInstance();
