@@ -329,7 +329,7 @@ namespace zenleVan
 				ev.eventMsg = "Connection to Virtualization Extensions Service " + Singleton<RegistrySettings>.Instance.VESName + " has been restored.";
 				// SV223 is sent as New when SetState reports the earlier state was not green,
 				// which is a recovery. Otherwise it goes as Updated.
-				Event.Flavor evFlavor = (status == null || status != "green") ? Event.Flavor.New : Event.Flavor.Updated;
+				Event.Flavor evFlavor = (status == null || status != "green") ? Event.Flavor.upFirst : Event.Flavor.UpAnother;
 				_frontEndList.internalEventCollector(ev, evFlavor);
 			}
 			catch (Exception e)
@@ -348,7 +348,7 @@ namespace zenleVan
 						InitFrontEnd(true, true);
 					}
 					ixtaNex.LicenseServer.LsAssistant.SetState("red");
-					_frontEndList.internalEventCollector(ev, Event.Flavor.Once);
+					_frontEndList.internalEventCollector(ev, Event.Flavor.normal);
 					throw; //  Unable to communicate with the License Server.
 				}
 				oldCapabilities = Singleton<RegistrySettings>.Instance.Capabilities;
@@ -502,7 +502,7 @@ namespace zenleVan
 				if (isStopping())
 					return;
 
-				InitFrontEnd(_capabilityList.isSet(Capabilities.WMI), _capabilityList.isSet(Capabilities.EVENTLOG));
+				InitFrontEnd(_capabilityList.isSet(Capabilities.WMI_Metrics), _capabilityList.isSet(Capabilities.WMI_Events));
 
 				if (isStopping())
 					return;
@@ -514,7 +514,7 @@ namespace zenleVan
 				_cmdServer.startServer();
 
 				CollectorEvent evt2 = new CollectorEvent("SV010", "", "", "", _branding.SERVICE_FULL_NAME, "");
-				_frontEndList.internalEventCollector(evt2, Event.Flavor.Once);
+				_frontEndList.internalEventCollector(evt2, Event.Flavor.normal);
 				StartSyslogServer();
 
 				// Holds at most 128 items between the collector threads and queueDaemon.
@@ -648,7 +648,7 @@ namespace zenleVan
 				try
 				{
 					CollectorEvent evt1 = new CollectorEvent("SV045", "", "", "");
-					_frontEndList.internalEventCollector(evt1, Event.Flavor.Once);
+					_frontEndList.internalEventCollector(evt1, Event.Flavor.normal);
 				}
 				catch (Exception e)
 				{
@@ -676,7 +676,7 @@ namespace zenleVan
 				try
 				{
 					CollectorEvent evt2 = new CollectorEvent("SV020", "", "", "", _branding.SERVICE_FULL_NAME, "");
-					_frontEndList.internalEventCollector(evt2, Event.Flavor.Once);
+					_frontEndList.internalEventCollector(evt2, Event.Flavor.normal);
 					NTrace.post(3, TID, "Shutting down frontEnds");
 					_frontEndList.shutdown();
 				}
@@ -734,7 +734,7 @@ namespace zenleVan
 			try
 			{
 				daysRemaining = ixtaNex.LicenseServer.LsAssistant.Instance.DaysRemaining;
-				string licStatus = ixtaNex.LicenseServer.LsAssistant.Instance.FullLicense;// this will throws exception if license has been revoked
+				bool licStatus = ixtaNex.LicenseServer.LsAssistant.Instance.FullLicense;// this will throws exception if license has been revoked
 				Profile.getInstance().license = ixtaNex.LicenseServer.LsAssistant.Instance.ShortMessage + " - " + ixtaNex.LicenseServer.LsAssistant.Instance.LicenseType;
 			}
 			catch (Cyleno.EMS.CollectorManager.EvaliationFinishedException)
@@ -792,7 +792,7 @@ namespace zenleVan
 				productName = _branding.SERVICE_FULL_NAME;
 				NTrace.error("SV060", TID, "License only has " + daysRemaining + " day(s) remaining", daysRemaining.ToString(), "", productName);
 				evt = new CollectorEvent("SV060", "", "", "", daysRemaining.ToString(), "");
-				_frontEndList.internalEventCollector(evt, Event.Flavor.Once);
+				_frontEndList.internalEventCollector(evt, Event.Flavor.normal);
 				return true;
 			}
 
@@ -801,7 +801,7 @@ namespace zenleVan
             NTrace.error("SV061", TID, messageString);
             NTrace.post(Level.top, TID, "===========================================");
 			evt = new CollectorEvent("SV061", "", "", "");
-			_frontEndList.internalEventCollector(evt, Event.Flavor.Once);
+			_frontEndList.internalEventCollector(evt, Event.Flavor.normal);
 			return status;
 		}
 
@@ -961,7 +961,7 @@ namespace zenleVan
 				DateTime endOfCycle = DateTimeUtil.Now().AddSeconds(Interval);
 
 				CollectorEvent evt = new CollectorEvent("SV055", "", "", "", _className, _classVersion);
-				_frontEndList.internalEventCollector(evt, Event.Flavor.Once);
+				_frontEndList.internalEventCollector(evt, Event.Flavor.normal);
 
 
 				if (_settingsChanged == true)
@@ -1179,16 +1179,16 @@ namespace zenleVan
                 if (_oldTopo == null || thresholdChanged)
                     cachedVMs = new List<TopologyNode>();
                 else
-                    cachedVMs = _oldTopo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VMWARE_VM, true);
+                    cachedVMs = _oldTopo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true);
 
-                List<TopologyNode> hosts = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.ESX_HOST, true);
+                List<TopologyNode> hosts = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
                 foreach (TopologyNode hostNode in hosts.Where(hostNode => hostNode != null))
                 {
                     // Per host: container name to number of VMs already in it. It is rebuilt each
                     // interval from the previous topology's assignments.
                     var nameToCount = new Dictionary<string, int>();
                     List<TopologyNode> newVms = new List<TopologyNode>();
-                    foreach (TopologyNode vm in _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VMWARE_VM, true).Where(vm => vm != null))
+                    foreach (TopologyNode vm in _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true).Where(vm => vm != null))
                     {
                         if (vm.Properties["host"] != hostNode.Id) continue;
                         var oldVm = _oldTopo == null || thresholdChanged ? new TopologyNode() : _oldTopo.GetNode(vm.Id) ?? new TopologyNode();
@@ -1270,8 +1270,8 @@ namespace zenleVan
                 if (_oldTopo == null)
                     cachedDatastore = new List<TopologyNode>();
                 else
-                    cachedDatastore = _oldTopo.GetChildren(_oldTopo.Root, TopologyNode.NodeTypeEnum.DATASTORE, true);
-                List<TopologyNode> dataStores = _topo == null ? new List<TopologyNode>() : _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.DATASTORE, true);
+                    cachedDatastore = _oldTopo.GetChildren(_oldTopo.Root, TopologyNode.NodeTypeEnum.Datastore, true);
+                List<TopologyNode> dataStores = _topo == null ? new List<TopologyNode>() : _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.Datastore, true);
                 {
                     List<TopologyNode> newDataStores = new List<TopologyNode>();
                     var nameToCount = new Dictionary<string, int>();
@@ -1280,7 +1280,7 @@ namespace zenleVan
                         TopologyNode parentNode = datastore.Parent;
                         // Datastores whose parent is an ESX host are skipped. Only datastores
                         // elsewhere in the tree are put into containers.
-                        if (parentNode == null || parentNode.Type != TopologyNode.NodeTypeEnum.ESX_HOST)
+                        if (parentNode == null || parentNode.Type != TopologyNode.NodeTypeEnum.HostSystem)
                         {
                             var oldDs = _oldTopo == null ? new TopologyNode() : _oldTopo.GetNode(datastore.Id) ?? new TopologyNode();
                             if (cachedDatastore.Contains(datastore))
@@ -1436,11 +1436,11 @@ namespace zenleVan
 			if (_config.Cluster == 0)
 			{
 				//Filter Cluster Nodes
-				RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.CLUSTER);
+				RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.ClusterComputeResource);
 				//Filter Datastores
-				RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.DATASTORE);
+				RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.Datastore);
                 //Filter VM
-                RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.VMWARE_VM);
+                RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.VirtualMachine);
 			
 			}
 			
@@ -1449,47 +1449,47 @@ namespace zenleVan
 				if (_config.ResourcePool == 0)
 				{
 					//Filter Resource Pools
-					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.RESOURCE_POOL);
+					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.ResourcePool);
 				}
 
 				if (_config.DatastoreStats == 0)
 				{
-					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.DATASTORE);
+					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.Datastore);
 				}
 
 				if (_config.HostStats == 0 && _config.HostProperties == 0)
 				{
-					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.ESX_HOST);
+					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.HostSystem);
 				}
 				else
 				{
 					if (_config.HostCPUStats == 0)
 					{
-						RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.HOST_CPU);
+						RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.Cpu);
 					}
 					if (_config.HostDiskStats == 0)
 					{
-						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.ESX_HOST, TopologyNode.NodeTypeEnum.HOST_DISK);
+						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.HostSystem, TopologyNode.NodeTypeEnum.HostDisk);
 					}
 					if (_config.HostNetStats == 0)
 					{
-						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.ESX_HOST, TopologyNode.NodeTypeEnum.NETWORK);
+						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.HostSystem, TopologyNode.NodeTypeEnum.Net);
 					}
 				}
 				if (_config.VMProperties == 0 && _config.VMStats == 0)
 				{
-					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.VMWARE_VM); // This means you dont need to worry about filtering the rest of the child nodes
+					RecursiveFilteredTopology(_topo.Root, TopologyNode.NodeTypeEnum.VirtualMachine); // This means you dont need to worry about filtering the rest of the child nodes
 				}
 				else
 				{	// Cant filter out the whole thing because some properties are in the disk and net nodes
 					// so as long as VMProperties or Stats are turned on then VM nodes will be filtered incrementaly
 					if (_config.VMDiskProperties == 0 && _config.VMDiskStats == 0)
 					{
-						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.VMWARE_VM, TopologyNode.NodeTypeEnum.HOST_DISK);
+						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.VirtualMachine, TopologyNode.NodeTypeEnum.HostDisk);
 					}
 					if (_config.VMNetStats == 0)
 					{
-						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.VMWARE_VM, TopologyNode.NodeTypeEnum.NETWORK);
+						FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum.VirtualMachine, TopologyNode.NodeTypeEnum.Net);
 					}
 
 				}
@@ -1611,7 +1611,7 @@ namespace zenleVan
 				//  Create the root node
 				//
 				topology = new Topology();
-				topology.Root = new TopologyNode("VMware_Root", TopologyNode.NodeTypeEnum.VCENTER, "VMware Infrastructure");
+				topology.Root = new TopologyNode("VMware_Root", TopologyNode.NodeTypeEnum.Root, "VMware Infrastructure");
 
 				//
 				//  Add VEM and monitoring group - needed for collector scoping
@@ -1646,15 +1646,15 @@ namespace zenleVan
 				string typeId = (String.IsNullOrEmpty(ft.typeId)) ? "unknown" : ft.typeId;
 
 				// A vCenter that already reported this interval is left untouched.
-				TopologyNode child = topology.FindByName(name, TopologyNode.NodeTypeEnum.DUMMY_VCENTER);
+				TopologyNode child = topology.FindByName(name, TopologyNode.NodeTypeEnum.Target);
 				if (child == null)
 				{
 					TopologyNode cachedVC = null;
 					if (_cachedTopology != null)
 					{
-						cachedVC = _cachedTopology.FindByName(name, TopologyNode.NodeTypeEnum.DUMMY_VCENTER);
+						cachedVC = _cachedTopology.FindByName(name, TopologyNode.NodeTypeEnum.Target);
 					}
-					child = new TopologyNode(serviceId, TopologyNode.NodeTypeEnum.DUMMY_VCENTER, name);
+					child = new TopologyNode(serviceId, TopologyNode.NodeTypeEnum.Target, name);
 					child.SetProperty(Topology.Property.serviceId, serviceId);
 					child.SetProperty(Topology.Property.vmwareId, "none");
 					child.SetProperty(Topology.Property.targetType, typeId);
@@ -1664,7 +1664,7 @@ namespace zenleVan
 					// The node is built in a temporary topology so that UpdateNodeDictionary
 					// indexes it and the cached children before they are merged.
 					Topology tmp = new Topology();
-					tmp.Root = new TopologyNode("VMware_Root", TopologyNode.NodeTypeEnum.ROOT, "VMware Infrastructure");
+					tmp.Root = new TopologyNode("VMware_Root", TopologyNode.NodeTypeEnum.Root, "VMware Infrastructure");
 
 					tmp.AddChild(tmp.Root, child);
 
@@ -1804,10 +1804,10 @@ namespace zenleVan
 						{
 							string target = nodes[0].GetProperty(Topology.Property.target);
 							NTrace.post(3, "SVQUE", "Processing topology, target: " + target);
-							List<TopologyNode> eSXHosts = rogerthat.GetChildren(rogerthat.Root, TopologyNode.NodeTypeEnum.ESX_HOST, true);
+							List<TopologyNode> eSXHosts = rogerthat.GetChildren(rogerthat.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
 							_hostsPerInterval += eSXHosts.Count;
 
-							List<TopologyNode> VM_Nodes = rogerthat.GetChildren(rogerthat.Root, TopologyNode.NodeTypeEnum.VMWARE_VM, true);
+							List<TopologyNode> VM_Nodes = rogerthat.GetChildren(rogerthat.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true);
 							_vmTotalPerInterval += VM_Nodes.Count;
 							// The first topology of the interval is used as the container, and
 							// later ones are merged into it. endInterval sets _topo back to null
@@ -1918,7 +1918,14 @@ namespace zenleVan
             while (_hStopPending.WaitOne(1000, true) == false)
             {
                 // sending PENDING to SCM, asking for additional 2000 milliseconds
-                RequestAdditionalTime(2000);
+                try
+                {
+                    RequestAdditionalTime(2000);
+                }
+                catch (NotImplementedException)
+                {
+                    return; // mono-service has no pending state to extend
+                }
             }
         }
         private static bool _stopping = false;

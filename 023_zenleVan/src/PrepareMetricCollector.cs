@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using zenleVan.Collectors;
 using ixtaNex;
+using ixtaNex.Collectors;
 using ixtaNex.CmdServer;
 using ixtaNex.FrontEnds;
 using ixtaNex.ThreadSafeDictionary;

@@ -185,6 +185,8 @@ namespace ixtaNex
             // determine the working directory
             String cwd = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
             String codeBase = cwd.Substring("file:/".Length);
+            // Unix: "file:/dir" loses the root of the path with it; it is put back.
+            if (Path.DirectorySeparatorChar == '/') codeBase = "/" + codeBase;
             // Exposes the install directory to this process as the CWD environment variable.
             Environment.SetEnvironmentVariable("CWD", codeBase);
             setWorkingDirectory(codeBase);

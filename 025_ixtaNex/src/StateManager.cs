@@ -180,6 +180,11 @@ public class StateManager : SettingsListener
     { 
         return set(family, entityId, state, cookie, true);
     }
+    public String 
+    set(Family family, String entityId, String state)
+    { 
+        return set(family, entityId, state, null, true);
+    }
     /// <summary>
     /// Returns the prior state, or the passed state unchanged when its family's event flag is off.
     /// In that case nothing is stored and the cache is not marked dirty.

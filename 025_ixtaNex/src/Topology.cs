@@ -425,7 +425,7 @@ namespace ixtaNex
         /// The nodes of the type below the node: its children, or with recursive all its
         /// descendants. Never null.
         /// </summary>
-        public List<TopologyNode> GetChildren(TopologyNode node, TopologyNode.NodeTypeEnum type, bool recursive)
+        public List<TopologyNode> GetChildren(TopologyNode node, TopologyNode.NodeTypeEnum type, bool recursive = true)
         {
             List<TopologyNode> found = new List<TopologyNode>();
             collect(node, type, recursive, found);

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace ixtaNex
 {
@@ -42,6 +44,11 @@ namespace ixtaNex
                 }
             }
             return null;
+        }
+
+        public IEnumerable<string> Names
+        {
+            get { return this.Select(property => property.Name); }
         }
 
         public bool ContainsName(string name)

@@ -38,6 +38,15 @@ namespace ixtaNex
         public string datastoreId = "";
         public string hostName = "";
 
+        public long   totalDiskUsageRate;
+        public double diskUse;
+        public string datastoreClusterName = "";
+        public string fsType = "";
+        public string iormConfiguration = "";
+        public string mountPoint = "";
+        public string url = "";
+        public string vcName = "";
+
         public override string EntityID
         {
             get { return datastoreId; }

@@ -22,6 +22,14 @@ namespace ixtaNex
         public long   maxKernelLatency;
         public string maxKernelLatencyType = "";
 
+        public long   totalReads;
+        public long   totalWrites;
+        public long   totalNumPaths;
+        public string model = "";
+        public string type = "";
+        public string wwn = "";
+        public string vcName = "";
+
         public override string EntityID
         {
             get { return hostName + ":" + adapterName; }

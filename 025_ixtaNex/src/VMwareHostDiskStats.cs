@@ -83,6 +83,9 @@ namespace ixtaNex
             vcName                  =   "";
         }
         
+        public long read;
+        public long write;
+
         public override string EntityID
         {
             // Example: host "esx1" with disk "vmhba1:0:0" gives "esx1:vmhba1:0:0", and service ID

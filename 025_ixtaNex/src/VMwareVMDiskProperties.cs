@@ -19,6 +19,11 @@ namespace ixtaNex
         public string vmUniqueId = "";
         public string hostName = "";
 
+        public double capacity;
+        public double usedPct;
+        public string guestHostName = "";
+        public string vcName = "";
+
         public override string EntityID
         {
             get { return vmUniqueId + ":" + diskPath; }

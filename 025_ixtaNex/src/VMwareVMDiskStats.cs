@@ -18,6 +18,16 @@ namespace ixtaNex
         public string vmUniqueId = "";
         public string hostName = "";
 
+        public long   kbRead;
+        public long   kbWritten;
+        public long   reads;
+        public long   writes;
+        public long   readOIO;
+        public long   writeOIO;
+        public string hostDiskName = "";
+        public string vmName = "";
+        public string guestHostName = "";
+
         public override string EntityID
         {
             get { return vmUniqueId + ":" + diskName; }

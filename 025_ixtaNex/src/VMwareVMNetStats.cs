@@ -16,6 +16,13 @@ namespace ixtaNex
         public string vmUniqueId = "";
         public string hostName = "";
 
+        public long   packetsRx;
+        public long   packetsTx;
+        public string ipAddress = "";
+        public string macAddress = "";
+        public string vmName = "";
+        public string vcName = "";
+
         public override string EntityID
         {
             get { return vmUniqueId + ":" + netName; }

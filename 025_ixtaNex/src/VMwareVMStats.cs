@@ -48,6 +48,44 @@ namespace ixtaNex
         public long   commandsFailed;
         public string vmUniqueId = "";
 
+        // Written by the collector service (023); the counters add up into the long and double ones.
+        public long   cpuAllocReservation;
+        public int    cpuShares;
+        public double cpuSystemPct;
+        public long   idleSec;
+        public long   usedSec;
+        public long   memoryMinimum;
+        public long   memoryOverhd;
+        public long   memoryOverhdFromProperties;
+        public double memoryConfigMaximum;
+        public int    memoryShares;
+        public long   memorySwapped;
+        public long   memorySwapin;
+        public long   memorySwapout;
+        public long   memoryCompressed;
+        public long   memoryCompressionRate;
+        public long   memoryDecompressionRate;
+        public long   memoryZipped;
+        public long   memoryZipSaved;
+        public long   memoryllSwapInRate;
+        public long   memoryllSwapOutRate;
+        public string DiskFreeMB = "";
+        public string DiskFreePct = "";
+        public string DiskFreePctNames = "";
+        public long   minFreePct = -1;
+        public string minFreePctDiskName = "";
+        public bool   guestHeartbeat;
+        public string guestHeartbeatStatus = "";
+        public string guestHostName = "";
+        public string htSharing = "";
+        public string overallStatus = "";
+        public string procAffinity = "";
+        public bool   toolsActive;
+        public long   upTime;
+        public string vmState = "";
+        public DateTime sample;
+        public int    sampleSecs;
+
         public override string EntityID
         {
             get { return vmUniqueId; }

@@ -25,7 +25,7 @@ namespace zenleVan.Collectors
             try
             {
                 //Get all VM's in the dataset
-                List<TopologyNode> children = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.ESX, true);
+                List<TopologyNode> children = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
                 //Get host data
                 Hashtable cachedData = getPropertiesCache(PropertyCaches.host, getMorValue(hostNode.Payload));
                 // Throws ArgumentException when the host has no cached properties, which the outer
@@ -334,13 +334,13 @@ namespace zenleVan.Collectors
                 StateManager state = StateManager.getInstance();
                 // The power state is read only for API V1_0_4 and later. Any state other than
                 // standby is stored as "poweredOnOrOff".
-                if (getVersionApi() >= VersionApi.V1_0_4)
+                if (getVersionApi() >= VcVersion.VMAPI20)
                 {
                     string powerState = summary.runtime.powerState.ToString();
                     host.SetProperty(Topology.Property.powerState, powerState);
 
                     string stateFlag = string.Compare(powerState, "standby", true) == 0 ? "standby" : "poweredOnOrOff";
-                    state.set(StateManager.Family.HostPower, hostStats.hostName, stateFlag, string.Empty);
+                    state.set(StateManager.Family.hostPwr, hostStats.hostName, stateFlag, string.Empty);
                 }
 
                 var hcs = summary.runtime.connectionState.ToString();
@@ -381,13 +381,13 @@ namespace zenleVan.Collectors
                 host.SetProperty(Topology.Property.managementControllerIp, string.IsNullOrEmpty(summary.managementServerIp) ? "" : summary.managementServerIp);
                 // state.set returns the earlier state. The concatenation old+new selects the
                 // event, so an unchanged state or an unmapped pair yields no event.
-                string oldHostState = state.set(StateManager.Family.Host, hostStats.hostName, hcs);
+                string oldHostState = state.set(StateManager.Family.hostConnect, hostStats.hostName, hcs);
                 string eventId = (string)_hostConnectStateMap[oldHostState + hcs];
                 if (eventId != null)
                 {
                     CollectorEvent ev = new CollectorEvent(eventId, hostStats.hostName, "", "", _t.hostname, hcs);
-                    ev.ems_node = ev.NodeName = state.get(StateManager.Family.EmsID, hostStats.hostName + "_Node");
-                    ev.segment = state.get(StateManager.Family.Segment, hostStats.hostName + "_Segment");
+                    ev.ems_node = ev.NodeName = state.get(StateManager.Family.hostName, hostStats.hostName + "_Node");
+                    ev.segment = state.get(StateManager.Family.hostSegment, hostStats.hostName + "_Segment");
                     ev.VCName = _t.hostname;
                     _frontEnd.internalEventService(ev, "VMHOST:" + hostStats.hostName);
                 }
@@ -494,7 +494,7 @@ namespace zenleVan.Collectors
                 // exceptions are recorded as parsing errors.
                 if (!(GeneralException is ArgumentException))
                 {
-                    _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HOST, host.Name);
+                    _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HostSystem, host.Name);
                 }
 
                 NTrace.error("VP280", TID, _t, "gatherHostProperties failed, " + NTrace.getMessage(GeneralException));
@@ -582,11 +582,11 @@ namespace zenleVan.Collectors
                     // only when the state changes.
                     if (hostStats.maintenanceModeEnabled == true)
                     {
-                        _hostContext.ContextInvoke(new HostMModeState(ContextState.MMODE), host);
+                        _hostContext.ContextInvoke(new HostMModeState(ContextState.InMMode), host);
                     }
                     else
                     {
-                        _hostContext.ContextInvoke(new HostMModeState(ContextState.ENABLED), host);
+                        _hostContext.ContextInvoke(new HostMModeState(ContextState.OutMMode), host);
                     }
 
 
@@ -608,7 +608,7 @@ namespace zenleVan.Collectors
                 hostStats.serverTime = makeServerTime();
                 // demoStatus is applied after the real status is set, so its result is the one
                 // stored and compared below.
-                hostStats.overallStatus = demoStatus(StateManager.Family.MetricHost, hostStats.EntityID, hostStats.overallStatus, StateManager.StateCodes.green.ToString());
+                hostStats.overallStatus = demoStatus(StateManager.Family.hostStatus, hostStats.EntityID, hostStats.overallStatus, StateManager.StateCodes.green.ToString());
 
                 hostStats.totalNumPaths = GetHostNumPath(hostConfigInfo);
 
@@ -632,7 +632,7 @@ namespace zenleVan.Collectors
 
                 // StateMgr
                 StateManager state = StateManager.getInstance();
-                string newState = state.set(StateManager.Family.MetricHost, hostStats.hostName, hostStats.overallStatus);
+                string newState = state.set(StateManager.Family.hostStatus, hostStats.hostName, hostStats.overallStatus);
                 // An event is raised only when the stored state differs from the new status and
                 // the earlier state was known. The message ID follows the new status: VP070 for
                 // green, VP071 for yellow, VP072 for red, and VP073 for anything else.
@@ -656,8 +656,8 @@ namespace zenleVan.Collectors
                         msgid = "VP073";
                     }
                     CollectorEvent ev = new CollectorEvent(msgid, hostStats.hostName, "", "", newState, "");
-                    ev.ems_node = ev.NodeName = state.get(StateManager.Family.EmsID, hostStats.hostName + "_Node");
-                    ev.segment = state.get(StateManager.Family.Segment, hostStats.hostName + "_Segment");
+                    ev.ems_node = ev.NodeName = state.get(StateManager.Family.hostName, hostStats.hostName + "_Node");
+                    ev.segment = state.get(StateManager.Family.hostSegment, hostStats.hostName + "_Segment");
                     ev.VCName = _t.hostname;
                     _frontEnd.internalEventService(ev, hostStats.EntityID);
                 }
@@ -669,7 +669,7 @@ namespace zenleVan.Collectors
             {
                 if (!(GeneralException is ArgumentException))
                 {
-                    _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HOST, host.Name);
+                    _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HostSystem, host.Name);
                 }
 
                 NTrace.error("VP300", TID, _t, "gatherHostSystemStats failed, " + NTrace.getMessage(GeneralException) + NL + GeneralException.StackTrace);

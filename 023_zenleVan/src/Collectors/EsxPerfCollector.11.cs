@@ -24,7 +24,7 @@ namespace zenleVan.Collectors
             try
             {
                 NTrace.post(4, TID, "Begin gatherDatastoresClusterStats, for vc " + _t.hostname);
-                List<TopologyNode> dataStores = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.storagePod, true);
+                List<TopologyNode> dataStores = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.StoragePod, true);
                 foreach (TopologyNode ds in dataStores)
                 {
                     if (_datastoresCluster.ContainsKey(ds.Id))
@@ -32,7 +32,7 @@ namespace zenleVan.Collectors
                         Hashtable ht = (Hashtable)_datastoresCluster[ds.Id];
                         PodStorageDrsEntry storageDrs = (PodStorageDrsEntry)ht["podStorageDrsEntry"];
                         double vmTotal = 0;
-                        List<TopologyNode> childrenDataStores = _topo.GetChildren(ds, TopologyNode.NodeTypeEnum.datastore, true);
+                        List<TopologyNode> childrenDataStores = _topo.GetChildren(ds, TopologyNode.NodeTypeEnum.Datastore, true);
                         foreach (TopologyNode dataStore in childrenDataStores)
                         {
                             string serviceId = dataStore.GetProperty(Topology.Property.serviceId);
@@ -169,7 +169,7 @@ namespace zenleVan.Collectors
                     ManagedObjectReference[] vms = (ManagedObjectReference[])ob[7];
 
                     // Gather only DS of hosts with access specified
-                    if (entity == _t.hostname || (summary.multipleHostAccessSpecified && !summary.multipleHostAccess &&  (datastoreType.type != TopologyNode.NodeTypeEnum.storagePod.ToString())))
+                    if (entity == _t.hostname || (summary.multipleHostAccessSpecified && !summary.multipleHostAccess &&  (datastoreType.type != TopologyNode.NodeTypeEnum.StoragePod.ToString())))
                     {
                         trace = "B:" + i;
                         VMwareDatastoreStats stat = new VMwareDatastoreStats();
@@ -214,7 +214,7 @@ namespace zenleVan.Collectors
                         }
                         if (ob[4] != null)
                         {
-                            TopologyNode storagePodNode = _topo.FindByName((string)ob[4], TopologyNode.NodeTypeEnum.storagePod);
+                            TopologyNode storagePodNode = _topo.FindByName((string)ob[4], TopologyNode.NodeTypeEnum.StoragePod);
                             if (storagePodNode != null)
                             {
                                 stat.datastoreClusterId = _t.hostname + ":" + storagePodNode.Id;
@@ -232,7 +232,7 @@ namespace zenleVan.Collectors
                                 }
                             }
                         }
-                        if (getVersionApi() >= VimClient.VcVersion.GTE_V5_0_API_VERSION)
+                        if (getVersionApi() >= VcVersion.VMAPI50)
                         {
                             // Provisioned equals capacity plus uncommitted minus free, in bytes,
                             // before conversion. Example: 500 GB + 200 GB - 125 GB = 575 GB.
@@ -257,7 +257,7 @@ namespace zenleVan.Collectors
                         // Update DatastoreBrowsInfo: Datastore Unknown size
                         DatastoreBrowsInfo browsInfo = null;
                         // Don't change for QuerryStats
-                        if (getVersionApi() > VimClient.VcVersion.LTE_V5_0_API_VERSION && _DatastoreVmCommited != null && this is VcPerfCollector)  // It's for VC v6
+                        if (getVersionApi() > VcVersion.VMAPI50 && _DatastoreVmCommited != null && this is VcPerfCollector)  // It's for VC v6
                         {
                             // Update Reported size. For check that all files, which was reported in VM*DatastoreCommitedGB, from DS are reported in DatastoreDiskSize.
                             if (_DatastoreVmCommited.TryGetValue(stat.datastoreId, out browsInfo))
@@ -278,7 +278,7 @@ namespace zenleVan.Collectors
                             }
                         }
 
-                        StateManager.getInstance().set(StateManager.Family.Datastore, stat.datastoreName, stat.url, stat.datastoreName);
+                        StateManager.getInstance().set(StateManager.Family.dsUrl, stat.datastoreName, stat.url, stat.datastoreName);
 
                         Dictionary<string, string> expectedCustomAttributes = (Dictionary<string, string>)ob[3];
 
@@ -296,7 +296,7 @@ namespace zenleVan.Collectors
                             else
                             {
                                 trace = "D:" + i;
-                                newStats.hostDSS[stat._metricClass.EntityID] = stat;
+                                newStats.hostDSS[stat.EntityID] = stat;
                             }
                         }
                         else
@@ -348,7 +348,7 @@ namespace zenleVan.Collectors
                     NTrace.post(4, TID, "newStats is null. VCName " + _t.hostname);
                     newStats = new VMwareStatsCollection();
                 }
-                List<TopologyNode> disks = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.datastore, true);
+                List<TopologyNode> disks = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.Datastore, true);
                 if (((disks == null) || (disks.Count == 0)))
                 {
                     NTrace.post(4, TID, "no datastores for " + _t.hostname);
@@ -404,7 +404,7 @@ namespace zenleVan.Collectors
                     {
                         // find related disks at host
 
-                        List<TopologyNode> disks_host = _topo.GetChildren(host, TopologyNode.NodeTypeEnum.disk, true);
+                        List<TopologyNode> disks_host = _topo.GetChildren(host, TopologyNode.NodeTypeEnum.HostDisk, true);
 
                         TopologyNode dataCenterHost = VimUtil.getDatacenter(host); 
 
@@ -443,7 +443,7 @@ namespace zenleVan.Collectors
                             
                             // On newer APIs (excluding 4.0 clients), host disk reads/writes go
                             // straight to disk stats, and other host disk counters are dropped.
-                            if ( getVersionApi() > VimClient.VcVersion.LTE_V5_0_API_VERSION && !_client.getVersion().Contains("4.0") && isMember(expectedCounterName, typeHostDiskStats))
+                            if ( getVersionApi() > VcVersion.VMAPI50 && !_client.getVersion().Contains("4.0") && isMember(expectedCounterName, typeHostDiskStats))
                             {
                                 string fieldName = _counters.getFieldName(expectedCounterName);
                                 if (fieldName == "reads" || fieldName == "writes")
@@ -558,7 +558,7 @@ namespace zenleVan.Collectors
                 foreach (string hostDisk_Id in newStats.hostDisks.Keys)
                 {
                     VMwareHostDiskStats disk = (VMwareHostDiskStats)newStats.hostDisks[hostDisk_Id];
-                    if (getVersionApi() > VimClient.VcVersion.LTE_V5_0_API_VERSION && !_client.getVersion().Contains("4.0") && v4Vector.ContainsKey(hostDisk_Id))
+                    if (getVersionApi() > VcVersion.VMAPI50 && !_client.getVersion().Contains("4.0") && v4Vector.ContainsKey(hostDisk_Id))
                     {
                         // Newer APIs already report per-interval counts for unmatched instances,
                         // so they are summed without dividing by the interval.
@@ -579,7 +579,7 @@ namespace zenleVan.Collectors
                 foreach (string d in dss.Keys)
                 {
                     VMwareDatastoreHostStats d1 = (VMwareDatastoreHostStats)dss[d];
-                    if (getVersionApi() > VimClient.VcVersion.LTE_V5_0_API_VERSION && !_client.getVersion().Contains("4.0"))
+                    if (getVersionApi() > VcVersion.VMAPI50 && !_client.getVersion().Contains("4.0"))
                     {
                         d1.hostIOPS += d1.reads + d1.writes;
                     }
@@ -595,17 +595,17 @@ namespace zenleVan.Collectors
                     }
                     // A matching entry already in the collection is merged by adding IOPS and
                     // keeping the higher latency, not by being replaced.
-                    if (newStats.datastoreHostStats.ContainsKey(d1._metricClass.EntityID))
+                    if (newStats.datastoreHostStats.ContainsKey(d1.EntityID))
                     {
-                        ((VMwareDatastoreHostStats)newStats.datastoreHostStats[d1._metricClass.EntityID]).hostIOPS += d1.hostIOPS;
-                        if ((d1.maxDeviceLatency) > (((VMwareDatastoreHostStats)newStats.datastoreHostStats[d1._metricClass.EntityID]).maxDeviceLatency))
+                        ((VMwareDatastoreHostStats)newStats.datastoreHostStats[d1.EntityID]).hostIOPS += d1.hostIOPS;
+                        if ((d1.maxDeviceLatency) > (((VMwareDatastoreHostStats)newStats.datastoreHostStats[d1.EntityID]).maxDeviceLatency))
                         {
-                            ((VMwareDatastoreHostStats)newStats.datastoreHostStats[d1._metricClass.EntityID]).maxDeviceLatency = d1.maxDeviceLatency;
+                            ((VMwareDatastoreHostStats)newStats.datastoreHostStats[d1.EntityID]).maxDeviceLatency = d1.maxDeviceLatency;
                         }
                     }
                     else
                     {
-                        newStats.datastoreHostStats[d1._metricClass.EntityID] = (VMwareDatastoreHostStats)dss[d];
+                        newStats.datastoreHostStats[d1.EntityID] = (VMwareDatastoreHostStats)dss[d];
                     }
                 }
             }
@@ -645,7 +645,7 @@ namespace zenleVan.Collectors
                 {
                     // Fallback: a disk whose id contains the instance leads to its datastore by
                     // name.
-                    TopologyNode ds = _topo.FindByName(disk.GetProperty(Topology.Property.datastoreName), TopologyNode.NodeTypeEnum.datastore);
+                    TopologyNode ds = _topo.FindByName(disk.GetProperty(Topology.Property.datastoreName), TopologyNode.NodeTypeEnum.Datastore);
                     if (ds != null)
                     {
                         TopologyNode datacenter = VimUtil.getDatacenter(ds);

@@ -163,7 +163,7 @@ namespace zenleVan.Collectors
                 }
                 NTrace.post(3, TID, "addDatastoreToTopo: " + dss.datastoreName);
 
-                ds = new TopologyNode(serviceId, TopologyNode.NodeTypeEnum.DATASTORE, dss.datastoreName);
+                ds = new TopologyNode(serviceId, TopologyNode.NodeTypeEnum.Datastore, dss.datastoreName);
                 ds.SetProperty(Topology.Property.serviceId, serviceId);
                 ds.SetProperty(Topology.Property.datastoreURL, dss.url);
                 if (!string.IsNullOrEmpty(version))
@@ -192,7 +192,7 @@ namespace zenleVan.Collectors
                 if (hostNode != null)
                     _topo.AddChild(hostNode, ds);
                 else
-                    VimUtil.addDatastore(_client.getTarget(), _topo, ds, "Datastores", TopologyNode.NodeTypeEnum.FOLDER);
+                    VimUtil.addDatastore(_client.getTarget(), _topo, ds, "Datastores", TopologyNode.NodeTypeEnum.Folder);
 
             }
             catch
@@ -395,7 +395,7 @@ namespace zenleVan.Collectors
                                     // Only the "dead" state counts as Critical. Every other path
                                     // state is reported as Ok.
                                     s.healthState = ((HealthState)((path.state == "dead") ? 
-                                                    (byte)HealthState.Critical : (byte)HealthState.Ok)).ToString();
+                                                    (byte)HealthState.down : (byte)HealthState.up)).ToString();
                                     s.sensorType = "HBA";
                                     var pathName = GetHbaPathName(storageDevice.plugStoreTopology, path.name);
                                     var dsName = mapLunToDatastoreName(hostId, GetDiskKey(storageDevice.scsiLun, path.lun), cache);

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Linq;
 using System.Reflection;
 using zenleVan.SensorObserver;
-using zenleVan.CimUtil;
 using ixtaNex;
 using ixtaNex.Collectors;
 
@@ -125,7 +124,7 @@ namespace zenleVan.Collectors
                     foreach (VMwareHostDiskStats dsk in hostDisksTbl.Values)
                     {
                         newStats.hostDisks[dsk.EntityID] = dsk;
-                        TopologyNode dskNode = new TopologyNode(dsk.EntityID, TopologyNode.NodeTypeEnum.hostDisk, dsk.diskName);
+                        TopologyNode dskNode = new TopologyNode(dsk.EntityID, TopologyNode.NodeTypeEnum.HostDisk, dsk.diskName);
                         dskNode.SetProperty(Topology.Property.serviceId, dsk.createServiceId());
 
                         dskNode.SetProperty(Topology.Property.datastoreName, dsk.datastoreName);
@@ -144,7 +143,7 @@ namespace zenleVan.Collectors
 
                         // From API 6.0 the disk name is a mapped name, so the URL lookup must use
                         // the original LUN name instead.
-                        if (getVersionApi() >= VimApi.API.Version_6_0)
+                        if (getVersionApi() >= VcVersion.VMAPI60)
                         {
                             var datastoreUrl = mapLunToDatastoreURL(morValue, dsk.originalDiskName, cache);
                             dskNode.SetProperty(Topology.Property.datastoreURL, datastoreUrl);
@@ -277,7 +276,7 @@ namespace zenleVan.Collectors
             {
                 // Any failure marks the host as a parsing error. Disks already written to newStats
                 // stay there.
-                _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.host, host.Name);
+                _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HostSystem, host.Name);
                 NTrace.error("VP310", TID, _t, "gatherHostDiskStats failed, " + NTrace.getMessage(ex));
             }
 
@@ -317,7 +316,7 @@ namespace zenleVan.Collectors
 
             var instanceName = "";
 
-            if (getVersionApi() >= VimApi.API.Version_6_0)
+            if (getVersionApi() >= VcVersion.VMAPI60)
             {
                 var key = lunInstance;
                 // Name resolution is cached per instance for this pass so that each LUN is
@@ -436,7 +435,7 @@ namespace zenleVan.Collectors
 
             Tally.stopTimer(tt);
             var ttt = Tally.startTimer("CreateNewHostDisk2");
-            if (getVersionApi() >= VimApi.API.Version_6_0)
+            if (getVersionApi() >= VcVersion.VMAPI60)
             {
                 NTrace.post(NTrace.LEVEL_FINE, "Disk's", "Hash: " + _instanceDictionary.GetHashCode());
                 AddToDictionaryMappedStorage(host.Name, instance, vhbaNameOfDStorage);
@@ -473,7 +472,7 @@ namespace zenleVan.Collectors
             Tally.stopTimer(tttt);
             var ttttt = Tally.startTimer("CreateNewHostDisk4");
 
-            if (getVersionApi() >= VimApi.API.Version_6_0)
+            if (getVersionApi() >= VcVersion.VMAPI60)
             {
                 try
                 {
@@ -501,14 +500,14 @@ namespace zenleVan.Collectors
                 NTrace.post(NTrace.LEVEL_FINE, TID, "Begin gatherDVSStats [" + _t.hostname + "].");
 
                 // In DVS we changed the TypeNode, without changing the serviceID, so this loop will change the serviceID to the correct one
-                List<TopologyNode> vmDvsFolders = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.vmDVSFolder);
+                List<TopologyNode> vmDvsFolders = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.DVSFolder);
                 foreach (TopologyNode parentFolder in vmDvsFolders)
                 {
-                    List<TopologyNode> folders = _topo.GetChildren(parentFolder, TopologyNode.NodeTypeEnum.dvsFolder);
+                    List<TopologyNode> folders = _topo.GetChildren(parentFolder, TopologyNode.NodeTypeEnum.Folder);
                     foreach (TopologyNode d in folders)
                     {
                         d.SetProperty(Topology.Property.serviceId, "VMDVSFOLDER:" + this._t.hostname + ":" + d.Id);
-                        d.Type = TopologyNode.NodeTypeEnum.vmDVSFolder;
+                        d.Type = TopologyNode.NodeTypeEnum.DVSFolder;
                     }
                 }
 
@@ -714,7 +713,7 @@ namespace zenleVan.Collectors
                             {
                                 vcName = dvsName,
                                 hostName = host,
-                                healthState = (pnic.linkSpeed == null ? HealthState.Red : HealthState.Green).ToString(),
+                                healthState = (pnic.linkSpeed == null ? HealthState.down : HealthState.up).ToString(),
                                 sensorType = "DVS",
                                 sensorName = host + ":" + pnic.device
                             }));
@@ -745,7 +744,7 @@ namespace zenleVan.Collectors
                             {
                                 vcName = vSwitchName,
                                 hostName = host,
-                                healthState = (pnic.linkSpeed == null ? HealthState.Red : HealthState.Green).ToString(),
+                                healthState = (pnic.linkSpeed == null ? HealthState.down : HealthState.up).ToString(),
                                 sensorType = "VSW",
                                 sensorName = host + ":" + pnic.device
                             }));

@@ -8,7 +8,6 @@ using System.Globalization;
 
 using ixtaNex;
 using ixtaNex.Listeners;
-using ixtaNex.Exceptions;
 using ixtaNex.Collectors;
 
 namespace zenleVan.Collectors
@@ -164,10 +163,10 @@ namespace zenleVan.Collectors
                     NTrace.post((int)traceKinds.Verbose4, "StorageName", "Disk " + vm.Name);
                     hostname = string.Empty;
                     //not VM drive
-                    if (vm.Parent != null && vm.Parent.Type == TopologyNode.NodeTypeEnum.HOST)
+                    if (vm.Parent != null && vm.Parent.Type == TopologyNode.NodeTypeEnum.HostSystem)
                         hostname = vm.Parent.Name;
                     //for VM drive
-                    else if (vm.Parent != null && ((_topo.GetNode(vm.Parent.GetProperty(Topology.Property.host))).Type == TopologyNode.NodeTypeEnum.HOST))
+                    else if (vm.Parent != null && ((_topo.GetNode(vm.Parent.GetProperty(Topology.Property.host))).Type == TopologyNode.NodeTypeEnum.HostSystem))
                         hostname = _topo.GetNode(vm.Parent.GetProperty(Topology.Property.host)).Name;
 
                     string newName;
@@ -490,7 +489,7 @@ namespace zenleVan.Collectors
                         // counters by EntityID.
                         tmpHostNets[netStats.EntityID] = netStats;
 
-                        TopologyNode pnode = new TopologyNode(host.Name + ":" + pn.device, TopologyNode.NodeTypeEnum.PNIC, pn.device);
+                        TopologyNode pnode = new TopologyNode(host.Name + ":" + pn.device, TopologyNode.NodeTypeEnum.Net, pn.device);
                         debugFlag = "H";
                         pnode.SetProperty(Topology.Property.serviceId, netStats.createServiceId());
                         _topo.AddChild(host, pnode);
@@ -565,7 +564,7 @@ namespace zenleVan.Collectors
             }
             catch (Exception e)
             {
-                _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HOST, host.Name);
+                _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HostSystem, host.Name);
                 NTrace.error("VP320", TID, _t, "gatherHostNetStats failed[" + debugFlag + "], " + NTrace.getMessage(e) + ", " + e.StackTrace);
             }
             NTrace.post((int)traceKinds.Verbose4, TID, "End gatherHostNetStats, host:[" + host.Id + "] " + host.Name);

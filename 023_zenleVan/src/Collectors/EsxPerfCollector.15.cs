@@ -9,10 +9,8 @@ namespace zenleVan.Collectors
 	using zenleVan.SensorObserver;
     using ixtaNex;
     using ixtaNex.Listeners;
-    using ixtaNex.CimMonitor;
-    using ixtaNex.StateManager;
+    using static ixtaNex.StateManager;
     using ixtaNex.Collectors;
-    using ixtaNex.Api;
     using System.Linq;
     using System.Collections.Concurrent;
 
@@ -21,7 +19,7 @@ namespace zenleVan.Collectors
         private void AddVirtualSwitch(TopologyNode host, VimApi60.HostConfigInfo config) {
 			TopologyNode dc = VimUtil.getDatacenter(host);
 			string dcName = (dc == null ? "" : dc.Name);
-			List <TopologyNode> folders = _topo.GetChildren(dc, TopologyNode.NodeTypeEnum.FOLDER, true);
+			List <TopologyNode> folders = _topo.GetChildren(dc, TopologyNode.NodeTypeEnum.DVSFolder, true);
 			TopologyNode netFolder = null;
 			// The last folder named "network" wins when several match.
 			foreach (TopologyNode folder in folders) {
@@ -34,7 +32,7 @@ namespace zenleVan.Collectors
                 // The node id is "host:switch", so switches with the same name on different hosts
                 // stay distinct. nwId adds the "VS:" prefix, and that prefix is stripped again
                 // wherever the plain id is needed.
-                TopologyNode vs = new TopologyNode(host.Name + ":" + config.network.vswitch[i].name, TopologyNode.NodeTypeEnum.VSWITCH, config.network.vswitch[i].name);
+                TopologyNode vs = new TopologyNode(host.Name + ":" + config.network.vswitch[i].name, TopologyNode.NodeTypeEnum.HostVirtualSwitch, config.network.vswitch[i].name);
                 string nwId = "VS:" + vs.Id; // for accurate entity id reference in a composite service id
                 #region HostVSwitch
                 Dictionary<string, string> hsw;
@@ -134,7 +132,7 @@ namespace zenleVan.Collectors
 			
 			string fieldName = _counters.lookupLorbetiaName(counterId, Counters.counterGroup.host);
 			if (fieldName == null) {
-                NTrace.post(ixtaNex.NTrace.DEBUG2, TID, "Ignoring unexpected counter, id=" + counterId);
+                NTrace.post(NTrace.DEBUG2, TID, "Ignoring unexpected counter, id=" + counterId);
                 return;
 			}
             // Limit the set of counters collected when demoting
@@ -258,12 +256,12 @@ namespace zenleVan.Collectors
 					}
 
 				} catch (Exception ex) {
-					_errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HOST, host.Name);
+					_errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HostSystem, host.Name);
 					NTrace.post(NTrace.ERROR, TID, string.Format("Exception occured while calculating memswapped, swapout etc. of host. '{0}'", ex.Message));
 			 	}
 
 			} catch (Exception ex) {
-				_errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HOST, host.Name);
+				_errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HostSystem, host.Name);
 				NTrace.error("VP327", TID, _t, "calculateHostDeltas failed, " + NTrace.getMessage(ex) + ", " + ex.StackTrace);
 			}
 			NTrace.post(NTrace.DEBUG1, TID, "End calculateHostDeltas, host:[" + host.Id + "] " + host.Name);
@@ -341,9 +339,9 @@ namespace zenleVan.Collectors
 			// Only the text after the last ':' is used as the node key. When there is no ':',
 			// LastIndexOf returns -1 and the whole id is kept.
 			clusterId = clusterId.Substring(clusterId.LastIndexOf(":") + 1);
-			List <TopologyNode> pools = _topo.GetChildren(_topo.GetNode (clusterId), TopologyNode.NodeTypeEnum.RESOURCEPOOL, false);
+			List <TopologyNode> pools = _topo.GetChildren(_topo.GetNode (clusterId), TopologyNode.NodeTypeEnum.ResourcePool, false);
 			if(getVersionApi() >= API.apiVersion3) {
-				pools.AddRange(_topo.GetChildren(_topo.GetNode( clusterId), TopologyNode.NodeTypeEnum.VIRTUALAPP, false));
+				pools.AddRange(_topo.GetChildren(_topo.GetNode( clusterId), TopologyNode.NodeTypeEnum.VirtualApp, false));
 			}
 
 			// Hash of VMwareResourcePool
@@ -351,7 +349,7 @@ namespace zenleVan.Collectors
 			if (pools != null) {
 				foreach (TopologyNode pool in pools) {
 					string serviceId = "VMPOOL:";
-					if(getVersionApi() >= API.apiVersion3 && pool.Type == TopologyNode.NodeTypeEnum.VIRTUALAPP)
+					if(getVersionApi() >= API.apiVersion3 && pool.Type == TopologyNode.NodeTypeEnum.VirtualApp)
 						serviceId = "VMVAPP:";
 					serviceId = serviceId + _t.hostname + " [" + _client.getTarget().port + "]:" + pool.Id;
                     NTrace.post(NTrace.DEBUG2, TID, string.Format("PoolID now is '{0}'", serviceId));
@@ -365,7 +363,7 @@ namespace zenleVan.Collectors
 			
 			// VM totals per resource pool
             
-			List <TopologyNode> vms = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VM, true);
+			List <TopologyNode> vms = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true);
             foreach (TopologyNode vm in vms) {
 				string poolId = vm.GetProperty (Topology.Property.resourcePoolId);
 				string powerState = vm.GetProperty (Topology.Property.powerState);
@@ -523,7 +521,7 @@ namespace zenleVan.Collectors
 			// that family returns its true status.
 			if (_demoFamilies.ContainsKey(fam))
 				return trueStatus;
-			ixtaNex.NTrace.error("Demo", "EXCOL", "DemoStatus [" + f.ToString() + "] from " + trueStatus + " to " + fakeStatus + " for " + entityId);
+			NTrace.error("Demo", "EXCOL", "DemoStatus [" + f.ToString() + "] from " + trueStatus + " to " + fakeStatus + " for " + entityId);
 			_demoFamilies[fam] = ".";
 			// The fake status is remembered per family and entity, so repeat calls return the same
 			// value without logging again.

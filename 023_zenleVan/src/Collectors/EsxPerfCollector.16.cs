@@ -10,6 +10,7 @@ using ixtaNex.FrontEnds;
 using ixtaNex.Listeners;
 using ixtaNex.Utils;
 using VimApi60;
+using Event = ixtaNex.Event;
 using System.Linq;
 
 namespace zenleVan.Collectors
@@ -544,7 +545,7 @@ namespace zenleVan.Collectors
                 {
                     VCName = _t.hostname
                 };
-                _frontEnd.internalEventCollector(evt, Event.Flavor.RED);
+                _frontEnd.internalEventCollector(evt, Event.Flavor.downFirst);
                 return true;
             }
         }
@@ -560,8 +561,8 @@ namespace zenleVan.Collectors
             };
             // setStatus returns the status actually applied. If it is not green, the resolve event
             // is posted as YELLOW instead of GREEN.
-            string status = TargetManager.getInstance().setStatus(_t.hostname, "green", FullTarget.statusType.setTargetStatus);
-            Event.Flavor status2 = (status != "green") ? Event.Flavor.YELLOW : Event.Flavor.GREEN;
+            string status = TargetManager.getInstance().setStatus(_t.hostname, "green", FullTarget.statusType.m);
+            Event.Flavor status2 = (status != "green") ? Event.Flavor.upFirst : Event.Flavor.UpAnother;
 
             _frontEnd.internalEventCollector(evt, status2);
         }
@@ -570,11 +571,11 @@ namespace zenleVan.Collectors
         private Event.Flavor SetEvtFlavorForTarget(string current)
         {
             string target;
-            target = TargetManager.getInstance().setStatus(_t.hostname, current, FullTarget.statusType.setTargetStatus);
+            target = TargetManager.getInstance().setStatus(_t.hostname, current, FullTarget.statusType.m);
 
             // CYAN marks a change or unknown status; CLEAR is used when the status applied matches
             // the one asked for.
-            Event.Flavor flavorFromTarget = target == null || target != current ? Event.Flavor.CYAN : Event.Flavor.CLEAR;
+            Event.Flavor flavorFromTarget = target == null || target != current ? Event.Flavor.downFirst : Event.Flavor.downAnother;
 
             return flavorFromTarget;
         }

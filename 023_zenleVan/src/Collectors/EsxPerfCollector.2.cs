@@ -8,19 +8,11 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using zenleVan.Collectors;
-using zenleVan.LandaRia.Collectors.CollectorsCommon.StrategyForVersioning;
 using ixtaNex;
 using ixtaNex.Collectors;
-using ixtaNex.Event;
+using static ixtaNex.Event;
 using ixtaNex.Listeners;
-using ixtaNex.Targets;
 using ixtaNex.Utils;
-using vfw;
-using vim25;
-using VimService2005;
-using Cyleno.VirtualInfrastructuresPlugin.Common.ConnectionStrategy;
-using Cyleno.VirtualInfrastructuresPlugin.Common.PollingConfiguration;
-using Cyleno.VirtualInfrastructuresPlugin.Common.EntityCollector.DataProcess;
 
 namespace zenleVan.Collectors {
     /// <summary>
@@ -61,7 +53,7 @@ namespace zenleVan.Collectors {
                     _clusterList = getClusterList(_topo, true);
                     _hostList = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
                     _vmList = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true);
-                    _dvsList = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VMwareDVS, true);
+                    _dvsList = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VmwareDistributedVirtualSwitch, true);
 
                     // These values are reread from the registry every time the inventory is built,
                     // so changes take effect on the next interval. The defaults apply when a key
@@ -167,7 +159,7 @@ namespace zenleVan.Collectors {
                             // Versions at 3 and above also treat vApps as pools. The same rule is
                             // applied again in getStatsForCluster.
                             if ((int)getVersionApi() >= 3) {
-                                pools.AddRange(_topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.vAPP, false));
+                                pools.AddRange(_topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VirtualApp, false));
                             }
                             if (pools.Count > 0) {
                                 retrievePoolProperties(pools);
@@ -481,7 +473,7 @@ namespace zenleVan.Collectors {
                     // This is checked again because buildInventory may have left the topology
                     // marked as connection lost.
                     if (_topo == null || !_topo.IsConnectionLost) {
-                        if (getVersionApi() == VcVersion.V35) {
+                        if (getVersionApi() == VcVersion.VMAPI25) {
                             _instanceDictionary.Clear();
                         }
 
@@ -546,12 +538,12 @@ namespace zenleVan.Collectors {
                         } else {
                             // Without datastore monitoring, switch nodes are removed from the
                             // topology because no stats for them are sent.
-                            _topo.RemoveNodeByType(TopologyNode.NodeTypeEnum.VMwareDVS);
+                            _topo.RemoveNodeByType(TopologyNode.NodeTypeEnum.VmwareDistributedVirtualSwitch);
                         }
 
                         if (!_monitorDatastoresForDirectHostCollectorFlag) {
                             _topo.RemoveNodeByType(TopologyNode.NodeTypeEnum.Datastore);
-                            _topo.RemoveNodeByType(TopologyNode.NodeTypeEnum.StorageExtent);
+                            _topo.RemoveNodeByType(TopologyNode.NodeTypeEnum.HostDisk);
                         }
                         // For directly connected hosts, resource pools are filtered out of the
                         // topology, and VMs lose their pool reference to match.
@@ -687,10 +679,10 @@ namespace zenleVan.Collectors {
 
         public Flavor SetEvtFlavorForTarget(string current) {
             //when service start, all target in stop status
-            string former = TargetManager.getInstance().setStatus(_t.hostname, current, FullTarget.statusType.GREEN);
+            string former = TargetManager.getInstance().setStatus(_t.hostname, current, FullTarget.statusType.m);
             // Modifying is reported when the status changes or had no previous value. Otherwise
             // SameState is reported.
-            Flavor evtFlavor = (former == null || former != current) ? Flavor.Modifying : Flavor.SameState;
+            Flavor evtFlavor = (former == null || former != current) ? Flavor.downFirst : Flavor.downAnother;
             return evtFlavor;
         }
 
@@ -709,7 +701,7 @@ namespace zenleVan.Collectors {
             evt = new CollectorEvent("VP050", _t.hostname, "", "", _t.hostname, e.Message);
             evt.VCName = _t.hostname;
             SetEvtFlavorForTarget("red");
-            _frontEnd.internalEventCollector(evt, Flavor.Listing);
+            _frontEnd.internalEventCollector(evt, Flavor.normal);
         }
 
         /// <summary>
@@ -843,7 +835,7 @@ namespace zenleVan.Collectors {
 
                     List<TopologyNode> resPools = _topo.GetChildren(cluster, TopologyNode.NodeTypeEnum.ResourcePool, false);
                     if ((int)getVersionApi() >= 3) {
-                        resPools.AddRange(_topo.GetChildren(cluster, TopologyNode.NodeTypeEnum.vAPP, false));
+                        resPools.AddRange(_topo.GetChildren(cluster, TopologyNode.NodeTypeEnum.VirtualApp, false));
                     }
                     foreach (TopologyNode pool in resPools) {
                         if (pool.GetProperty(Topology.Property.transparent) == "false") {
@@ -878,7 +870,7 @@ namespace zenleVan.Collectors {
 
 
                 if ((int)getVersionApi() >= 3) {
-                    SetTrueNameForStorageVm(_topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.NASDatastore, true));
+                    SetTrueNameForStorageVm(_topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.Disk, true));
                     SetTrueNameForVmDiskStats(stats);
                 }
 
@@ -898,7 +890,7 @@ namespace zenleVan.Collectors {
 
                     List<TopologyNode> resPools = _topo.GetChildren(cluster, TopologyNode.NodeTypeEnum.ResourcePool, false);
                     if ((int)getVersionApi() >= 3) {
-                        resPools.AddRange(_topo.GetChildren(cluster, TopologyNode.NodeTypeEnum.vAPP, false));
+                        resPools.AddRange(_topo.GetChildren(cluster, TopologyNode.NodeTypeEnum.VirtualApp, false));
                     }
                     // The visited set prevents a pool subtree from being counted twice when the
                     // recursion has already covered it.

@@ -56,7 +56,7 @@ namespace zenleVan.Collectors {
         }//shutdown.
 
         public virtual List<TopologyNode> getClusterList(Topology topo, bool all) {
-            List<TopologyNode> result1 = topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.Cluster, true);
+            List<TopologyNode> result1 = topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.ClusterComputeResource, true);
             List<TopologyNode> result2;
             if (all) {
                 // With all set, standalone compute resources are included alongside clusters.
@@ -135,7 +135,7 @@ namespace zenleVan.Collectors {
                 NTrace.error("VP210", TID, _t, func + ": connection lost to " + _t.hostname + ", " + NTrace.getMessage(e));
                 CollectorEvent evt = new CollectorEvent(vp210, _t.hostname, "", "", _t.hostname, e.Message);
                 evt.VCName = _t.hostname;
-                _frontEnd.internalEventCollector(evt, Event.Flavor.RED);
+                _frontEnd.internalEventCollector(evt, Event.Flavor.downFirst);
            }
 
         }//disconnectFromServer.
@@ -153,7 +153,7 @@ namespace zenleVan.Collectors {
 
                 // From V6 on, the property list comes from GetObjectPropertiesList. Older APIs use
                 // the fixed list below.
-                if (getVersionApi() >= ApiVersion.V6) {
+                if (getVersionApi() >= VcVersion.VMAPI60) {
                     // The stop check comes right before each remote call, so a shutdown in
                     // progress does not start a new request.
                     if (_stopping) {
@@ -162,7 +162,7 @@ namespace zenleVan.Collectors {
                     resultTrue = _client.getObjectProperties("@RetrieveProperties-3", hostList, GetObjectPropertiesList());
                     // Only C6 and later return flattened summary.* keys that need folding back
                     // into a HostListSummary.
-                    if (((int)getVersionApi()) >= (int)ApiVersion.C6) {
+                    if (((int)getVersionApi()) >= (int)VcVersion.VMAPI60) {
                         gatherSummaryProperties(resultTrue);
                     }
 
@@ -363,7 +363,7 @@ namespace zenleVan.Collectors {
                 foreach (TopologyNode hostNode in _deletedNodeList) {
                     // A host belongs to this cluster only if its parent matches both name and Id.
                     // This keeps same-named clusters in different datacenters apart.
-                    if ((hostNode.Type == TopologyNode.NodeTypeEnum.Host) && string.Compare(hostNode.Parent.Name, clusterNode.Name) == 0 && string.Compare(hostNode.Parent.Id, clusterNode.Id) == 0) {
+                    if ((hostNode.Type == TopologyNode.NodeTypeEnum.HostSystem) && string.Compare(hostNode.Parent.Name, clusterNode.Name) == 0 && string.Compare(hostNode.Parent.Id, clusterNode.Id) == 0) {
                         Hashtable vmConfig = new Hashtable();
                         Hashtable notActiveVmsConf = new Hashtable();
                         desiredHosts.AddRange(AddedMissedCountersToCluster(cluster, hostNode, out vmConfig, out notActiveVmsConf));
@@ -384,7 +384,7 @@ namespace zenleVan.Collectors {
                 // Without VM support, every host in the topology is folded into the totals, not
                 // only the excluded ones.
                 if (!NeedSupportVm()) {
-                    var hosts = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.Host, true);
+                    var hosts = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
                     foreach (TopologyNode hostNode in hosts) {
                         Hashtable vmConfig = new Hashtable();
                         AddedMissedCountersToCluster(cluster, hostNode, out vmConfig, out allNotActiveVmsConf);
@@ -458,7 +458,7 @@ namespace zenleVan.Collectors {
                     }
                 }
             } catch (Exception e) {
-                _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.Host, host.Name);
+                _errorStorage.AddParsingErrorObject(TopologyNode.NodeTypeEnum.HostSystem, host.Name);
                 NTrace.post(1, TID, $"Exception occured while getting missed counters for clust.{Environment.NewLine}{e.Message}");
             }
         }

@@ -303,7 +303,7 @@ namespace zenleVan.Collectors
             {
                 NTrace.post(3, TID, "Entered retriveDatastoresCluter [" + _t.hostname + "]");
                 List<TopologyNode> dsClusterNode = _topo.GetChildren(_topo.Root,
-                    TopologyNode.NodeTypeEnum.DatastoreCluster, true);
+                    TopologyNode.NodeTypeEnum.StoragePod, true);
 
                 if (dsClusterNode == null || dsClusterNode.Count == 0)
                 {
@@ -601,7 +601,7 @@ namespace zenleVan.Collectors
                 foreach (TopologyNode dstn in datastoresTN)
                 {
                     Hashtable properties = (Hashtable)storResult[dstn.Id];
-                    String localHostName = dstn.Parent != null && dstn.Parent.Type == TopologyNode.NodeTypeEnum.DatastoreCluster ? dstn.Parent.Name : null;
+                    String localHostName = dstn.Parent != null && dstn.Parent.Type == TopologyNode.NodeTypeEnum.StoragePod ? dstn.Parent.Name : null;
                     DatastoreInfo info = (DatastoreInfo)getFromHashtable(properties, "info");
                     DatastoreSummary summary = (DatastoreSummary)getFromHashtable(properties, "summary");
                     DatastoreHostMount[] hosts = (DatastoreHostMount[])getFromHashtable(properties, "host");
@@ -765,7 +765,7 @@ namespace zenleVan.Collectors
                     {
                         // Below VC40 every match is deleted. From VC40 on, datastores whose parent
                         // is a datastore cluster are kept.
-                        if(getVersionApi() != VcVersion.VC40 ? parent.type != TopologyNode.NodeTypeEnum.DatastoreCluster.ToString() : true)
+                        if(getVersionApi() != VcVersion.VC40 ? parent.type != TopologyNode.NodeTypeEnum.StoragePod.ToString() : true)
                         {
                             _deletedDatastoreList.Add(dstn);
                             _topo.DeleteNode(dstn.Id);
@@ -809,7 +809,7 @@ namespace zenleVan.Collectors
                     {
                         name = ((Hashtable)_datastoresHostNames[hostId])["name"].ToString();
                     }
-                    TopologyNode tn = new TopologyNode(hostId, TopologyNode.NodeTypeEnum.Host, name);
+                    TopologyNode tn = new TopologyNode(hostId, TopologyNode.NodeTypeEnum.HostSystem, name);
                     tn.Payload = VimClient.createMOR("HostSystem", hostId);
                     hostNodes.Add(tn);
                 }

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using NTrace = ixtaNex.NTrace;
 using VimApi = VimApi60;
 using VimApi60;
 using System.Globalization;
@@ -581,7 +580,7 @@ namespace zenleVan.Collectors
                 {
                     foreach (TopologyNode node in topoNodes
                         // First, filter by using a received StateManager.
-                        .Select(node => new { node, hostPowerState = StateManager.getInstance().get(StateManager.Family.Host, node.Name, false) })
+                        .Select(node => new { node, hostPowerState = StateManager.getInstance().get(StateManager.Family.hostConnect, node.Name, false) })
                         // Excludes nodes that hostPowerState is "standby".
                         .Where(a => string.Compare(a.hostPowerState, "standby", true)!= 0)
                         // Second, redeem unnecessary anonymous type item.
@@ -616,7 +615,7 @@ namespace zenleVan.Collectors
                     NTrace.post(2, TID, "queryMetrics aborted for shutdown");
                 else
                 {
-                    NTrace.error("VP160", TID, this._t, "queryMetrics failed, " + ixtaNex.NTrace.getMessage(ex));
+                    NTrace.error("VP160", TID, this._t, "queryMetrics failed, " + NTrace.getMessage(ex));
                     ixtaNex.Tally.addToCounter("noMetrics", 1);
                 }
                 throw;

@@ -84,7 +84,7 @@ namespace zenleVan.Collectors
             TopologyNode dc = VimUtil.getDatacenter(cr);
             cr.SetProperty(Topology.Property.datacenterName, dc != null ? dc.Name : "");
             // Compute resource is a host
-            if (cr.Type == TopologyNode.NodeTypeEnum.compute)
+            if (cr.Type == TopologyNode.NodeTypeEnum.ComputeResource)
             {
                 // A standalone host is represented as a compute resource. It keeps only the id,
                 // name and datacenter set above, and its stats have no cluster summary.
@@ -178,13 +178,13 @@ namespace zenleVan.Collectors
             try
             {
                 // Only pools and vApps start a rollup; any other root node is ignored.
-                if (p.Type == TopologyNode.NodeTypeEnum.rpool || p.Type == TopologyNode.NodeTypeEnum.vapp)
+                if (p.Type == TopologyNode.NodeTypeEnum.ResourcePool || p.Type == TopologyNode.NodeTypeEnum.VirtualApp)
                 {
                     if (p.Children != null)
                     {
                         foreach (TopologyNode child in p.Children)
                         {
-                            if (child.Type == TopologyNode.NodeTypeEnum.rpool || child.Type == TopologyNode.NodeTypeEnum.vapp)
+                            if (child.Type == TopologyNode.NodeTypeEnum.ResourcePool || child.Type == TopologyNode.NodeTypeEnum.VirtualApp)
                             {
                                 var statChild = child.GetProperty(Topology.Property.serviceId);
                                 var statParent = p.GetProperty(Topology.Property.serviceId);
@@ -222,7 +222,7 @@ namespace zenleVan.Collectors
                 {
                     foreach (TopologyNode child in p.Children)
                     {
-                        if (child.Type == TopologyNode.NodeTypeEnum.rpool || child.Type == TopologyNode.NodeTypeEnum.vapp)
+                        if (child.Type == TopologyNode.NodeTypeEnum.ResourcePool || child.Type == TopologyNode.NodeTypeEnum.VirtualApp)
                         {
                             var statChild = child.GetProperty(Topology.Property.serviceId);
                             var statParent = p.GetProperty(Topology.Property.serviceId);
@@ -504,13 +504,13 @@ namespace zenleVan.Collectors
             // hs is expected to have been added to hostStats earlier in the pass; if it is
             // missing, the counters below throw.
             VMwareHostStats hs = (VMwareHostStats)newStats.hostStats[entityID];
-            List<TopologyNode> vmList = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.vm, true);
+            List<TopologyNode> vmList = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true);
 
             // When the topology has no VMs, this host's counts come from deleted VM nodes on it,
             // excluding templates.
             if (vmList.Count == 0)
             {
-                var vmNodes = _deletedNodeList.Where(node => node.Type == TopologyNode.NodeTypeEnum.vm
+                var vmNodes = _deletedNodeList.Where(node => node.Type == TopologyNode.NodeTypeEnum.VirtualMachine
                                                             && string.CompareOrdinal(node.GetProperty(Topology.Property.host), host.Id) == 0
                                                             && string.Compare(node.GetProperty(Topology.Property.isTemplate), "true", StringComparison.OrdinalIgnoreCase) != 0);
 

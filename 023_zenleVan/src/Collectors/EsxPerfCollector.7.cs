@@ -15,9 +15,7 @@ using ixtaNex.Listeners;
 using ixtaNex.Utils;
 
 using StateManager = ixtaNex.StateManager;
-using ixtaNex.Exceptions;
 using System.Globalization;
-using ixtaNex.VmResources;
 using System.Data;
 
 namespace zenleVan.Collectors
@@ -81,7 +79,7 @@ namespace zenleVan.Collectors
 					config.template = false;
 				}
 
-				if (getVersionApi() >= ApiLevel.API_4_0)
+				if (getVersionApi() >= VcVersion.VMAPI40)
 				{  // there are two possible fault tolerant 'roles' primary 1 and secondary 0 
 					// Defect 336 - if a vm is a secondary vm, don't show in SCOM discovery
 					if (config.ftInfo != null)
@@ -390,7 +388,7 @@ namespace zenleVan.Collectors
 				// Scom Reporting
 				phase = "D";
 
-				if (getVersionApi() >= ApiLevel.API_4_1)
+				if (getVersionApi() >= VcVersion.VMAPI40)
 				{
 					if (config.hardware != null)
 					{
@@ -437,9 +435,9 @@ namespace zenleVan.Collectors
 
 				// Status passes through demoStatus before being stored so the event below compares
 				// the adjusted value.
-				vmStats.guestHeartbeatStatus = demoStatus(StateManager.Family.guest, vmStats.EntityID, vmStats.guestHeartbeatStatus, ManagedEntityStatus.red.ToString());
+				vmStats.guestHeartbeatStatus = demoStatus(StateManager.Family.vmHeartbeat, vmStats.EntityID, vmStats.guestHeartbeatStatus, ManagedEntityStatus.red.ToString());
 				StateManager states = StateManager.getInstance();
-				string lastStatus = states.set(StateManager.Family.guest, vmStats.vmUniqueId, vmStats.guestHeartbeatStatus, vmStats.vmName);
+				string lastStatus = states.set(StateManager.Family.vmHeartbeat, vmStats.vmUniqueId, vmStats.guestHeartbeatStatus, vmStats.vmName);
 				// An event fires only on a real change; a previous value of "unknown" (first
 				// sighting) raises none. Green and any unlisted status use VP010.
 				if (lastStatus != vmStats.guestHeartbeatStatus && lastStatus != "unknown")

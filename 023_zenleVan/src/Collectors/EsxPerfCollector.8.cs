@@ -618,7 +618,7 @@ namespace zenleVan.Collectors
             ev.segment = vmProps.customTag0;
             ev.VCName = _t.hostname;
             _frontEnd.internalEventService(ev,
-                "VMGUEST:" + vmProps.id, Event.Flavor.Normal);
+                "VMGUEST:" + vmProps.id, Event.Flavor.normal);
         }
 
         private void checkPowerState(VMwareVMStats vmStats, VMwareVMProperties vmProps)
@@ -639,7 +639,7 @@ namespace zenleVan.Collectors
 
 
                 StateManager sm = StateManager.getInstance();
-                string oldstate = sm.set(StateManager.Family.powerState, vmStats.vmUniqueId,
+                string oldstate = sm.set(StateManager.Family.vmPwr, vmStats.vmUniqueId,
                     vmStats.powerState, vmStats.vmName);
 
                 // The first state recorded for a VM comes back as "unknown". Neither that case nor
@@ -673,7 +673,7 @@ namespace zenleVan.Collectors
                     vmStats.guestHeartbeatStatus = "gray";
                     vmStats.guestHeartbeat = true;
 
-                    gh = sm.set(StateManager.Family.guestHeartbeat, vmStats.vmUniqueId,
+                    gh = sm.set(StateManager.Family.vmHeartbeat, vmStats.vmUniqueId,
                         vmStats.guestHeartbeatStatus, vmStats.vmName);
                     // The guest-heartbeat event is raised only when the heartbeat colour changes
                     // from a known earlier value.
@@ -685,7 +685,7 @@ namespace zenleVan.Collectors
                         ev.segment = vmProps.customTag0;
                         ev.VCName = _t.hostname;
                         _frontEnd.internalEventService(ev,
-                            vmStats.createServiceId(), Event.Flavor.Normal);
+                            vmStats.createServiceId(), Event.Flavor.normal);
                     }
                 }
 
@@ -702,7 +702,7 @@ namespace zenleVan.Collectors
                 ev.segment = vmProps.customTag0;
                 ev.VCName = _t.hostname;
                 _frontEnd.internalEventService(ev,
-                    "VMGUEST:" + vmProps.id, Event.Flavor.Normal);
+                    "VMGUEST:" + vmProps.id, Event.Flavor.normal);
             }
             catch (Exception e)
             {
@@ -755,7 +755,7 @@ namespace zenleVan.Collectors
                     vmStats.sampleSecs = cc.sampleSecs;
 
                     // The host node id is left empty when the host is not in the topology.
-                    string hostId = _topo.FindByName(vmProps.host, TopologyNode.NodeTypeEnum.Server) != null ? _topo.FindByName(vmProps.host, TopologyNode.NodeTypeEnum.Server).Id : "";
+                    string hostId = _topo.FindByName(vmProps.host, TopologyNode.NodeTypeEnum.HostSystem) != null ? _topo.FindByName(vmProps.host, TopologyNode.NodeTypeEnum.HostSystem).Id : "";
 
                     for (int counter = 0; counter < cc.instanceCount; counter++)
                     {

@@ -272,7 +272,7 @@ namespace zenleVan.Collectors
                                 statsDisk.diskName = instance;
                                 statsTbl[instance] = statsDisk;
 
-                                TopologyNode volume = new TopologyNode(statsDisk.EntityID, NodeTypeEnum.DISK, statsDisk.diskName);
+                                TopologyNode volume = new TopologyNode(statsDisk.EntityID, NodeTypeEnum.Disk, statsDisk.diskName);
                                 volume.SetProperty(Topology.Property.serviceId, statsDisk.createServiceId());
                                 volume.SetProperty(Topology.Property.originalDiskName, statsDisk.hostDiskName);
                                 // The lookup key is the VM node id joined directly to the instance
@@ -363,7 +363,7 @@ namespace zenleVan.Collectors
                                 // Add cannot hit a duplicate here because TryGetValue just missed.
                                 statsTbl.Add(instance, statsDisk);
 
-                                TopologyNode volume = new TopologyNode(statsDisk.EntityID, NodeTypeEnum.DISK, statsDisk.diskName);
+                                TopologyNode volume = new TopologyNode(statsDisk.EntityID, NodeTypeEnum.Disk, statsDisk.diskName);
                                 volume.SetProperty(Topology.Property.serviceId, statsDisk.createServiceId());
 
                                 String datastoreName;
@@ -620,7 +620,7 @@ namespace zenleVan.Collectors
                                 statsNet.netName = "NIC." + instance;
                                 statsNetTbl[instance] = statsNet;
 
-                                TopologyNode nic = new TopologyNode(statsNet.EntityID, NodeTypeEnum.NIC, statsNet.netName);
+                                TopologyNode nic = new TopologyNode(statsNet.EntityID, NodeTypeEnum.Net, statsNet.netName);
                                 nic.SetProperty(Topology.Property.serviceId, statsNet.createServiceId());
 
                                 if (!string.IsNullOrEmpty(statsNet.ipAddress))
@@ -683,7 +683,7 @@ namespace zenleVan.Collectors
                             statsNet.netName = "NIC." + instance;
                             statsNetTbl[instance] = statsNet;
 
-                            TopologyNode nic = new TopologyNode(statsNet.EntityID, NodeTypeEnum.NIC, statsNet.netName);
+                            TopologyNode nic = new TopologyNode(statsNet.EntityID, NodeTypeEnum.Net, statsNet.netName);
                             nic.SetProperty(Topology.Property.serviceId, statsNet.createServiceId());
 
                             if (!string.IsNullOrEmpty(statsNet.ipAddress))

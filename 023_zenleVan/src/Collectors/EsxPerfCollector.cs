@@ -325,7 +325,7 @@ namespace zenleVan.Collectors
             // client has changed disconnect from the server
             if (old != null && (old.CompareTo(t) != 0))
             {
-                TargetManager.getInstance().setStatus(t.hostname, "unknown", FullTarget.statusType.NotConnected);
+                TargetManager.getInstance().setStatus(t.hostname, "unknown", FullTarget.statusType.m);
                 disconnectFromServer("setTarget", null);
             }
         }
@@ -399,13 +399,13 @@ namespace zenleVan.Collectors
                 Hashtable inclClusters = TargetManager.getInstance().getInclusionsCluster(_t);
 
                 _licensedHosts = TargetManager.getInstance().getLicensedHosts(_t.hostname);
-                List<TopologyNode> clusters = topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.Cluster, true);
+                List<TopologyNode> clusters = topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
 
                 TargetManager targetManager = TargetManager.getInstance();
                 // Standalone hosts are appended so that hosts outside a cluster are filtered by
                 // the same inclusion rules.
-                List<TopologyNode> hosts = topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.Host, true);
-                hosts.AddRange(topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.StandaloneHost, true));
+                List<TopologyNode> hosts = topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.ClusterComputeResource, true);
+                hosts.AddRange(topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.ComputeResource, true));
 
                 //Remove deleted/unlicensed hosts from topo
                 try
@@ -447,7 +447,7 @@ namespace zenleVan.Collectors
                                 // recorded in either deletion list.
                                 if (c.Parent != null)
                                 {
-                                    if (c.Parent.Type == TopologyNode.NodeTypeEnum.Host)
+                                    if (c.Parent.Type == TopologyNode.NodeTypeEnum.ClusterComputeResource)
                                     {
                                         // VMs of a node under a host are recorded as deleted only
                                         // when the node is licensed; unlicensed ones are simply
@@ -474,7 +474,7 @@ namespace zenleVan.Collectors
 
                             //Check if child VMs should be removed (VMs are not collected)
                             if (!NeedSupportVm())
-                                if (c.Parent != null && c.Parent.Type == TopologyNode.NodeTypeEnum.Host)
+                                if (c.Parent != null && c.Parent.Type == TopologyNode.NodeTypeEnum.ClusterComputeResource)
                                 {
                                     //Delete child VMs from topo
 
@@ -511,7 +511,7 @@ namespace zenleVan.Collectors
                                 //Delete child VMs from topo  
                                 if (h.Parent != null)
                                 {
-                                    if (h.Parent.Type == TopologyNode.NodeTypeEnum.Host)
+                                    if (h.Parent.Type == TopologyNode.NodeTypeEnum.ClusterComputeResource)
                                     {
                                         _deletedNodeList.UnionWith(topo.GetVmFromHost(h.Id));
                                         _deletedNodeList.Add(h);
@@ -525,7 +525,7 @@ namespace zenleVan.Collectors
                                 topo.DeleteNode(h.Id);
 
                                 //Remove instances associated with the deleted host
-                                List<TopologyNode> counters = topo.GetChildren(h, TopologyNode.NodeTypeEnum.Performance, true);
+                                List<TopologyNode> counters = topo.GetChildren(h, TopologyNode.NodeTypeEnum.HostSystem, true);
 
                                 foreach (TopologyNode counter in counters)
                                 {
@@ -544,7 +544,7 @@ namespace zenleVan.Collectors
                             if (!NeedSupportVm())
                                 if (h.Parent != null)
                                 {
-                                    if (h.Parent.Type == TopologyNode.NodeTypeEnum.Host)
+                                    if (h.Parent.Type == TopologyNode.NodeTypeEnum.ClusterComputeResource)
                                     {
                                         //Delete child VMs from topo
 

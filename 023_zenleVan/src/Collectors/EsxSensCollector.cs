@@ -2,12 +2,15 @@ namespace zenleVan.Collectors
 {
     using ixtaNex;
     using ixtaNex.Collectors;
-    using ixtaNex.Topology;
+    using static ixtaNex.Topology;
     using System;
     using System.Collections;
     using System.Collections.Generic;
     using System.Linq;
     using LandaRia.CimMonitor;
+    using CimQueryInterface = LandaRia.CimMonitor.CimQueryInterface;
+    using CimUtil = LandaRia.CimMonitor.CimUtil;
+    using ThreadSafeDictionary = ixtaNex.ThreadSafeDictionary;
     using System.Threading;
     using System.Threading.Tasks;
 
@@ -742,7 +745,7 @@ namespace zenleVan.Collectors
                 ixtaNex.CollectorEvent pe = new ixtaNex.CollectorEvent("SV121",   // event code
                     _collector._t.hostname, "", "", "", "");
                 pe.VCName = _collector._t.hostname;
-                _collector._frontEnd.internalEventCollector(pe, Event.Flavor.NORMAL);
+                _collector._frontEnd.internalEventCollector(pe, Event.Flavor.normal);
             }
             catch (Exception e)
             {
@@ -778,7 +781,7 @@ namespace zenleVan.Collectors
                     ixtaNex.CollectorEvent pe = new ixtaNex.CollectorEvent("SV120",   // event code
                         _collector._t.hostname, "", "", "", errorHostString);
                     pe.VCName = _collector._t.hostname;
-                    _collector._frontEnd.internalEventCollector(pe, Event.Flavor.NORMAL);
+                    _collector._frontEnd.internalEventCollector(pe, Event.Flavor.normal);
                 }
             }
             catch (Exception e)
@@ -858,10 +861,10 @@ namespace zenleVan.Collectors
 
                                         // The stat is already in sensorStats, so the demo override
                                         // changes the published entry as well.
-                                        newStat.healthState = DemoStatus(StateManager.Family.HARDWARE, newStat.EntityID, newStat.healthState, "red");
+                                        newStat.healthState = DemoStatus(StateManager.Family.hardware, newStat.EntityID, newStat.healthState, "red");
 
                                         string hhw = newStat.healthState;
-                                        StateManager.getInstance().set(StateManager.Family.HARDWARE, newStat.EntityID, hhw);
+                                        StateManager.getInstance().set(StateManager.Family.hardware, newStat.EntityID, hhw);
                                         sensorArray.Add(newStat);
                                     }
                                 }
@@ -886,9 +889,9 @@ namespace zenleVan.Collectors
                                         newStat._sensorName = sensor.name;
 
                                         sensorStats[newStat.EntityID] = newStat;
-                                        newStat.healthState = DemoStatus(StateManager.Family.METRIC, newStat.EntityID, newStat.healthState, "red");
+                                        newStat.healthState = DemoStatus(StateManager.Family.sensor, newStat.EntityID, newStat.healthState, "red");
                                         string hmetric = newStat.healthState;
-                                        StateManager.getInstance().set(StateManager.Family.METRIC, newStat.EntityID, hmetric);
+                                        StateManager.getInstance().set(StateManager.Family.sensor, newStat.EntityID, hmetric);
                                         sensorArray.Add(newStat);
 
                                     }
@@ -959,9 +962,9 @@ namespace zenleVan.Collectors
                         // ends the loop, so the rest of that category is skipped.
                         newStat.healthState = hardware.status.label.ToLower();
                         sensorStats[newStat.EntityID] = newStat;
-                        newStat.healthState = DemoStatus(StateManager.Family.HARDWARE, newStat.EntityID, newStat.healthState, "red");
+                        newStat.healthState = DemoStatus(StateManager.Family.hardware, newStat.EntityID, newStat.healthState, "red");
                         string hhw = newStat.healthState;
-                        StateManager.getInstance().set(StateManager.Family.HARDWARE, newStat.EntityID, hhw);
+                        StateManager.getInstance().set(StateManager.Family.hardware, newStat.EntityID, hhw);
                         sensorArray.Add(newStat);
                     }
 

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using ixtaNex;
 using ixtaNex.Collectors;
-using VimApi;
+using FrontEnds = ixtaNex.FrontEnds;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
@@ -97,7 +97,7 @@ namespace zenleVan.Collectors
                     _clusterList = getClusterList(_topo, true);
 
                     _hostList = _topo.GetChildren(_topo.Root, (TopologyNode.NodeTypeEnum)TopologyNode.NodeTypeEnum.HostSystem, true);
-                    _dvsList = _topo.GetChildren(_topo.Root, (TopologyNode.NodeTypeEnum)TopologyNode.NodeTypeEnum.DVS, true);
+                    _dvsList = _topo.GetChildren(_topo.Root, (TopologyNode.NodeTypeEnum)TopologyNode.NodeTypeEnum.VmwareDistributedVirtualSwitch, true);
 
                     _monitorDatastoresForDirectHostCollectorFlag = true;
 
@@ -213,7 +213,7 @@ namespace zenleVan.Collectors
                             _pools = _topo.GetChildren(_topo.Root, (TopologyNode.NodeTypeEnum)TopologyNode.NodeTypeEnum.ComputeResource, false);
                             // Virtual apps are collected as pools only when the API version is 4.0
                             // or later.
-                            if (getVersionApi() >= VersionApi.ver4_0)
+                            if (getVersionApi() >= VcVersion.VMAPI40)
                             {
                                 _pools.AddRange(_topo.GetChildren(_topo.Root, (TopologyNode.NodeTypeEnum)TopologyNode.NodeTypeEnum.VirtualApp, false));
                             }

@@ -110,13 +110,13 @@ namespace zenleVan.CollectorsStrategy
                 {
                     // The folders list is used only to label the trace lines with the first
                     // folder's name.
-                    List<TopologyNode> folders = topology.GetChildren(topology.Root, TopologyNode.NodeTypeEnum.folder, true);
-                    List<TopologyNode> hosts = topology.GetChildren(topology.Root, TopologyNode.NodeTypeEnum.host, true);
+                    List<TopologyNode> folders = topology.GetChildren(topology.Root, TopologyNode.NodeTypeEnum.Folder, true);
+                    List<TopologyNode> hosts = topology.GetChildren(topology.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
                     NTrace.post(TL.DEBUG, TID, string.Format("Begin PerseData [{0}]", (folders != null && folders.Count > 0) ? folders[0].Name : ""));
                     // Only service and firewall keys on these attribute lists are written to the
                     // node; any others are logged and dropped.
-                    List<string> serviceAttributes = Property.GetTopologyBufferList<ServiceAttribute>(TopologyNode.NodeTypeEnum.securityProfile);
-                    List<string> firewallAttributes = Property.GetTopologyBufferList<FirewallAttribute>(TopologyNode.NodeTypeEnum.securityProfile);
+                    List<string> serviceAttributes = Property.GetTopologyBufferList<ServiceAttribute>(TopologyNode.NodeTypeEnum.SecurityProfile);
+                    List<string> firewallAttributes = Property.GetTopologyBufferList<FirewallAttribute>(TopologyNode.NodeTypeEnum.SecurityProfile);
                     foreach (TopologyNode host in hosts)
                     {
                         // Hosts without a security profile id are skipped silently, but a profile
@@ -223,7 +223,7 @@ namespace zenleVan.CollectorsStrategy
                         // A host name that FindByName cannot resolve makes hostNode null. The
                         // resulting exception is caught by the outer handler, which abandons the
                         // remaining hosts.
-                        TopologyNode hostNode = topo.FindByName(hostStats.EntityID, TopologyNode.NodeTypeEnum.host);
+                        TopologyNode hostNode = topo.FindByName(hostStats.EntityID, TopologyNode.NodeTypeEnum.HostSystem);
                         string entityId = hostNode.Id;
                         if (!string.IsNullOrEmpty(entityId))
                         {

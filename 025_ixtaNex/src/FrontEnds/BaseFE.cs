@@ -93,6 +93,16 @@ namespace ixtaNex.FrontEnds
         //
         // internal events from the collector
         //
+        public void internalEventCollector(CollectorEvent evt)
+        {
+            internalEventCollector(evt, Event.Flavor.normal);
+        }
+
+        public void internalEventService(CollectorEvent evt, string serviceId)
+        {
+            internalEventService(evt, serviceId, Event.Flavor.normal);
+        }
+
         public virtual void internalEventCollector(CollectorEvent evt, Event.Flavor flavor)
         {
             NTrace.post(4, TID, "internalEventCollector: " + evt.ToString());

@@ -1,5 +1,4 @@
 using System;
-using Collector.Opc;
 
 namespace ixtaNex.FrontEnds
 {

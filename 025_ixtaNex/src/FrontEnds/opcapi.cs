@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using ixtaNex.FrontEnds;
 
-namespace Collector.Opc
+namespace ixtaNex.FrontEnds
 {
     /// <summary>
     /// The functions of the operations agent's native message API (opcapi) that SubmitMessage and

@@ -84,6 +84,14 @@ namespace Cyleno.EMS.Common.Logging
         }
 
         /// <summary>
+        /// An error with the arguments of the event it goes with, e.g. SV060 with the days left.
+        /// </summary>
+        public static void error(string code, string codeModule, string msg, string arg0, string arg1, string arg2)
+        {
+            PostInternal(traceError, codeModule, code + " " + msg + " (" + arg0 + ", " + arg1 + ", " + arg2 + ")");
+        }
+
+        /// <summary>
         /// The messages of the exception and its inner exceptions.
         /// </summary>
         public static string getMessage(Exception e)
