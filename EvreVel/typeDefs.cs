@@ -5,7 +5,6 @@ namespace EvreVel {
     /// <summary>
     /// COM interop type embedded by identifier, so its name and values must match the type library.
     /// </summary>
-    [System.Runtime.InteropServices.TypeIdentifierAttribute("00B2A12C-5076-44D8-8CEF-D6B4E965E17B", "EvreVel.CheckStatus")]
     public enum CheckStatus {
         
         csSuccess = 0,
@@ -16,6 +15,12 @@ namespace EvreVel {
         /// Values 0 to 2 are a severity ranking from success to error.
         /// </summary>
         csError = 2,
+
+        CS_OK = csSuccess,
+
+        CS_WARNING = csWarning,
+
+        CS_EXPIRED = csError,
     }
     
     /// <summary>
@@ -24,18 +29,22 @@ namespace EvreVel {
     /// </summary>
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("627BB9DA-1AA5-494A-B522-F23BA5A4DC48")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICheckResult {
         
         CheckStatus Status {
             [System.Runtime.InteropServices.DispIdAttribute(1)]
             get;
         }
+
+        string Message {
+            [System.Runtime.InteropServices.DispIdAttribute(2)]
+            [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)]
+            get;
+        }
     }
     
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("EDF04440-BDF9-430F-BC52-6F8E1EFF7071")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICylenoLicenseStore {
         
         /// <summary>
@@ -48,7 +57,6 @@ namespace EvreVel {
     
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("A9D80C30-CD75-4EF2-B73E-DD6A50565A29")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICylenoLicense {
         
         /// <summary>
@@ -68,11 +76,21 @@ namespace EvreVel {
         [System.Runtime.InteropServices.DispIdAttribute(21)]
         [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
         CheckResult CheckExpDate();
+
+        [System.Runtime.InteropServices.DispIdAttribute(22)]
+        [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
+        CheckResult CheckSuppExpDate();
+
+        /// <summary>
+        /// Like FindProperty, for a property that must be present.
+        /// </summary>
+        [System.Runtime.InteropServices.DispIdAttribute(11)]
+        [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Struct)]
+        object GetProperty([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_Name);
     }
     
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("9637024E-5028-4A41-8C14-E95B372CA51D")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface ICylenoLicenseManager {
         
         /// <summary>
@@ -85,5 +103,15 @@ namespace EvreVel {
         [System.Runtime.InteropServices.DispIdAttribute(3)]
         [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
         CylenoLicenseStore OpenFromFile([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_FileName);
+
+        [System.Runtime.InteropServices.DispIdAttribute(4)]
+        [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)]
+        CylenoLicenseStore OpenFromByteStream([System.Runtime.InteropServices.InAttribute()] byte[] i_Bytes);
+
+        /// <summary>
+        /// Writes the store under the key and value that OpenFromRegistry reads.
+        /// </summary>
+        [System.Runtime.InteropServices.DispIdAttribute(5)]
+        void SaveToRegistry([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.Interface)] CylenoLicenseStore i_Store, [System.Runtime.InteropServices.InAttribute()] bool i_ForCurrentUser, [System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_KeyName, [System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.BStr)] string i_ValueName);
     }
 }
