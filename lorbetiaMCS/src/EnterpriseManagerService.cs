@@ -26,7 +26,16 @@ namespace lorbetiaMCS
             Environment.CurrentDirectory = Branding.Instance.ProductRootFolder;
             NTrace.SetupTrace(ServiceName, Path.Combine(Environment.CurrentDirectory, "Log"), "lorbetiaMCS.log");
             m_manager = new EnterpriseManager();
-            m_manager.Initialize();
+            try
+            {
+                m_manager.Initialize();
+            }
+            finally
+            {
+                // mono-service ends the service's domain when the start fails, before the trace
+                // daemon's next pass: write out what the start traced.
+                NTrace.Flush();
+            }
         }
 
         protected override void OnStop()
