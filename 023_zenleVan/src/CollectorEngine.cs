@@ -398,6 +398,9 @@ namespace zenleVan
 				NTrace.error("SV040", TID, "OnStart Exception occured in " + _branding.APPNAME + " Collector: " + e.Message + ", " + e.StackTrace);
 				SystemEvent.post(Branding.getInstance().RUNTIME_NAME, "OnStart failed: " + e.Message + ", " + e.StackTrace, System.Diagnostics.EventLogEntryType.Error);
 				SetServiceStableState();
+				// mono-service ends the service's domain when the start fails, before the trace
+				// daemon's next pass: write out what the start traced.
+				NTrace.Flush();
 				throw e;
 			}
 		}
