@@ -18,6 +18,7 @@ namespace Stubs.VCenter
         readonly Inventory inv;
         readonly HttpListener listener = new HttpListener();
         string root;
+        Action close;
 
         public CimServer(Inventory inventory)
         {
@@ -30,12 +31,12 @@ namespace Stubs.VCenter
             root = Https.Install(port) + "://+:" + port + "/cimom/";
             listener.Prefixes.Add(root);
             listener.Start();
-            VCenterServer.Serve(listener, Handle);
+            close = VCenterServer.Serve(listener, Handle);
         }
 
         public void Stop()
         {
-            listener.Close();
+            close();
             Https.Remove(root.Replace("+", "localhost"));
         }
 

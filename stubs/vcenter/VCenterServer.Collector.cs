@@ -19,8 +19,12 @@ namespace Stubs.VCenter
         int clones;
 
         // Hands each request of the listener to the handler on the thread pool until it is closed.
-        internal static void Serve(HttpListener listener, Action<HttpListenerContext> handle)
+        // The close returned waits for the handlers that are answering: HttpListener.Close answers
+        // the open requests itself, and a second writer on a TLS stream fails.
+        internal static Action Serve(HttpListener listener, Action<HttpListenerContext> handle)
         {
+            var gate = new ReaderWriterLockSlim();
+            var closed = false;
             new Thread(() =>
             {
                 while (listener.IsListening)
@@ -28,7 +32,19 @@ namespace Stubs.VCenter
                     try
                     {
                         var context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => handle(context));
+                        ThreadPool.QueueUserWorkItem(_ =>
+                        {
+                            gate.EnterReadLock();
+                            try
+                            {
+                                if (!closed)
+                                    handle(context);
+                            }
+                            finally
+                            {
+                                gate.ExitReadLock();
+                            }
+                        });
                     }
                     catch (Exception)
                     {
@@ -36,6 +52,19 @@ namespace Stubs.VCenter
                     }
                 }
             }) { IsBackground = true }.Start();
+            return () =>
+            {
+                gate.EnterWriteLock();
+                try
+                {
+                    closed = true;
+                    listener.Close();
+                }
+                finally
+                {
+                    gate.ExitWriteLock();
+                }
+            };
         }
 
         void AddCollectorOperations()

@@ -73,6 +73,7 @@ namespace Stubs.VCenter
         }
 
         public string Url { get; private set; }
+        Action close;
 
         // With https, over TLS with the stand-in's certificate (Https.cs).
         public void Start(int port, bool https = false)
@@ -81,12 +82,12 @@ namespace Stubs.VCenter
             listener.Prefixes.Add(root);
             listener.Start();
             Url = root + "sdk";
-            Serve(listener, Handle);
+            close = Serve(listener, Handle);
         }
 
         public void Stop()
         {
-            listener.Close();
+            close();
             Https.Remove(Url);
         }
 

@@ -130,6 +130,10 @@ namespace Collector.Tests
             {
                 Collector = CollectorFactory.factory(Target.Target, FrontEnd, new Configuration(), Licensed());
                 Collector.setTarget(Target.Target);
+                // The engine begins each interval by clearing the datastores that hosts claimed in
+                // the last one (CollectorEngine.beginInterval); the ESX test's interval claims vmfs01.
+                Type claims = typeof(CollectorEngine).Assembly.GetType("zenleVan.Collectors.DatastoreMgmt");
+                claims.GetMethod("clear").Invoke(claims.GetMethod("getInstance").Invoke(null, null), null);
                 Collector.startPerformanceInterval(FrontEnd);
                 Topology = FrontEnd.WaitForTopology();
             }

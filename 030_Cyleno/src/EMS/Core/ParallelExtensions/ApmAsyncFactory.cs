@@ -282,10 +282,11 @@ namespace Cyleno.EMS.Core.ParallelExtensions
                 {
                     m_completeMethod(m_asyncResult);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     // An exception here would leave the worker in an unknown state, so the process
-                    // is terminated rather than letting it continue.
+                    // is terminated rather than letting it continue. The abort of a domain that
+                    // unloads is no such state and goes on to the worker's own handler.
                     Environment.FailFast("IAsyncCallContext.EndAsyncCall throws an exception.", ex);
                 }
             }
