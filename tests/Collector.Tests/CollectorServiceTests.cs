@@ -215,6 +215,32 @@ namespace Collector.Tests
         }
 
         [Fact]
+        public void XmlFrontEndRollsAnHourOfIntervalsUpIntoTheHourlyFile()
+        {
+            Configuration config = new Configuration();
+            config.XmlExport = true;
+            XMLFE xml = new XMLFE();
+            xml.initialize("LandaRia", config, Licensed());
+            foreach (string old in Directory.GetFiles(Path.Combine(StandIn.Dir, "Log"), "Hourly.*.xml"))
+                File.Delete(old);
+            DateTime hour = new DateTime(2026, 1, 5, 10, 0, 0);
+            // The third interval begins the next hour and closes the first.
+            foreach (var (minutes, mhz) in new[] { (0, 8000L), (15, 8400L), (60, 9000L) })
+            {
+                VMwareStatsCollection stats = new VMwareStatsCollection();
+                stats.sample = hour.AddMinutes(minutes);
+                stats.hostStats["esx01.lab.local"] = new VMwareHostStats { hostName = "esx01.lab.local", cpuUsageMhz = mhz };
+                xml.performanceInterval(stats);
+                xml.endPerformanceInterval();
+            }
+
+            string file = Directory.GetFiles(Path.Combine(StandIn.Dir, "Log"), "Hourly.*.xml").Single();
+            string text = File.ReadAllText(file);
+            Assert.Matches("<field name='entityId' +value='esx01.lab.local' />", text);
+            Assert.Matches("<field name='cpuUsageMhz' +value='8200' />", text);
+        }
+
+        [Fact]
         public void EsxTargetGetsEsxPerfCollectorWhoseSensorsRaiseTheRedState()
         {
             using (ServiceTarget target = new ServiceTarget("esx-inventory.xml", HostType.ESX, "ESXi:api6", "root", "ComputeResource:ha-compute-res",
