@@ -110,11 +110,6 @@ namespace System.Management.Automation
             get { return m_isPresent; }
         }
 
-        public bool ToBool()
-        {
-            return m_isPresent;
-        }
-
         public static implicit operator bool(SwitchParameter switchParameter)
         {
             return switchParameter.m_isPresent;

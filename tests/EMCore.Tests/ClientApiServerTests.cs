@@ -120,7 +120,7 @@ namespace EMCore.Tests
         [Fact]
         public void VSphereClientPluginIsRegisteredAndUnregisteredOnTheVCenter()
         {
-            int port = VMwareMonitorTests.StartVCenter();
+            int port = EmHost.StartVCenter();
             using (var session = m_host.Connect())
             {
                 Call<TargetDataContract, object>(session, "AddMonitoringTarget", Arg("host", "127.0.0.1"), Arg("port", port),

@@ -11,6 +11,7 @@ using Cyleno.EMS.Core.Licensing;
 using Cyleno.ZentaRia.HyperV;
 using Cyleno.ZentaRia.HyperV.Licensing;
 using EvreVel;
+using Stubs.VCenter;
 
 namespace EMCore.Tests
 {
@@ -123,6 +124,26 @@ namespace EMCore.Tests
             var session = new VemClientSession("127.0.0.1", Port) { ClientUUId = WebUiClient };
             session.Connect();
             return session;
+        }
+
+        /// <summary>The vCenter stand-in (stubs/vcenter/inventory.xml) on plain HTTP, on a free port below 32767 (the connector's limit).</summary>
+        public static int StartVCenter()
+        {
+            Environment.SetEnvironmentVariable("VIM_SDK_SCHEME", "http");
+            var server = new VCenterServer(Inventory.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inventory.xml")));
+            var random = new Random();
+            for (;;)
+            {
+                int port = random.Next(10000, 32767);
+                try
+                {
+                    server.Start(port);
+                    return port;
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
     }
 }

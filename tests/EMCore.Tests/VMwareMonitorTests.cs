@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Cyleno.EMS.Core.Data.Model;
-using Stubs.VCenter;
 using Xunit;
 
 namespace EMCore.Tests
@@ -14,30 +12,10 @@ namespace EMCore.Tests
     /// </summary>
     public class VMwareMonitorTests
     {
-        /// <summary>Starts the stand-in on a free port below 32767 (the connector's limit).</summary>
-        internal static int StartVCenter()
-        {
-            Environment.SetEnvironmentVariable("VIM_SDK_SCHEME", "http");
-            var server = new VCenterServer(Inventory.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inventory.xml")));
-            var random = new Random();
-            for (;;)
-            {
-                int port = random.Next(10000, 32767);
-                try
-                {
-                    server.Start(port);
-                    return port;
-                }
-                catch (Exception)
-                {
-                }
-            }
-        }
-
         [Fact]
         public void TargetTopologyIsReadFromTheVCenter()
         {
-            int port = StartVCenter();
+            int port = EmHost.StartVCenter();
             var target = new Target("127.0.0.1", port, "administrator@vsphere.local", "vmware", null);
 
             var result = target.GetTopologyAsync(CancellationToken.None).Result;
@@ -55,7 +33,7 @@ namespace EMCore.Tests
         [Fact]
         public void AWrongPasswordIsReportedAsInvalidCredentials()
         {
-            int port = StartVCenter();
+            int port = EmHost.StartVCenter();
             var target = new Target("127.0.0.1", port, "administrator@vsphere.local", "wrong", null);
 
             var error = Assert.Throws<AggregateException>(() => target.GetTopologyAsync(CancellationToken.None).Wait()).Flatten().InnerExceptions.Single();

@@ -1,10 +1,8 @@
 using System;
-using System.IO;
 using Cyleno.EMS.CollectorManager;
 using Cyleno.EMS.Core;
 using EMCore.Tests;
 using Microsoft.Win32;
-using Stubs.VCenter;
 
 namespace EMProgram.Tests
 {
@@ -38,26 +36,6 @@ namespace EMProgram.Tests
         public string LicenseServerUri
         {
             get { return "tcp://127.0.0.1:" + Host.Port + "/Cyleno/LicenseServer"; }
-        }
-
-        /// <summary>The vCenter stand-in on plain HTTP, on a free port below 32767 (the client API's limit).</summary>
-        public static int StartVCenter()
-        {
-            Environment.SetEnvironmentVariable("VIM_SDK_SCHEME", "http");
-            var server = new VCenterServer(Inventory.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inventory.xml")));
-            var random = new Random();
-            for (;;)
-            {
-                int port = random.Next(10000, 32767);
-                try
-                {
-                    server.Start(port);
-                    return port;
-                }
-                catch (Exception)
-                {
-                }
-            }
         }
     }
 }

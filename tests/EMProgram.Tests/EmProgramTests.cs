@@ -83,7 +83,7 @@ namespace EMProgram.Tests
         [Fact]
         public void AClientGroupsATargetOfTheVCenterWhoseRefreshBringsItsTopology()
         {
-            int port = EmProgram.StartVCenter();
+            int port = EmHost.StartVCenter();
             using (var session = m_em.Host.Connect())
             {
                 Call<MonGroupDataContract>(session, "CreateGroup", Arg("groupName", "Lab"));

@@ -123,7 +123,7 @@ namespace PowerShell.Tests
 
             var license = ((License)shell.Invoke("Get-License").Single()).GetData();
 
-            Assert.Equal(new object[] { "EnterprisePlus", 8, "Test Lab" }, new object[] { license.Edition, license.CpuNumber, license.Company });
+            Assert.Equal(new object[] { "EnterprisePlus", 8, "Test Company" }, new object[] { license.Edition, license.CpuNumber, license.Company });
         }
 
         [Fact]
@@ -131,7 +131,7 @@ namespace PowerShell.Tests
         {
             var shell = m_em.Shell(false);
             var enterprisePlus = m_em.Em.Licence.ActualLicense;
-            m_em.Em.Licence.DistributeLicense(ModuleLicense.Create("Enterprise"));
+            m_em.Em.Licence.DistributeLicense(TestLicense.Create(8, 4, "Enterprise"));
             try
             {
                 Assert.Empty(shell.Invoke("Get-MonitoringGroup -VESServer @{ ComputerName = '127.0.0.1'; Port = " + m_em.Em.Port + " }"));

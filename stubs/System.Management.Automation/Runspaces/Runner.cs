@@ -69,11 +69,6 @@ namespace System.Management.Automation.Runspaces
             SessionState.PSVariable.Set(name, value);
         }
 
-        public object GetVariable(string name)
-        {
-            return SessionState.PSVariable.GetValue(name, null);
-        }
-
         /// <summary>
         /// Runs the script; an error ends its statement, the next one runs.
         /// </summary>
