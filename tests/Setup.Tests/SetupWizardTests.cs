@@ -165,26 +165,41 @@ namespace Setup.Tests
             }
         }
 
+        /// <summary>
+        /// The pools are listed when the page is shown, on Refresh and when it is shown again after
+        /// Back; each time the default pool is selected and the selected pool's status decides Next.
+        /// </summary>
         [Fact]
-        public void Resource_pool_page_lists_the_pools_of_the_management_group()
+        public void Resource_pool_page_lists_the_pools_of_the_management_group_each_time()
         {
-            using (SetupWizard wizard = Open("Management Servers Resource Pool for Cyleno VMware Monitoring",
-                w => w.Parameter.SettingsHandler.Add("VICAutodeploy", true)))
+            using (SetupWizard wizard = Open("Cyleno VMware Collector Deployment Type", w =>
+                {
+                    w.Parameter.SettingsHandler.Add("CollectorState", true);
+                    w.Parameter.SettingsHandler.Add("VICAutodeploy", true);
+                }))
             {
-                var grid = Field<DataGridView>(wizard, "dataGridViewPools");
-                for (DateTime end = DateTime.Now.AddSeconds(30); !grid.Visible && DateTime.Now < end; Thread.Sleep(20))
-                    Application.DoEvents();
+                WizardPage page = wizard.Steps[1].Page;
+                var grid = (DataGridView)page.Controls.Find("dataGridViewPools", true).Single();
+                var refresh = (Button)page.Controls.Find("btnRefresh", true).Single();
+                foreach (Action show in new Action[] { wizard.Controller.GotoNext, refresh.PerformClick, () => { wizard.Wizard.BackButton.PerformClick(); wizard.Controller.GotoNext(); } })
+                {
+                    show();
+                    Assert.Equal("Management Servers Resource Pool for Cyleno VMware Monitoring", Title(wizard));
+                    for (DateTime end = DateTime.Now.AddSeconds(30); !(grid.Visible && wizard.Wizard.BackButton.Enabled) && DateTime.Now < end; Thread.Sleep(20))
+                        Application.DoEvents();
 
-                Assert.Equal(new[] { "All Management Servers Resource Pool OK", "VES Pool Error" },
-                    grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[0].Value + " " + row.Cells[1].Value));
-                Assert.True(wizard.Wizard.NextButton.Enabled);
-                grid.ClearSelection();
-                grid.Rows[1].Selected = true;
-                Assert.False(wizard.Wizard.NextButton.Enabled);
-                Assert.True(Field<Panel>(wizard, "panelWarning").Visible);
-                grid.ClearSelection();
-                grid.Rows[0].Selected = true;
-                Assert.True(wizard.Wizard.NextButton.Enabled);
+                    Assert.Equal(new[] { "All Management Servers Resource Pool OK", "VES Pool Error" },
+                        grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[0].Value + " " + row.Cells[1].Value));
+                    Assert.Equal(new[] { 0 }, grid.SelectedRows.Cast<DataGridViewRow>().Select(row => row.Index));
+                    Assert.True(wizard.Wizard.NextButton.Enabled);
+                    grid.ClearSelection();
+                    grid.Rows[1].Selected = true;
+                    Assert.False(wizard.Wizard.NextButton.Enabled);
+                    Assert.True(Field<Panel>(wizard, "panelWarning").Visible);
+                    grid.ClearSelection();
+                    grid.Rows[0].Selected = true;
+                    Assert.True(wizard.Wizard.NextButton.Enabled);
+                }
 
                 Assert.Empty(Answering(wizard.Controller.GotoNext));
                 Assert.Equal("All Management Servers Resource Pool", wizard.Engine.GetPropertyValue("VesResPool"));

@@ -87,7 +87,11 @@ namespace Cyleno.Setup.GaltaZo.Dialogs
             foreach (var resourcePool in resourcePools)
             {
                 var poolStatus = GetPoolStatus(resourcePool);
-                int index = dataGridViewPools.Rows.Add(resourcePool.Name, poolStatus.Item1);
+                // Mono's DataGridView may select a row that Rows.Add(values) adds before its values
+                // are in, so the selection handler would read no status: the row gets them first.
+                var row = new DataGridViewRow();
+                row.CreateCells(dataGridViewPools, resourcePool.Name, poolStatus.Item1);
+                int index = dataGridViewPools.Rows.Add(row);
                 // The Tag keeps the usable flag, but the selection handler decides by comparing
                 // the displayed status text.
                 dataGridViewPools.Rows[index].Cells[1].Tag = poolStatus.Item3;//if status Ok
