@@ -14,6 +14,7 @@ using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.HealthService;
 using Microsoft.EnterpriseManagement.Monitoring;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Modules.Tests
@@ -87,12 +88,12 @@ namespace Modules.Tests
             return obj[null, property].Value as string;
         }
 
-        string Schedule(Guid installerId)
+        CollectorInstallerTask Schedule(Guid installerId)
         {
             var host = new MonitoringHost<CollectorInstallerTaskDataItem>(typeof(CollectorInstallerTaskSchedulerProbe),
                 Config("CollectorInstallerId", installerId.ToString()), null);
             host.Start();
-            return host.WaitForDataItems(1, TimeSpan.Zero).SingleOrDefault()?.Task.TaskName;
+            return host.WaitForDataItems(1, TimeSpan.Zero).SingleOrDefault()?.Task;
         }
 
         [Fact]
@@ -180,7 +181,7 @@ namespace Modules.Tests
             Discover();
             var installers = Installers();
 
-            Assert.Equal("Install", Schedule(installers["ms1.lab.local"].Id));
+            Assert.Equal("Install", Schedule(installers["ms1.lab.local"].Id).TaskName);
             var ms1 = Installers()["ms1.lab.local"];
             Assert.Equal("Install", Value(ms1, "TaskName"));
             Assert.Equal("Pending", Value(ms1, "TaskStatus"));
@@ -192,13 +193,38 @@ namespace Modules.Tests
             File.WriteAllText(CollectorLockFile, Process.GetCurrentProcess().Id.ToString());
             try
             {
-                Assert.Equal("Uninstall", Schedule(installers["ms2.lab.local"].Id));
+                Assert.Equal("Uninstall", Schedule(installers["ms2.lab.local"].Id).TaskName);
             }
             finally
             {
                 File.Delete(CollectorLockFile);
             }
             Assert.Equal("Running", Value(Installers()["ms2.lab.local"], "CollectorServiceStatus"));
+        }
+
+        [Fact]
+        public void SchedulerProbePostsInstallOfItsVersionOverAnOlderCollectorAndNothingOverTheSameMinorVersion()
+        {
+            Discover();
+            var id = Installers()["ms1.lab.local"].Id;
+            const string collectorKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Cyleno\Cyleno Virtualization Extensions for VMware\Collector\Collector";
+            File.WriteAllText(CollectorLockFile, Process.GetCurrentProcess().Id.ToString());
+            try
+            {
+                Registry.SetValue(collectorKey, "Version", "7.2.0.0");
+                var task = Schedule(id);
+                Assert.Equal("Install", task.TaskName);
+                Assert.Equal(new Version(8, 0, 0, 0), task.DeployableProductVersion);
+                Assert.Equal(new Version(7, 2, 0, 0), task.CurrentProductVersion);
+
+                Registry.SetValue(collectorKey, "Version", "8.0.5.0");
+                Assert.Null(Schedule(id));
+            }
+            finally
+            {
+                File.Delete(CollectorLockFile);
+                Registry.SetValue(collectorKey, "Version", "");
+            }
         }
 
         [Fact]
