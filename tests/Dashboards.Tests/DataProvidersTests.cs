@@ -87,5 +87,30 @@ namespace Dashboards.Tests
             Assert.Equal(new[] { "db01=90,16384,Windows", "web02=75,4096,Linux" }, topN(true, 2));
             Assert.Equal(new[] { "app01=5,8192,Windows", "web01=25,4096,Linux", "web02=75,4096,Linux" }, topN(false, 3));
         }
+
+        [Fact]
+        public void PerformanceCountersOfTheScopeGiveTheirSeriesValues()
+        {
+            const string provider = "Cyleno.Visualization.Library.DataProviders!PerformanceDataProvider/";
+            var counters = ((IEnumerable<IDataObject>)Execute(new AsyncDataCommand<IDataObject>(provider + "GetPerformanceCountersByObjectCounterInstanceManagedEntity"),
+                "perfObjectName", "VM", "perfCounterName", "CPU%", "perfCounterInstanceName", "%", "managedEntityIds", new[] { Dashboard.Cluster },
+                "startDateTime", DateTime.UtcNow.AddHours(-1), "getDistinctPerfCounters", false)).ToList();
+            Func<int, IEnumerable<double>> web01 = points => ((IEnumerable<IDataObject>)((IDataObject)Execute(new AsyncDataCommandScalar<IDataObject>(provider + "GetPerformanceDataForASingleSeries"),
+                "startDateTime", DateTime.UtcNow.AddHours(-1), "endDateTime", DateTime.UtcNow, "numberOfDataPoints", points, "managedEntityId", counters[0]["ManagedEntityId"],
+                "performanceRuleInstanceRowId", counters[0]["PerformanceRuleInstanceRowId"], "dataPointReductionMethod", "Raw"))["DataSet"]).Select(d => (double)d["DependentValue"]);
+
+            Assert.Equal(new[] { "web01", "web02", "db01", "app01" }, counters.Select(c => c["DisplayName"]));
+            Assert.All(counters, c => Assert.Equal("VM__CPU Usage %___Total", c["Id"]));
+            Assert.Equal(new[] { 20.0, 30.0 }, web01(0));
+            Assert.Equal(new[] { 25.0 }, web01(1));
+        }
+
+        /// <summary>Runs a command with its parameters (name, value, ...) through the gateway.</summary>
+        static object Execute(DataCommand command, params object[] parameters)
+        {
+            for (int i = 0; i < parameters.Length; i += 2)
+                command.Parameters[(string)parameters[i]] = parameters[i + 1];
+            return Dashboard.Gateway.Execute(command);
+        }
     }
 }

@@ -89,18 +89,31 @@ namespace Microsoft.EnterpriseManagement.Warehouse
                         }
                     case "microsoft_systemcenter_visualization_library_topnentitiesbyperfget":
                         {
-                            var scope = Ids(p("ScopedContainerEntityListXml"));
-                            var members = new HashSet<Guid>(scope.SelectMany(id => store.Related(id, null, true).Select(r => r.Id)).Concat(scope));
-                            DateTime start = Time(p("StartTime")), end = Time(p("EndTime"));
-                            Regex objectName = Like(p("ObjectNamePattern")), counterName = Like(p("CounterNamePattern")), instanceName = Like(p("InstanceNamePattern"));
-                            var averages = store.PerformanceSamples
-                                .Where(s => members.Contains(s.ObjectId) && s.Time >= start && s.Time <= end
-                                            && objectName.IsMatch(s.ObjectName ?? "") && counterName.IsMatch(s.CounterName ?? "") && instanceName.IsMatch(s.InstanceName ?? ""))
+                            var averages = Samples(store, p("ScopedContainerEntityListXml"), Time(p("StartTime")), Time(p("EndTime")), p)
                                 .GroupBy(s => new { s.ObjectId, s.ObjectName, s.CounterName, s.InstanceName })
                                 .Select(g => new object[] { g.Key.ObjectId, ManagementGroupStore.DisplayName(store.Get(g.Key.ObjectId)), g.Average(s => s.Value), g.Key.ObjectName, g.Key.CounterName, g.Key.InstanceName });
                             var bottom = Convert.ToInt32(p("ReturnBottomEntities") ?? 0) != 0;
                             averages = bottom ? averages.OrderBy(r => (double)r[2]) : averages.OrderByDescending(r => (double)r[2]);
                             return new ResultSet(averages.Take(Convert.ToInt32(p("NumEntities") ?? int.MaxValue)).ToList());
+                        }
+                    case "cyleno_systemcenter_visualization_library_performancecounterlistbymanagedentityusingcontainerme":
+                        // Rows: object, counter and instance name, PerfRuleInstanceRowId, object id, path and display name.
+                        return new ResultSet(Samples(store, p("ContainerManagedEntityXml"), Time(p("StartDateTime")), DateTime.MaxValue, p)
+                            .Select(s => new { s.ObjectName, s.CounterName, s.InstanceName, RowId = RuleInstanceRowId(store, s), s.ObjectId }).Distinct()
+                            .Select(c =>
+                            {
+                                var name = ManagementGroupStore.DisplayName(store.Get(c.ObjectId));
+                                return new object[] { c.ObjectName, c.CounterName, c.InstanceName, c.RowId, c.ObjectId, name, name };
+                            }).ToList());
+                    case "microsoft_systemcenter_visualization_library_singleperformancedataseriesget":
+                        return Points(Series(store, (Guid)p("ManagedEntityGuid"), Convert.ToInt32(p("PerfRuleInstanceRowId"))), p);
+                    case "microsoft_systemcenter_visualization_library_getaggregatedperformanceseries":
+                        {
+                            var sum = Convert.ToInt32(p("AggregationType")) == 2;
+                            return Points(XElement.Parse((string)p("SeriesCollectionXml")).Elements()
+                                .SelectMany(e => Series(store, Guid.Parse(e.Element("MEId").Value), (int)e.Element("PerfRuleInstanceRowId")))
+                                .GroupBy(s => s.Time)
+                                .Select(g => new ManagementGroupStore.PerformanceSample { Time = g.Key, Value = sum ? g.Sum(s => s.Value) : g.Average(s => s.Value) }), p);
                         }
                     default:
                         if (!store.StoredProcedureResults.TryGetValue(storedProcedureName, out rows))
@@ -120,10 +133,50 @@ namespace Microsoft.EnterpriseManagement.Warehouse
             return value == null ? DateTime.UtcNow : ((DateTime)value).ToUniversalTime();
         }
 
-        /// <summary>A SQL LIKE pattern (% and _); null matches everything.</summary>
+        /// <summary>A SQL LIKE pattern (% and _); null or empty matches everything.</summary>
         static Regex Like(object pattern)
         {
-            return new Regex("^" + Regex.Escape((string)pattern ?? "%").Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return new Regex("^" + Regex.Escape(string.IsNullOrEmpty((string)pattern) ? "%" : (string)pattern).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        }
+
+        /// <summary>
+        /// The samples, from start to end, of the containers listed in the XML parameter and of the
+        /// objects they contain, whose names match ObjectNamePattern, CounterNamePattern and InstanceNamePattern.
+        /// </summary>
+        static IEnumerable<ManagementGroupStore.PerformanceSample> Samples(ManagementGroupStore store, object containerXml, DateTime start, DateTime end, Func<string, object> p)
+        {
+            var scope = Ids(containerXml);
+            var members = new HashSet<Guid>(scope.SelectMany(id => store.Related(id, null, true).Select(r => r.Id)).Concat(scope));
+            Regex objectName = Like(p("ObjectNamePattern")), counterName = Like(p("CounterNamePattern")), instanceName = Like(p("InstanceNamePattern"));
+            return store.PerformanceSamples.Where(s => members.Contains(s.ObjectId) && s.Time >= start && s.Time <= end
+                && objectName.IsMatch(s.ObjectName ?? "") && counterName.IsMatch(s.CounterName ?? "") && instanceName.IsMatch(s.InstanceName ?? ""));
+        }
+
+        /// <summary>The sample's PerfRuleInstanceRowId: a number that its rule and instance name always give.</summary>
+        static int RuleInstanceRowId(ManagementGroupStore store, ManagementGroupStore.PerformanceSample sample)
+        {
+            return BitConverter.ToInt32(ManagementGroupStore.NameId(RuleId(store, sample.Rule) + "/" + sample.InstanceName).ToByteArray(), 0) & int.MaxValue;
+        }
+
+        /// <summary>The samples of one series: an object's of one rule instance.</summary>
+        static IEnumerable<ManagementGroupStore.PerformanceSample> Series(ManagementGroupStore store, Guid objectId, int ruleInstanceRowId)
+        {
+            return store.PerformanceSamples.Where(s => s.ObjectId == objectId && RuleInstanceRowId(store, s) == ruleInstanceRowId);
+        }
+
+        /// <summary>
+        /// The rows {DateTime, CounterValue, DataPointType} of the samples from StartTime to EndTime,
+        /// oldest first; more than NumberOfDataPoints (0: any number) are averaged in runs of equal
+        /// length to about that many. DataPointType: 1 a sample (raw), 4 an average of several.
+        /// </summary>
+        static ResultSet Points(IEnumerable<ManagementGroupStore.PerformanceSample> samples, Func<string, object> p)
+        {
+            DateTime start = Time(p("StartTime")), end = Time(p("EndTime"));
+            var points = samples.Where(s => s.Time >= start && s.Time <= end).OrderBy(s => s.Time).ToList();
+            var wanted = Convert.ToInt32(p("NumberOfDataPoints") ?? 0);
+            var run = Math.Max(1, wanted > 0 ? (points.Count + wanted - 1) / wanted : 1);
+            return new ResultSet(Enumerable.Range(0, (points.Count + run - 1) / run).Select(i => points.Skip(i * run).Take(run).ToList())
+                .Select(r => new object[] { r[0].Time, r.Average(s => s.Value), r.Count == 1 ? 1 : 4 }).ToList());
         }
 
         static Guid RuleId(ManagementGroupStore store, string rule)
