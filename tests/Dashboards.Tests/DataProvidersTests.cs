@@ -80,12 +80,14 @@ namespace Dashboards.Tests
         [Fact]
         public void TopNEntitiesByPerfOrdersTheScopesObjectsByTheirAverage()
         {
-            Func<bool, int, string[]> topN = (top, n) => new GetTopNEntitiesByPerfQuery(Dashboard.Cluster, DateTime.UtcNow.AddHours(-1), DateTime.UtcNow, n,
-                    "VM", "CPU%", "%", 20, top, top ? 0 : 1, "Memory=MemoryMB;Os=[Cyleno.Virt.VM].GuestOS")
+            Func<bool, int, string, string[]> topN = (top, n, objectName) => new GetTopNEntitiesByPerfQuery(Dashboard.Cluster, DateTime.UtcNow.AddHours(-1), DateTime.UtcNow, n,
+                    objectName, "CPU%", "%", 20, top, top ? 0 : 1, "Memory=MemoryMB;Os=[Cyleno.Virt.VM].GuestOS")
                 .InvokeAsync<IDataObject>(Dashboard.Gateway).Result.Select(e => e["DisplayName"] + "=" + e["Value"] + "," + e["Memory"] + "," + e["Os"]).ToArray();
 
-            Assert.Equal(new[] { "db01=90,16384,Windows", "web02=75,4096,Linux" }, topN(true, 2));
-            Assert.Equal(new[] { "app01=5,8192,Windows", "web01=25,4096,Linux", "web02=75,4096,Linux" }, topN(false, 3));
+            Assert.Equal(new[] { "db01=90,16384,Windows", "web02=75,4096,Linux" }, topN(true, 2, "VM"));
+            Assert.Equal(new[] { "app01=5,8192,Windows", "web01=25,4096,Linux", "web02=75,4096,Linux" }, topN(false, 3, "VM"));
+            // A host has no guest OS: it is projected as "n/a".
+            Assert.Equal(new[] { "db01=90,16384,Windows", "web02=75,4096,Linux", "esx1.lab.local=50,262144,n/a" }, topN(true, 3, "%"));
         }
 
         [Fact]

@@ -84,14 +84,13 @@ namespace Microsoft.EnterpriseManagement.Common
             get { return Class.Name + ":" + Name; }
         }
 
-        /// <summary>The property of that name in the class (null: the object's class) or its bases.</summary>
+        /// <summary>The property of that name in the class (null: the object's class) or its bases; null where they have none.</summary>
         public EnterpriseManagementSimpleObject this[ManagementPackClass managementPackClass, string propertyName]
         {
             get
             {
-                var property = (managementPackClass ?? Class).FindProperty(propertyName)
-                               ?? throw new ObjectNotFoundException("Class " + (managementPackClass ?? Class).Name + " has no property " + propertyName + ".");
-                return new EnterpriseManagementSimpleObject(this, property);
+                var property = (managementPackClass ?? Class).FindProperty(propertyName);
+                return property == null ? null : new EnterpriseManagementSimpleObject(this, property);
             }
         }
 
