@@ -1,6 +1,6 @@
 // Example host of the dashboard library (019-022): it does the console's part. It serves the
-// sample management group (dashboards.xml, its times moved so that 2024-01-01T12:00Z is now,
-// unless OPSMGR_DATA names other data) through the in-process data gateway, builds dashboard
+// sample management group (dashboards.xml, its times moved so that 2024-01-01T12:00Z is now, in a
+// temporary file of its own, unless OPSMGR_DATA names other data) through the in-process data gateway, builds dashboard
 // components up as the composition engine does (Unity), binds their inputs, calls Notify and
 // prints what they publish. "--log" shows the data providers' log on the console.
 using System;
@@ -29,8 +29,9 @@ namespace Cyleno.Visualization.Library.Example
         {
             if (args.Contains("--log"))
                 Trace.Listeners.Add(new ConsoleTraceListener());
+            string sample = null;
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OPSMGR_DATA")))
-                Environment.SetEnvironmentVariable("OPSMGR_DATA", SampleData());
+                Environment.SetEnvironmentVariable("OPSMGR_DATA", sample = SampleData());
             Gateway = new DataGateway("localhost");
             var model = new ObservableDataModel();
             try
@@ -95,6 +96,11 @@ namespace Cyleno.Visualization.Library.Example
                 Console.Error.WriteLine(ex);
                 return 1;
             }
+            finally
+            {
+                if (sample != null)
+                    File.Delete(sample);
+            }
         }
 
         static string SampleData()
@@ -103,7 +109,7 @@ namespace Cyleno.Visualization.Library.Example
             var data = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dashboards.xml"));
             foreach (var a in data.Descendants().Attributes().Where(a => a.Name == "Time" || a.Name == "Start" || a.Name == "End"))
                 a.Value = (((DateTime)a).ToUniversalTime() + shift).ToString("o");
-            var path = Path.Combine(Path.GetTempPath(), "dashboards-now.xml");
+            var path = Path.GetTempFileName();
             data.Save(path);
             return path;
         }
