@@ -5,9 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Security.Principal;
 using System.Threading;
-using System.Web;
 using EMCore.Tests;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -16,26 +14,11 @@ using Stubs.VCenter;
 namespace WebConsole.Tests
 {
     /// <summary>
-    /// IIS's Windows authentication for the tests' copy of the site: the request's user is the
-    /// Windows identity that Mono reports for the site's process.
-    /// </summary>
-    public sealed class WindowsLogon : IHttpModule
-    {
-        public void Init(HttpApplication application)
-        {
-            application.AuthenticateRequest += (sender, e) => application.Context.User = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-        }
-
-        public void Dispose()
-        {
-        }
-    }
-
-    /// <summary>
     /// The web console as it runs here: the EM's client API served from this process over
     /// loopback behind its licence check (EMCore.Tests' EmHost), the vCenter stand-in, and a copy
-    /// of the 005 site under fastcgi-mono-server4 behind nginx, configured by 005's nginx.conf;
-    /// the registry points the console at the EM.
+    /// of the 005 site (with the sign-in stand-in its build puts into bin/) under
+    /// fastcgi-mono-server4 behind nginx, configured by 005's nginx.conf; the registry points the
+    /// console at the EM.
     /// </summary>
     public sealed class ConsoleSite : IDisposable
     {
@@ -75,10 +58,6 @@ namespace WebConsole.Tests
             project = Path.Combine(project, "005_CylenoVesUI");
             string site = Path.Combine(m_root, "site");
             Copy(Path.Combine(project, "site"), site);
-            File.Copy(typeof(WindowsLogon).Assembly.Location, Path.Combine(site, "bin", "WebConsole.Tests.dll"));
-            string config = Path.Combine(site, "web.config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("<system.web>",
-                "<system.web><httpModules><add name=\"WindowsLogon\" type=\"WebConsole.Tests.WindowsLogon, WebConsole.Tests\" /></httpModules>"));
             Directory.CreateDirectory(Path.Combine(m_root, "obj"));
             int http = FreePort(), fastcgi = FreePort();
             File.WriteAllText(Path.Combine(m_root, "nginx.conf"), File.ReadAllText(Path.Combine(project, "nginx.conf"))

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Cyleno.EMS.Core;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Core.EventLogProcessing;
@@ -200,6 +201,18 @@ namespace WebConsole.Tests
             Assert.Contains("<icon>" + m_site.Url + "Images/favicon.ico</icon>", v4);
             Assert.StartsWith("<scriptConfiguration version='1.0.0'>", v1);
             Assert.Equal("", client.GetStringAsync("Plugin.aspx?key=k1").Result);
+        }
+
+        /// <summary>The icon that the plug-in configuration names is served by the site.</summary>
+        [Fact]
+        public void PluginIconIsServed()
+        {
+            HttpClient client = m_site.NewClient();
+            string configuration = client.GetStringAsync("Plugin.aspx?key=k1&version=5.1").Result;
+
+            byte[] icon = client.GetByteArrayAsync(Regex.Match(configuration, "<icon>(.*)</icon>").Groups[1].Value).Result;
+
+            Assert.Equal(new byte[] { 0, 0, 1, 0 }, icon.Take(4));
         }
 
         /// <summary>
