@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Host = Cyleno.EMS.Core.Data.Model.Host;
 using Cyleno.Psves;
@@ -116,14 +118,18 @@ namespace PowerShell.Tests
             Assert.Empty(shell.Errors);
         }
 
+        /// <summary>The licence is read and shown with its fields, as the module's format data lists them.</summary>
         [Fact]
-        public void LicenseIsRead()
+        public void LicenseIsShownWithItsFields()
         {
             var shell = m_em.Shell();
+            var shown = new StringWriter();
 
-            var license = ((License)shell.Invoke("Get-License").Single()).GetData();
+            shell.Format(shell.Invoke("Get-License"), shown);
 
-            Assert.Equal(new object[] { "EnterprisePlus", 8, "Test Company" }, new object[] { license.Edition, license.CpuNumber, license.Company });
+            var fields = shown.ToString().Split('\n').Select(line => line.Split(new[] { " : " }, 2, StringSplitOptions.None)).Where(f => f.Length == 2)
+                .ToDictionary(f => f[0].Trim(), f => f[1].Trim());
+            Assert.Equal(new[] { "EnterprisePlus", "8", "Test Company" }, new[] { fields["Edition"], fields["CpuNumber"], fields["Company"] });
         }
 
         [Fact]

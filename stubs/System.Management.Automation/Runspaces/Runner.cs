@@ -15,18 +15,26 @@
 // ValueFromPipeline parameter by type, by property name, or converted), then EndProcessing in
 // order, then Dispose. -Verbose shows WriteVerbose text. ShouldContinue and the password of a
 // [Credential] parameter are asked on the host's input.
+// Output is shown as PowerShell shows it (Format): by the view of the module's format data
+// (<module>.format.ps1xml beside the module, PowerShell's format: table and list views whose items
+// are properties or script blocks $_.Member.Method()...), else by the object's public properties,
+// a table for up to four and a list for more; text where it has none.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Xml.Linq;
 
 namespace System.Management.Automation.Runspaces
 {
     public sealed class Runner
     {
         private readonly Dictionary<string, Type> m_commands = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The views of the format data by type name.</summary>
+        private readonly Dictionary<string, View> m_views = new Dictionary<string, View>();
 
         internal readonly SessionState SessionState = new SessionState();
 
@@ -62,6 +70,36 @@ namespace System.Management.Automation.Runspaces
                 if (cmdlet != null && !type.IsAbstract && typeof(Cmdlet).IsAssignableFrom(type))
                     m_commands[cmdlet.VerbName + "-" + cmdlet.NounName] = type;
             }
+            // Where the module was loaded from (its code base: a test runner runs a shadow copy).
+            string formatData = Path.ChangeExtension(new Uri(module.CodeBase).LocalPath, ".format.ps1xml");
+            if (File.Exists(formatData))
+                ImportFormatData(formatData);
+        }
+
+        private void ImportFormatData(string file)
+        {
+            foreach (XElement view in XDocument.Load(file).Descendants("View"))
+            {
+                XElement table = view.Element("TableControl");
+                List<string> headers = table == null ? null : table.Descendants("TableColumnHeader").Select(h => (string)h.Element("Label")).ToList();
+                List<XElement> items = (table ?? view.Element("ListControl")).Descendants(table != null ? "TableColumnItem" : "ListItem").ToList();
+                var columns = items.Select((item, i) => new Column((headers != null ? headers[i] : (string)item.Element("Label")) ?? (string)item.Element("PropertyName"), Item(item))).ToList();
+                foreach (XElement type in view.Element("ViewSelectedBy").Elements("TypeName"))
+                    m_views[type.Value] = new View { Columns = columns, IsTable = table != null, HideHeaders = table != null && table.Element("HideTableHeaders") != null };
+            }
+        }
+
+        /// <summary>
+        /// A view item's value: its property, or its script block $_.Member.Member()... of
+        /// properties and methods without arguments.
+        /// </summary>
+        private static Func<object, object> Item(XElement item)
+        {
+            string script = ((string)item.Element("ScriptBlock") ?? "$_." + (string)item.Element("PropertyName")).Trim();
+            string[] members = script.Substring(2).Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            return value => members.Aggregate(value, (target, member) => target == null ? null : member.EndsWith("()")
+                ? target.GetType().GetMethod(member.Substring(0, member.Length - 2), Type.EmptyTypes).Invoke(target, null)
+                : target.GetType().GetProperty(member).GetValue(target, null));
         }
 
         public void SetVariable(string name, object value)
@@ -175,29 +213,95 @@ namespace System.Management.Automation.Runspaces
         }
 
         /// <summary>
-        /// Writes an object as the host shows it: collections item by item, an object that has its
-        /// own ToString as that text, else its public properties as "Name : value" lines.
+        /// Writes the output as the host shows it: collections item by item; strings, primitives
+        /// and objects without properties as text; others by their type's view, one table for each
+        /// run of objects of the same type, or a list.
         /// </summary>
-        public static void Format(object value, TextWriter writer)
+        public void Format(IEnumerable<object> output, TextWriter writer)
         {
-            if (value == null)
-                return;
-            Type type = value.GetType();
+            var items = new List<object>();
+            Unroll(output, items);
+            for (int first = 0, next; first < items.Count; first = next)
+            {
+                Type type = items[first].GetType();
+                next = first + 1;
+                while (next < items.Count && items[next].GetType() == type)
+                    next++;
+                List<object> run = items.GetRange(first, next - first);
+                View view;
+                if (!m_views.TryGetValue(type.FullName, out view))
+                {
+                    var columns = type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.GetIndexParameters().Length == 0)
+                        .Select(p => new Column(p.Name, value => p.GetValue(value, null))).ToList();
+                    view = new View { Columns = columns, IsTable = columns.Count <= 4 };
+                }
+                if (type.IsPrimitive || type == typeof(string) || view.Columns.Count == 0)
+                    run.ForEach(writer.WriteLine);
+                else if (view.IsTable)
+                    WriteTable(view, run, writer);
+                else
+                    foreach (object value in run)
+                    {
+                        foreach (Column column in view.Columns)
+                            writer.WriteLine(column.Label.PadRight(view.Columns.Max(c => c.Label.Length)) + " : " + Text(column.Value(value)));
+                        writer.WriteLine();
+                    }
+            }
+        }
+
+        private static void Unroll(object value, List<object> items)
+        {
             if (value is IEnumerable && !(value is string) && !(value is IDictionary))
-            {
                 foreach (object item in (IEnumerable)value)
-                    Format(item, writer);
-                return;
-            }
-            PropertyInfo[] properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.GetIndexParameters().Length == 0).ToArray();
-            if (type.IsPrimitive || value is string || type.GetMethod("ToString", Type.EmptyTypes).DeclaringType != typeof(object) || properties.Length == 0)
+                    Unroll(item, items);
+            else if (value != null)
+                items.Add(value);
+        }
+
+        private static void WriteTable(View view, List<object> values, TextWriter writer)
+        {
+            List<string[]> rows = values.Select(value => view.Columns.Select(c => Text(c.Value(value))).ToArray()).ToList();
+            string[] headers = view.Columns.Select(c => c.Label).ToArray();
+            int[] widths = headers.Select((header, i) => rows.Select(row => row[i].Length).Concat(new[] { view.HideHeaders ? 0 : header.Length }).Max()).ToArray();
+            Func<IEnumerable<string>, string> line = cells => string.Join(" ", cells.Select((cell, i) => cell.PadRight(widths[i]))).TrimEnd();
+            if (!view.HideHeaders)
             {
-                writer.WriteLine(value);
-                return;
+                writer.WriteLine(line(headers));
+                writer.WriteLine(line(headers.Select(h => new string('-', h.Length))));
             }
-            foreach (PropertyInfo property in properties)
-                writer.WriteLine(property.Name.PadRight(properties.Max(p => p.Name.Length)) + " : " + property.GetValue(value, null));
+            rows.ForEach(row => writer.WriteLine(line(row)));
             writer.WriteLine();
+        }
+
+        /// <summary>A value in a view: a collection as {first four items...}.</summary>
+        private static string Text(object value)
+        {
+            if (value is IEnumerable && !(value is string))
+            {
+                List<string> items = ((IEnumerable)value).Cast<object>().Select(Text).ToList();
+                return "{" + string.Join(", ", items.Take(4)) + (items.Count > 4 ? "..." : "") + "}";
+            }
+            return value == null ? "" : value.ToString();
+        }
+
+        /// <summary>How objects of a type are shown: a table or a list of its columns.</summary>
+        private sealed class View
+        {
+            internal List<Column> Columns;
+            internal bool IsTable;
+            internal bool HideHeaders;
+        }
+
+        private sealed class Column
+        {
+            internal readonly string Label;
+            internal readonly Func<object, object> Value;
+
+            internal Column(string label, Func<object, object> value)
+            {
+                Label = label;
+                Value = value;
+            }
         }
     }
 

@@ -1,7 +1,8 @@
 // Command-line host of the PowerShell engine stand-in (see ../Runspaces/Runner.cs):
 //   PSRunner.exe <module.dll> <script>
-// loads the binary module, runs the script in one session, prints what it writes; warnings,
-// verbose text, errors and prompts go to the error stream, answers are read from the input.
+// loads the binary module, runs the script in one session, prints what it writes as PowerShell
+// shows it (Runner.Format); warnings, verbose text, errors and prompts go to the error stream,
+// answers are read from the input.
 // Exits with 1 when a command wrote an error.
 using System.Reflection;
 
@@ -17,8 +18,7 @@ namespace System.Management.Automation.Runspaces
                 return 2;
             }
             var runner = new Runner(Assembly.LoadFrom(args[0]));
-            foreach (object value in runner.Invoke(string.Join(" ", args, 1, args.Length - 1)))
-                Runner.Format(value, Console.Out);
+            runner.Format(runner.Invoke(string.Join(" ", args, 1, args.Length - 1)), Console.Out);
             return runner.Errors.Count == 0 ? 0 : 1;
         }
     }
