@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using Cyleno.EMS.Core;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Core.EventLogProcessing;
@@ -108,6 +110,32 @@ namespace WebConsole.Tests
             Assert.Equal("lab vCenter", target.Notes);
             Assert.Equal(new[] { "host-25", "host-26" }, target.Topology.GetAllTopologyElements().OfType<Host>().Select(h => h.ID).OrderBy(id => id));
             Assert.Equal("Server has been already added", (string)ConsoleSite.Result(client, "CheckConnection", Wizard(m_site.VCenterPort, "vmware")));
+        }
+
+        /// <summary>
+        /// The console (another process) tests a connection through an EM job and closes the job
+        /// once it answered: the call returns (a Close that waits for a reply hangs it until nginx
+        /// gives up, after 60 s) and the EM's job is closed (its working folder goes).
+        /// </summary>
+        [Fact]
+        public void ConnectionTestAnswersAndClosesTheEmsJob()
+        {
+            HttpClient client = m_site.LoggedIn();
+            Target target = AddTarget("localhost");
+            string jobData = Path.GetFullPath("JobData");
+            string[] before = Directory.Exists(jobData) ? Directory.GetDirectories(jobData) : new string[0];
+
+            ConsoleSite.Result(client, "StartTestConnections", "localhost");
+            string job = Directory.GetDirectories(jobData).Except(before).Single();
+            JToken result;
+            while (!(bool)(result = ConsoleSite.Result(client, "GetTestConnections").Single())["complete"])
+                Thread.Sleep(200);
+
+            // Nothing answers on localhost:443: the EM's job found the target unreachable.
+            Assert.Equal(new object[] { "localhost", false, false }, new object[] { (string)result["server"], (bool)result["success"], target.Available });
+            for (int i = 0; i < 100 && Directory.Exists(job); i++)
+                Thread.Sleep(100);
+            Assert.False(Directory.Exists(job));
         }
 
         [Fact]

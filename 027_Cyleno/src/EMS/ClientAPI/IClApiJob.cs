@@ -1,3 +1,5 @@
+using System.Runtime.Remoting.Messaging;
+
 namespace Cyleno.EMS.ClientAPI
 {
     /// <summary>
@@ -14,6 +16,10 @@ namespace Cyleno.EMS.ClientAPI
         /// </summary>
         JobProgressInfo[] GetProgressInfo(out ClApiJobStatus status);
         JobException GetError();
+        /// <summary>
+        /// One-way, as the EM's job declares it: the call returns without waiting for the EM.
+        /// </summary>
+        [OneWay]
         void Close();
     }
 }

@@ -274,15 +274,8 @@ namespace Cyleno.EMS.ClientAPI
             IMethodCallMessage call = (IMethodCallMessage)msg;
             try
             {
-                ITransportHeaders requestHeaders = new TransportHeaders();
-                requestHeaders["__RequestUri"] = call.Uri;
-                requestHeaders["Content-Type"] = "application/octet-stream";
-                Stream requestStream = m_next.GetRequestStream(msg, requestHeaders) ?? new MemoryStream();
-                new BinaryFormatter(null, new StreamingContext(StreamingContextStates.Remoting)).Serialize(requestStream, msg);
-                if (requestStream is MemoryStream)
-                {
-                    requestStream.Position = 0;
-                }
+                ITransportHeaders requestHeaders;
+                Stream requestStream = Serialize(call, out requestHeaders);
                 ITransportHeaders responseHeaders;
                 Stream responseStream;
                 m_next.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
@@ -296,9 +289,34 @@ namespace Cyleno.EMS.ClientAPI
             }
         }
 
+        /// <summary>
+        /// Only one-way calls (a job's Close) come this way: the request is sent and no reply is read.
+        /// </summary>
         public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink)
         {
-            throw new NotSupportedException();
+            IMethodCallMessage call = (IMethodCallMessage)msg;
+            if (!RemotingServices.IsOneWay(call.MethodBase))
+            {
+                throw new NotSupportedException();
+            }
+            ITransportHeaders requestHeaders;
+            Stream requestStream = Serialize(call, out requestHeaders);
+            m_next.AsyncProcessRequest(new ClientChannelSinkStack(replySink), msg, requestHeaders, requestStream);
+            return null;
+        }
+
+        private Stream Serialize(IMethodCallMessage call, out ITransportHeaders requestHeaders)
+        {
+            requestHeaders = new TransportHeaders();
+            requestHeaders["__RequestUri"] = call.Uri;
+            requestHeaders["Content-Type"] = "application/octet-stream";
+            Stream requestStream = m_next.GetRequestStream(call, requestHeaders) ?? new MemoryStream();
+            new BinaryFormatter(null, new StreamingContext(StreamingContextStates.Remoting)).Serialize(requestStream, call);
+            if (requestStream is MemoryStream)
+            {
+                requestStream.Position = 0;
+            }
+            return requestStream;
         }
 
         public IMessageSink NextSink
