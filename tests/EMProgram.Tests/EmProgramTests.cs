@@ -237,12 +237,13 @@ namespace EMProgram.Tests
             }
         }
 
+        /// <summary>The collector's folders by the names it writes them (023, 025): its trace is Log/LandaRia.log.</summary>
         [Fact]
         public void ExportLogsZipsTheCollectorsLogFolders()
         {
             string installDir = NewFolder(), guid = Guid.NewGuid().ToString();
-            Directory.CreateDirectory(Path.Combine(installDir, "log"));
-            File.WriteAllText(Path.Combine(installDir, "log", "collector.log"), "started");
+            Directory.CreateDirectory(Path.Combine(installDir, "Log"));
+            File.WriteAllText(Path.Combine(installDir, "Log", "LandaRia.log"), "started");
             m_em.Collectors.register("exporter", "8.0.0", installDir, guid, string.Empty);
             try
             {
@@ -253,7 +254,7 @@ namespace EMProgram.Tests
                 {
                     var client = (LogExportClient)domain.CreateInstanceAndUnwrap(typeof(LogExportClient).Assembly.FullName, typeof(LogExportClient).FullName);
                     using (var archive = ZipFile.Read(client.Export(m_em.Host.Port, guid, NewFolder())))
-                        Assert.Contains(archive.Entries, e => e.FileName.EndsWith("exporter/log/collector.log"));
+                        Assert.Contains(archive.Entries, e => e.FileName.EndsWith("exporter/Log/LandaRia.log"));
                 }
                 finally
                 {

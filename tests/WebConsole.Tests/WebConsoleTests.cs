@@ -138,6 +138,33 @@ namespace WebConsole.Tests
             Assert.False(Directory.Exists(job));
         }
 
+        /// <summary>The console's collectors view reads the manager's settings, the heartbeat timeout among them.</summary>
+        [Fact]
+        public void CollectorsStateAnswersTheManagersSettings()
+        {
+            JToken state = ConsoleSite.Result(m_site.LoggedIn(), "GetCollectorsState");
+
+            Assert.Equal(180, (int)state["collectorHeartbeatTimeout"]);
+            Assert.False((bool)state["splitClusters"]);
+        }
+
+        /// <summary>Checking a target's new-job placeholder saves the target; its cluster stays in its own group.</summary>
+        [Fact]
+        public void NewJobCheckLeavesTheClusterInItsGroup()
+        {
+            HttpClient client = m_site.LoggedIn();
+            Target target = AddTarget("vc-newjob.lab");
+            ConsoleSite.Result(client, "CreateFailoverGroup", "Lab Group");
+            var cluster = new JObject { { "id", "vc-newjob.lab\u0001domain-c7" }, { "itemType", "Cluster" } };
+            ConsoleSite.Result(client, "MoveToMonGroup", new JObject { { "items", new JArray(cluster) }, { "targetId", "Lab Group" } });
+
+            ConsoleSite.Result(client, "ChangeNewJobChecked", new JObject { { "id", "vc-newjob.lab\u0001NewJob" }, { "checked", true } });
+
+            Assert.True(target.AutoBalance);
+            Assert.Equal("Default Monitoring Group", target.MonitoringGroup.Name);
+            Assert.Equal("Lab Group", target.Topology.TopoElementsTable["domain-c7"].MonitoringGroup.Name);
+        }
+
         [Fact]
         public void FailoverGroupIsCreatedRenamedAndRemoved()
         {

@@ -17,7 +17,7 @@ namespace Cyleno.EMS.Core.ClientAPI
    {
       private readonly static Tid TID = new Tid(typeof(ExporCollectortsLogJob), "JOBEL");
 
-      private readonly static string[] ExportFolders = new string[] { @"log", @"data", @"resources", @"xsl" };
+      private readonly static string[] ExportFolders = new string[] { @"Log", @"Data", @"Resources", @"xsl" };
       private readonly static string[] RegKeyList = new string[] {
          @"HKEY_LOCAL_MACHINE\Software\Cyleno\Cyleno Virtualization Extensions for VMware\Collector" ,
          @"HKEY_LOCAL_MACHINE\Software\lorbetia\Management Center",

@@ -391,7 +391,7 @@ namespace Cyleno.EMS.Core.Data.Model
         private string _MonitoringGroup
         {
             get { return MonitoringGroup != null ? MonitoringGroup.Name : string.Empty; }
-            set { _AssignMonitoringGroup(value); }
+            set { MonitoringGroup = WorkingState.MonitoringGroups.GetMonitoringGroup(value); }
         }
 
         /// <summary>
