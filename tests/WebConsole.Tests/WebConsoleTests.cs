@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Cyleno.EMS.Core;
 using Cyleno.EMS.Core.Data.Model;
 using Cyleno.EMS.Core.EventLogProcessing;
@@ -109,6 +111,59 @@ namespace WebConsole.Tests
             Assert.Equal("lab vCenter", target.Notes);
             Assert.Equal(new[] { "host-25", "host-26" }, target.Topology.GetAllTopologyElements().OfType<Host>().Select(h => h.ID).OrderBy(id => id));
             Assert.Equal("Server has been already added", (string)ConsoleSite.Result(client, "CheckConnection", Wizard(m_site.VCenterPort, "vmware")));
+        }
+
+        /// <summary>
+        /// The console (another process) tests a connection through an EM job and closes the job
+        /// once it answered: the call returns (a Close that waits for a reply hangs it until nginx
+        /// gives up, after 60 s) and the EM's job is closed (its working folder goes).
+        /// </summary>
+        [Fact]
+        public void ConnectionTestAnswersAndClosesTheEmsJob()
+        {
+            HttpClient client = m_site.LoggedIn();
+            Target target = AddTarget("localhost");
+            string jobData = Path.GetFullPath("JobData");
+            string[] before = Directory.Exists(jobData) ? Directory.GetDirectories(jobData) : new string[0];
+
+            ConsoleSite.Result(client, "StartTestConnections", "localhost");
+            string job = Directory.GetDirectories(jobData).Except(before).Single();
+            JToken result;
+            while (!(bool)(result = ConsoleSite.Result(client, "GetTestConnections").Single())["complete"])
+                Thread.Sleep(200);
+
+            // Nothing answers on localhost:443: the EM's job found the target unreachable.
+            Assert.Equal(new object[] { "localhost", false, false }, new object[] { (string)result["server"], (bool)result["success"], target.Available });
+            for (int i = 0; i < 100 && Directory.Exists(job); i++)
+                Thread.Sleep(100);
+            Assert.False(Directory.Exists(job));
+        }
+
+        /// <summary>The console's collectors view reads the manager's settings, the heartbeat timeout among them.</summary>
+        [Fact]
+        public void CollectorsStateAnswersTheManagersSettings()
+        {
+            JToken state = ConsoleSite.Result(m_site.LoggedIn(), "GetCollectorsState");
+
+            Assert.Equal(180, (int)state["collectorHeartbeatTimeout"]);
+            Assert.False((bool)state["splitClusters"]);
+        }
+
+        /// <summary>Checking a target's new-job placeholder saves the target; its cluster stays in its own group.</summary>
+        [Fact]
+        public void NewJobCheckLeavesTheClusterInItsGroup()
+        {
+            HttpClient client = m_site.LoggedIn();
+            Target target = AddTarget("vc-newjob.lab");
+            ConsoleSite.Result(client, "CreateFailoverGroup", "Lab Group");
+            var cluster = new JObject { { "id", "vc-newjob.lab\u0001domain-c7" }, { "itemType", "Cluster" } };
+            ConsoleSite.Result(client, "MoveToMonGroup", new JObject { { "items", new JArray(cluster) }, { "targetId", "Lab Group" } });
+
+            ConsoleSite.Result(client, "ChangeNewJobChecked", new JObject { { "id", "vc-newjob.lab\u0001NewJob" }, { "checked", true } });
+
+            Assert.True(target.AutoBalance);
+            Assert.Equal("Default Monitoring Group", target.MonitoringGroup.Name);
+            Assert.Equal("Lab Group", target.Topology.TopoElementsTable["domain-c7"].MonitoringGroup.Name);
         }
 
         [Fact]
