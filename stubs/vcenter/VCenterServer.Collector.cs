@@ -40,6 +40,11 @@ namespace Stubs.VCenter
                                 if (!closed)
                                     handle(context);
                             }
+                            catch (Exception e)
+                            {
+                                // The client aborted its call: the answer has nowhere to go.
+                                Console.Error.WriteLine("No answer to " + context.Request.Url + ": " + e.GetBaseException().Message);
+                            }
                             finally
                             {
                                 gate.ExitReadLock();
@@ -105,10 +110,11 @@ namespace Stubs.VCenter
             });
             operations["EnterMaintenanceMode_Task"] = c => Task(() => Maintenance(Get(c.Args[0]), true));
             operations["ExitMaintenanceMode_Task"] = c => Task(() => Maintenance(Get(c.Args[0]), false));
+            // A vApp's task powers its VMs; its result is empty, as a VM's is.
             operations["PowerOnVApp_Task"] = c => Task(() => Refs(Get(c.Args[0]), "vm").Select(Get).Where(vm => State(vm) != VirtualMachinePowerState.poweredOn)
-                .Select(vm => Power(vm, VirtualMachinePowerState.poweredOn, VirtualMachinePowerState.poweredOff, VirtualMachinePowerState.suspended)).ToList());
+                .Select(vm => Power(vm, VirtualMachinePowerState.poweredOn, VirtualMachinePowerState.poweredOff, VirtualMachinePowerState.suspended)).LastOrDefault());
             operations["PowerOffVApp_Task"] = c => Task(() => Refs(Get(c.Args[0]), "vm").Select(Get).Where(vm => State(vm) != VirtualMachinePowerState.poweredOff)
-                .Select(vm => Power(vm, VirtualMachinePowerState.poweredOff, VirtualMachinePowerState.poweredOn, VirtualMachinePowerState.suspended)).ToList());
+                .Select(vm => Power(vm, VirtualMachinePowerState.poweredOff, VirtualMachinePowerState.poweredOn, VirtualMachinePowerState.suspended)).LastOrDefault());
             operations["CloneVM_Task"] = c => Task(() => Clone(Vm(c.Args[0]), Get(c.Args[1]), (string)c.Args[2], (VirtualMachineCloneSpec)c.Args[3]));
             operations["MigrateVM_Task"] = c => Task(() => Migrate(Vm(c.Args[0]), c.Args[1] == null ? null : Get(c.Args[1]), c.Args[2] == null ? null : Get(c.Args[2])));
             operations["ValidateMigration"] = c => ValidateMigration(c.Args[3] == null ? null : Get(c.Args[3]));

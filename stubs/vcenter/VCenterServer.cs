@@ -78,10 +78,11 @@ namespace Stubs.VCenter
         // With https, over TLS with the stand-in's certificate (Https.cs).
         public void Start(int port, bool https = false)
         {
-            var root = (https ? Https.Install(port) : "http") + "://127.0.0.1:" + port + "/";
-            listener.Prefixes.Add(root);
+            var scheme = https ? Https.Install(port) : "http";
+            // Every request that reaches the port, whatever name it is addressed to.
+            listener.Prefixes.Add(scheme + "://+:" + port + "/");
             listener.Start();
-            Url = root + "sdk";
+            Url = scheme + "://127.0.0.1:" + port + "/sdk";
             close = Serve(listener, Handle);
         }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using ixtaNex;
 using ixtaNex.Collectors;
+using LandaRia;
 using VimApi60;
 using Xunit;
 
@@ -32,22 +33,25 @@ namespace Collector.Tests
         static void WithCommandServer(Action<StandIn, VimClient> run)
         {
             using (StandIn standIn = new StandIn())
+                WithCommandServer(standIn.Target, client => run(standIn, client));
+        }
+
+        static void WithCommandServer(Target target, Action<VimClient> run)
+        {
+            VimClient client = new VimClient();
+            client.connect(target);
+            ixtaNex.CmdServer.CmdServer server = ixtaNex.CmdServer.CmdServer.getInstance();
+            try
             {
-                VimClient client = new VimClient();
-                client.connect(standIn.Target);
-                ixtaNex.CmdServer.CmdServer server = ixtaNex.CmdServer.CmdServer.getInstance();
-                try
-                {
-                    server.assignTarget(standIn.Target, client.typeId);
-                    server.assignTopology(VimUtil.buildTopology(client, true, ""));
-                    server.startServer();
-                    run(standIn, client);
-                }
-                finally
-                {
-                    server.stopServer();
-                    client.disconnect();
-                }
+                server.assignTarget(target, client.typeId);
+                server.assignTopology(VimUtil.buildTopology(client, true, ""));
+                server.startServer();
+                run(client);
+            }
+            finally
+            {
+                server.stopServer();
+                client.disconnect();
             }
         }
 
@@ -72,6 +76,24 @@ namespace Collector.Tests
                 Assert.Equal(5, BrateZo("powerOffVM vm-999", out output));
                 Assert.Contains("Command failed, findServiceId: Unknown serviceId 'vm-999'.", output);
             });
+        }
+
+        // A vApp command finds the vApp's target among the collector's targets and powers the
+        // vApp's VMs on through a task, as a VM command does.
+        [Fact]
+        public void PowerOnVAppFromBrateZoPowersTheVAppsVmsOn()
+        {
+            using (ServiceTarget target = new ServiceTarget("inventory.xml", HostType.VC, "VC:api6", "collector@vsphere.local",
+                "ClusterComputeResource:domain-c20", new[] { "/Lab/host/Cluster01/localhost" }, new[] { "host-25" }))
+            {
+                WithCommandServer(target.Target, client =>
+                {
+                    string output;
+                    Assert.Equal(0, BrateZo("powerOnvApp resgroup-v40", out output));
+                    Assert.Contains("Command successful", output);
+                    Assert.Equal(VirtualMachinePowerState.poweredOn, client.getObjectProperty(VimClient.createMOR("VirtualMachine", "vm-41"), "runtime.powerState"));
+                });
+            }
         }
 
         [Fact]
