@@ -519,13 +519,26 @@ namespace ixtaNex
 
         /// <summary>
         /// The copy handed to the service for publishing: the nodes with the catalogued properties
-        /// only (TopologyNode.Clone).
+        /// only (TopologyNode.Clone), each under its service id where it has one (a host
+        /// "VMHOST:name", so its guest containers are "VMHOST:name:GUESTCONTAINERn"), and the
+        /// properties that name another node by the id that node has in the copy.
         /// </summary>
         public Topology ServiceClone()
         {
             Topology copy = new Topology();
             copy.IsConnectionLost = IsConnectionLost;
             copy.Root = copy.cloneTree(_root, true);
+            foreach (TopologyNode node in copy)
+            {
+                foreach (SpecProperty reference in new[] { Property.host, Property.resourcePoolId, Property.vAppId })
+                {
+                    TopologyNode other = GetNode(node.GetProperty(reference));
+                    if (other != null && other.GetProperty(Property.serviceId) != null)
+                    {
+                        node.SetProperty(reference, other.GetProperty(Property.serviceId));
+                    }
+                }
+            }
             return copy;
         }
 
@@ -539,6 +552,7 @@ namespace ixtaNex
             if (catalogued)
             {
                 copy = node.Clone();
+                copy.Id = node.GetProperty(Property.serviceId) ?? node.Id;
             }
             else
             {

@@ -5,10 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using ixtaNex;
 using ixtaNex.Collectors;
 using ixtaNex.FrontEnds;
 using ixtaNex.LicenseServer.JobSynchronization;
+using ixtaNex.Syslog;
 using LandaRia;
 using Stubs.VCenter;
 using Xunit;
@@ -177,6 +179,28 @@ namespace Collector.Tests
                 Assert.Equal("vmfs01", topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.Datastore).Single().Name);
             }
 
+            // The engine ends the interval of the collector's topology, then of its next one: the
+            // guests stay in their host's container, "<host's service id>:GUESTCONTAINERn".
+            [Fact]
+            public void EngineEndsTwoIntervalsWithTheGuestsInTheirHostsContainer()
+            {
+                // The engine's configuration as its startServer makes it (OnStart ends at the
+                // licence check without an EM); the topology as its queue daemon takes it.
+                CollectorEngine engine = new CollectorEngine();
+                typeof(CollectorEngine).GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, new Configuration());
+                FieldInfo topology = typeof(CollectorEngine).GetField("_topo", BindingFlags.NonPublic | BindingFlags.Instance);
+                topology.SetValue(engine, _interval.Topology.Clone());
+                engine.endInterval();
+                ServiceCapture next = new ServiceCapture();
+                _interval.Collector.startPerformanceInterval(next);
+                Topology second = next.WaitForTopology();
+                topology.SetValue(engine, second);
+                engine.endInterval();
+
+                Assert.Equal(new[] { "VMHOST:esx01.lab.local:GUESTCONTAINER0", "VMHOST:esx01.lab.local:GUESTCONTAINER0" },
+                    second.GetChildren(second.Root, TopologyNode.NodeTypeEnum.VirtualMachine).Select(vm => vm.Properties["containerId"]));
+            }
+
             [Fact]
             public void DisconnectedHostIsRecordedAndReported()
             {
@@ -269,6 +293,59 @@ namespace Collector.Tests
                 CollectorEvent red = fe.Events.Single(e => e.eventId == "VP302");
                 Assert.Contains("Fan Device 2", red.eventMsg);
             }
+        }
+
+        // The metric and the event collector of a target share one session (SharedClient); the
+        // metric collector's disconnect (EsxPerfCollector.disconnectFromServer: abort, then
+        // disconnect) leaves the event collector's call in progress running.
+        [Fact]
+        public void OneCollectorsDisconnectLeavesAnothersCallOnTheSharedSessionRunning()
+        {
+            using (StandIn standIn = new StandIn())
+            {
+                VimClient events = new VimClient(), metrics = new VimClient();
+                events.connect(standIn.Target);
+                metrics.connect(standIn.Target);
+                Task<DateTime> call;
+                // The stand-in answers a call once it holds its inventory.
+                lock (standIn.Inventory)
+                {
+                    call = Task.Run(() => events.getCurrentServerTime());
+                    Thread.Sleep(2000);
+                    metrics.abort();
+                    metrics.disconnect();
+                }
+                Assert.True(call.Wait(30000));
+                events.disconnect();
+            }
+        }
+
+        // The service's stop (OnStop signals the shutdown listeners) ends the syslog server's
+        // listener, whose thread would keep the process alive, and closes its socket (Linux lists
+        // the open UDP sockets in /proc/net/udp); in a domain of its own, where the collector's
+        // singletons are new.
+        [Fact]
+        public void StopEndsTheSyslogListener()
+        {
+            int port = StandIn.FreePort();
+            RegistryAccess.getInstance().setInt("Collector/GlobalSettings", "SyslogPort", port);
+            AppDomain service = AppDomain.CreateDomain("syslog", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                service.DoCallBack(StartAndStopSyslog);
+                Assert.DoesNotContain("00000000:" + port.ToString("X4") + " ", File.ReadAllText("/proc/net/udp"));
+            }
+            finally
+            {
+                AppDomain.Unload(service);
+                RegistryAccess.getInstance().removeValue("Collector/GlobalSettings", "SyslogPort");
+            }
+        }
+
+        static void StartAndStopSyslog()
+        {
+            SyslogServer.getInstance().startServer(new CollectionFE());
+            Notify.signalShutdownListeners();
         }
 
         [Fact]

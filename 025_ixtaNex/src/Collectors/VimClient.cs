@@ -146,9 +146,13 @@ namespace ixtaNex.Collectors
             }
         }
 
+        /// <summary>
+        /// Takes over the other client's session (its cookie) on a service of its own, so that
+        /// aborting one client's calls leaves the other's running.
+        /// </summary>
         public void copy(VimClient other)
         {
-            _service = other._service;
+            _service = new VimService { Url = other._service.Url, CookieContainer = other._service.CookieContainer, Proxy = other._service.Proxy };
             _content = other._content;
             _target = other._target;
             _versionApi = other._versionApi;

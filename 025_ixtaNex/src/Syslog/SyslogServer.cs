@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using ixtaNex.FrontEnds;
+using ixtaNex.Listeners;
 
 namespace ixtaNex.Syslog
 {
@@ -8,9 +9,9 @@ namespace ixtaNex.Syslog
     /// The collector's syslog receiver: one SyslogListener on the UDP port of the registry value
     /// Collector/GlobalSettings\SyslogPort (514), whose packets a daemon thread parses and hands to
     /// the front ends. Started once; clearing IsServerRun only records that syslog was turned off
-    /// (the listener itself follows EnableSyslog).
+    /// (the listener itself follows EnableSyslog). The service's shutdown stops the listener.
     /// </summary>
-    public class SyslogServer
+    public class SyslogServer : ShutdownListener
     {
         private const string TID = "SYSSV";
         private static readonly SyslogServer _instance = new SyslogServer();
@@ -37,8 +38,20 @@ namespace ixtaNex.Syslog
                     daemon.Name = "SyslogServer: dispatch";
                     daemon.IsBackground = true;
                     daemon.Start();
+                    Notify.addShutdownListener("SyslogServer", this, 5);
                 }
                 IsServerRun = true;
+            }
+        }
+
+        public void shutdown()
+        {
+            lock (this)
+            {
+                if (_listener != null)
+                {
+                    _listener.shutdown();
+                }
             }
         }
 
