@@ -73,7 +73,8 @@ namespace Collector.Tests
     // The vCenter stand-in on a free port with an inventory of this directory, and its target in
     // the registry as the licence server's job reply writes it (JobSynchronizer, as LsAssistant
     // does): the target, the cluster or compute resource with its monitored hosts, and the hosts
-    // the reply licenses. Disposing removes the target the same way (a reply without jobs).
+    // the reply licenses; the next interval loads it (CollectorsPrepareTask). Disposing removes
+    // the target the same way (a reply without jobs).
     public sealed class ServiceTarget : IDisposable
     {
         public readonly VCenterServer Server;
@@ -90,20 +91,22 @@ namespace Collector.Tests
             MonitoringHost host = new MonitoringHost("127.0.0.1", type, apiType, spec, true, false, false, 0,
                 hostPaths.Select(p => new EsxObject(p, "", true, null)).ToArray(), true, "");
             Apply(new Job(job, null, DataFilter.getDefaultValues(), host, true, job.Substring(job.IndexOf(':') + 1), licensedHosts));
+            TargetManager.getInstance().loadTargets();
             Target = ((FullTarget)TargetManager.getInstance().getFullTargets()["127.0.0.1"]).target;
         }
 
+        // The reply's jobs as LsAssistant.JobHandler takes them: against the targets the service
+        // loaded last.
         public static void Apply(params Job[] jobs)
         {
-            TargetManager.getInstance().loadTargets();
             JobSynchronizer.Run(TargetManager.getInstance().getFullTargets(), jobs, new JobSynchronizationVisitor(), new JobUpdateVisitor());
-            TargetManager.getInstance().loadTargets();
         }
 
         public void Dispose()
         {
             Server.Stop();
             Apply();
+            TargetManager.getInstance().loadTargets();
         }
     }
 

@@ -70,8 +70,9 @@ namespace ixtaNex.Collectors
 				path += "\\";
 
 			// Interval files are numbered in four-digit lowercase hex, so n = 26 yields
-			// "...\data\<target>\interval.001a.xml".
-			return path + "data\\" + targetName + "\\interval." + string.Format("{0:x04}", n) + ".xml";
+			// "...\Data\<target>\interval.001a.xml". Platform adaptation: the folder is the
+			// engine's Data, which on Linux differs from "data" (Windows names ignore case).
+			return path + "Data\\" + targetName + "\\interval." + string.Format("{0:x04}", n) + ".xml";
 		}
 
 		public void setUpdateHostname(bool updateHostname)
