@@ -19,7 +19,8 @@ namespace Cyleno.Ves.UI.Operations
 
 
         private string _error = "";
-        private ExportLogWorker _exporter;
+        private volatile ExportLogWorker _exporter;
+        private volatile bool _cancelled;
         private int _progress;
         private string _filePath;
 
@@ -36,8 +37,7 @@ namespace Cyleno.Ves.UI.Operations
                 if (_exporter != null)
                     return _exporter;
 
-                // Throws until the worker thread has created the exporter, so calling Cancel right
-                // after ExportFrom can fail.
+                // Throws until the worker thread has created the exporter.
                 throw new Exception("ExportLogs._exporter is null");
             }
             set{_exporter = value;}
@@ -73,7 +73,10 @@ namespace Cyleno.Ves.UI.Operations
 
         public void Cancel()
         {
-                Exporter.Cancel();
+                _cancelled = true;
+                ExportLogWorker exporter = _exporter;
+                if (exporter != null)
+                    exporter.Cancel();
         }
 
         public static string GetPhysicalDirectory(HttpSessionState session)
@@ -122,6 +125,9 @@ namespace Cyleno.Ves.UI.Operations
                     foreach (string guid in collectorGUIDs)
                         Exporter.AddCollector(guid);
                     Exporter.ExportProgress += new EventHandler<ExportLogPropressEventArgs>(exporter_ExportProgress);
+
+                    if (_cancelled)
+                        Exporter.Cancel();
 
                     // make report
                     _filePath = folderVirtualPath + @"/" + Exporter.ExportTo(folderPhysicalPath);
