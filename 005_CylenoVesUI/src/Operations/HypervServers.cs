@@ -170,7 +170,7 @@ namespace Cyleno.Ves.UI.Operations
          }
          else
          {
-            newParentNodeId = vmmName;
+            newParentNodeId = GetVmmTreeNodeId(vmmName);
             newNode = newNode.children.First();
          }
 
@@ -228,7 +228,7 @@ namespace Cyleno.Ves.UI.Operations
          }
          else if (!string.IsNullOrEmpty(server.Vmm))
          {
-            newParentNodeId = server.Vmm;
+            newParentNodeId = GetVmmTreeNodeId(server.Vmm);
          }
          else
          {
