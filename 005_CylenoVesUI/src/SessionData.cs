@@ -51,8 +51,15 @@ namespace Cyleno.Ves.UI
 			// A missing key casts null, which throws NullReferenceException for value types such
 			// as bool.
 			_lockObject.AcquireReaderLock(_lockTimeout);
-			T value = (T)_session[name];
-			_lockObject.ReleaseReaderLock();
+			T value;
+			try
+			{
+				value = (T)_session[name];
+			}
+			finally
+			{
+				_lockObject.ReleaseReaderLock();
+			}
 
 			return value;
 		}
@@ -119,8 +126,14 @@ namespace Cyleno.Ves.UI
 					// WindowsIdentity takes the reader lock again inside; ReaderWriterLock allows
 					// nested reader locks on one thread, and each acquire needs its own release.
 					_lockObject.AcquireReaderLock(_lockTimeout);
-					name = WindowsIdentity.Name;
-					_lockObject.ReleaseReaderLock();
+					try
+					{
+						name = WindowsIdentity.Name;
+					}
+					finally
+					{
+						_lockObject.ReleaseReaderLock();
+					}
 				}
 				return name;
 			}
