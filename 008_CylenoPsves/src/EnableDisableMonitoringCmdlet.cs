@@ -109,7 +109,7 @@ namespace Cyleno.Psves
                 }
               }
             }
-            else
+            else if (excludeParam.NotMatch(topologyNodes[i].Path))
             {
               // Otherwise each node must match Include by its own path.
               foreach (TopologyNode innerNode in topologyNodes[i].GetNodes())
