@@ -82,17 +82,17 @@ namespace Cyleno.Psves
       if (arguments is int)
       {
         iResult = (int)arguments;
-        if (iResult < 0 || iResult > int.MaxValue)
+        if (iResult < 0 || iResult > ushort.MaxValue)
         {
-          ThrowHelper.ArgumentOutOfRange(0, int.MaxValue, iResult);
+          ThrowHelper.ArgumentOutOfRange(0, ushort.MaxValue, iResult);
           return;
         }
       }
       else if (int.TryParse(arguments as string, out iResult))
       {
-        if (iResult < 0 || iResult > int.MaxValue)
+        if (iResult < 0 || iResult > ushort.MaxValue)
         {
-          ThrowHelper.ArgumentOutOfRange(0, int.MaxValue, iResult);
+          ThrowHelper.ArgumentOutOfRange(0, ushort.MaxValue, iResult);
         }
       }
     }
