@@ -118,9 +118,8 @@ namespace Cyleno.Psves
             else if (node.NodeTypeDatastores)
             {
                 yield return new System.Collections.Generic.KeyValuePair<string, int>("DatastoreCount", 2);
-                // DatastoreCount and DistrVSwitchCount both read index 2 and so always show the
-                // same value.
-                yield return new System.Collections.Generic.KeyValuePair<string, int>("DistrVSwitchCount", 2);
+                // DatastoreCount and DistrVSwitchCount read their own indexes, 2 and 3.
+                yield return new System.Collections.Generic.KeyValuePair<string, int>("DistrVSwitchCount", 3);
                 yield return new System.Collections.Generic.KeyValuePair<string, int>("StoragePodCount", 4);
             }
 
