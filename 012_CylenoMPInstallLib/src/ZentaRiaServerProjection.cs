@@ -126,8 +126,8 @@ namespace Cyleno.MPInstallLib
         }
 
         /// <summary>
-        /// Returns the pool whose display name equals the host principal name, ignoring case, or
-        /// null when none matches.
+        /// Returns the pool whose display name equals the configured resource pool name, ignoring
+        /// case, or null when none matches.
         /// </summary>
         public ManagementServicePool GetResourcePool()
         {
@@ -136,7 +136,7 @@ namespace Cyleno.MPInstallLib
             IList<ManagementServicePool> managementResourcePools = managementGroup.Administration.GetManagementServicePools();
             for (int i = 0; i < managementResourcePools.Count; i++)
             {
-                if (String.Equals(managementResourcePools[i].DisplayName, this.m_hostPrincipalName, StringComparison.OrdinalIgnoreCase))
+                if (String.Equals(managementResourcePools[i].DisplayName, this.m_resourcePool, StringComparison.OrdinalIgnoreCase))
                 {
                     managementResourcePool = managementResourcePools[i];
                     break;
