@@ -180,10 +180,13 @@ namespace Cyleno.Setup.GaltaZo.Dialogs
                     if (!state)
                     {
                         m_dialogEngineParam.SetupConfiguration.GetExtensionState(i).IsSelected = false;
-                        ((FeatureInfo) node.Tag).AllowChange = false;
-                        featureTreeViewMpSelection.DeselectFeature(node);
+                        if (node != null)
+                        {
+                            ((FeatureInfo) node.Tag).AllowChange = false;
+                            featureTreeViewMpSelection.DeselectFeature(node);
+                        }
                     }
-                    else
+                    else if (node != null)
                     {
                         ((FeatureInfo) node.Tag).AllowChange = true;
                     }
