@@ -71,7 +71,7 @@ namespace Cyleno.ZentaRia.VMware.CollectorManagement {
             var currentVersion = productInfo.Version;
 
             if ((isHosted && !productInfo.Instaled) 
-                || (isHosted && VersionCompare(DeployableProcuctVersion, currentVersion) > 0)) {
+                || (isHosted && currentVersion != null && VersionCompare(DeployableProcuctVersion, currentVersion) > 0)) {
                 task = new CollectorInstallerTask("Install", productInfo.ProductStatus) {
                     DeployableProductVersion = DeployableProcuctVersion,
                     CurrentProductVersion = currentVersion
