@@ -330,18 +330,27 @@ namespace Cyleno.Virt.Extensions.HyperV.Modules
         //
         //  Signals the module that it is time to shutdown.
         //
-        //  We need to be prompt here, so we just set a bool and our timer notification for creating
-        //  a new Perfmon data item checks this bool every time it is called and immediately
-        //  returns without a failure if it was signaled to shutdown.
+        //  We need to be prompt here, so we just set a bool and dispose the timers; a timer
+        //  notification for creating a new Perfmon data item that is already running checks this
+        //  bool and immediately returns without a failure if it was signaled to shutdown.
         //
         public override void Shutdown()
         {
             // Signal that we are shutting down and no longer need to run.
             lock (m_shutdownLock)
             {
-                // Only sets the flag. Neither timer is disposed, so callbacks keep firing and
-                // return early.
+                // Sets the flag and disposes both timers, so no further callbacks are scheduled.
                 m_shutdown = true;
+
+                if (m_timer != null)
+                {
+                    m_timer.Dispose();
+                }
+
+                if (m_perfMonSamplingTimer != null)
+                {
+                    m_perfMonSamplingTimer.Dispose();
+                }
             }
         }
     }
