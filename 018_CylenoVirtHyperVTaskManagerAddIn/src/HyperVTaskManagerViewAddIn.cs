@@ -21,6 +21,8 @@ namespace Cyleno.Virt.HyperV.TaskManagerAddIn
     {
         protected static readonly Cyleno.MP.Toolkit.Logging.ILogger Logger = Instance.GetLogger(Tid.Instance);
         protected CylenoTaskManagerControl CylenoTaskManager;
+        internal HyperVTaskManagerViewAddIn Owner;
+        internal volatile object CurrentHandler;
         public override FrameworkElement CreateViewControl()
         {
             try
@@ -57,13 +59,15 @@ namespace Cyleno.Virt.HyperV.TaskManagerAddIn
                 {
                     case ContextTypes.AddInContextType.Cluster:
                         {
-                            var clusterAddin = new ClusterAddin(CylenoTaskManager);
+                            var clusterAddin = new ClusterAddin(CylenoTaskManager) { Owner = this };
+                            CurrentHandler = clusterAddin;
                             clusterAddin.SetCurrentScope(scopeType, scopeObject);
                         }
                         break;
                     case ContextTypes.AddInContextType.Host:
                         {
                             var hostAddin = new HostAddin(CylenoTaskManager);
+                            CurrentHandler = hostAddin;
                             hostAddin.SetCurrentScope(scopeType, scopeObject);
                         }
                         break;
@@ -210,7 +214,8 @@ namespace Cyleno.Virt.HyperV.TaskManagerAddIn
                     }
                     // Only the callback that brings the counter to zero pushes the collected rows;
                     // with three nodes, the third reply triggers it.
-                    if (System.Threading.Interlocked.Decrement(ref _hostcount) == 0)
+                    if (System.Threading.Interlocked.Decrement(ref _hostcount) == 0
+                        && (Owner == null || Owner.CurrentHandler == this))
                     {
                         CylenoTaskManager.SetCurrentScope(_obj);
                     }
