@@ -41,7 +41,9 @@ namespace Cyleno.Visualization.Library.Common
                 
                 // A result whose FullyQualifiedName is System.Library!System.Entity counts as no
                 // selection and is returned as null.
-                if (ent != null && ent["FullyQualifiedName"].ToString() == "System.Library!System.Entity")
+                if (ent != null && ent.Type.Properties.FindProperty("FullyQualifiedName") != null
+                    && ent["FullyQualifiedName"] != null
+                    && ent["FullyQualifiedName"].ToString() == "System.Library!System.Entity")
                 {
                     ent = null;
                 }                
