@@ -35,7 +35,7 @@ namespace Cyleno.Visualization.Library.Common
             var ent = ConvertEntity();
 
             // A System.Entity result counts as no selection and gives null.
-            if (ent != null && ent["FullyQualifiedName"].ToString() == "System.Library!System.Entity")
+            if (ent != null && ent.Type.Properties.FindProperty("FullyQualifiedName") != null && ent["FullyQualifiedName"] != null && ent["FullyQualifiedName"].ToString() == "System.Library!System.Entity")
             {
                 return null;
             }
