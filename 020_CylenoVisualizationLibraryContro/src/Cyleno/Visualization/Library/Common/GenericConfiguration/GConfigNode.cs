@@ -200,7 +200,7 @@ namespace Cyleno.Visualization.Library.Common.GenericConfiguration
 
         private bool IsComplexType { get { return Type == ComplexTypeName; } }
 
-        private bool IsCollectionType { get { return Type.EndsWith(CollectionTypeSuffix); } }
+        private bool IsCollectionType { get { return (IsComplexType ? (Value ?? string.Empty) : Type).EndsWith(CollectionTypeSuffix); } }
         #endregion
 
         /// <summary>
@@ -386,7 +386,7 @@ namespace Cyleno.Visualization.Library.Common.GenericConfiguration
                     {
                         result[propName] = property.AsDataObjectCollection(dataModel);
                     }
-                    if (property.IsComplexType)
+                    else if (property.IsComplexType)
                     {
                         result[propName] = property.AsDataObject(dataModel);
                     }
