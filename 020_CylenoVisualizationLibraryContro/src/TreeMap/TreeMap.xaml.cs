@@ -305,7 +305,8 @@ namespace Cyleno.Visualization.Library.Controls.TreeMap
         {
             _treeMapControlData.Message = message;
             ColoredTreeMap.Visibility = Visibility.Hidden;
-            LayoutRoot.Children.Add(_messageBox);
+            if (!LayoutRoot.Children.Contains(_messageBox))
+                LayoutRoot.Children.Add(_messageBox);
         }
 
         public void HideMessage()
