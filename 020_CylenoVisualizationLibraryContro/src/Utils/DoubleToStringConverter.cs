@@ -41,12 +41,12 @@ namespace Cyleno.Visualization.Library.Controls.Utils
             }
 
             // Strips everything but digits, minus, comma and dot, so "12.5 %" becomes "12.5".
-            // Parsing then uses the current culture, not the culture argument, and unparseable
+            // Parsing then uses the culture argument, and unparseable
             // text yields 0.
             val = Regex.Replace(val, @"[^0-9-,.]*", string.Empty);
 
             double res;
-            if (double.TryParse(val, out res))
+            if (double.TryParse(val, NumberStyles.Float | NumberStyles.AllowThousands, culture, out res))
             {
                 return res;
             }
