@@ -18,7 +18,7 @@ namespace Cyleno.Visualization.Library.Controls.Utils
         {
             // Each match holds the plain text before one anchor, its href and its link text. Only
             // double-quoted href attributes directly followed by ">" are recognized.
-            Regex regex = new Regex(@"(?<text>.*?)<a\s+href=""(?<link>[^""]*)"">(?<linktext>.*?)</a>", RegexOptions.IgnoreCase);
+            Regex regex = new Regex(@"(?<text>.*?)<a\s+href=""(?<link>[^""]*)"">(?<linktext>.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
 
             textBlock.Inlines.Clear();
