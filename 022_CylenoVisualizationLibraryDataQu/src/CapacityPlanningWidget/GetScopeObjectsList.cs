@@ -171,7 +171,8 @@ namespace Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget
         }
 
         /// <summary>
-        /// Every input must be set and no fetch may be running; otherwise DoWork does nothing.
+        /// Every input must be set and no fetch may be running; a fetch asked for while one runs
+        /// starts when that one ends.
         /// </summary>
         private bool IsReadyToFetchData
         {
@@ -207,6 +208,8 @@ namespace Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget
         }
 
         private readonly ObservableDataModel ObservableDataModel = new ObservableDataModel();
+
+        private bool _refetchRequested;
 
         protected override void DoWork()
         {
@@ -250,6 +253,7 @@ namespace Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget
                         var aspectList = _aspectList;
                         var dateTimeControl = _dateFromTimeRange;
                         var horizontTimeControl = _horisontTimeRange;
+                        var baseManagementPackType = _baseManagementPackType;
 
                         ((Task<IEnumerable<IDataObject>>)new GetObjectsScopeQuery(Gateway, objectList, fqn, ProjectionColumns))
                             .ContinueWithSC(a =>
@@ -267,7 +271,7 @@ namespace Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget
                             }, synchronizationContext)
                             .Then(a => GetCapacityPlanningForecast(a.Result, aspectList, dateTimeControl, horizontTimeControl))
                             .ContinueWithSC(a => CapacityPlanningForecast = a.Result, synchronizationContext)
-                            .Then(() => GetManagementPackType(_baseManagementPackType))
+                            .Then(() => GetManagementPackType(baseManagementPackType))
                             .ContinueWithSC(a => ManagementPackType = a.Result, synchronizationContext)
                             .ContinueWithSC(a =>
                             {
@@ -288,7 +292,17 @@ namespace Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget
                                         HandleError(ue, ue.Message);
                                     }
                                 }
-                                BusyState = false;
+                                bool rerun;
+                                lock (Sync)
+                                {
+                                    BusyState = false;
+                                    rerun = _refetchRequested;
+                                    _refetchRequested = false;
+                                }
+                                if (rerun)
+                                {
+                                    StartWork();
+                                }
                                 return;
                             }, synchronizationContext);
                     }
@@ -299,6 +313,10 @@ namespace Cyleno.Visualization.Library.DataQueries.CapacityPlanningWidget
                         BusyState = false;
                         throw;
                     }
+                }
+                else if (BusyState)
+                {
+                    _refetchRequested = true;
                 }
             }
         }
