@@ -99,6 +99,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
             if(m_configuration != null)
             {
                 RefreshScopeTargetEntities();
+                RefreshIsValid();
             }
             else
             {
@@ -159,6 +160,10 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                     {
                         TraceWriteLine(e);
                     }
+                }
+                else
+                {
+                    RefreshIsValid();
                 }
             }
         }
