@@ -326,7 +326,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
 
                     case NotifyCollectionChangedAction.Replace:
 
-                        ReplacedItems = e.OldItems<IDataObject>();
+                        ReplacedItems = e.NewItems<IDataObject>();
 
                         break;
 
