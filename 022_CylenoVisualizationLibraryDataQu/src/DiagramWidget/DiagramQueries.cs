@@ -40,9 +40,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                 if (m_targetIds != value)
                 {
                     m_targetIds = value;
-                    // The notification names "TargetId" rather than "TargetEntity", so bindings to
-                    // TargetEntity are not notified by it.
-                    OnPropertyChanged("TargetId");
+                    OnPropertyChanged("TargetEntity");
 
                     // Before initialization the new targets are only stored; OnInitialized issues
                     // the first query.
