@@ -238,8 +238,8 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
         }
 
         /// <summary>
-        /// Unlike FetchData, this leaves the current snapshot in place while the query runs and
-        /// always asks for computers, whatever ShowComputers says.
+        /// Unlike FetchData, this leaves the current snapshot in place while the query runs; it
+        /// asks for computers only as ShowComputers says.
         /// </summary>
         protected override void FetchRefreshData()
         {
@@ -248,7 +248,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                 AsyncDataCommand<IDataObject> command = new AsyncDataCommand<IDataObject>("Cyleno.Visualization.Library.DataProviders!NetworkDashboardProvider/GetVicinityNodesAndEdges", this.ConnectionSessionTicket, new ObservableDataModel());
                 command.Parameters.Add("managedEntityId", targetId);
                 command.Parameters.Add("hops", hops);
-                command.Parameters.Add("showComputers", true);
+                command.Parameters.Add("showComputers", showComputers);
 
                 Guid currentCallId = Guid.NewGuid();
                 lastCallId = currentCallId;
