@@ -263,7 +263,7 @@ namespace Cyleno.Visualization.Library.DataQueries
                     };
                     getManagementPackClassProperties.InvokeAsync<Microsoft.EnterpriseManagement.Presentation.DataAccess.IDataObject>(Gateway, OnGetManagementPackClassPropertiesComplete);
                 }
-                else
+                else if (mpClassFQN == _managementPackClass.IfNotNull(a => a.Property<string>("FullyQualifiedName")))
                 {
                     CompleteQuery(args.Result, Enumerable.Empty<Microsoft.EnterpriseManagement.Presentation.DataAccess.IDataObject>());
                 }
@@ -284,7 +284,10 @@ namespace Cyleno.Visualization.Library.DataQueries
                                Array.IndexOf(PropertyNumericTypes, property["Type"].ToString()) >= 0)
                         .ToList();
 
-                CompleteQuery(perfCounters, numericProperty);
+                if (mpClassFQN == _managementPackClass.IfNotNull(a => a.Property<string>("FullyQualifiedName")))
+                {
+                    CompleteQuery(perfCounters, numericProperty);
+                }
             }
         }
 
