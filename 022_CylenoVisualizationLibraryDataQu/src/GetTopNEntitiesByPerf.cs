@@ -203,12 +203,14 @@ namespace Cyleno.Visualization.Library.DataQueries
 						}
 						else
 						{
-							// BusyState stays true until this continuation ends. A null scalar
+							// BusyState stays true until this continuation ends, or until the main
+							// query ends when one is started. A null scalar
 							// result starts no main query, so Output keeps its previous value.
 							new GetObjectPropertyValueQuery( scopeEntityId, m_performanceCounterFilterBy.PropertyValue )
                                 .InvokeAsyncScalar<IDataObject>( Gateway )
                                 .ContinueWithSC( ( a )=>
                                 {
+                                    var queryStarted = false;
                                     try
                                     {
                                         var aggregateException = a.Exception;
@@ -239,6 +241,7 @@ namespace Cyleno.Visualization.Library.DataQueries
                                                                              , m_returnBottomN ? 1 : 0
                                                                              , m_projectionProperties
                                                                              );
+                                                queryStarted = true;
                                             }
                                         }
                                     }
@@ -250,7 +253,8 @@ namespace Cyleno.Visualization.Library.DataQueries
                                     {
                                         lock( Sync )
                                         {
-                                            BusyState = false;
+                                            if( !queryStarted )
+                                                BusyState = false;
                                         }
                                     }
                                 }
