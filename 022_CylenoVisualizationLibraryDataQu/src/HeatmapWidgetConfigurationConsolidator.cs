@@ -71,9 +71,11 @@ namespace Cyleno.Visualization.Library.DataQueries
             }
             set
             {
-                // Unlike the other scope setters, this setter does not rebuild the configuration,
-                // so the new size metric appears only on the next rebuild.
+                // Like the other scope setters, this setter rebuilds the configuration,
+                // so the new size metric appears at once.
                 _cellSizeMetric = value;
+
+                RefreshConfigurationOutProperty();
             }
         }
 
