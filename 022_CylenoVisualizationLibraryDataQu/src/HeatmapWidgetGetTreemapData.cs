@@ -233,7 +233,7 @@ namespace Cyleno.Visualization.Library.DataQueries
                     GConfigNode node;
                     if(configuration.TryGetNode(TotalMetricConfigurationName, out node))
                     {
-                        WorkflowList.Add(new HybridMetricConfigurationWorkflow(node, timeIntervalNode) { Gateway = hostComponent.Gateway });
+                        WorkflowList.Add(new TotalMetricConfigurationWorkflow(node, timeIntervalNode) { Gateway = hostComponent.Gateway });
                     }
                     if(configuration.TryGetNode(MultiMetricConfigurationName, out node))
                     {
