@@ -1509,15 +1509,15 @@ namespace zenleVan
 		/// <param name="what"> Filter node type</param>
 		private void FilterNetAndDiskTopology(TopologyNode.NodeTypeEnum inwhat, TopologyNode.NodeTypeEnum what)
 		{
-			// Only nodes of type "what" that are directly in the returned list are removed. The
-			// list is a snapshot, so removing from the tree does not disturb the loop.
+			// Nodes of type "what" found under each node of type "inwhat" are removed. The
+			// lists are snapshots, so removing from the tree does not disturb the loops.
 			IList<TopologyNode> listof = _topo.GetChildren(_topo.Root, inwhat, true);
 
 			foreach (TopologyNode entity in listof)
 			{
-				if (entity.Type == what)
+				foreach (TopologyNode child in _topo.GetChildren(entity, what, true))
 				{
-					_topo.RemoveChild(entity.Parent, entity);//remove it from the tree
+					_topo.RemoveChild(child.Parent, child);//remove it from the tree
 				}
 			}
 
