@@ -119,6 +119,7 @@ namespace zenleVan.Collectors
 
                     Tally.stopTimer(ct);
                     var adt = Tally.startTimer("addHostDiskInTopo");
+                    var adaptersOfHost = new HashSet<string>();
 
                     //add disk stats to topology
                     foreach (VMwareHostDiskStats dsk in hostDisksTbl.Values)
@@ -182,6 +183,7 @@ namespace zenleVan.Collectors
                             if (newStats.hostAdapterStats[host.Name + ":" + dskAdapterName] != null)
                             {
                                 VMwareHostAdapterStats hostAdSt = (VMwareHostAdapterStats)newStats.hostAdapterStats[host.Name + ":" + dskAdapterName];
+                                adaptersOfHost.Add(host.Name + ":" + dskAdapterName);
 
                                 if (isHostMultiPath)
                                 {
@@ -260,6 +262,8 @@ namespace zenleVan.Collectors
                         // zero.
                         foreach (string key in newStats.hostAdapterStats.Keys)
                         {
+                            if (!adaptersOfHost.Contains(key))
+                                continue;
                             VMwareHostAdapterStats hostAdSt2 = (VMwareHostAdapterStats)newStats.hostAdapterStats[key];
                             if (hostAdSt2.totalReads != 0)
                                 hostAdSt2.totalReadLatency /= hostAdSt2.totalReads;
