@@ -209,15 +209,14 @@ namespace zenleVan.Collectors
 
         private double toMB(double n, int dec)
         {
-            // Adds half a MiB (524288) before dividing, biasing the result upward before
-            // Math.Round also rounds.
-            return Math.Round((n + 1024 / 2 * 1024) / 1048576, dec);
+            // Divides by one MiB (1048576) and lets Math.Round do the rounding.
+            return Math.Round(n / 1048576, dec);
         }
 
         private double toMBfromKB(double n, int decimals)
         {
-            // Same half-unit bias: 1536 KB + 512 gives 2048, which is 2.0 MB.
-            return Math.Round((n + 512) / 1024, decimals);
+            // 1536 KB gives 1.5 MB.
+            return Math.Round(n / 1024, decimals);
         }
 
         private double toGBround(long n, int decimals)
@@ -369,11 +368,10 @@ namespace zenleVan.Collectors
                 int collectorInterval = CollectorEngine.Interval;
                 int configValue = ((EsxPerfCollector)_collector)._datastoreScanInterval;
 
-                // Months of scan period = interval × _datastoreScanInterval, truncated to whole
-                // hours by the integer divide-then-multiply, then added as hours. Example: 5 × 3 =
-                // 15, 15 / 60 = 0, so the delta is 0 and any saved timestamp in the past already
-                // counts as stale.
-                DateTime timestampWithDelta = _timestamp.AddHours(
+                // Scan period = interval (seconds) × _datastoreScanInterval, truncated to whole
+                // minutes by the integer divide-then-multiply, then added as seconds. Example: 300
+                // × 288 = 86400 s, so the buffer stays fresh for one day.
+                DateTime timestampWithDelta = _timestamp.AddSeconds(
                         collectorInterval * configValue / MINUTESINHOURE * MINUTESINHOURE
                     );
 
