@@ -286,11 +286,15 @@ namespace zenleVan.Collectors {
             if (_client == null) {
                 try {
                     connectToServer();
-                } catch (Exception) {
+                } catch (Exception ex) {
+                    NTrace.post(1, TID, "prepareCollection: connect failed, " + NTrace.getMessage(ex));
                     _prepareTopo = _lastTopo;
                     if (_lastTopo == null) {
                         NTrace.error(TID, TID, _t, "There is no topology previously obtained for this target");
                     }
+                    Tally.stopTimer(timer);
+                    NTrace.post(3, TID, "End prepareCollection [" + _t.hostname + "]");
+                    return;
                 }
             }
 
