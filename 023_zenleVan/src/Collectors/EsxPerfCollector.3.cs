@@ -387,7 +387,11 @@ namespace zenleVan.Collectors {
                     var hosts = _topo.GetChildren(_topo.Root, TopologyNode.NodeTypeEnum.HostSystem, true);
                     foreach (TopologyNode hostNode in hosts) {
                         Hashtable vmConfig = new Hashtable();
-                        AddedMissedCountersToCluster(cluster, hostNode, out vmConfig, out allNotActiveVmsConf);
+                        Hashtable notActiveVmsConf = new Hashtable();
+                        AddedMissedCountersToCluster(cluster, hostNode, out vmConfig, out notActiveVmsConf);
+                        foreach (var a in notActiveVmsConf.Keys) {
+                            allNotActiveVmsConf[a] = notActiveVmsConf[a];
+                        }
                         foreach (var a in vmConfig.Keys) {
                             allactiveVmsConf.Add(a, vmConfig[a]);
                         }
