@@ -138,9 +138,8 @@ namespace zenleVan.Collectors
                                         {
                                             // For a raw-mapping disk the membership test uses
                                             // deviceName, but the value added below is the
-                                            // PMRDM/VMRDM prefix plus the LUN path. The test and
-                                            // the stored form therefore differ for raw-mapping
-                                            // disks.
+                                            // PMRDM/VMRDM prefix plus the LUN path, so that stored
+                                            // form is tested again before it is added.
                                             if (!ds.Contains(config.hardware.device[i].backing is VirtualDiskRawDiskMappingVer1BackingInfo ?
                                                                 ((VirtualDiskRawDiskMappingVer1BackingInfo)config.hardware.device[i].backing).deviceName :
                                                                 ((VirtualDeviceFileBackingInfo)config.hardware.device[i].backing).datastore.Value))
@@ -152,7 +151,8 @@ namespace zenleVan.Collectors
                                                     if (deviceBackingInfo.lunUuid != null && _deviceKeyPath.TryGetValue(deviceBackingInfo.lunUuid, out rdmName))
                                                     {
                                                         string rdmDisk = deviceBackingInfo.compatibilityMode == "physicalMode" ? PMRDM_DISK : VMRDM_DISK;
-                                                        ds.Add(rdmDisk + rdmName);
+                                                        if (!ds.Contains(rdmDisk + rdmName))
+                                                            ds.Add(rdmDisk + rdmName);
                                                         _rdmDiskName.Add(rdmDisk + rdmName);
                                                     }
                                                 }
@@ -662,8 +662,6 @@ namespace zenleVan.Collectors
                         PerfMetricIntSeries ent = (PerfMetricIntSeries)perfMetrics[k];
                         // "#" is stripped from instance names before they are stored.
                         String instance = ent.id.instance.Replace("#", "");
-                        counterIds.Add(ent.id.counterId);
-                        instances.Add(instance);
 
                         // try retrieve rollup from counter definition
                         long value = 0;
@@ -709,10 +707,11 @@ namespace zenleVan.Collectors
                                                         + rollup.ToString() + ", id=" + ent.id.counterId);
                                 break;
                         }
-                        // counterIds and instances are added before the rollup runs, so if the
-                        // rollup throws, those two lists hold one more entry than values2 for this
-                        // counter. setValues receives the lists with their lengths no longer
-                        // matching.
+                        // counterIds and instances are added after the rollup runs, so if the
+                        // rollup throws, none of the three lists gets an entry for this counter
+                        // and setValues receives lists of matching length.
+                        counterIds.Add(ent.id.counterId);
+                        instances.Add(instance);
                         values2.Add(value);
                     }
                 }
