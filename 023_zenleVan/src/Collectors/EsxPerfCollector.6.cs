@@ -140,8 +140,8 @@ namespace zenleVan.Collectors
                     {
                         // The cached value is unboxed as long, so it must have been stored as a
                         // long or this cast throws.
-                        totalSize += (long)(host.ContainsKey("summary.capacity") ? host["summary.capacity"] : 0);
-                        freeSpace += (long)(host.ContainsKey("summary.freeSpace") ? host["summary.freeSpace"] : 0);
+                        totalSize += (long)(host.ContainsKey("summary.capacity") ? host["summary.capacity"] : 0L);
+                        freeSpace += (long)(host.ContainsKey("summary.freeSpace") ? host["summary.freeSpace"] : 0L);
                     }
                 }
                 cluster.freeStorage = toTBFromByte(freeSpace);
@@ -457,8 +457,8 @@ namespace zenleVan.Collectors
                         continue;
                     }
 
-                    // This is a substring match on the pool id, not an equality test.
-                    if (r.poolId.Contains(poolId))
+                    // The VM's pool id is the pool node's id, matched exactly.
+                    if (string.Equals(p.Id, poolId, StringComparison.Ordinal))
                     {
                         // The three state checks are independent, but vmTotal always increases by
                         // one.
