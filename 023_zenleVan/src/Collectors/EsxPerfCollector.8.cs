@@ -738,7 +738,7 @@ namespace zenleVan.Collectors
 
                 Hashtable vmHardware = new Hashtable();
                 VirtualMachineConfigInfo config = (VirtualMachineConfigInfo)cache["config"];
-                for (int i = 0; config != null && config.hardware.device != null && i < config.hardware.device.Length; i++)
+                for (int i = 0; config != null && config.hardware != null && config.hardware.device != null && i < config.hardware.device.Length; i++)
                 {
                     VirtualDevice device = config.hardware.device[i];
                     vmHardware[device.key.ToString(CultureInfo.InvariantCulture)] = device;
