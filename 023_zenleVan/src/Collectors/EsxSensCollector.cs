@@ -447,9 +447,10 @@ namespace zenleVan.Collectors
 
         private bool CheckHostVersion(TopologyNode host)
         {
-            // Hosts at 8.0.0 or above are skipped. A missing or malformed version string makes the
-            // Version constructor throw, which ends the whole round in RetrieveSensors.
-            return new Version(host.GetProperty(Property.vmwareVersion)) < new Version("8.0.0");
+            // Hosts at 8.0.0 or above are skipped. A missing or malformed version string skips
+            // only that host.
+            Version version;
+            return Version.TryParse(host.GetProperty(Property.vmwareVersion), out version) && version < new Version("8.0.0");
         }
 
         public System.Collections.Hashtable SensorsQuery
@@ -538,7 +539,7 @@ namespace zenleVan.Collectors
 
                                     // API로 호스트 센서값을 가져오는 경우는 CIM 쿼리가 실패했거나
                                     // 받아온 센서가 없을 때
-                                    if (webClient.MustRetry || 0 == sensorRuntimes.Count)
+                                    if (webClient.MustRetry || 0 == (((VimApi60.HostRuntimeInfo)sensorRuntimes[_sensorsQueryPropId])?.healthSystemRuntime?.systemHealthInfo?.numericSensorInfo?.Length ?? 0))
                                     {
                                         forApiRequest.Add(webClient.HostNode);
                                         NTrace.post(3, "TID", "For host [" +
@@ -836,6 +837,7 @@ namespace zenleVan.Collectors
                                     // config.system OR runtime.system should be ignored, it is fake hw status
                                     if (0 != string.Compare(sensor.sensorType, "Software Components")
                                         && 0 != string.Compare(sensor.sensorType, "system")
+                                        && null != sensor.healthState
                                         && !string.IsNullOrEmpty(sensor.healthState.label))
                                     {
                                         VMwareSensorStats newStat = new VMwareSensorStats(true);
@@ -853,9 +855,8 @@ namespace zenleVan.Collectors
                                             continue;
                                         }
 
-                                        // The null check here comes after the label was already
-                                        // read in the condition above, so a null healthState fails
-                                        // there first.
+                                        // A null healthState is already excluded by the condition
+                                        // above.
                                         newStat.healthState = (sensor.healthState != null ? sensor.healthState.label.ToLower() : ""); // server #3486
                                         sensorStats[newStat.EntityID] = newStat;
 
