@@ -269,10 +269,11 @@ namespace zenleVan.Collectors {
             
             WrapperForHostsInterval oldActiveIwr = GetActiveInterval;
             WrapperForHostsInterval oldBusyIwr = new WrapperForHostsInterval();
-            for (int i = 0; i < TotalInterval - 1 && host.Count <= GetHost; i++)
+            var built = new List<WrapperForHostsInterval>();
+            for (int i = 0; i < TotalInterval - 1 && GetHost < host.Count; i++)
             {
                 WrapperForHostsInterval newIwr = new WrapperForHostsInterval();
-                for (int i1 = 0; i1 < TotalHostByInterval; i1++)
+                for (int i1 = 0; i1 < TotalHostByInterval && GetHost < host.Count; i1++, GetHost++)
                 {
                     if (oldActiveIwr != null && ((oldActiveIwr.IsHostInMe(host[GetHost])) 
                              && oldBusyIwr.Hosts.Count < TotalHostByInterval))
@@ -284,6 +285,17 @@ namespace zenleVan.Collectors {
                         newIwr.Hosts.Add(new HostWrapper(host[GetHost], false));
                     }
                 }
+                if (newIwr.Hosts.Count > 0)
+                    built.Add(newIwr);
+            }
+            if (oldBusyIwr.Hosts.Count > 0)
+                built.Insert(0, oldBusyIwr);
+            for (int k = 0; k < built.Count; k++)
+                built[k].Next = built[(k + 1) % built.Count];
+            if (built.Count > 0)
+            {
+                built[0].ChangeActive(false);
+                WrP = built;
             }
         }
 
