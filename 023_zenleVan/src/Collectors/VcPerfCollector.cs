@@ -446,31 +446,34 @@ namespace zenleVan.Collectors
                 Hashtable ht = queryMetrics(l, Counters.counterGroup.datastore);
                 // The name table is created on first use. Hosts already present are not added
                 // again, which avoids a duplicate-key exception from Hashtable.Add.
-                if (_datastoresHostNames == null)
+                lock (_mlock)
                 {
-                    _datastoresHostNames = new Hashtable();
-                }
-                for (int i = 0; i < l.Count; i++)
-                {
-                    if (!_datastoresHostNames.ContainsKey(l[i].Id))
+                    if (_datastoresHostNames == null)
                     {
-                        Hashtable h = new Hashtable();
-                        h.Add("name", l[i].Name);
-                        _datastoresHostNames.Add(l[i].Id, h);
+                        _datastoresHostNames = new Hashtable();
                     }
-                }
-
-                // The first group's results become the shared table itself. Later groups copy
-                // their entries into it, and an existing key is overwritten by the later group.
-                if (_hostDatastoreQueryResults == null)
-                {
-                    _hostDatastoreQueryResults = ht;
-                }
-                else
-                {
-                    foreach (string key in ht.Keys)
+                    for (int i = 0; i < l.Count; i++)
                     {
-                        _hostDatastoreQueryResults[key] = ht[key];
+                        if (!_datastoresHostNames.ContainsKey(l[i].Id))
+                        {
+                            Hashtable h = new Hashtable();
+                            h.Add("name", l[i].Name);
+                            _datastoresHostNames.Add(l[i].Id, h);
+                        }
+                    }
+
+                    // The first group's results become the shared table itself. Later groups copy
+                    // their entries into it, and an existing key is overwritten by the later group.
+                    if (_hostDatastoreQueryResults == null)
+                    {
+                        _hostDatastoreQueryResults = ht;
+                    }
+                    else
+                    {
+                        foreach (string key in ht.Keys)
+                        {
+                            _hostDatastoreQueryResults[key] = ht[key];
+                        }
                     }
                 }
             }
@@ -657,7 +660,10 @@ namespace zenleVan.Collectors
             {
                 CancellationTokenSource tokenSource = new CancellationTokenSource();
                 Task thread = Task.Factory.StartNew(daemon, tokenSource.Token);
-                cancelationToken.Add(thread, tokenSource);
+                lock (cancelationToken)
+                {
+                    cancelationToken.Add(thread, tokenSource);
+                }
                 return thread;
             }
 
@@ -677,7 +683,10 @@ namespace zenleVan.Collectors
             signalStart();
             CancellationTokenSource tokenSource = new CancellationTokenSource();
             Task thread = Task.Factory.StartNew(task, tokenSource.Token);
-            collectionThreads.Add(thread, tokenSource);
+            lock (collectionThreads)
+            {
+                collectionThreads.Add(thread, tokenSource);
+            }
 
             return thread;
         }
@@ -728,16 +737,19 @@ namespace zenleVan.Collectors
 
                     // A source that throws on Cancel is logged and skipped so the remaining
                     // sources still get cancelled.
-                    foreach (CancellationTokenSource tokenSource in collectionThreads.Values)
+                    lock (collectionThreads)
                     {
-                        try
+                        foreach (CancellationTokenSource tokenSource in collectionThreads.Values)
                         {
-                            tokenSource.Cancel();
-                        }
-                        catch (Exception thdEX)
-                        {
-                            NTrace.post(4, TID, "Thread Dispose calling false [" + _t.hostname + "], " + thdEX);
-                            continue;
+                            try
+                            {
+                                tokenSource.Cancel();
+                            }
+                            catch (Exception thdEX)
+                            {
+                                NTrace.post(4, TID, "Thread Dispose calling false [" + _t.hostname + "], " + thdEX);
+                                continue;
+                            }
                         }
                     }
                     
