@@ -137,14 +137,13 @@ namespace zenleVan.SensorObserver
                 HashSet<string> existingHbaOrSanState;
                 if (newDownState.TryGetValue(ds, out existingHbaOrSanState))
                 {
-                    // Keys are matched with Contains, so datastore "ds1" also picks up keys
-                    // belonging to "ds10".
-                    var newHbaOrSanState = new HashSet<string>(healthState.Keys.Where(adpter => healthState[adpter] == stateFor && adpter.Contains(ds)));
+                    // Keys are matched on the full datastore name, extracted the same way as ds.
+                    var newHbaOrSanState = new HashSet<string>(healthState.Keys.Where(adpter => healthState[adpter] == stateFor && adpter.Substring(adpter.LastIndexOf("DS:", StringComparison.Ordinal) + 3) == ds));
                     newDownState[ds] = new HashSet<string>(existingHbaOrSanState.Union(newHbaOrSanState));
                 }
                 else
                 {
-                    var newHbaOrSanState = new HashSet<string>(healthState.Keys.Where(adpter => healthState[adpter] == stateFor && adpter.Contains(ds)));
+                    var newHbaOrSanState = new HashSet<string>(healthState.Keys.Where(adpter => healthState[adpter] == stateFor && adpter.Substring(adpter.LastIndexOf("DS:", StringComparison.Ordinal) + 3) == ds));
                     newDownState[ds] = new HashSet<string>(newHbaOrSanState);
                 }
             }
