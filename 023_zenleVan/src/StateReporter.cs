@@ -207,8 +207,7 @@ namespace zenleVan
 
         /// <summary>
         /// Collects sensor names by colour into the message stores and returns the group severity.
-        /// Red outranks yellow only when a red sensor comes later in the key order. Example: red
-        /// then yellow returns "yellow".
+        /// Red outranks yellow regardless of the key order.
         /// </summary>
         public string MakeMessage(Dictionary<string, HealthState> newValue, string sensorType)
         {
@@ -227,7 +226,8 @@ namespace zenleVan
                 else if (newValue[sensorName] == HealthState.yellow)
                 {
                     yellow += "\n" + sensorName;
-                    current = "yellow";
+                    if (current != "red")
+                        current = "yellow";
                 }
                 else if (newValue[sensorName] == HealthState.green)
                 {
