@@ -25,9 +25,9 @@ namespace zenleVan
 
         public void TrackState(State loc)
         {
-            // An observer that unsubscribes during OnNext changes the list while it is being
-            // enumerated, and this throws InvalidOperationException.
-            foreach (var observer in _Observers)
+            // A snapshot of the list is enumerated, so an observer may unsubscribe during
+            // OnNext without disturbing the enumeration.
+            foreach (var observer in _Observers.ToArray())
                 observer.OnNext(loc);
         }
 
