@@ -47,10 +47,12 @@ namespace LandaRia.CimMonitor{
         NTrace.post(4, TID, (string.IsNullOrEmpty(Entity) ? "" : "[" + Entity + "] ") + "_numberOfFinishedOperations " + _numberOfFinishedOperations + " _numberOfPendingOperations " + _numberOfPendingOperations + (string.IsNullOrEmpty(Uid) ? "" : " [" + Uid + "]"));
         // Example: after yielding 3, three EndCallback(1) calls reach 3 and resume; yielding 5
         // next waits for two more.
-        needResume = _numberOfPendingOperations <= _numberOfFinishedOperations;
+        needResume = _numberOfPendingOperations != 0 && _numberOfPendingOperations <= _numberOfFinishedOperations;
+        if (needResume)
+          _numberOfPendingOperations = 0;
       }
       // Zero pending, as ReleaseCounters leaves it, keeps late replies from resuming.
-      if (needResume && _numberOfPendingOperations != 0)
+      if (needResume)
         ResumeIterator();
     }
     public void ReleaseCounters(){
