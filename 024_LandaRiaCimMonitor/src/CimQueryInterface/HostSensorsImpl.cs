@@ -321,10 +321,18 @@ namespace LandaRia.CimMonitor.CimQueryInterface
                     if (entity != null)
                     {
                         long value = 0L;
-                        // The counter is a throwaway local with increment false, because a chained
-                        // request continues the same host pipeline and must not add to the count
-                        // of started pipelines.
-                        this.BeginSendData(httpRequest, groupname, entity.ClassName, entity.NameSpace, ref value, false);
+                        // The counter is a throwaway local that only shows whether the chained
+                        // request started; a chained request continues the same host pipeline and
+                        // adds nothing to the count of started pipelines.
+                        this.BeginSendData(httpRequest, groupname, entity.ClassName, entity.NameSpace, ref value, true);
+                        if (Interlocked.Read(ref value) == 0L)
+                        {
+                            this._ae.EndCallback(1);
+                        }
+                    }
+                    else
+                    {
+                        this._ae.EndCallback(1);
                     }
                 }
                 else
