@@ -197,9 +197,9 @@ namespace LandaRia.CimMonitor
                     // id that is also one of its own keys, such as PropertyList, can reach it;
                     // ClassName's values sit under CLASSNAME, so it always takes the single-value
                     // path.
-                    if (cimXmlParamValue.Values(paramId).Count > 1)
+                    if (cimXmlParamValue.Values(paramId).Count > 1 || (paramId == "PropertyList" && cimXmlParamValue.Values(paramId).Count == 1))
                     {
-                        // With more than one value, each becomes a VALUE child of one VALUE.ARRAY,
+                        // With more than one value, or a single PropertyList entry, each becomes a VALUE child of one VALUE.ARRAY,
                         // e.g. two properties give VALUE.ARRAY holding two VALUE elements.
                         var arryNode = CimCommandBuilder.CreateElement(doc, paramNode, "VALUE.ARRAY", null);
                         foreach (var valueParam in cimXmlParamValue.Values(key))
@@ -721,6 +721,7 @@ namespace LandaRia.CimMonitor.CimQueryInterface
         /// </summary>
         public WebClientDetailsHolder(VimService service, ManagedObjectReference host, bool mMode)
         {
+            MMode = mMode;
             Ticket = new CimTicket(service, host);
             Ticket.AcquireCimTicket();
         }
