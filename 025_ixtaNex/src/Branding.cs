@@ -276,7 +276,7 @@ namespace ixtaNex
                                 output += " ";
                             }
 
-                            output += "value='" + fieldValue + "' />";
+                            output += "value='" + System.Security.SecurityElement.Escape(fieldValue) + "' />";
                             stream.WriteLine(output);
                         }
                     }
