@@ -298,12 +298,12 @@ namespace ixtaNex.CmdServer {
                 _cmd = null;
                 IpcPipe toDispose = _pipe;
                 _pipe = null;
-                if (toDispose != null) {
+                if (disposing && toDispose != null) {
                     toDispose.Close();
                 }
                 VimClient vimClient = _client;
                 _client = null;
-                if (vimClient != null) {
+                if (disposing && vimClient != null) {
                     vimClient.disconnect(true);
                 }
             }
