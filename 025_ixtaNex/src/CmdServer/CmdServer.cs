@@ -930,10 +930,17 @@ namespace ixtaNex.CmdServer
                 _lastDeploy = 1;
                 return pattern + HYPHEN + _lastDeploy;
             }
-            nameList.Sort();
-            String lastName = (String)nameList[nameList.Count - 1];
-            int ix = lastName.LastIndexOf(HYPHEN);
-            _lastDeploy = int.Parse(lastName.Substring(ix + 1).Trim());
+            int maxSuffix = 0;
+            foreach (String lastName in nameList)
+            {
+                int ix = lastName.LastIndexOf(HYPHEN);
+                int suffix;
+                if (int.TryParse(lastName.Substring(ix + 1).Trim(), out suffix) && suffix > maxSuffix)
+                {
+                    maxSuffix = suffix;
+                }
+            }
+            _lastDeploy = maxSuffix;
             _lastDeploy++;
             return pattern + HYPHEN + _lastDeploy;
         }
