@@ -212,6 +212,7 @@ namespace ixtaNex.Collections
 			else if (t == "System.Collections.Hashtable")
 			{
 				string whole = string.Format(row2, field.Name, t);
+				if (!(o is Hashtable)) o = new Hashtable();
 				foreach (string key in ((Hashtable)o).Keys)
 				{
 					whole +=  "    "+key+":"+encode((string)((Hashtable)o)[key])+NL;
@@ -222,6 +223,7 @@ namespace ixtaNex.Collections
 			else if (t == "System.Collections.ArrayList")
 			{
 				string whole = string.Format(row2, field.Name, t);
+				if (!(o is ArrayList)) o = new ArrayList();
 				foreach (string val in (ArrayList)o)
 				{
 					whole += "    "+encode(val)+NL;
