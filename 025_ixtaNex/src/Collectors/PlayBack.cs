@@ -114,8 +114,8 @@ namespace ixtaNex.Collectors
 			prepareCollection();
 
 			// parseInterval returns null when the file holds no VMwareStatsCollection, so an
-			// interval with only events makes this loop throw.
-			for( int i=0; i<_stats.Length; i++ )
+			// interval with only events has no collections to process.
+			for( int i=0; _stats != null && i<_stats.Length; i++ )
 			{
 				VMwareStatsCollection stat =
 					getStatsForCluster(i, null);
