@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 using System.Xml;
 
 using ixtaNex;
@@ -89,12 +90,12 @@ namespace ixtaNex.Collectors
 		#region Clonable Support
 
 		/// <summary>
-		/// The copy keeps host, credentials, port and datastore collector but drops typeId (reset
-		/// to "VC:api2") and all proxy settings.
+		/// The copy keeps host, typeId, credentials, port, proxy settings and datastore
+		/// collector.
 		/// </summary>
 		object System.ICloneable.Clone()
 		{
-			return new Target(this.hostname, this.username, this.password, this.port, this._datastoreCollector);
+			return new Target(this.hostname, this.typeId, this.username, this.password, this.port, this.proxyHostName, this.proxyPort, this.proxyUsername, this.proxyPassword, this._datastoreCollector);
 		}
 
 		#endregion ClonableSupport
@@ -130,19 +131,19 @@ namespace ixtaNex.Collectors
 
 		public string ToXmlString()
 		{
-			// Values are written unescaped and padded with spaces; parseStringElement trims the
+			// Values are written escaped and padded with spaces; parseStringElement trims the
 			// padding when reading back. Passwords appear in clear text.
 			return
 				"<?xml version='1.0' encoding='utf-8'?>\r\n" +
 				"<target>\r\n" +
-                "    <hostname> " + this.hostname + " </hostname>\r\n" +
-				"    <username> " + this.username + " </username>\r\n" +
-				"    <password> " + this.password + " </password>\r\n" +
-				"    <port> " + this.port +" </port>\r\n" +
-				"    <proxyHostName> " + this.proxyHostName + " </proxyHostName>\r\n" +
-				"    <proxyPort> " + this.proxyPort + " </proxyPort>\r\n" +
-				"    <proxyUsername> " + this.proxyUsername + " </proxyUsername>\r\n" +
-				"    <proxyPassword> " + this.proxyPassword + " </proxyPassword>\r\n" +
+                "    <hostname> " + SecurityElement.Escape(this.hostname) + " </hostname>\r\n" +
+				"    <username> " + SecurityElement.Escape(this.username) + " </username>\r\n" +
+				"    <password> " + SecurityElement.Escape(this.password) + " </password>\r\n" +
+				"    <port> " + SecurityElement.Escape(this.port) +" </port>\r\n" +
+				"    <proxyHostName> " + SecurityElement.Escape(this.proxyHostName) + " </proxyHostName>\r\n" +
+				"    <proxyPort> " + SecurityElement.Escape(this.proxyPort) + " </proxyPort>\r\n" +
+				"    <proxyUsername> " + SecurityElement.Escape(this.proxyUsername) + " </proxyUsername>\r\n" +
+				"    <proxyPassword> " + SecurityElement.Escape(this.proxyPassword) + " </proxyPassword>\r\n" +
 				"</target>\r\n";
 		}
 
@@ -178,12 +179,12 @@ namespace ixtaNex.Collectors
 			{
 				// Element names are matched case-insensitively. Unknown elements are skipped, and
 				// typeId and the datastore collector are never set from a file.
-				if( reader.NodeType == XmlNodeType.Element && reader.Name != "target" )
+				while( reader.NodeType == XmlNodeType.Element && reader.Name != "target" )
 				{
 					string name = reader.Name.ToLower();
-					// ReadInnerXml already moves to the next node, so the Read in parseTargetFile
-					// may skip the element that follows it.
-					string value	= reader.ReadInnerXml().Trim();
+					// ReadElementString already moves to the next node, so an element that
+					// follows directly is handled by this loop.
+					string value	= reader.ReadElementString().Trim();
 
 					if( value.StartsWith("<![CDATA[") )
 					{
