@@ -123,12 +123,13 @@ namespace ixtaNex.Collectors
                 {
                     // Any exception recorded by waitTask is preferred over the local one, because
                     // the local exception may only be the "Inhale" signal.
+                    bool plannedInhale = _inhale && _waitTaskException == null;
                     disconnect(_waitTaskException ?? ex);
-                    if (!((_waitTaskException ?? ex) is ConnectionLostExeption))
+                    if (!plannedInhale && !((_waitTaskException ?? ex) is ConnectionLostExeption))
                     {
                         GenerateVcEventCollectorErrorEvent(_waitTaskException ?? ex);
                     }
-                    // After an inhale, the next loop pass reconnects at once with no sleep. The
+                    // After a planned inhale, the next loop pass reconnects at once with no sleep. The
                     // wait-task state is cleared so the next wait task starts fresh.
                     if (_inhale)
                     {
@@ -136,7 +137,7 @@ namespace ixtaNex.Collectors
                         _waitTaskException = null;
                         NTrace.post(NTrace.LEVEL_DEBUGGING, TID, "Were in inhale. Maybe connection too long...");
                     }
-                    else if (isOkToRun())
+                    if (!plannedInhale && isOkToRun())
                     {
                         // If no fresh events no exceptions would occur and there would be constant re-connections.
                         // So to maitain consistency in re-connection, sleep for specfic time.
@@ -370,6 +371,9 @@ namespace ixtaNex.Collectors
                                     else
                                     {
                                         _version = _updateSet.version;
+                                        VimApi60.Event[] _events = (VimApi60.Event[])_c.val;
+                                        if (_events != null)
+                                            eventCountInUpdateSet += _events.Length;
                                         NTrace.post(NTrace.LEVEL_DEBUGGING, TID, "Updateset return list of events");
                                         
                                         processReceivedEvents((VimApi60.Event[])_c.val);
@@ -382,9 +386,8 @@ namespace ixtaNex.Collectors
                                                                     System.Threading.Thread.CurrentThread.ManagedThreadId);
                                     
                                 }
-                                // This count grows once per change, not once per event. The
-                                // page-full alert fires only when an update held at least
-                                // _page_size changes.
+                                // This count grows once per event. The page-full alert fires
+                                // only when an update held at least _page_size events.
                                 if (eventCountInUpdateSet >= _page_size)
                                 {
                                     CollectorEvent eventPageFull = new CollectorEvent("VC220", _target.hostname, "", "", _target.hostname, _page_size.ToString());
