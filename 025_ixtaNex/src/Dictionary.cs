@@ -506,6 +506,7 @@ namespace ixtaNex
 			// in any case, turns it off.
 			bool exported = true;
 			DictionaryCell cell = null;
+			bool isEmpty = reader.IsEmptyElement;
 
 			for (int i = 0; i < reader.AttributeCount; i++) {
 				reader.MoveToNextAttribute();
@@ -541,6 +542,9 @@ namespace ixtaNex
 				fieldNames.Add(name);
 			}
 			int lineNumber = reader.LineNumber;
+			if (isEmpty) {
+				return;
+			}
 			// the rest are inside <metric> and </metric>
 			while (reader.Read()) {
 				lineNumber = reader.LineNumber;
