@@ -213,9 +213,9 @@ namespace ixtaNex
                         }
                         else
                         {
-                            // A null field value, such as an unset string, throws on ToString, and
-                            // the whole method fails.
-                            buf += String.Format(fmt, fieldName, MetricClass.encode( valObj.ToString() ));
+                            // A null field value, such as an unset string, is written as an empty
+                            // value.
+                            buf += String.Format(fmt, fieldName, MetricClass.encode( valObj == null ? "" : valObj.ToString() ));
                         }
                     }
                 }
