@@ -161,8 +161,8 @@ namespace ixtaNex.FrontEnds
                 ArrayList var = new ArrayList();
                 var.Add(encodeObjectId((string)oids[i]));
 
-                // Placeholder, no-such-object and end-of-mib-view types add no value bytes, so the
-                // varbind holds only the OID. Other unknown types do the same.
+                // Placeholder, no-such-object and end-of-mib-view types add an empty value of that
+                // type. Other unknown types add no value bytes, so the varbind holds only the OID.
                 switch ((int)types[i])
                 {
                     case ASN1_Integer:
@@ -193,13 +193,13 @@ namespace ixtaNex.FrontEnds
                         var.Add(encodeInt((string)values[i])); break;
 
                     case ASN1_PlaceHolder:
-                        break;
+                        var.Add(encodeEmpty(ASN1_PlaceHolder)); break;
 
                     case ASN1_NoSuchObject:
-                        break;
+                        var.Add(encodeEmpty(ASN1_NoSuchObject)); break;
 
                     case ASN1_EndOfMibView:
-                        break;
+                        var.Add(encodeEmpty(ASN1_EndOfMibView)); break;
                 }
 				
                 // Each varbind is an inner sequence of OID and value, and all of them are wrapped
@@ -242,6 +242,14 @@ namespace ixtaNex.FrontEnds
         private ByteBuffer encodeInt(string value)
         {
             return encodeIntValue(SnmpTrap.ASN1_Integer, Convert.ToInt32(value));
+        }
+
+        private ByteBuffer encodeEmpty(int tag)
+        {
+            ByteBuffer buf = new ByteBuffer();
+            putTag(buf, tag);
+            putLength(buf, 0);
+            return buf;
         }
 
         public ByteBuffer encodeString(string value)
@@ -327,8 +335,8 @@ namespace ixtaNex.FrontEnds
         }
 
         /// <summary>
-        /// Writes the value as big-endian bytes with no leading zero bytes. Example: 300 becomes
-        /// 0x01 0x2C. A negative value keeps shifting in sign bits and never reaches 0.
+        /// Writes the value as the shortest big-endian two's complement bytes. Example: 300 becomes
+        /// 0x01 0x2C.
         /// </summary>
         private ByteBuffer encodeIntValue(int tag, int value)
         {
@@ -343,7 +351,7 @@ namespace ixtaNex.FrontEnds
                 encode8bit[index++] = (byte)(value & 0xff);
                 value >>= 8;
             }
-            while (value != 0);
+            while (!(value == 0 && encode8bit[index - 1] < 0x80) && !(value == -1 && encode8bit[index - 1] >= 0x80));
 
             //encode tail bytes
             for (index = index - 1; index >= 0; index--)
@@ -426,8 +434,7 @@ namespace ixtaNex.FrontEnds
     }
 
     /// <summary>
-    /// Append-only byte buffer with a fixed capacity of 512 bytes. Writing beyond that throws
-    /// IndexOutOfRangeException, which limits the size of a whole trap.
+    /// Append-only byte buffer that starts with a capacity of 512 bytes and grows as needed.
     /// </summary>
     public class ByteBuffer
     {
@@ -440,13 +447,15 @@ namespace ixtaNex.FrontEnds
 
         public void append(byte b)
         {
+            if (ln == payload.Length)
+                Array.Resize(ref payload, payload.Length * 2);
             payload[ln++] = b;
         }
 
         public void append(int i)
         {
             // Only the low 8 bits are kept, so int values above 255 wrap.
-            payload[ln++] = (byte)((i) & 0xff);
+            append((byte)((i) & 0xff));
         }
 
         public void append(ByteBuffer buf)
