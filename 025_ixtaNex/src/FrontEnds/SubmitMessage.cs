@@ -58,7 +58,7 @@ namespace ixtaNex.FrontEnds
                 }
                 nCount = opcapi.opcagtmsg_send(objMsg);
                 // The message object is cleared and freed only after a successful send; on a
-                // failed send it is neither freed nor reported, and Send still returns 0.
+                // failed send it is not freed, and Send returns the send code.
                 if (nCount == 0)
                 {
                     try
@@ -78,6 +78,10 @@ namespace ixtaNex.FrontEnds
                     Node = null;
                     Service = null;
                     objMsg = IntPtr.Zero;
+                }
+                else
+                {
+                    return nCount;
                 }
                 return 0;
             }
