@@ -124,16 +124,16 @@ namespace ixtaNex.FrontEnds
 				}
 				finally
 				{
-					sr.Close();
+					if ( sr != null ) sr.Close();
 				}
 			    if ( contents != null )
 			    {
 				  NTrace.post( 3, TID, "Sending " + contents.Length + " bytes" ) ;
 				
 			      peer.Send( Encoding.ASCII.GetBytes(contents) ) ;
- 			      peer.Close() ;
-			      peer            = null ;
 			    }
+ 			    peer.Close() ;
+			    peer            = null ;
 			}
 		    catch ( Exception sendEx )
 		    {
