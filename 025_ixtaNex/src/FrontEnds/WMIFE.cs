@@ -379,7 +379,7 @@ namespace ixtaNex.FrontEnds
 			return null != oldTopo
                     && oldTopo.GetChildren(oldTopo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true).Count == 0
                     && null != newTopo
-                    && newTopo.GetChildren(oldTopo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true).Count > 0;
+                    && newTopo.GetChildren(newTopo.Root, TopologyNode.NodeTypeEnum.VirtualMachine, true).Count > 0;
 		}
 
 		//		 This is called at the end of every performanceInterval()
