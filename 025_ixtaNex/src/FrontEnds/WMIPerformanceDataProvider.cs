@@ -99,10 +99,8 @@ namespace ixtaNex.FrontEnds
             // other one is cleared before writers reach it.
             int read = _currentStore;
 
-            if (Interlocked.CompareExchange(ref _currentStore, 1 - read, read) != _currentStore)
-            {
-                _doubleStoreArr[1 - read].Clear();
-            }
+            _doubleStoreArr[1 - read].Clear();
+            Interlocked.CompareExchange(ref _currentStore, 1 - read, read);
         }
 
         /// <summary>
