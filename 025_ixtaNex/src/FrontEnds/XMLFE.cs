@@ -120,12 +120,20 @@ namespace ixtaNex.FrontEnds
 		{
 			NTrace.post(3, TID, "endPerformanceInterval: begin");
 			// Nothing is written for an interval with no events and no stats; otherwise both
-			// queues are cleared after posting, even if writing failed.
-			if(_eQueue == null && _mQueue == null)
-				return;
+			// queues are taken and cleared before posting, so they are cleared even if writing failed.
+			ArrayList mQueue;
+			ArrayList eQueue;
+			lock(this)
+			{
+				if(_eQueue == null && _mQueue == null)
+					return;
 
-			postStats(_mQueue, _eQueue, 0);
-			reset();
+				mQueue = _mQueue;
+				eQueue = _eQueue;
+				reset();
+			}
+
+			postStats(mQueue, eQueue, 0);
 
 			NTrace.post(3, TID, "endPerformanceInterval: end");
 		}
@@ -409,8 +417,8 @@ namespace ixtaNex.FrontEnds
 
 		private void queueEvent(ArrayList evt)
 		{
-			// Events arrive through this lock, but reset and postStats read and clear the queues
-			// without it.
+			// Events arrive through this lock, and endPerformanceInterval takes and clears the
+			// queues under the same lock.
 			lock(this)
 			{
 				if(_eQueue == null)
@@ -437,7 +445,7 @@ namespace ixtaNex.FrontEnds
 							if(e.StartsWith("<"))
 							{
 								res += "    <param><![CDATA[" + NL;
-								res += ("        " + e + NL);
+								res += ("        " + e.Replace("]]>", "]]]]><![CDATA[>") + NL);
 								res += "    ]]></param>" + NL;
 							}
 							else
