@@ -53,9 +53,8 @@ namespace ixtaNex
 		{
 			object[] col = new object[5];
 			col[0] = ctl;
-			// Position is taken relative to parent.Left, the form's screen position, not its
-			// client area.
-			col[1] = (ctl.Left - parent.Left);
+			// Position is taken relative to the form's client area, as ctl.Left already is.
+			col[1] = ctl.Left;
 			col[2] = (parent.Width - ctl.Width);
 			col[3] = (parent.Height - ctl.Height);
 			col[4] = behavior;
