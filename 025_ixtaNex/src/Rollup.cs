@@ -377,12 +377,15 @@ namespace ixtaNex
                         setField(retval, fieldname, max);
                     }
                     else if (fi.FieldType.FullName == "System.Double") {
-                        // For a double this computes the mean and not the largest value. For
-                        // example, 1.0 and 5.0 give 3.0.
-                        double sum = 0;
-                        for(int i = 0; i < list.Count; i++) 
-                            sum += (double)getField(list[i], fieldname);
-                        setField(retval, fieldname, sum / (double)list.Count);
+                        // For a double this keeps the largest value. For example, 1.0 and 5.0
+                        // give 5.0.
+                        double max = (double)getField(list[0], fieldname);
+                        for(int i = 1; i < list.Count; i++) {
+                            double next = (double)getField(list[i], fieldname);
+                            if (next > max)
+                                max = next;
+                            }
+                        setField(retval, fieldname, max);
                     }
                     else if (fi.FieldType.FullName == "System.Int64") {
                         long max = (long)getField(list[0], fieldname);
@@ -405,12 +408,15 @@ namespace ixtaNex
                         setField(retval, fieldname, min);
                     }
                     else if (fi.FieldType.FullName == "System.Double") {
-                        // For a double this computes the mean and not the smallest value, in the
+                        // For a double this keeps the smallest value, in the
                         // same way as the maximum branch above.
-                        double sum = 0;
-                        for(int i = 0; i < list.Count; i++) 
-                            sum += (double)getField(list[i], fieldname);
-                        setField(retval, fieldname, sum / (double)list.Count);
+                        double min = (double)getField(list[0], fieldname);
+                        for(int i = 1; i < list.Count; i++) {
+                            double next = (double)getField(list[i], fieldname);
+                            if (next < min)
+                                min = next;
+                            }
+                        setField(retval, fieldname, min);
                     }
                     else if (fi.FieldType.FullName == "System.Int64") {
                         long min = (long)getField(list[0], fieldname);
@@ -441,9 +447,9 @@ namespace ixtaNex
             case DAILY:
                 DateTime day0 = new DateTime(nextStats.sample.Year, 1, 1);
                 // The week number is counted from Jan 1 shifted by its weekday. For example, if
-                // Jan 1 is a Wednesday (3), day 4 gives (4+3)/7 = 1 and day 3 gives 0, so a new
+                // Jan 1 is a Wednesday (3), day 5 gives (5-1+3)/7 = 1 and day 4 gives 0, so a new
                 // week starts on Sunday.
-                return (nextStats.sample.DayOfYear + (int)day0.DayOfWeek) / 7;
+                return (nextStats.sample.DayOfYear - 1 + (int)day0.DayOfWeek) / 7;
             }
             // Any other unit returns 0, but addInstance never asks for WEEKLY.
             return 0;
