@@ -121,13 +121,15 @@ namespace ixtaNex {
 
 
         /// <summary>
-        /// Writes only when something changed since the last save. It does not take _lock, so a
-        /// change made during the write can be cleared by resetting _dirty.
+        /// Writes only when something changed since the last save. It holds _lock while writing,
+        /// so changes wait until the write and the reset of _dirty are done.
         /// </summary>
         public void save() {
-            if (_dirty) {
-                save(_path);
-                _dirty = false;
+            lock(_lock) {
+                if (_dirty) {
+                    save(_path);
+                    _dirty = false;
+                }
             }
         }
 
