@@ -93,20 +93,23 @@ namespace ixtaNex.Syslog {
                 try {
 				    string timeString = string.Format("{0} {1} {2}:{3}:{4}", 
 					    m1.Groups[1].Value, 
-                        m1.Groups[2].Value, 
+                        m1.Groups[2].Value.Trim().PadLeft(2, '0'), 
                         m1.Groups[3].Value, 
                         m1.Groups[4].Value, 
                         m1.Groups[5].Value);
 
 				    IFormatProvider culture = new CultureInfo("en-US", true);
-				    // ParseExact with "dd" rejects a space-padded day such as " 5", so those
-				    // headers fall back to the current time.
+				    // A space-padded day such as " 5" is zero-padded above so that "dd" in
+				    // ParseExact accepts it.
 				    evt.time = DateTime.ParseExact(timeString, TIMESTAMP_FMT, culture);
                 } catch (Exception) {
                     evt.time = DateTimeUtil.Now();
                 }
 				evt.timeStamp = string.Format("{0:MMM dd HH:mm:ss}", evt.time); 
 				evt.message = m1.Groups[8].Value;
+				if (m1.Groups[6].Value.Length > 0) {
+					evt.hostname = m1.Groups[6].Value;
+				}
 			}
 			if (m1.Success) {
 				// The last group is the text after the tag, which may carry an "Original Address="
