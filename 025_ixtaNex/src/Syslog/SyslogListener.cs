@@ -91,6 +91,10 @@ namespace ixtaNex.Syslog {
                             /* error 10040 is message truncated - ie buffer overrun */
                             if (e.ErrorCode == 10040) {
                                 truncated = true;
+                                n = buff.Length;
+                                sender = (IPEndPoint)Remote;
+                                port = sender.Port;
+                                ip = sender.Address.ToString();
                             } else {
                                 throw (e);
                             }
