@@ -106,9 +106,9 @@ namespace ixtaNex.ThreadSafeDictionary
             {
                 using (new ReadLock(_lock))
                 {
-                    // Returns the live key collection; it is read outside the lock by the caller,
-                    // so writers may change it during use.
-                    return _dictionary.Keys;
+                    // Returns a copy of the keys taken under the lock, so later writes do not
+                    // change it during use.
+                    return new List<TKey>(_dictionary.Keys);
                 }
             }
         }
@@ -135,8 +135,8 @@ namespace ixtaNex.ThreadSafeDictionary
             {
                 using (new ReadLock(_lock))
                 {
-                    // Same as Keys: the returned collection reflects later writes.
-                    return _dictionary.Values;
+                    // Same as Keys: the returned collection is a copy taken under the lock.
+                    return new List<TValue>(_dictionary.Values);
                 }
             }
         }
