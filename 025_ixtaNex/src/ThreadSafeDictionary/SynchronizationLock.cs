@@ -38,8 +38,10 @@ namespace ixtaNex.ThreadSafeDictionary
         }
         public static void DisposeAllLock(ReaderWriterLockSlim inlock)
         {
-            DisposeWriteLock(inlock);
-            DisposeReadLock(inlock);
+            if (inlock.IsWriteLockHeld)
+                DisposeWriteLock(inlock);
+            if (inlock.IsReadLockHeld)
+                DisposeReadLock(inlock);
         }
     }
     /// <summary>
