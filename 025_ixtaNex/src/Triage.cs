@@ -384,6 +384,7 @@ namespace ixtaNex
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
