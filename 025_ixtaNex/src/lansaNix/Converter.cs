@@ -106,7 +106,7 @@ namespace lansaNix
 
                     if (tt == null)
                     {
-                        tt = fields[i].PropertyType;
+                        tt = fields[i].PropertyType.GetElementType();
                     }
 
                     fields[i].SetValue(externalView, Array.CreateInstance(tt, 0), null);
@@ -116,7 +116,7 @@ namespace lansaNix
                     Type tt = ai.GetType().Assembly.GetType(externalView.GetType().Namespace + "." + ar1.GetType().Name.Replace("[]", ""));
                     if (tt==null)
                     {
-                        tt = fields[i].PropertyType;
+                        tt = fields[i].PropertyType.GetElementType();
                     }
                     Array ar2 = Array.CreateInstance(tt, ar1.Length);
 
@@ -124,9 +124,9 @@ namespace lansaNix
                     {
                         object o1 = ar1.GetValue(j);
                         Type ar1ValueType = ai.GetType().Assembly.GetType(externalView.GetType().Namespace + "." + ar1.GetValue(j).GetType().Name);
-                        if (t2.IsEnum)
+                        if (ar1ValueType != null && ar1ValueType.IsEnum)
                         {
-                            ar2.SetValue(value, j);
+                            ar2.SetValue(Enum.ToObject(ar1ValueType, o1), j);
                         }
                         else
                         {
