@@ -171,7 +171,7 @@ namespace Cyleno.EMS.ClientAPI
 
         private void ProgressInternal(object sender, ExportLogPropressEventArgs args)
         {
-            args.Cancel = _cancelPressed;
+            args.Cancel = args.Cancel || _cancelPressed;
         }
         private bool IterateJobProgress(ClApiJobWrapper job, ExportLogPropressEventArgs evargs, out ClApiJobStatus jobStatus)
         {
