@@ -48,9 +48,22 @@ namespace Cyleno.EMS.ClientAPI
                     Trace.WriteLine("Transfer start", TID);
                     
                     SharedFile sf = (SharedFile)state;
-                    TcpListener listener = new TcpListener(IPAddress.Any, m_connectionInfo.Port);
-                    listener.Start(1);
-                    startListen.Set();
+                    TcpListener listener = null;
+                    try {
+                        listener = new TcpListener(IPAddress.Any, m_connectionInfo.Port);
+                        listener.Start(1);
+                    }
+                    catch (SocketException e) {
+                        Trace.WriteLine(e, TID);
+                        return;
+                    }
+                    try {
+                        startListen.Set();
+                    }
+                    catch (ObjectDisposedException) {
+                        listener.Stop();
+                        return;
+                    }
 
                     Trace.WriteLine("Accept connection", TID);
                     IAsyncResult accept = listener.BeginAcceptTcpClient(null, null);
