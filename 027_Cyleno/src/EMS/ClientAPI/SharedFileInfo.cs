@@ -30,6 +30,14 @@ namespace Cyleno.EMS.ClientAPI
 			string filePath2 = Path.Combine(this.m_baseDirPath, Path.GetFileName(filePath));
 			if (File.Exists(filePath2) && overrideIfExist)
 			{
+				string fullPath2 = Path.GetFullPath(filePath2);
+				foreach (SharedFile tracked in new List<SharedFile>(this.m_table.Keys))
+				{
+					if (string.Equals(tracked.File.FullName, fullPath2, StringComparison.Ordinal))
+					{
+						this.m_table.Remove(tracked);
+					}
+				}
 				File.Delete(filePath2);
 			}
 			// Without overrideIfExist an existing target stays, and File.Move throws.
