@@ -33,6 +33,7 @@ namespace Cyleno.EMS.ClientApi.Ext.View
                 throw new ArgumentNullException("session");
 
             base.Session = session;
+            _topologyConnector = session.GetConnector<TopologyElementDataContract>();
             // Reading Topology here may load it from the server first, using the session just
             // assigned.
             Topology.Bind(session);
