@@ -161,9 +161,9 @@ namespace Cyleno.EMS.ClientApi.Ext.View
             public List<Node> SelectChilds(IList<Node> topology)
             {
                 var result = new List<Node>();
-                // The offset is always 0 here, so the scan starts at index 1 and never checks the
-                // first element.
-                for (int i = _elementOffset + 1; i < topology.Count; ++i)
+                // The offset is always 0 here, so the scan starts at index 0 and checks every
+                // element.
+                for (int i = _elementOffset; i < topology.Count; ++i)
                 {
                     // Children are matched by parent id equal to this element id, compared
                     // ordinally; duplicate ids would link to every matching parent.
