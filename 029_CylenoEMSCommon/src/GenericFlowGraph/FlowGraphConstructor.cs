@@ -234,6 +234,10 @@ namespace Cyleno.EMS.Common.GenericFlowGraph
 
                     foreach (var item in _reader)
                     {
+                        // Slots for items unreachable from the root are null and create no node.
+                        if (item == null)
+                            continue;
+
                         // Level 0 starts a new tree. The level stack is not cleared here, so a
                         // later level-0 item sits above the earlier nodes.
                         if (item.Level == 0)   // root node
