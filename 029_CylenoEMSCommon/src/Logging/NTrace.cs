@@ -506,6 +506,7 @@ namespace Cyleno.EMS.Common.Logging
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
 
                     PostInternal(traceAlways, " --", "Log file rolled, previous log: " + newFileName);
