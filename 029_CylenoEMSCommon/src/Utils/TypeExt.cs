@@ -109,6 +109,8 @@ namespace Cyleno.EMS.Common.Utils
         {
             // Trim removes every leading and trailing bracket character, so "[[a]]" gives "a".
             string s = arrayStr.Trim( '[', ']' );
+            if( s.Length == 0 )
+                return new string[0];
             string[] arrayValues = s.Split( ',' );
 
             for( int counter = 0; counter < arrayValues.Length; counter++ )
