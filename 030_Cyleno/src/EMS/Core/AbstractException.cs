@@ -44,7 +44,7 @@ namespace Cyleno.EMS.Core
         /// in GetObjectData.
         /// </summary>
         [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.SerializationFormatter)]
-        private AbstractException(SerializationInfo info, StreamingContext context)
+        protected AbstractException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
             m_args = (TExceptionArgs)info.GetValue(c_args, typeof(TExceptionArgs));
@@ -123,6 +123,10 @@ namespace Cyleno.EMS.Core
 
         public ViScannerException(TExceptionArgs args, string message)
             : this(args, message, null)
+        {}
+
+        private ViScannerException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {}
 
         /// <summary>
@@ -210,6 +214,10 @@ namespace Cyleno.EMS.Core
 
         public CoreException(TExceptionArgs args, string message)
             : this(args, message, null)
+        {}
+
+        private CoreException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {}
     }
 
