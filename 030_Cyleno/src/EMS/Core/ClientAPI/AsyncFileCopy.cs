@@ -52,6 +52,8 @@ namespace Cyleno.EMS.Core.ClientAPI
 
         private void SourceFileGotRead(IAsyncResult ar)
         {
+            try
+            {
             var state = (AsyncFileCopy)ar.AsyncState;
             var bytesRead = state.SourseStream.EndRead(ar);
             // A read of zero bytes marks the end of the source file and ends the chain of
@@ -62,18 +64,41 @@ namespace Cyleno.EMS.Core.ClientAPI
                 return;
             }
             DestStream.BeginWrite(Buffer, 0, bytesRead, new AsyncCallback(DestFileGotWrite), this);
+            }
+            catch (Exception)
+            {
+                AbortCopy();
+            }
         }
 
         private void DestFileGotWrite(IAsyncResult ar)
         {
+            try
+            {
             var state = (AsyncFileCopy)ar.AsyncState;
             state.DestStream.EndWrite(ar);
             BeginCopyChunk();
+            }
+            catch (Exception)
+            {
+                AbortCopy();
+            }
+        }
+
+        private void AbortCopy()
+        {
+            try
+            {
+                CopyFileDone();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>
-        /// Both streams are disposed only here, at the end of the file; an exception thrown from a
-        /// callback stops the chain and leaves them open.
+        /// Both streams are disposed only here, at the end of the file or when a callback fails,
+        /// which stops the chain.
         /// </summary>
         private void CopyFileDone()
         {
@@ -82,8 +107,14 @@ namespace Cyleno.EMS.Core.ClientAPI
             var dest = DestStream;
             SourseStream = null;
             DestStream = null;
-            sourse.Dispose();
-            dest.Dispose();
+            try
+            {
+                sourse?.Dispose();
+            }
+            finally
+            {
+                dest?.Dispose();
+            }
         }
         #endregion
     }
