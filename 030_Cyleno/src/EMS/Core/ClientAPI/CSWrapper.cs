@@ -34,7 +34,7 @@ namespace Cyleno.EMS.Core.ClientAPI
 
       public int GetHashCode(CSWrapper s)
       {
-         return s.CollectorSetting.Name.GetHashCode();
+         return StringComparer.OrdinalIgnoreCase.GetHashCode(s.CollectorSetting.Name);
       }
 
       /// <summary>
