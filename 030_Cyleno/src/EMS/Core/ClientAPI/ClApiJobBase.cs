@@ -166,7 +166,7 @@ namespace Cyleno.EMS.Core.ClientAPI
 			}
 			else
 			{
-				Status = ClApiJobStatus.Running;
+				Interlocked.CompareExchange(ref m_status, (int)ClApiJobStatus.Running, (int)ClApiJobStatus.Aborting);
 				return false;
 			}
 		}
