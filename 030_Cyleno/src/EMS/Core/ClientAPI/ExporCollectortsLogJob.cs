@@ -121,7 +121,7 @@ namespace Cyleno.EMS.Core.ClientAPI
          for (int i = 0; i < collectors.Length; i++)
          {
             // The first occurrence of a name wins, and the original order is kept.
-            if (withoutDuplicate.FindIndex(c => c.Name.Equals(collectors[i].Name, StringComparison.OrdinalIgnoreCase)) < 0)
+            if (withoutDuplicate.FindIndex(c => c.Name.TrimEnd('\\').Equals(collectors[i].Name.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) < 0)
             {
                withoutDuplicate.Add(collectors[i]);
             }
@@ -206,7 +206,20 @@ namespace Cyleno.EMS.Core.ClientAPI
 
                // Server logs go under the zip folder "Vem", not under the local folder name
                // VemLogs.
-               transferedFiles.Add(new KeyValuePair<string, FileInfo>("Vem", file.CopyTo(dPath, true)));
+               try
+               {
+                  var dFile = new FileInfo(dPath);
+                  using (FileStream fs = dFile.Open(FileMode.Create, FileAccess.Write, FileShare.None))
+                  using (FileStream src = file.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                  {
+                     src.Forwarding64KBuffer(fs);
+                  }
+                  transferedFiles.Add(new KeyValuePair<string, FileInfo>("Vem", dFile));
+               }
+               catch (Exception ex)
+               {
+                  NTrace.post(1, TID, "Error: " + ex.ToString());
+               }
             }
 
             //State db
@@ -308,6 +321,7 @@ namespace Cyleno.EMS.Core.ClientAPI
          // On 5 June 2018 this gives Logs_5_June_2018.zip. The month name follows the current
          // culture.
          string archivePath = Path.Combine(WorkingDirectory, $@"Logs_{DateTime.Now.ToString("d_MMMM_yyyy")}.zip");
+         File.Delete(archivePath);
 
          EventHandler<SaveProgressEventArgs> saveProgress = (object sender, SaveProgressEventArgs arg) =>
          {
