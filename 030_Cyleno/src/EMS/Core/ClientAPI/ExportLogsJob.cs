@@ -138,6 +138,7 @@ namespace Cyleno.EMS.Core.ClientAPI
             // Date in the name only, so a second export on the same day overwrites the first
             // archive.
             var zipFile = Path.Combine(WorkingDirectory, string.Format("{0}_{1}.zip", "Logs", DateTime.Now.ToString("d_MMMM_yyyy")));
+            File.Delete(zipFile);
             using (ZipFile zip = new ZipFile(zipFile))
             {
                 EventHandler<SaveProgressEventArgs> onSaveProgress = (object sender, SaveProgressEventArgs arg) =>
