@@ -131,7 +131,7 @@ namespace Cyleno.EMS.Core.ClientAPI
                 {
                     foreach (var mg in State.MonitoringGroups)
                     {
-                        if (string.Compare(mg.Name, proxy.Name, true) == 0)
+                        if (!ReferenceEquals(mg, monGroup) && string.Compare(mg.Name, proxy.Name, true) == 0)
                         {
                             ThrowHelper.ThrowClApiMonGroupAlreadyExists(proxy.Name);
                         }
@@ -183,8 +183,8 @@ namespace Cyleno.EMS.Core.ClientAPI
 
                 // Server-level settings carry an empty owner string. Group-level settings carry
                 // the group name, which is reported as "Owner" below.
-                managerSettings = m_state.CollectorSettings.Select(s => new CSWrapper(s, managerSettingsLevel, string.Empty));
-                monGroupSettings = monGroup.CollectorSettings.Select(s => new CSWrapper(s, monGroupSettingsLevel, monGroup.Name));
+                managerSettings = m_state.CollectorSettings.Select(s => new CSWrapper(s, managerSettingsLevel, string.Empty)).ToList();
+                monGroupSettings = monGroup.CollectorSettings.Select(s => new CSWrapper(s, monGroupSettingsLevel, monGroup.Name)).ToList();
             }
 
             // The merge keeps the group's entry only if it is overridden, otherwise the server
