@@ -374,12 +374,13 @@ namespace Cyleno.EMS.Core.ClientAPI
 
                 // NOTE: we should always keep previous password to avoid from erase
                 // password field while user updates account without certain password
+                string storedPasw = null;
                 if (user != null && password == null)
-                    password = SchemaV1.Host.Attributes.SshPasw.Get(topoEl, null);
+                    storedPasw = SchemaV1.Host.Attributes.SshPasw.Get(topoEl, null);
 
                 // The order of values must match SshAttrNames (user, password, port), because the
                 // loops below pair them by index.
-                object[] values = new object[] { user, Security.Encrypt(password), port };
+                object[] values = new object[] { user, storedPasw ?? Security.Encrypt(password), port };
                 int changed = 0;
 
                 // A null user removes all three SSH attributes; the store is saved only if at
@@ -439,12 +440,13 @@ namespace Cyleno.EMS.Core.ClientAPI
                 TopologyElement topoEl = ConvertToTopologyElement(te);
 
                 //Taking the old password if not specified
+                string testPassword = password;
                 if (user != null && password == null && topoEl != null)
-                    password = SchemaV1.Host.Attributes.SshPasw.Get(topoEl, null);
+                    testPassword = SchemaV1.Host.Attributes.SshPasw.Get(topoEl, null);
 
                 // The element name is used as the host to connect to; a non-empty return string is
                 // treated as the failure message.
-                string error = m_session.GetProvider<TargetDataProvider>().TestSshConnection(te.Name, port, user, password);
+                string error = m_session.GetProvider<TargetDataProvider>().TestSshConnection(te.Name, port, user, testPassword);
                 if (!String.IsNullOrEmpty(error))
                     ThrowHelper.ThrowClApiMethodFault("SetHostSshSettingsEx", new Exception(error));
             }
