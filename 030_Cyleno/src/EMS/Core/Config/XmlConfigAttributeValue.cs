@@ -71,7 +71,7 @@ namespace Cyleno.EMS.Core.Config
             this.targetNode = node;
             // GetNamedItem returns null when the attribute is absent, which sends later reads to
             // the default value.
-            this.attribute = this.targetNode.Attributes.GetNamedItem(this.attrName);
+            this.attribute = this.targetNode != null ? this.targetNode.Attributes.GetNamedItem(this.attrName) : null;
         }
 
         public override bool CanWrite
