@@ -65,7 +65,8 @@ namespace Cyleno.EMS.Core
         bool RemoveSubscriber<T>(string configItemName, Handler<T> handler)
             where T: class
         {
-            return m_handlerList.Delete(configItemName, handler);
+            var handlerList = m_handlerList;
+            return handlerList != null && handlerList.Delete(configItemName, handler);
         }
 
         #region IDisposable Members
