@@ -181,7 +181,7 @@ namespace Cyleno.EMS.Core.Data.Model
 					{
 						MonitoringGroup = mGrp;
 						// The new group may now have exactly one datastore-capable collector, so
-						// orphaned datastore jobs are handed to this one.
+						// orphaned datastore jobs are handed to that one.
 						AssignOrphanedDatastoreJobs();
 						return;
 					}
@@ -574,7 +574,7 @@ namespace Cyleno.EMS.Core.Data.Model
 		/// <summary>
 		/// Handles one of the 'unlucky' datastore job situations - when a job has already been assigned to some monitoring group
 		/// that also includes a collector not supporting datastores (i.e., of version &lt; 6.0). This datastore job is ends up being unassigned, so we attach it to
-		/// the newly added collector (the last available one).
+		/// the only available collector of the group that supports datastore jobs.
 		/// </summary>
 		public void AssignOrphanedDatastoreJobs()
 		{
@@ -592,7 +592,7 @@ namespace Cyleno.EMS.Core.Data.Model
 				                              where groupTEs.Any(groupTe => groupTe.Target == dsJob.Target)
 				                              select dsJob)
 				{
-					dsDetachedJob.Collector = this;
+					dsDetachedJob.Collector = MonitoringGroup.AvailableCollectors.Single(c => c.IsDatastoreJobSupported);
 				}
 			}
 		}
