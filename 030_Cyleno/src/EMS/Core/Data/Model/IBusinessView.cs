@@ -59,10 +59,8 @@ namespace Cyleno.EMS.Core.Data.Model
             for (int i = 0; i < children.Length; i++)
             {
                 child = children[i];
-                // Only direct children are unregistered from the table; grandchildren are not
-                // visited here.
-                table.Remove(child.ID);
-                child.RemoveNode();
+                // Each child unregisters itself and all of its descendants from the table.
+                child.Remove();
             }
             table.Remove(ID);
             this.RemoveNode();
@@ -250,7 +248,7 @@ namespace Cyleno.EMS.Core.Data.Model
                 
                 _monitoringGroup = value;
 
-                if (Target != null) 
+                if (Target != null && _monitoringGroup != null) 
                     NTrace.Debug(TID, "Set Monitoring Group \"{0}\" to \"{1}\" with MOR: {2}",  _monitoringGroup.Name, ((IBusinessView)this).Path, ID);
 
                 // A monitoring group spreads up to every non-container ancestor and down to all
