@@ -29,7 +29,9 @@ namespace Cyleno.EMS.Core.Data.Repository
             var list = new List<ConnectionSettings>(rows.Length);
             for(int i = 0; i < rows.Length; ++ i)
             {
-                list.Add(Convert(rows[i]));
+                var setting = Convert(rows[i]);
+                setting.DbId = GetRowID(rows[i]);
+                list.Add(setting);
             }
             return list;
         }
