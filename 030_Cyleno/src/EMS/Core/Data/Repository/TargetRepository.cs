@@ -63,9 +63,9 @@ namespace Cyleno.EMS.Core.Data.Repository
             row["Available"] = entity.Available;
             row["Notes"] = entity.Notes;
             row["Version"] = entity.Version;
-            // The collector id is written from the Collector object but read back only as
-            // CollectorDbId, so a target loaded without its Collector set writes DBNull on save.
-            row["Collector_ID"] = entity.Collector == null ? (object)System.DBNull.Value : (object)entity.Collector.DbId;
+            // The collector id is written from the Collector object, or from CollectorDbId when
+            // the target was loaded without its Collector set.
+            row["Collector_ID"] = entity.CollectorDbId.HasValue ? entity.CollectorDbId : (object)System.DBNull.Value;
             row["MonitoringGroup_ID"] = entity.MonitoringGroup == null ? (object)System.DBNull.Value : (object)entity.MonitoringGroup.DbId;
         }
     }
