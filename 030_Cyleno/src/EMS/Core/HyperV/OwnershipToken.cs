@@ -47,9 +47,9 @@ namespace Cyleno.EMS.Core.HyperV
 				if (token == null)
 					throw new	ArgumentNullException("token");
 
-				//	Хеш экземпляра получается объединением (XOR) хешей имени хоста, lsig и версии
+				//	Хеш экземпляра получается из хеша имени хоста без учёта регистра
 
-				int	hash	=	token.ComputerName.GetHashCode() ^ token.LSig.GetHashCode() ^ token.VEversion.GetHashCode();
+				int	hash	=	StringComparer.OrdinalIgnoreCase.GetHashCode(token.ComputerName);
 
 				return	hash;
 			}	//	public	int	GetHashCode(OwnershipToken token)
