@@ -159,9 +159,13 @@ namespace Cyleno.EMS.Core.ParallelExtensions
                         }
                         finally
                         {
-                            // Cleared without the lock; a call pushed just before this runs waits
-                            // for the next ForceProcessingAsyncCalls to start a new worker.
-                            AsyncCallsProcessingActive = 0;
+                            // Cleared under the lock, then pending calls are checked again so a call
+                            // pushed just before this runs still gets a worker.
+                            lock (Sync)
+                            {
+                                AsyncCallsProcessingActive = 0;
+                            }
+                            ForceProcessingAsyncCalls();
                         }
                     });
                 }
