@@ -108,7 +108,14 @@ namespace Cyleno.EMS.Core
                             // errors.
                             if (tasks[i] != null)
                             {
-                                tasks[i](m_rwLock);
+                                try
+                                {
+                                    tasks[i](m_rwLock);
+                                }
+                                catch (Exception ex)
+                                {
+                                    NTrace.post(NTrace.level1, TID, "Performance counter publishing queue interval error: " + ex.ToString());
+                                }
                             }
                         }
 
@@ -127,6 +134,17 @@ namespace Cyleno.EMS.Core
                     // Clearing the flag here lets a later AddTask schedule the next drain, even
                     // after a failure.
                     m_QInProcess.TrySet(false);
+
+                    bool pending;
+                    lock (Lock)
+                    {
+                        pending = m_tastQ.Count > 0;
+                    }
+
+                    if (pending)
+                    {
+                        ScheduleInterval();
+                    }
                 }
             }
         }
