@@ -235,6 +235,7 @@ namespace Cyleno.ZentaRia.HyperV
                 try
                 {
                     _projection.Commit();
+                    RefreshPropertyValues();
                     return true;
                 }
                 catch (DiscoveryDataModificationCollisionException)
