@@ -172,13 +172,21 @@ namespace Cyleno.ZentaRia.HyperV
                 {
                     // Implicit conversion of the flag; the timer is reset only while the service
                     // is still started.
-                    if (m_started)
+                    var discoveryTimer = m_discoveryTimer;
+                    if (m_started && discoveryTimer != null)
                     {
                         //turn next check
                         NTrace.post(TraceLevel.info, TID, "Next HyperV discovery due time: " + m_discoveryInterval.ToString());
                         // A period of -1 ms keeps the timer one-shot, counting from the end of
                         // this run.
-                        m_discoveryTimer.Change(m_discoveryInterval, TimeSpan.FromMilliseconds(-1));
+                        try
+                        {
+                            discoveryTimer.Change(m_discoveryInterval, TimeSpan.FromMilliseconds(-1));
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                            // The service was stopped while this run was finishing.
+                        }
                     }
                 }
                 finally
