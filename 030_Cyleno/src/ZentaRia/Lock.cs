@@ -78,6 +78,7 @@ namespace Cyleno.ZentaRia
     internal sealed class ReadLock : Lock
     {
         private readonly bool m_upgradeable;
+        private int m_writeUpgrades;
 
         internal ReadLock(IAccessProvider @lock, bool upgradeable = false)
             : this(@lock, -1, upgradeable)
@@ -116,7 +117,10 @@ namespace Cyleno.ZentaRia
             if (!m_upgradeable)
                 throw new InvalidOperationException();
 
-            return AccessProvider.TryAcquireWriteLock(millisecondsTimeout);
+            if (!AccessProvider.TryAcquireWriteLock(millisecondsTimeout))
+                return false;
+            m_writeUpgrades++;
+            return true;
         }
 
         protected override void DisposeInternal()
@@ -124,7 +128,12 @@ namespace Cyleno.ZentaRia
             try
             {
                 var lockObj = AccessProvider;
-                if (lockObj != null) lockObj.ReleaseReadAccess();
+                if (lockObj != null)
+                {
+                    for (; m_writeUpgrades > 0 && lockObj.IsWriteAccessGranted; m_writeUpgrades--)
+                        lockObj.ReleaseWriteAccess();
+                    lockObj.ReleaseReadAccess();
+                }
             }
             catch (Exception ex)
             {
