@@ -575,7 +575,7 @@ namespace Cyleno.EMS.VMwareMonitor.Connector
 									// treated as cancellation only when the token was really
 									// signaled, and otherwise it is reported as a communication
 									// fault.
-									if (webEx != null && webEx.Status == WebExceptionStatus.RequestCanceled && IsCanceled)
+									if ((webEx != null && webEx.Status == WebExceptionStatus.RequestCanceled && IsCanceled) || error is OperationCanceledException)
 									{
 										isCanceled = true;
 										break;
