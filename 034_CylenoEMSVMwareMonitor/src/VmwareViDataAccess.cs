@@ -44,10 +44,10 @@ namespace Cyleno.EMS.VMwareMonitor
 			public static string[] ManagedEntity = new[] { "ManagedEntity", "name", "parent" };
 
 			/// <summary>
-			/// Only the type name is given, so objects of this type are collected with no extra
-			/// properties beyond the ManagedEntity ones.
+			/// The "datastore" property is requested beyond the ManagedEntity ones; the datastore
+			/// fix-up reads it.
 			/// </summary>
-			public static string[] Datacenter = new[] { "Datacenter" };
+			public static string[] Datacenter = new[] { "Datacenter", "datastore" };
 
 			public static string[] ComputeResource = new[] { "ComputeResource" };
 
