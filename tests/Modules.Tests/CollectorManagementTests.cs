@@ -228,6 +228,24 @@ namespace Modules.Tests
         }
 
         [Fact]
+        public void SchedulerProbePostsNothingOverACollectorOfUnreadableVersionAndCommitsItsStatus()
+        {
+            Discover();
+            var id = Installers()["ms1.lab.local"].Id;
+            File.WriteAllText(CollectorLockFile, Process.GetCurrentProcess().Id.ToString());
+            try
+            {
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Cyleno\Cyleno Virtualization Extensions for VMware\Collector\Collector", "Version", "");
+                Assert.Null(Schedule(id));
+            }
+            finally
+            {
+                File.Delete(CollectorLockFile);
+            }
+            Assert.Equal("Running", Value(Installers()["ms1.lab.local"], "CollectorServiceStatus"));
+        }
+
+        [Fact]
         public void RunTaskWriteActionMarksInProgressThenErrorWithTheHelpersExitCode()
         {
             Discover();

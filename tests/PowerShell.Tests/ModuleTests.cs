@@ -105,6 +105,24 @@ namespace PowerShell.Tests
         }
 
         [Fact]
+        public void MonitoringStaysOnTheHostsOfAnExcludedCluster()
+        {
+            var target = EmState.NewTarget("vc-exclude.lab");
+            target.MonitoringGroup = m_em.Em.State.MonitoringGroups.DefaultMonitoringGroup;
+            var host = (Host)target.Topology.TopoElementsTable["host-9"];
+            using (m_em.Em.State.ReadWriteLock.AcquireWriteLock(60000))
+            {
+                m_em.Em.State.Targets.Add(target);
+                host.Collector = m_em.Collector;
+            }
+            var shell = m_em.Shell();
+
+            Assert.Empty(shell.Invoke("Get-VMwareServer vc-exclude.lab | Disable-Monitoring -Exclude 'Cluster A' -Force").OfType<SelectedTopologyNode>());
+            Assert.Same(m_em.Collector, host.Collector);
+            Assert.Empty(shell.Errors);
+        }
+
+        [Fact]
         public void CollectorIsListedAndItsTopologyRebuilt()
         {
             var shell = m_em.Shell();

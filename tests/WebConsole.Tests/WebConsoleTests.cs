@@ -208,6 +208,20 @@ namespace WebConsole.Tests
             Assert.Equal("True", (string)own["settings"].Single(s => (string)s["name"] == "HardwareSensors")["value"]);
         }
 
+        /// <summary>Saving settings that the session never read fails, and the console still answers the next login and call.</summary>
+        [Fact]
+        public void CollectorSettingsSavedUnreadFailAndTheConsoleGoesOn()
+        {
+            HttpClient client = m_site.LoggedIn();
+            AddCollector("guid-unread");
+
+            JObject failed = ConsoleSite.Call(client, "SetCollectorSettings", new JObject { { "id", "guid-unread" }, { "overriden", true }, { "settings", new JArray() } });
+            JToken read = ConsoleSite.Result(m_site.LoggedIn(), "GetCollectorSettings", new JObject { { "collectorID", "guid-unread" } });
+
+            Assert.NotNull(failed["error"]);
+            Assert.False((bool)read["overriden"]);
+        }
+
         [Fact]
         public void EventsAreReadFromTheActivityLogByType()
         {
