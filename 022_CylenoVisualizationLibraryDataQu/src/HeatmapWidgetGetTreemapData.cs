@@ -642,6 +642,7 @@ namespace Cyleno.Visualization.Library.DataQueries
         }
 
         private readonly object _sync = new object();
+        private bool _queryRequested;
 
         protected override bool TryBeginQueryData()
         {
@@ -679,8 +680,8 @@ namespace Cyleno.Visualization.Library.DataQueries
                 {
                     TraceWriteLine("TryBeginQueryData, Enter");
 
-                    // A request that arrives while a query is running is dropped, not queued.
-                    // Refresh and configuration changes made during that time have no effect.
+                    // A request that arrives while a query is running starts a new query when
+                    // that one ends, with the configuration as it is then.
                     if(Initialized && !BusyState)
                     {
                         BusyState = true;
@@ -727,7 +728,15 @@ namespace Cyleno.Visualization.Library.DataQueries
                                 {
                                     // BusyState is cleared after every outcome, including the
                                     // early returns above.
-                                    BusyState = false;
+                                    lock(_sync)
+                                    {
+                                        BusyState = false;
+                                        if(_queryRequested)
+                                        {
+                                            _queryRequested = false;
+                                            TryBeginQueryData();
+                                        }
+                                    }
                                 }
 
                             }, null);
@@ -739,6 +748,10 @@ namespace Cyleno.Visualization.Library.DataQueries
                             BusyState = false;
                             throw;
                         }
+                    }
+                    else if(BusyState)
+                    {
+                        _queryRequested = true;
                     }
                     TraceWriteLine("TryBeginQueryData, Leave");
                 }
