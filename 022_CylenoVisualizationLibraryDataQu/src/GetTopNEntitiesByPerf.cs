@@ -28,6 +28,7 @@ namespace Cyleno.Visualization.Library.DataQueries
 		private PerformanceCounterFilterByProperty m_performanceCounterFilterBy;
 
 		private IEnumerable<IDataObject> m_output;
+		private bool m_queryRequested;
 		#endregion
 
 		public GetTopNEntitiesByPerf()
@@ -251,11 +252,8 @@ namespace Cyleno.Visualization.Library.DataQueries
                                     }
                                     finally
                                     {
-                                        lock( Sync )
-                                        {
-                                            if( !queryStarted )
-                                                BusyState = false;
-                                        }
+                                        if( !queryStarted )
+                                            EndQuery();
                                     }
                                 }
                             );
@@ -263,6 +261,11 @@ namespace Cyleno.Visualization.Library.DataQueries
                         // True means a query was started, not that it succeeded. Failures arrive
                         // later through HandleError.
                         result = true;
+                    }
+                    else if( BusyState )
+                    {
+                        // Asked for again once the running query ends.
+                        m_queryRequested = true;
                     }
                 }
                 catch( Exception ex )
@@ -321,13 +324,26 @@ namespace Cyleno.Visualization.Library.DataQueries
                     {
                         // Clearing BusyState in finally releases the busy flag on success, on
                         // error and on a throwing handler alike.
-                        lock( Sync )
-                        {
-                            BusyState = false;
-                        }
+                        EndQuery();
                     }
                 }
             );
+        }
+
+        /// <summary>
+        /// Clears BusyState and schedules the query that was asked for while it was set.
+        /// </summary>
+        private void EndQuery()
+        {
+            lock( Sync )
+            {
+                BusyState = false;
+                if( m_queryRequested )
+                {
+                    m_queryRequested = false;
+                    SheduleDataQuery( 200 );
+                }
+            }
         }
 
         private bool CheckPropertiesValid()
