@@ -29,6 +29,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
         private IDataObject m_selectedDiagramItem;
         private IEnumerable<IDataObject> m_itemsToMerge;
         private IEnumerable<IDataObject> m_itemsToGlobalSnapshot;
+        private bool m_queryRequested;
 
         public string ConnectionSessionTicket { get; set; }
 
@@ -158,8 +159,7 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
         protected override bool TryBeginQueryData()
         {
             // The lock and BusyState together allow one query in flight; a request made while busy
-            // returns false and is not queued, so a target changed mid-query is not loaded until
-            // the next refresh or change.
+            // returns false and is run again when that query ends.
             lock (Sync)
             {
                 if (m_targetIds != null && m_targetIds.Count() > 0 && BusyState == false)
@@ -207,7 +207,15 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
                                     {
                                         // Cleared in finally, so one failed continuation cannot
                                         // leave the component busy and block every later query.
-                                        BusyState = false;
+                                        lock (Sync)
+                                        {
+                                            BusyState = false;
+                                            if (m_queryRequested)
+                                            {
+                                                m_queryRequested = false;
+                                                TryBeginQueryData();
+                                            }
+                                        }
                                     }
                                 });
                     }
@@ -219,6 +227,10 @@ namespace Cyleno.Visualization.Library.DataQueries.DiagramWidget
 
                     // True means a query was started or attempted, not that it succeeded.
                     return true;
+                }
+                if (BusyState)
+                {
+                    m_queryRequested = true;
                 }
                 return false;
             }
