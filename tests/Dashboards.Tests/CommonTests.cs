@@ -96,5 +96,27 @@ namespace Dashboards.Tests
             dispatcher.In = type(SCOMMPConstants.SystemEntityFQN);
             Assert.Null(dispatcher.Out);
         }
+
+        [Fact]
+        public void ObjectsWithoutFullyQualifiedNameArePublished()
+        {
+            var model = new ObservableDataModel();
+            var definitions = new[] { model.BuildDataObject(SCOMMPConstants.ValueDefinitionXSD, c => c.Prop("PropertyName", "DisplayName").Prop("OutputPropertyName", "Title")) };
+            var behavior = new CustomPropertyDispatcherBehavior { OutputEntityTypeName = "Caption", ValueDefinitions = definitions };
+            var converter = new SimpleDataObjectConverter { OutputEntityTypeName = "Caption", ValueDefinitions = definitions };
+            behavior.Notify();
+            converter.Notify();
+            var dispatcher = new PropertyDispatcher { Behavior = behavior };
+            var first = new GetFirstElementOrDefault { Converter = converter };
+            dispatcher.Notify();
+            first.Notify();
+            var vm = model.BuildDataObject(SCOMMPConstants.BaseManagementPackTypeXSD, c => c.Prop("FullyQualifiedName", "Cyleno.Virt.Library!Cyleno.Virt.VM").Prop("DisplayName", "VM"));
+
+            dispatcher.In = vm;
+            first.ManagedEntitiesIn = new[] { vm };
+
+            Assert.Equal("VM", ((IDataObject)dispatcher.Out)["Title"]);
+            Assert.Equal("VM", first.ManagedEntityOut["Title"]);
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using Cyleno.MP.Toolkit;
 using Cyleno.Visualization.Library.Common.SCOM;
 using Cyleno.Visualization.Library.DataQueries;
+using Cyleno.Visualization.Library.DataQueries.DiagramWidget;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Xunit;
 
@@ -39,6 +40,12 @@ namespace Dashboards.Tests
         /// <summary>The heat map of the cluster's virtual machines by CPU (size) and memory (colour), as configured by the consolidator.</summary>
         internal static IEnumerable<IDataObject> ClusterHeatmap()
         {
+            return Heatmap(Consolidator("Cluster", Dashboard.Cluster, -1, "Host", "VM"));
+        }
+
+        /// <summary>The consolidator's heat map of the target's objects of the types, by CPU (size) and memory (colour).</summary>
+        static HeatmapWidgetConfigurationConsolidator Consolidator(string targetClass, Guid target, int recursionLevel, params string[] types)
+        {
             var model = new ObservableDataModel();
             var metrics = VmMetrics();
             var consolidator = new HeatmapWidgetConfigurationConsolidator
@@ -46,10 +53,10 @@ namespace Dashboards.Tests
                 ScopeTargetEntities = new[]
                 {
                     model.BuildDataObject(SCOMMPConstants.MPInstanceWithRecursionLevelXSD, c => c
-                        .Prop("MPInstance", model.BuildDataObject("mpinstance://Cyleno.Virt.Library!Cyleno.Virt.Cluster", i => i.Prop("Id", Dashboard.Cluster.ToString())))
-                        .Prop("RecursionLevel", -1))
+                        .Prop("MPInstance", model.BuildDataObject("mpinstance://Cyleno.Virt.Library!Cyleno.Virt." + targetClass, i => i.Prop("Id", target.ToString())))
+                        .Prop("RecursionLevel", recursionLevel))
                 }.MakeCollection(model, true),
-                ScopeManagementPackTypes = new[] { Type(model, "Cyleno.Virt.Library!Cyleno.Virt.Host"), Type(model, "Cyleno.Virt.Library!Cyleno.Virt.VM") }.MakeCollection(model, true),
+                ScopeManagementPackTypes = types.Select(t => Type(model, "Cyleno.Virt.Library!Cyleno.Virt." + t)).MakeCollection(model, true),
                 CellSizeMetric = metrics[0],
                 CellColorMetric = metrics[1],
                 ColorBoundMin = "0",
@@ -58,7 +65,11 @@ namespace Dashboards.Tests
                 ShowColorRangeBar = true
             };
             consolidator.Notify();
+            return consolidator;
+        }
 
+        static IEnumerable<IDataObject> Heatmap(HeatmapWidgetConfigurationConsolidator consolidator)
+        {
             var heatmap = Dashboard.Component<HeatmapWidgetGetTreemapData>();
             heatmap.Configuration = consolidator.ConfigurationOut;
             heatmap.Personalization = consolidator.PersonalizationOut;
@@ -84,6 +95,61 @@ namespace Dashboards.Tests
             var web01 = (IDataObject)((IDataObject)((IEnumerable<IDataObject>)tree[0]["Children"]).First()["Data"])["MPInstance"];
             Assert.Equal(Dashboard.Web01.ToString(), web01["Id"]);
             Assert.Equal("mpinstance://Cyleno.Virt.Library!Cyleno.Virt.VM", web01.Type.Name);
+        }
+
+        [Fact]
+        public void HeatmapOfOneHostGivesItsMachines()
+        {
+            var esx1 = new Guid("a1000000-0000-0000-0000-000000000001");
+
+            var host = Heatmap(Consolidator("Host", esx1, 0, "VM")).Single();
+
+            Assert.Equal("esx1.lab.local", ((IDataObject)host["Data"])["DisplayText"]);
+            Assert.Equal(new[] { "web01", "web02" }, ((IEnumerable<IDataObject>)host["Children"]).Select(n => ((IDataObject)n["Data"])["DisplayText"]));
+        }
+
+        [Fact]
+        public void ChangedCellSizeMetricReconfiguresTheHeatmap()
+        {
+            var consolidator = Consolidator("Cluster", Dashboard.Cluster, -1, "Host", "VM");
+
+            consolidator.CellSizeMetric = VmMetrics()[2];
+
+            var web01 = (IDataObject)((IEnumerable<IDataObject>)Heatmap(consolidator).First()["Children"]).First()["Data"];
+            Assert.Equal(4096d, web01["TreemapNodeSize"]);
+        }
+
+        [Fact]
+        public void DiagramWithASavedConfigurationIsValid()
+        {
+            var model = new ObservableDataModel();
+            var configured = new ConfigurationConsolidator();
+            configured.Notify();
+            configured.ScopeTargetEntities = new[]
+            {
+                model.BuildDataObject(SCOMMPConstants.MPInstanceWithRecursionLevelXSD, c => c
+                    .Prop("MPInstance", model.BuildDataObject("mpinstance://Cyleno.Virt.Library!Cyleno.Virt.Cluster", i => i.Prop("Id", Dashboard.Cluster.ToString()))).Prop("RecursionLevel", -1))
+            }.MakeCollection(model, true);
+            var reopened = new ConfigurationConsolidator { ConfigurationIn = configured.ConfigurationOut };
+
+            reopened.Notify();
+
+            Assert.True(reopened.IsValid);
+            Assert.Equal(Dashboard.Cluster.ToString(), reopened.ScopeTargetEntities.Single().Property<IDataObject>("MPInstance")["Id"]);
+        }
+
+        [Fact]
+        public void DiagramRouterAnnouncesTheItemsThatReplaceOthers()
+        {
+            var model = new ObservableDataModel();
+            Func<string, IDataObject> node = state => model.BuildDataObject("Node", c => c.Prop("Id", "web01").Prop("State", state));
+            var router = new DataSourceRouter { KeyPropertyName = "Id", ErrorService = Dashboard.Errors };
+            router.Notify();
+
+            router.ItemsToMerge = new[] { node("Success") };
+            router.ItemsToMerge = new[] { node("Critical") };
+
+            Assert.Equal("Critical", router.ReplacedItems.Single()["State"]);
         }
 
         [Fact]
