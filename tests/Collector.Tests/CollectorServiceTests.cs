@@ -204,6 +204,25 @@ namespace Collector.Tests
                     second.GetChildren(second.Root, TopologyNode.NodeTypeEnum.VirtualMachine).Select(vm => vm.Properties["containerId"]));
             }
 
+            // With the hosts' network statistics switched off, the engine's end of interval takes the
+            // hosts' NICs out of the topology it saves and publishes.
+            [Fact]
+            public void HostNetStatsOffTakesTheHostsNicsOutOfTheTopology()
+            {
+                CollectorEngine engine = new CollectorEngine();
+                Configuration config = new Configuration();
+                config.HostNetStats = 0;
+                typeof(CollectorEngine).GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, config);
+                Topology topo = _interval.Topology.Clone();
+                typeof(CollectorEngine).GetField("_topo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, topo);
+                TopologyNode host = topo.GetChildren(topo.Root, TopologyNode.NodeTypeEnum.HostSystem).Single(h => h.Name == "esx01.lab.local");
+                Assert.NotEmpty(topo.GetChildren(host, TopologyNode.NodeTypeEnum.Net));
+
+                engine.endInterval();
+
+                Assert.Empty(topo.GetChildren(host, TopologyNode.NodeTypeEnum.Net));
+            }
+
             [Fact]
             public void DisconnectedHostIsRecordedAndReported()
             {
