@@ -326,17 +326,19 @@ namespace zenleVan.Collectors {
             if (_daemon != null) {
                 // A previous interval has not finished. Its collection tasks are cancelled first
                 // so they stop feeding stale data into the new interval.
-                foreach (Task ct in collectionThreads.Keys) {
-                    if (ct.Status == TaskStatus.Running) {
-                        try {
-                            NTrace.post(2, TID, String.Format("One of collection threads (ThreadId = {0}) from previous  interval is still running (ThreadState = {1})." + Environment.NewLine +
-                                "Now closing it explicitly to avoid following hangs.", ct.Id, ct.Status));
-                            collectionThreads[ct].Cancel();
-                        } catch (Exception ex) {
-                            NTrace.post(1, TID, ex.ToString());
+                lock (collectionThreads) {
+                    foreach (Task ct in collectionThreads.Keys) {
+                        if (ct.Status == TaskStatus.Running) {
+                            try {
+                                NTrace.post(2, TID, String.Format("One of collection threads (ThreadId = {0}) from previous  interval is still running (ThreadState = {1})." + Environment.NewLine +
+                                    "Now closing it explicitly to avoid following hangs.", ct.Id, ct.Status));
+                                collectionThreads[ct].Cancel();
+                            } catch (Exception ex) {
+                                NTrace.post(1, TID, ex.ToString());
+                            }
                         }
-                    }
-                } // end foreach
+                    } // end foreach
+                }
 
                 Mutex daemonMutex = null;
                 bool gotLock = false;
@@ -387,7 +389,9 @@ namespace zenleVan.Collectors {
             // From here on a new interval starts with no daemon and no tracked collection threads,
             // whatever happened above.
             _daemon = null;
-            collectionThreads.Clear();
+            lock (collectionThreads) {
+                collectionThreads.Clear();
+            }
 
             try {
                 NTrace.post(3, TID, "startPerformanceInterval: Begin [" + _t.hostname + "]");
