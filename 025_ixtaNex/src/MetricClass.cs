@@ -235,8 +235,9 @@ namespace ixtaNex
                         }
                         else
                         {
-                            // A null field value throws here and is rethrown to the caller.
-                            result += string.Format(format, name, encode(val.ToString()));
+                            // A null field value, such as an unset string, is written as an empty
+                            // value.
+                            result += string.Format(format, name, encode(val == null ? "" : val.ToString()));
                         }
                     }
                 }
