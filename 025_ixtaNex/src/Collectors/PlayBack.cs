@@ -340,12 +340,12 @@ namespace ixtaNex.Collectors
 				{
 					// ReadInnerXml already moves past </param>. A CDATA wrapper shows up literally
 					// in the inner XML and is stripped here: 9 characters for "<![CDATA[" and 3
-					// for "]]>".
+					// for "]]>"; a "]]>" that the writer split across two sections is joined again.
 					string value = reader.ReadInnerXml().Trim();
 
 					if( value.StartsWith("<![CDATA[") )
 					{
-						value = value.Substring(9, value.Length-12);
+						value = value.Substring(9, value.Length-12).Replace("]]]]><![CDATA[>", "]]>");
 					}
 
 					parms.Add(value.Trim());
