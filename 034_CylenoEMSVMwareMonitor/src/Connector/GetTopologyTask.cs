@@ -99,7 +99,7 @@ namespace Cyleno.EMS.VMwareMonitor.Connector
                                 foreach (var exc in excFlatten)
                                 {
                                     var exWeb=exc as WebException;
-                                    if (exWeb!=null && exWeb.Status == WebExceptionStatus.RequestCanceled && this.IsCanceled)
+                                    if ((exWeb!=null && exWeb.Status == WebExceptionStatus.RequestCanceled && this.IsCanceled) || exc is OperationCanceledException)
                                     {
                                         webExcCanceled = true;
                                         break;
