@@ -127,10 +127,10 @@ namespace EMCore.Tests
         }
 
         /// <summary>The vCenter stand-in (stubs/vcenter/inventory.xml) on plain HTTP, on a free port below 32767 (the connector's limit).</summary>
-        public static int StartVCenter()
+        public static int StartVCenter(Inventory inventory = null)
         {
             Environment.SetEnvironmentVariable("VIM_SDK_SCHEME", "http");
-            var server = new VCenterServer(Inventory.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inventory.xml")));
+            var server = new VCenterServer(inventory ?? Inventory.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inventory.xml")));
             var random = new Random();
             for (;;)
             {
