@@ -78,13 +78,26 @@ namespace Cyleno.EMS.Core.ClientAPI
                         return false;
                     }
 
-                    transferedFiles.Add(new KeyValuePair<string, FileInfo>("ZentaRia", srcFile.CopyTo(dst, true)));
+                    try
+                    {
+                        var dstFile = new FileInfo(dst);
+                        using (FileStream fs = dstFile.Open(FileMode.Create, FileAccess.Write, FileShare.None))
+                        using (FileStream srcStream = srcFile.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        {
+                            srcStream.Forwarding64KBuffer(fs);
+                        }
+                        transferedFiles.Add(new KeyValuePair<string, FileInfo>("ZentaRia", dstFile));
+                    }
+                    catch (Exception ex)
+                    {
+                        NTrace.post(1, TID, "Error: " + ex.ToString());
+                    }
                 }
 
                 // Dump config Db.
                 var confgDb = new FileInfo(Branding.Instance.GetDbFileFullPath());
-                // The database is stored under a fixed name; a failure here or in the loop is only
-                // logged, and the files copied so far still go into the archive.
+                // The database is stored under a fixed name; a failure here is only logged, and
+                // the files copied so far still go into the archive.
                 transferedFiles.Add(new KeyValuePair<string, FileInfo>("ZentaRia", confgDb.CopyTo(Path.Combine(cdp.FullName, "vemState.db.xml"), true)));
             }
             catch (Exception ex)
