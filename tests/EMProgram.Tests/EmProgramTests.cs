@@ -22,7 +22,8 @@ namespace EMProgram.Tests
     /// The enterprise manager program: its start, and what it serves from behind the licence
     /// check to its clients (027 sessions) and collectors (025 over the licence server).
     /// </summary>
-    public class EmProgramTests : IClassFixture<EmProgram>
+    [Collection(nameof(EmProgram))]
+    public class EmProgramTests
     {
         private readonly EmProgram m_em;
 
