@@ -53,9 +53,9 @@ namespace WebConsole.Tests
             new VCenterServer(Inventory.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inventory.xml"))).Start(VCenterPort);
 
             string project = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(project, "005_CylenoVesUI")))
+            while (!Directory.Exists(Path.Combine(project, "Cyleno.Ves.UI")))
                 project = Path.GetDirectoryName(project.TrimEnd('/'));
-            project = Path.Combine(project, "005_CylenoVesUI");
+            project = Path.Combine(project, "Cyleno.Ves.UI");
             string site = Path.Combine(m_root, "site");
             Copy(Path.Combine(project, "site"), site);
             Directory.CreateDirectory(Path.Combine(m_root, "obj"));
