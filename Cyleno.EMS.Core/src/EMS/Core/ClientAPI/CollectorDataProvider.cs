@@ -147,7 +147,7 @@ namespace Cyleno.EMS.Core.ClientAPI {
                 ", Args: collectors[" + collectors.Length + "]"
                 );
 
-            var exportLogsJob = JobService.CreateJob<ExporCollectortsLogJob>(m_session);
+            var exportLogsJob = JobService.CreateJob<ExportCollectorsLogJob>(m_session);
             exportLogsJob.SetArguments(collectors.Select(c => MakeProxy(c)).ToArray(), m_session.FileSharing);
             NTrace.post(3, TID, "ExportLogs leave.");
 

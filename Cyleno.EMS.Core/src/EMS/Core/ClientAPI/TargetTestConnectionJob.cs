@@ -8,7 +8,7 @@ namespace Cyleno.EMS.Core.ClientAPI
 {
 	internal sealed class TargetTestConnectionJob : ClApiJobBase
 	{
-		private static readonly Tid TID = new Tid(typeof(ExporCollectortsLogJob), "TCJOB");
+		private static readonly Tid TID = new Tid(typeof(ExportCollectorsLogJob), "TCJOB");
 
 		private Target _target;
 		private string _targetComputerName;

@@ -13,9 +13,9 @@ namespace Cyleno.EMS.Core.ClientAPI
    /// Copies each collector's folders, the server log folder, the state database and registry dumps
    /// into WorkingDirectory, zips them and shares the archive once.
    /// </summary>
-   internal sealed class ExporCollectortsLogJob : ClApiJobBase
+   internal sealed class ExportCollectorsLogJob : ClApiJobBase
    {
-      private readonly static Tid TID = new Tid(typeof(ExporCollectortsLogJob), "JOBEL");
+      private readonly static Tid TID = new Tid(typeof(ExportCollectorsLogJob), "JOBEL");
 
       private readonly static string[] ExportFolders = new string[] { @"Log", @"Data", @"Resources", @"xsl" };
       private readonly static string[] RegKeyList = new string[] {
@@ -38,7 +38,7 @@ namespace Cyleno.EMS.Core.ClientAPI
       private int m_progressCurrentPos;   //progres [0..m_progressTotalLength]
       private int m_progressTotalLength;  //total progress operations
 
-      public ExporCollectortsLogJob() : base() { }
+      public ExportCollectorsLogJob() : base() { }
 
       public void SetArguments(CollectorDataContract[] collectors, FileSharingService fileSharingService)
       {
