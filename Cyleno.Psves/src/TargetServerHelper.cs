@@ -17,7 +17,7 @@ namespace Cyleno.Psves
         /// Index of the VMs entry in a host node's counter array; it must match the "VMs" index
         /// used in CountersMap below.
         /// </summary>
-        private const int HostConutersVMsOffset = 7;
+        private const int HostCountersVMsOffset = 7;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="TargetSummaryInfo"/> class.
@@ -49,7 +49,7 @@ namespace Cyleno.Psves
                         ++Hosts;
                         // Indexes the counter array directly, so a host node with fewer than eight
                         // counters throws here, unlike the bounded read in TopoNodeCountersAttr.
-                        VMs += flatNodes[index].Data.Counters[HostConutersVMsOffset];
+                        VMs += flatNodes[index].Data.Counters[HostCountersVMsOffset];
                         break;
                 }
             }
