@@ -34,9 +34,9 @@ namespace Cyleno.Psves
     /// Selects a manager configuration property by name, ignoring case; SplitClustersProp is a
     /// shared instance for the "SplitClusters" property.
     /// </summary>
-    internal class ClApiVesConfigProeprtySelector : ISelector<ManagerConfigurationDataContract>
+    internal class ClApiVesConfigPropertySelector : ISelector<ManagerConfigurationDataContract>
     {
-        internal ClApiVesConfigProeprtySelector(string propertyName)
+        internal ClApiVesConfigPropertySelector(string propertyName)
         {
             _propertyName = propertyName;
         }
@@ -53,6 +53,6 @@ namespace Cyleno.Psves
 
         readonly string _propertyName;
 
-        internal static readonly ClApiVesConfigProeprtySelector SplitClustersProp = new ClApiVesConfigProeprtySelector("SplitClusters");
+        internal static readonly ClApiVesConfigPropertySelector SplitClustersProp = new ClApiVesConfigPropertySelector("SplitClusters");
     }
 }

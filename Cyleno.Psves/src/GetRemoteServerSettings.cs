@@ -87,7 +87,7 @@ namespace Cyleno.Psves
     {
       // Looks up the single setting selected by Name; lookup failures go through ErrorHandler.
       ManagerConfigurationDataContract config = ExcecutionContext.ClApiInterface.GetInstances<ManagerConfigurationDataContract>(
-        new ClApiVesConfigProeprtySelector(Name),
+        new ClApiVesConfigPropertySelector(Name),
         ErrorHandler);
 
       // A setting without a ValidateRegex accepts any value; otherwise the string is checked
