@@ -521,12 +521,12 @@ namespace Cyleno.Ves.UI.Operations
          return result;
       }
 
-      private List<JsoHypervnServersTableRow> GetServersTable(IList<VemHypervServer> servers)
+      private List<JsonHypervServersTableRow> GetServersTable(IList<VemHypervServer> servers)
       {
-         var result = new List<JsoHypervnServersTableRow>();
+         var result = new List<JsonHypervServersTableRow>();
          foreach (var server in servers)
          {
-            result.Add(new JsoHypervnServersTableRow()
+            result.Add(new JsonHypervServersTableRow()
                        {
                           name = server.Name,
                           monitored = server.Monitored,

@@ -7,7 +7,7 @@ namespace Cyleno.Ves.UI.Operations
   /// <summary>
   /// Required for the JSON serialization.
   /// </summary>
-  public struct JsoHypervnServersTableRow
+  public struct JsonHypervServersTableRow
   {
     public string name;
     public bool monitored;
@@ -142,7 +142,7 @@ namespace Cyleno.Ves.UI.Operations
     public string name;
     public bool monitored;
     public JsonHypervCounters counters;
-    public List<JsoHypervnServersTableRow> servers;
+    public List<JsonHypervServersTableRow> servers;
     public JsonCompareTrees treeChanges;
   }
 
@@ -150,7 +150,7 @@ namespace Cyleno.Ves.UI.Operations
   {
     public JsonHypervCounters counters;
     public JsonLicenseSockets license;
-    public List<JsoHypervnServersTableRow> servers;
+    public List<JsonHypervServersTableRow> servers;
     public JsonCompareTrees treeChanges;
   }
 
