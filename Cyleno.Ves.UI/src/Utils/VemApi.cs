@@ -516,7 +516,7 @@ namespace Cyleno.Ves.UI.Utils
 
             try
             {
-                var data = new MonGroupClassRepositoty(VemClientSession).GetByName(name);
+                var data = new MonGroupClassRepository(VemClientSession).GetByName(name);
                 _name_MonGroupDict[name] = data;
                 return data;
             }
@@ -717,7 +717,7 @@ namespace Cyleno.Ves.UI.Utils
         {
             // Each factory reads VemClientSession when the list is first used, not when Clear
             // runs, so a list loads through whatever session is current at that moment.
-            _lstMonGroups = new Lazy<IList<VemMonGroup>>(() => new MonGroupClassRepositoty(VemClientSession).ReadAll().ToList());
+            _lstMonGroups = new Lazy<IList<VemMonGroup>>(() => new MonGroupClassRepository(VemClientSession).ReadAll().ToList());
             _lstCollectors = new Lazy<IList<VemCollector>>(() => new CollectorClassRepository(VemClientSession).ReadAll().ToList());
             _lstTargets = new Lazy<IList<VemTarget>>(() => new TargetClassRepository(VemClientSession).ReadAll().ToList());
             _lstHypervServers = new Lazy<IList<VemHypervServer>>(() => new HypervServerRepository(VemClientSession).ReadAll().ToList());

@@ -13,16 +13,16 @@ namespace Cyleno.EMS.ClientApi.Ext.View
 	///     This class represents a repository of monitoring groups,
 	///     which allows to manage (add, rename and remove) the MonGroup class instances.
 	/// </summary>
-	public sealed class MonGroupClassRepositoty : IClassRepositoryReader<RalvovelMonGroup>
+	public sealed class MonGroupClassRepository : IClassRepositoryReader<RalvovelMonGroup>
 	{
 		private readonly RalvovelClientSession _session;
 		private readonly ProviderConnector<MonGroupDataContract> _monGroupConnector;
 
 		/// <summary>
-		///     Creates a new instance of the MonGroupClassRepositoty class.
+		///     Creates a new instance of the MonGroupClassRepository class.
 		/// </summary>
 		/// <param name="session">A valid {@link RalvovelClientSession} instance.</param>
-		public MonGroupClassRepositoty(RalvovelClientSession session)
+		public MonGroupClassRepository(RalvovelClientSession session)
 		{
 			if (session == null)
 			{
