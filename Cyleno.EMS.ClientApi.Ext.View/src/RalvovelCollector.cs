@@ -49,7 +49,7 @@ namespace Cyleno.EMS.ClientApi.Ext.View
         /// </summary>
         public SettingDataWrapper[] GetEffectiveSetting()
         {
-            var scripting = new DinamicInvoker<CollectorDataContract>(CollectorProviderConnector);
+            var scripting = new DynamicInvoker<CollectorDataContract>(CollectorProviderConnector);
             ObjectSettingDataContract[] result = scripting.Scripting.GetEffectiveSetting(collectorId: Guid);
 
             var wrappers = new SettingDataWrapper[result.Length];

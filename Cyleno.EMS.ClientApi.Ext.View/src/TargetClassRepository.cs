@@ -49,7 +49,7 @@ namespace Cyleno.EMS.ClientApi.Ext.View
 			// each time. The argument name elementsArray must match a parameter of the server's
 			// Balance method, or the invoker throws. A null nodes list throws before any call is
 			// made.
-			new DinamicInvoker<TopologyElementDataContract>(_session)
+			new DynamicInvoker<TopologyElementDataContract>(_session)
 				.Scripting.Balance(
 					elementsArray:
 					nodes

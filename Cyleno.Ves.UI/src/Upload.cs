@@ -23,7 +23,7 @@ namespace Cyleno.Ves.UI
 			{
 				try
 				{
-					DinamicInvoker<LicenseDataContract> sc = new DinamicInvoker<LicenseDataContract>(VemApi.VemClientSession);
+					DynamicInvoker<LicenseDataContract> sc = new DynamicInvoker<LicenseDataContract>(VemApi.VemClientSession);
 					byte[] licenseByteArray = new byte[Request.Files[0].InputStream.Length];
 					// Length is cast to int, so a stream over 2 GB cannot be read whole; Read may
 					// also return fewer bytes than requested.

@@ -61,7 +61,7 @@ namespace Cyleno.Ves.UI.Operations
             // This advances the session tree snapshot as a side effect, the same as a direct call
             // to GetEMTreeChanges.
             data.treeChanges = GetEMTreeChanges();
-            data.resourcePool = new DinamicInvoker<ManagerDataContract>(VemClientSession).Scripting.GetPropertyValue("ResourcePool");
+            data.resourcePool = new DynamicInvoker<ManagerDataContract>(VemClientSession).Scripting.GetPropertyValue("ResourcePool");
 
             return data;
         }
@@ -232,12 +232,12 @@ namespace Cyleno.Ves.UI.Operations
 
         public void Rebalance()
         {
-            new DinamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.RebalanceAll();
+            new DynamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.RebalanceAll();
         }
 
         public void Rebalance(string groupName)
         {
-            new DinamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.Rebalance(new string[] { groupName });
+            new DynamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.Rebalance(new string[] { groupName });
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace Cyleno.Ves.UI.Operations
         /// </summary>
         public void RebuildTopology(string guid)
         {
-            var taskApi = new DinamicInvoker<TaskDataContract>(VemClientSession);
+            var taskApi = new DynamicInvoker<TaskDataContract>(VemClientSession);
             var task = VemClientSession.GetConnector<TaskDataContract>().Enumerate("TaskName='rebuildtopology'")
                 .FirstOrDefault((TaskDataContract t) => guid.Equals(t.Arguments.FirstOrDefault(), StringComparison.Ordinal));
 
@@ -259,7 +259,7 @@ namespace Cyleno.Ves.UI.Operations
 
         public void RebuildTopology()
         {
-            var taskApi = new DinamicInvoker<TaskDataContract>(VemClientSession);
+            var taskApi = new DynamicInvoker<TaskDataContract>(VemClientSession);
 
             // The task list is fetched once and reused for every collector. A GUID that already
             // has a rebuildtopology task is skipped.
@@ -277,7 +277,7 @@ namespace Cyleno.Ves.UI.Operations
 
         public void CreateMonGroup(string name)
         {
-            new DinamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.CreateGroup(name);
+            new DynamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.CreateGroup(name);
         }
 
         public JsonObjectListChanges RenameMonGroup(string name, string newName)
@@ -286,7 +286,7 @@ namespace Cyleno.Ves.UI.Operations
             {
                 // The rename must finish before the data is read back under newName. Reading it
                 // first would look up a group that does not exist yet.
-                new DinamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.ChangeGroupName(name, newName);
+                new DynamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.ChangeGroupName(name, newName);
                 return new JsonObjectListChanges()
                 {
                     nodes = GetEMTreeChanges(),
@@ -303,7 +303,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             try
             {
-                new DinamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.RemoveGroup(name);
+                new DynamicInvoker<MonGroupDataContract>(VemClientSession).Scripting.RemoveGroup(name);
             }
             catch (ClApiException<InstanceNotFound> e)
             {
@@ -351,13 +351,13 @@ namespace Cyleno.Ves.UI.Operations
                         }).ToArray();
 
                 // This is called for every target, even when no cluster matched and ids is empty.
-                new DinamicInvoker<TopologyElementDataContract>(VemClientSession).Scripting.SetMonitoringGroup(target.HostName, ids, to);
+                new DynamicInvoker<TopologyElementDataContract>(VemClientSession).Scripting.SetMonitoringGroup(target.HostName, ids, to);
 
                 // Datastores can be null on a target. It must be checked before its
                 // MonitoringGroup is read.
                 if (target.Topology.Datastores != null && target.Topology.Datastores.MonitoringGroup.Equals(from, StringComparison.OrdinalIgnoreCase))
                 {
-                    new DinamicInvoker<TopologyElementDataContract>(VemClientSession).Scripting.SetMonitoringGroup(target.HostName, new string[] { target.Topology.Datastores.TopologyNode.Contract.ElementId }, to);
+                    new DynamicInvoker<TopologyElementDataContract>(VemClientSession).Scripting.SetMonitoringGroup(target.HostName, new string[] { target.Topology.Datastores.TopologyNode.Contract.ElementId }, to);
                 }
 
                 // Only vCenter targets carry their own group assignment here, which matches the
@@ -467,7 +467,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             try
             {
-                new DinamicInvoker<CollectorDataContract>(VemClientSession).Scripting.StartCollectorService(guid);
+                new DynamicInvoker<CollectorDataContract>(VemClientSession).Scripting.StartCollectorService(guid);
             }
             catch (ClApiException<InstanceNotFound> e)
             {
@@ -485,7 +485,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             try
             {
-                new DinamicInvoker<CollectorDataContract>(VemClientSession).Scripting.StopCollectorService(guid);
+                new DynamicInvoker<CollectorDataContract>(VemClientSession).Scripting.StopCollectorService(guid);
             }
             catch (ClApiException<InstanceNotFound> e)
             {
@@ -501,7 +501,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             try
             {
-                new DinamicInvoker<CollectorDataContract>(VemClientSession).Scripting.RestartCollectorService(guid);
+                new DynamicInvoker<CollectorDataContract>(VemClientSession).Scripting.RestartCollectorService(guid);
             }
             catch (ClApiException<InstanceNotFound> e)
             {
@@ -517,7 +517,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             try
             {
-                new DinamicInvoker<CollectorDataContract>(VemClientSession).Scripting.Unregister(guid);
+                new DynamicInvoker<CollectorDataContract>(VemClientSession).Scripting.Unregister(guid);
             }
             catch (ClApiException<InstanceNotFound> e)
             {
@@ -527,7 +527,7 @@ namespace Cyleno.Ves.UI.Operations
 
         public void SplitClusters(bool split)
         {
-            new DinamicInvoker<ManagerConfigurationDataContract>(VemClientSession).Scripting.SetSettingValue("SplitClusters", split);
+            new DynamicInvoker<ManagerConfigurationDataContract>(VemClientSession).Scripting.SetSettingValue("SplitClusters", split);
         }
 
         public void ChangeNewJobChecked(string treeNodeId, bool isChecked)

@@ -106,7 +106,7 @@ namespace Cyleno.Ves.UI.Operations
             {
                 try
                 {
-                    DinamicInvoker<HyperVServerDataContract> invoker = new DinamicInvoker<HyperVServerDataContract>(this.VemClientSession);
+                    DynamicInvoker<HyperVServerDataContract> invoker = new DynamicInvoker<HyperVServerDataContract>(this.VemClientSession);
                     invoker.Scripting.DiscoverHyperVData(true, 0);
                     
                 }

@@ -20,7 +20,7 @@ namespace Cyleno.Ves.UI.Operations
                 To = p.to
             };
             
-            DinamicInvoker<ManagerDataContract> invoker = new DinamicInvoker<ManagerDataContract>(this.VemClientSession);
+            DynamicInvoker<ManagerDataContract> invoker = new DynamicInvoker<ManagerDataContract>(this.VemClientSession);
             List<ActivityLogEntry> result = invoker.Scripting.GetActivityLog(filter);
            
 

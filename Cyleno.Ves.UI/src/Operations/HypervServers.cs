@@ -32,7 +32,7 @@ namespace Cyleno.Ves.UI.Operations
          string errorMessage = "";
          if (ids.Length > 0)
          {
-            var provider = new DinamicInvoker<HyperVServerDataContract>(VemClientSession);
+            var provider = new DynamicInvoker<HyperVServerDataContract>(VemClientSession);
             int[] states = (int[])provider.Scripting.SetMonitoringState(ids, true);
             // Each returned state packs two fields: bits 16-31 hold the operation result and the
             // low 8 bits the monitoring status. For example, 0x00020001 gives an OpResult of 2 and
@@ -74,7 +74,7 @@ namespace Cyleno.Ves.UI.Operations
          string errorMessage = "";
          if (ids.Length > 0)
          {
-            var provider = new DinamicInvoker<HyperVServerDataContract>(VemClientSession);
+            var provider = new DynamicInvoker<HyperVServerDataContract>(VemClientSession);
             provider.Scripting.SetMonitoringState(ids, false);
 
             VemApi.Clear();
@@ -239,7 +239,7 @@ namespace Cyleno.Ves.UI.Operations
 
       public void Discover()
       {
-         var provider = new DinamicInvoker<HyperVServerDataContract>(VemClientSession);
+         var provider = new DynamicInvoker<HyperVServerDataContract>(VemClientSession);
          provider.Scripting.DiscoverHyperVData(true, 0);
       }
 
@@ -249,7 +249,7 @@ namespace Cyleno.Ves.UI.Operations
 
          try
          {
-            var provider = new DinamicInvoker<HyperVServerDataContract>(VemClientSession);
+            var provider = new DynamicInvoker<HyperVServerDataContract>(VemClientSession);
             provider.Scripting.DiscoverHyperVData(false, 0);
          }
          catch (ClApiException<MethodFault> ex)
@@ -268,7 +268,7 @@ namespace Cyleno.Ves.UI.Operations
 
       public JsonGateway GetGateway()
       {
-         var provider = new DinamicInvoker<HyperVServerDataContract>(VemClientSession);
+         var provider = new DynamicInvoker<HyperVServerDataContract>(VemClientSession);
          ScomGatewayContract gateway = provider.Scripting.GetScomGateway();
 
          return new JsonGateway()
@@ -292,7 +292,7 @@ namespace Cyleno.Ves.UI.Operations
                p.password = null;
             }
 
-            var provider = new DinamicInvoker<HyperVServerDataContract>(VemClientSession);
+            var provider = new DynamicInvoker<HyperVServerDataContract>(VemClientSession);
             provider.Scripting.SaveScomGateway(p.enabled, p.hostname, p.user, p.password);
          }
          catch (System.Exception ex)
@@ -547,7 +547,7 @@ namespace Cyleno.Ves.UI.Operations
          {
             if (_vesName == null)
             {
-               var provider = new DinamicInvoker<LicenseDataContract>(VemClientSession);
+               var provider = new DynamicInvoker<LicenseDataContract>(VemClientSession);
                string[] token = provider.Scripting.GetOwnershipToken();
                _vesName = token[0];
             }
@@ -562,7 +562,7 @@ namespace Cyleno.Ves.UI.Operations
          {
             if (_licenseSignature == null)
             {
-               var provider = new DinamicInvoker<LicenseDataContract>(VemClientSession);
+               var provider = new DynamicInvoker<LicenseDataContract>(VemClientSession);
                string[] token = provider.Scripting.GetOwnershipToken();
                _licenseSignature = token[1];
             }

@@ -49,7 +49,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             // Each value is sent with its own call, so a failure midway leaves the earlier
             // settings saved.
-            var i = new DinamicInvoker<ManagerConfigurationDataContract>(VemClientSession);
+            var i = new DynamicInvoker<ManagerConfigurationDataContract>(VemClientSession);
             foreach (var newsetting in settings)
             {
                 i.Scripting.SetSettingValue(newsetting.Name, newsetting.Value);

@@ -263,7 +263,7 @@ namespace Cyleno.Ves.UI.Operations
                 hostObjects.Add(host.TopologyNode.Contract.ContractInst2ManagementClass());
             }
 
-            DinamicInvoker<TopologyElementDataContract> elementInvoker = new DinamicInvoker<TopologyElementDataContract>(VemClientSession);
+            DynamicInvoker<TopologyElementDataContract> elementInvoker = new DynamicInvoker<TopologyElementDataContract>(VemClientSession);
             elementInvoker.Scripting.DisableMonitoring(hostObjects.ToArray());
 
             // Clears VemApi after disabling monitoring, so the tree and selected-node data
@@ -304,7 +304,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             try
             {
-                DinamicInvoker<TargetDataContract> targetInvoker = new DinamicInvoker<TargetDataContract>(VemClientSession);
+                DynamicInvoker<TargetDataContract> targetInvoker = new DynamicInvoker<TargetDataContract>(VemClientSession);
                 targetInvoker.Scripting.RemoveTarget(name);
             }
             catch (ClApiException<InstanceNotFound> ex)
@@ -333,7 +333,7 @@ namespace Cyleno.Ves.UI.Operations
 
             if (servers.Length > 0)
             {
-                DinamicInvoker<TargetDataContract> targetInvoker = new DinamicInvoker<TargetDataContract>(VemClientSession);
+                DynamicInvoker<TargetDataContract> targetInvoker = new DynamicInvoker<TargetDataContract>(VemClientSession);
 
                 try
                 {
@@ -466,7 +466,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             string webRootUrl = Common.GetApplicationUrl();
 
-            DinamicInvoker<TargetDataContract> targetInvoker = new DinamicInvoker<TargetDataContract>(VemClientSession);
+            DynamicInvoker<TargetDataContract> targetInvoker = new DynamicInvoker<TargetDataContract>(VemClientSession);
             string key = targetInvoker.Scripting.GetViClientPluginKey();
             // Only the first entry of the version array is used, because exactly one name is
             // passed in.
@@ -491,7 +491,7 @@ namespace Cyleno.Ves.UI.Operations
 
         public string UnregisterPlugin(string name)
         {
-            DinamicInvoker<TargetDataContract> targetInvoker = new DinamicInvoker<TargetDataContract>(VemClientSession);
+            DynamicInvoker<TargetDataContract> targetInvoker = new DynamicInvoker<TargetDataContract>(VemClientSession);
 
             bool unregistered = targetInvoker.Scripting.UnregisterViClientPlugin(name);
 
@@ -792,7 +792,7 @@ namespace Cyleno.Ves.UI.Operations
 
         private bool IsPluginExist(string name)
         {
-            DinamicInvoker<TargetDataContract> targetInvoker = new DinamicInvoker<TargetDataContract>(VemClientSession);
+            DynamicInvoker<TargetDataContract> targetInvoker = new DynamicInvoker<TargetDataContract>(VemClientSession);
             return targetInvoker.Scripting.IsViClienPluginExist(name);
         }
     }

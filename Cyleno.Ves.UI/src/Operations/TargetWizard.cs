@@ -69,7 +69,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             if (!data.edit)
             {
-                DinamicInvoker<TargetDataContract> dynamic = new DinamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
+                DynamicInvoker<TargetDataContract> dynamic = new DynamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
                 try
                 {
                     if (data.proxy == null)
@@ -120,7 +120,7 @@ namespace Cyleno.Ves.UI.Operations
                     }
                 }
 
-                DinamicInvoker<TargetDataContract> dynamic = new DinamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
+                DynamicInvoker<TargetDataContract> dynamic = new DynamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
                 if (data.proxy == null)
                 {
                     dynamic.Scripting.SetTargetSettings(data.connection.server, data.connection.port, data.connection.userName, connectionPasswd);
@@ -176,7 +176,7 @@ namespace Cyleno.Ves.UI.Operations
             }
             try
             {
-                DinamicInvoker<TargetDataContract> dynamic = new DinamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
+                DynamicInvoker<TargetDataContract> dynamic = new DynamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
                 TopologyElementDataContract[] topology;
                 if (data.proxy == null)
                 {
@@ -229,7 +229,7 @@ namespace Cyleno.Ves.UI.Operations
         {
             try 
             {
-                var dynamic = new DinamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
+                var dynamic = new DynamicInvoker<TargetDataContract>((ConnectionSession)VemClientSession);
                 TargetCertificateContract certObj = dynamic.Scripting.ValidateSslCertificate(data.hostName, data.port);
                 var certificate = new JsonCertificate()
                 {
@@ -691,7 +691,7 @@ namespace Cyleno.Ves.UI.Operations
             }
             if (disable.Count != 0)
             {
-                DinamicInvoker<TopologyElementDataContract> dynamic = new DinamicInvoker<TopologyElementDataContract>((ConnectionSession)VemClientSession);
+                DynamicInvoker<TopologyElementDataContract> dynamic = new DynamicInvoker<TopologyElementDataContract>((ConnectionSession)VemClientSession);
                 dynamic.Scripting.DisableMonitoring(disable.ToArray());
             }
         }

@@ -15,24 +15,24 @@ namespace Cyleno.EMS.ClientApi.Ext.View
 	///     in a dynamic way.
 	/// </summary>
 	/// <typeparam name="T">A data contract for the requested provider.</typeparam>
-	public sealed class DinamicInvoker<T> : DynamicObject where T : class, IContract
+	public sealed class DynamicInvoker<T> : DynamicObject where T : class, IContract
 	{
 		private readonly ProviderConnector<T> _connector;
 
 		/// <summary>
-		///     Initializes new instance of the DinamicInvoker.
+		///     Initializes new instance of the DynamicInvoker.
 		/// </summary>
 		/// <param name="session">An established connection session.</param>
-		public DinamicInvoker(ConnectionSession session) :
+		public DynamicInvoker(ConnectionSession session) :
 			this(session.GetConnector<T>())
 		{
 		}
 
 		/// <summary>
-		///     Initializes a new instance of the DinamicInvoker.
+		///     Initializes a new instance of the DynamicInvoker.
 		/// </summary>
 		/// <param name="connector">A valid provider connector.</param>
-		public DinamicInvoker(ProviderConnector<T> connector)
+		public DynamicInvoker(ProviderConnector<T> connector)
 		{
 			if (connector == null)
 			{
