@@ -24,7 +24,7 @@ namespace Cyleno.ZentaRia.VMware.CollectorManagement.Modules
 		public override void Start()
 		{
 			CollectorInstallerTask task;
-			using (var scheduler = new CollectorInstallerTaskSheduler(this))
+			using (var scheduler = new CollectorInstallerTaskScheduler(this))
 				task = scheduler.ScheduleTask(m_collectorInstallerId);
 
 			if (task != null)

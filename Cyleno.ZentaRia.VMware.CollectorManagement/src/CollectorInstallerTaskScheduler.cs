@@ -23,10 +23,10 @@ namespace Cyleno.ZentaRia.VMware.CollectorManagement {
         }
     }
 
-    public sealed class CollectorInstallerTaskSheduler : HostModuleUnit {
+    public sealed class CollectorInstallerTaskScheduler : HostModuleUnit {
         private Version m_deployableProductVersion;
 
-        public CollectorInstallerTaskSheduler(Modules.IModule hostModule) : base(hostModule) {
+        public CollectorInstallerTaskScheduler(Modules.IModule hostModule) : base(hostModule) {
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Cyleno.ZentaRia.VMware.CollectorManagement {
                 var collectorInstaller = GetProjection<CollectorInstallerProjection>(targetEntiryId);
                 var productInfo = new ProductInfo();
 
-                if ((task = SheduleTaskInternal(collectorInstaller, productInfo)) != null) {
+                if ((task = ScheduleTaskInternal(collectorInstaller, productInfo)) != null) {
                     collectorInstaller.TaskName = task.TaskName;
                     collectorInstaller.TaskStatus = InstallerTaskStatus.Pending;
                 }
@@ -64,7 +64,7 @@ namespace Cyleno.ZentaRia.VMware.CollectorManagement {
         /// deployable version. Uninstall when it is not hosted but still installed. Otherwise no
         /// task is planned.
         /// </summary>
-        private CollectorInstallerTask SheduleTaskInternal(CollectorInstallerProjection collectorInstaller, ProductInfo productInfo) {
+        private CollectorInstallerTask ScheduleTaskInternal(CollectorInstallerProjection collectorInstaller, ProductInfo productInfo) {
             var task = default(CollectorInstallerTask);
 
             var isHosted = collectorInstaller.IsHosted;
