@@ -32,7 +32,7 @@ namespace ixtaNex
 
         /// <summary>
         /// The catalogue of node properties. The attributes tag the node types a property is
-        /// buffered for: a TopologyBufferAtribute property moves its node (CompareAndNotify reports
+        /// buffered for: a TopologyBufferAttribute property moves its node (CompareAndNotify reports
         /// it as a topology change), Service and Firewall properties are the settings of a host
         /// security profile.
         /// </summary>
@@ -89,7 +89,7 @@ namespace ixtaNex
             public static SpecProperty haStatus { get; } = new SpecProperty("haStatus");
             public static SpecProperty hasIndependentDisks { get; } = new SpecProperty("hasIndependentDisks");
             public static SpecProperty hbaKey { get; } = new SpecProperty("hbaKey");
-            [TopologyBufferAtribute(NodeType = new[] { TopologyNode.NodeTypeEnum.VirtualMachine })]
+            [TopologyBufferAttribute(NodeType = new[] { TopologyNode.NodeTypeEnum.VirtualMachine })]
             public static SpecProperty host { get; } = new SpecProperty("host");
             public static SpecProperty hostSecondary { get; } = new SpecProperty("hostSecondary");
             public static SpecProperty ipAddress { get; } = new SpecProperty("ipAddress");
@@ -116,7 +116,7 @@ namespace ixtaNex
             public static SpecProperty pci { get; } = new SpecProperty("pci");
             public static SpecProperty powerState { get; } = new SpecProperty("powerState");
             public static SpecProperty replicaSource { get; } = new SpecProperty("replicaSource");
-            [TopologyBufferAtribute(NodeType = new[] { TopologyNode.NodeTypeEnum.VirtualMachine })]
+            [TopologyBufferAttribute(NodeType = new[] { TopologyNode.NodeTypeEnum.VirtualMachine })]
             public static SpecProperty resourcePoolId { get; } = new SpecProperty("resourcePoolId");
             public static SpecProperty scsiBusSharing { get; } = new SpecProperty("scsiBusSharing");
             public static SpecProperty serviceId { get; } = new SpecProperty("serviceId");
@@ -141,7 +141,7 @@ namespace ixtaNex
             public static SpecProperty uplinkNumPorts { get; } = new SpecProperty("uplinkNumPorts");
             public static SpecProperty usedBy { get; } = new SpecProperty("usedBy");
             public static SpecProperty uuId { get; } = new SpecProperty("uuId");
-            [TopologyBufferAtribute(NodeType = new[] { TopologyNode.NodeTypeEnum.VirtualMachine })]
+            [TopologyBufferAttribute(NodeType = new[] { TopologyNode.NodeTypeEnum.VirtualMachine })]
             public static SpecProperty vAppId { get; } = new SpecProperty("vAppId");
             public static SpecProperty vCenterName { get; } = new SpecProperty("vCenterName");
             public static SpecProperty vSocketsNumber { get; } = new SpecProperty("vSocketsNumber");
@@ -246,7 +246,7 @@ namespace ixtaNex
             /// The names of the properties tagged with TAttr for the node type; an attribute without
             /// a node-type list applies to every type.
             /// </summary>
-            public static List<string> GetTopologyBufferList<TAttr>(TopologyNode.NodeTypeEnum nodeType) where TAttr : BufferAtribute
+            public static List<string> GetTopologyBufferList<TAttr>(TopologyNode.NodeTypeEnum nodeType) where TAttr : BufferAttribute
             {
                 List<string> names = new List<string>();
                 foreach (PropertyInfo info in typeof(Property).GetProperties(BindingFlags.Public | BindingFlags.Static))
@@ -661,7 +661,7 @@ namespace ixtaNex
         private static int compare(TopologyNode before, TopologyNode after)
         {
             int change = before.Name == after.Name ? 0 : 1;
-            List<string> moving = Property.GetTopologyBufferList<TopologyBufferAtribute>(after.Type);
+            List<string> moving = Property.GetTopologyBufferList<TopologyBufferAttribute>(after.Type);
             HashSet<string> names = new HashSet<string>();
             foreach (TopologyNodeProperty property in (before.Properties ?? new TopologyNodePropertyCollection()).Concat(after.Properties ?? new TopologyNodePropertyCollection()))
             {

@@ -6,7 +6,7 @@ namespace ixtaNex {
     /// This is the base for property attributes that tag which topology node types a property
     /// applies to. Subclasses differ only in their type, so callers tell them apart by reflection.
     /// </summary>
-    public abstract class BufferAtribute : Attribute {
+    public abstract class BufferAttribute : Attribute {
         protected TopologyNode.NodeTypeEnum[] _nodeType;
 
         /// <summary>
@@ -18,12 +18,12 @@ namespace ixtaNex {
             set;
         }
 
-        protected BufferAtribute() {
+        protected BufferAttribute() {
         }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
-    public class TopologyBufferAtribute : BufferAtribute {
+    public class TopologyBufferAttribute : BufferAttribute {
         public override TopologyNode.NodeTypeEnum[] NodeType {
             get {
                 return _nodeType;
@@ -33,12 +33,12 @@ namespace ixtaNex {
             }
         }
 
-        public TopologyBufferAtribute() {
+        public TopologyBufferAttribute() {
         }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
-    public class PropertyBufferAtribute : BufferAtribute {
+    public class PropertyBufferAttribute : BufferAttribute {
         public override TopologyNode.NodeTypeEnum[] NodeType {
             get {
                 return _nodeType;
@@ -48,12 +48,12 @@ namespace ixtaNex {
             }
         }
 
-        public PropertyBufferAtribute() {
+        public PropertyBufferAttribute() {
         }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
-    public class FirewallAttribute : BufferAtribute {
+    public class FirewallAttribute : BufferAttribute {
         public override TopologyNode.NodeTypeEnum[] NodeType {
             get {
                 return _nodeType;
@@ -68,7 +68,7 @@ namespace ixtaNex {
     }
 
     [AttributeUsage(AttributeTargets.Property)]
-    public class ServiceAttribute : BufferAtribute {
+    public class ServiceAttribute : BufferAttribute {
         public override TopologyNode.NodeTypeEnum[] NodeType {
             get {
                 return _nodeType;
