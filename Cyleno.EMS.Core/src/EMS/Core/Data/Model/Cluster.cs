@@ -7,7 +7,7 @@ namespace Cyleno.EMS.Core.Data.Model
     /// A cluster counts itself only when it is real, plus its pools and virtual apps, plus its
     /// checked hosts when it is not split.
     /// </summary>
-    public class Cluster : TopologyElement, IBusinessView, IClusteDataView, IWorkflowCount
+    public class Cluster : TopologyElement, IBusinessView, IClusterDataView, IWorkflowCount
     {
         private string m_id;
         private string m_name;

@@ -1,6 +1,6 @@
 namespace Cyleno.EMS.Core.Data.Model
 {
-    public interface IClusteDataView
+    public interface IClusterDataView
     {
         /// <summary>
         /// Total Resource Pool's in this cluster.
