@@ -2,7 +2,7 @@ using System;
 
 namespace Cyleno.EMS.Common.Reflection
 {
-    public class AttribyteTypeSearchCriteria<AttrType> : ITypeSearchCriteria
+    public class AttributeTypeSearchCriteria<AttrType> : ITypeSearchCriteria
     {
         public bool Match( Type type )
         {
