@@ -18,7 +18,7 @@ namespace Cyleno.Psves
 			// Creation is done by the server's "CreateGroup"; the ErrorHandler passed in reports
 			// failures from that call.
 			WriteVerbose(Resources.AddMonitoringGroupHeaderMsg, GroupName);
-			ExcecutionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("CreateGroup", ErrorHandler)
+			ExecutionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("CreateGroup", ErrorHandler)
 				.Arg("groupName", GroupName)
 				.Invoke();
 

@@ -66,7 +66,7 @@ namespace Cyleno.Psves
 
       // One call adds all hosts; the result holds Errors and Status arrays that line up by index
       // with ServerName.
-      CompositeObject result = ExcecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("AddMonitoringTargetEx")
+      CompositeObject result = ExecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("AddMonitoringTargetEx")
         .Arg("hosts", ServerName)
         .Arg("port", Port)
         .Arg("user", PSCredentialUtils.GetUserName(Credential))
@@ -128,7 +128,7 @@ namespace Cyleno.Psves
       // Host names are compared ignoring case, so "ESX1" matches an existing "esx1"; two existing
       // targets whose names differ only in case would make Add throw.
       Dictionary<string, TargetDataContract> servers = new Dictionary<string, TargetDataContract>(StringComparer.OrdinalIgnoreCase);
-      foreach (TargetDataContract data in ExcecutionContext.ClApiInterface.GetInstances<TargetDataContract>())
+      foreach (TargetDataContract data in ExecutionContext.ClApiInterface.GetInstances<TargetDataContract>())
       {
         servers.Add(data.HostName, data);
       }

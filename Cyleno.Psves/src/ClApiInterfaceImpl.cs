@@ -14,9 +14,9 @@ namespace Cyleno.Psves
     {
         IDebugAssistant _debugAssistant;
         bool disposed;
-        PipelineExcecutionContext _pipelineContext;
+        PipelineExecutionContext _pipelineContext;
 
-        internal ClApiInterfaceImpl(PipelineExcecutionContext pipelineContext, IDebugAssistant debugAssistant)
+        internal ClApiInterfaceImpl(PipelineExecutionContext pipelineContext, IDebugAssistant debugAssistant)
         {
             if (pipelineContext == null)
             {

@@ -17,7 +17,7 @@ namespace Cyleno.Psves
             if (this.Refresh)
                 this.HyperVServerDataContractRefresh();
 
-            foreach (HyperVServerDataContract hypeserv in ExcecutionContext.ClApiInterface.GetInstances<HyperVServerDataContract>())
+            foreach (HyperVServerDataContract hypeserv in ExecutionContext.ClApiInterface.GetInstances<HyperVServerDataContract>())
             {
                 WriteObject(new HypevServer(hypeserv));
             }
@@ -28,7 +28,7 @@ namespace Cyleno.Psves
         void HyperVServerDataContractRefresh()
         {
             // The server's Hyper-V discovery, with the topology updated and 0 as the options value.
-            ExcecutionContext.
+            ExecutionContext.
                 ClApiInterface.
                 GetInvoker<HyperVServerDataContract>("DiscoverHyperVData").
                     Arg("updateTopology", true).

@@ -43,15 +43,15 @@ namespace Cyleno.Psves
         /// Makes two server calls per collector and fills the load counters and settings in place;
         /// returns this so it can be chained after construction.
         /// </summary>
-        public Collector ResolveDependencies(PipelineExcecutionContext excecutionContext)
+        public Collector ResolveDependencies(PipelineExecutionContext executionContext)
         {
-            int[] collectorWorkflowData = excecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("GetWorkflowData").Arg("collectorId", GetData().Guid).Invoke<int[]>();
+            int[] collectorWorkflowData = executionContext.ClApiInterface.GetInvoker<CollectorDataContract>("GetWorkflowData").Arg("collectorId", GetData().Guid).Invoke<int[]>();
             // The reply must carry at least two values, count first and capacity second; anything
             // shorter is rejected here before indexing.
-            excecutionContext.OwnerCmdlet.DebugLog.Assert(collectorWorkflowData != null && collectorWorkflowData.Length >= 2, "Invalid workflowData", true);
+            executionContext.OwnerCmdlet.DebugLog.Assert(collectorWorkflowData != null && collectorWorkflowData.Length >= 2, "Invalid workflowData", true);
             this._workflowCount = collectorWorkflowData[0];
             this._workflowsPerCollector = collectorWorkflowData[1];
-            this._effectiveSettings = excecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("GetEffectiveSetting")
+            this._effectiveSettings = executionContext.ClApiInterface.GetInvoker<CollectorDataContract>("GetEffectiveSetting")
                 .Arg("collectorId", GetData().Guid)
                 .Invoke<ObjectSettingDataContract[]>()
                 .SelectToArray(setting => { return new ObjectProperty(setting); });
@@ -99,7 +99,7 @@ namespace Cyleno.Psves
         /// </summary>
         protected override void Process()
         {
-            IList<CollectorDataContract> collectors = ExcecutionContext.ClApiInterface.GetInstances<CollectorDataContract>();
+            IList<CollectorDataContract> collectors = ExecutionContext.ClApiInterface.GetInstances<CollectorDataContract>();
             foreach (CollectorDataContract collectorDataContract in collectors)
             {
                 // With SelectByName the wildcard patterns are matched against the display name,
@@ -108,7 +108,7 @@ namespace Cyleno.Psves
                 {
                     // Each matching collector costs two extra server calls before it is written to
                     // the pipeline.
-                    WriteObject(new Collector(collectorDataContract).ResolveDependencies(ExcecutionContext));
+                    WriteObject(new Collector(collectorDataContract).ResolveDependencies(ExecutionContext));
                 }
             }
         }
@@ -142,7 +142,7 @@ namespace Cyleno.Psves
         protected override void Process()
         {
             // Every job of the collector is fetched and then filtered here by its full name.
-            CompositeObject[] jobs = ExcecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("GetCollectorJobs")
+            CompositeObject[] jobs = ExecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("GetCollectorJobs")
                 .Arg("collectorId", CollectorId)
                 .Invoke<CompositeObject[]>();
 
@@ -201,22 +201,22 @@ namespace Cyleno.Psves
         {
             // Resolving the collector and the group first routes a missing name through
             // ErrorHandler before any change is requested.
-            var collectorDc = ExcecutionContext.ClApiInterface.GetInstances<CollectorDataContract>(new ClApiCollectorSelector(CollectorId), ErrorHandler);
-            ExcecutionContext.ClApiInterface.GetInstances<MonGroupDataContract>(new ClApiMonGroupSelector(NewMonitoringGroup), ErrorHandler);
+            var collectorDc = ExecutionContext.ClApiInterface.GetInstances<CollectorDataContract>(new ClApiCollectorSelector(CollectorId), ErrorHandler);
+            ExecutionContext.ClApiInterface.GetInstances<MonGroupDataContract>(new ClApiMonGroupSelector(NewMonitoringGroup), ErrorHandler);
             // Moving into the current group only warns; the server call still runs.
             if( NewMonitoringGroup.Equals(collectorDc.MonitoringGroup, StringComparison.OrdinalIgnoreCase) )
             {
                 WriteWarning(string.Format("Selected collector already in '{0}' monitoring group.", NewMonitoringGroup));
             }
 
-            var jobRestrictions = ExcecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("SetCollectorMonGroup", ErrorHandler)
+            var jobRestrictions = ExecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("SetCollectorMonGroup", ErrorHandler)
                 .Arg("collectorId", CollectorId)
                 .Arg("monGroup", NewMonitoringGroup)
                 .Invoke<CompositeObject>();
 
             // The collector is resolved here, after the move call, so the restrictions report its
             // load at this point.
-            var moveRestrictions = Parse(jobRestrictions, new Collector(collectorDc).ResolveDependencies(ExcecutionContext));
+            var moveRestrictions = Parse(jobRestrictions, new Collector(collectorDc).ResolveDependencies(ExecutionContext));
 
             if (moveRestrictions.Length > 0)
             {
@@ -317,7 +317,7 @@ namespace Cyleno.Psves
         /// </summary>
         protected override void EndProcess()
         {
-            var destinatioCollector = ExcecutionContext.ClApiInterface.GetInstances<CollectorDataContract>(new ClApiCollectorSelector(Collector), ErrorHandler);
+            var destinatioCollector = ExecutionContext.ClApiInterface.GetInstances<CollectorDataContract>(new ClApiCollectorSelector(Collector), ErrorHandler);
 
             List<MonitoringJob> alreadyOnDest;
             List<MonitoringJob> jobs = ExcludeJobsThatAlreadyOnDestCollector(destinatioCollector.Guid, out alreadyOnDest);
@@ -336,7 +336,7 @@ namespace Cyleno.Psves
                 // agrees.
                 if (Force || ShouldContinue(string.Empty, "Confirm operation for selected items?"))
                 {
-                    ClApiMethodInvoker invoker = ExcecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("MoveMonitoringJobs");
+                    ClApiMethodInvoker invoker = ExecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("MoveMonitoringJobs");
                     // Jobs are sent by name, and the destination is passed as the value the user
                     // typed, not the resolved Guid.
                     invoker.Arg("destCollector", Collector).Arg("jobs", jobs.SelectToArray(job => { return job.Name; })).Invoke<int>();

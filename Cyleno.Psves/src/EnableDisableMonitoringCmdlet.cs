@@ -73,7 +73,7 @@ namespace Cyleno.Psves
         ExcludeParameter excludeParam,
         Func<TopologyNode, bool> IncludeNodeInResult)
       {
-        vmwareServer.Refresh(m_cmdlet.ExcecutionContext);
+        vmwareServer.Refresh(m_cmdlet.ExecutionContext);
         List<TopologyNode> topologyNodes = vmwareServer.Topology.TopologyTree;
 
         List<TopologyNode> selectedNodes = new List<TopologyNode>();
@@ -176,7 +176,7 @@ namespace Cyleno.Psves
       if (selectedNodes.Count > 0 &&
         helper.AskConformationDialog("disable monitoring", VMwareServer.GetData().HostName, selectedNodes, (bool)Force))
       {
-        ExcecutionContext.ClApiInterface.GetInvoker<TopologyElementDataContract>("DisableMonitoring")
+        ExecutionContext.ClApiInterface.GetInvoker<TopologyElementDataContract>("DisableMonitoring")
           .Arg("elementsArray", selectedNodes.SelectToArray(node => ClApiConverter.ContractInst2ManagementClass(node.Data)))
           .Invoke();
       }
@@ -185,7 +185,7 @@ namespace Cyleno.Psves
     private void ProcessHypervParamSet()
     {
       // Hyper-V ignores Include, Exclude and Force and disables the server without confirmation.
-      ExcecutionContext.ClApiInterface.GetInvoker<HyperVServerDataContract>("SetMonitoringState")
+      ExecutionContext.ClApiInterface.GetInvoker<HyperVServerDataContract>("SetMonitoringState")
         .Arg("hypervServers", new string[] { HypevServer.GetData().Id })
         .Arg("enableMonitoring", false)
         .Invoke();

@@ -56,7 +56,7 @@ namespace Cyleno.Psves
                         "enable monitoring", VMwareServer.GetData().HostName, selectedNodes, Force))
                     {
                         //do balance itself
-                        ExcecutionContext.ClApiInterface
+                        ExecutionContext.ClApiInterface
                             .GetInvoker<TopologyElementDataContract>("Balance", this.ErrorHandler)
                                 .Arg("elementsArray", Helpers.EnumUtils.SelectToArray(selectedNodes, node => { return ClApiConverter.ContractInst2ManagementClass(node.Data); }))
                                     .Invoke();
@@ -67,7 +67,7 @@ namespace Cyleno.Psves
         private void ProcessHypervParamSet()
         {
             //enable monitoring
-            ExcecutionContext.ClApiInterface
+            ExecutionContext.ClApiInterface
                 .GetInvoker<HyperVServerDataContract>("SetMonitoringState")
                     .Arg("hypervServers", new string[] { HypevServer.GetData().Id })//input param
                         .Arg("enableMonitoring", true)
@@ -80,7 +80,7 @@ namespace Cyleno.Psves
         /// </summary>
         private IList<TopologyNode> EnsureHasCollectors(IList<TopologyNode> selectedNodes)
         {
-            var registeredCollectors = ExcecutionContext.ClApiInterface.GetInstances<CollectorDataContract>();
+            var registeredCollectors = ExecutionContext.ClApiInterface.GetInstances<CollectorDataContract>();
             int noCollectorCount = 0;
             for (int i = 0; i < selectedNodes.Count; i++)
             {

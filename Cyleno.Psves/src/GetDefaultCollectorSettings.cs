@@ -19,7 +19,7 @@ namespace Cyleno.Psves
 		{
 			// Only settings at enterprise-manager level with an empty owner are read, which are
 			// the global defaults rather than per-object overrides.
-			var objectSettings = ExcecutionContext.ClApiConnection.GetConnector<ObjectSettingDataContract>().Enumerate("Level='EnterpriseManager' AND Owner=''");
+			var objectSettings = ExecutionContext.ClApiConnection.GetConnector<ObjectSettingDataContract>().Enumerate("Level='EnterpriseManager' AND Owner=''");
 
 			foreach (var setting in objectSettings)
 			{

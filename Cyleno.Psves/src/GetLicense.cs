@@ -11,7 +11,7 @@ namespace Cyleno.Psves
 		protected override void Process()
 		{
 			// Zero licences give null; the error is raised as terminating and the method returns.
-			var clApiLicense = ExcecutionContext.ClApiInterface.GetInstances<LicenseDataContract>().SingleOrDefaut();
+			var clApiLicense = ExecutionContext.ClApiInterface.GetInstances<LicenseDataContract>().SingleOrDefaut();
 
 			if (clApiLicense == null)
 			{

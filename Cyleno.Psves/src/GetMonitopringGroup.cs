@@ -25,21 +25,21 @@ namespace Cyleno.Psves
 		{
 			Collector[] assignedCollectors = null;
 
-			foreach (var groupData in ExcecutionContext.ClApiInterface.GetInstances<MonGroupDataContract>())
+			foreach (var groupData in ExecutionContext.ClApiInterface.GetInstances<MonGroupDataContract>())
 			{
 				if (m_include.Match(groupData.Name))
 				{
 					// The collector list is fetched at most once, when the first group matches,
 					// and only if some group matches.
 					assignedCollectors = assignedCollectors ?? 
-						ExcecutionContext.ClApiInterface.GetInstances<CollectorDataContract>()
+						ExecutionContext.ClApiInterface.GetInstances<CollectorDataContract>()
 
 							.SelectToArray(coll => new Collector(coll));					
 
 					var monGroupWrpr = new MonitoringGroup(groupData);
 					
 					// Loads the group's collectors and its effective settings.
-					monGroupWrpr.ResolveDependencies(ExcecutionContext);
+					monGroupWrpr.ResolveDependencies(ExecutionContext);
 
 					WriteObject(monGroupWrpr);
 				}

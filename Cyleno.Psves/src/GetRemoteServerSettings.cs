@@ -40,7 +40,7 @@ namespace Cyleno.Psves
       // Keyed by setting name with ordinal comparison so output comes back sorted by name,
       // case-sensitively; a second instance with the same name would make Add throw.
       SortedDictionary<string, ManagerConfigurationDataContract> settings = new SortedDictionary<string, ManagerConfigurationDataContract>(StringComparer.Ordinal);
-      foreach (ManagerConfigurationDataContract data in ExcecutionContext.ClApiInterface.GetInstances<ManagerConfigurationDataContract>())
+      foreach (ManagerConfigurationDataContract data in ExecutionContext.ClApiInterface.GetInstances<ManagerConfigurationDataContract>())
       {
         // An empty Include is assumed to match every name, so all settings are listed when no
         // filter is given.
@@ -86,7 +86,7 @@ namespace Cyleno.Psves
     protected override void Process()
     {
       // Looks up the single setting selected by Name; lookup failures go through ErrorHandler.
-      ManagerConfigurationDataContract config = ExcecutionContext.ClApiInterface.GetInstances<ManagerConfigurationDataContract>(
+      ManagerConfigurationDataContract config = ExecutionContext.ClApiInterface.GetInstances<ManagerConfigurationDataContract>(
         new ClApiVesConfigPropertySelector(Name),
         ErrorHandler);
 
@@ -99,7 +99,7 @@ namespace Cyleno.Psves
 
       // The value is sent as a bool or int when it parses as one, otherwise as the original
       // string.
-      ExcecutionContext.ClApiInterface.GetInvoker<ManagerConfigurationDataContract>("SetSettingValue", ErrorHandler)
+      ExecutionContext.ClApiInterface.GetInvoker<ManagerConfigurationDataContract>("SetSettingValue", ErrorHandler)
         .Arg("name", Name)
         .Arg("value", TryConvertFromString(Value))
         .Invoke();

@@ -5,6 +5,6 @@ namespace Cyleno.Psves
         /// <summary>
         /// Builds the client-side object from the given pipeline execution context.
         /// </summary>
-        T ResolveDependencies(PipelineExcecutionContext excecutionContext);
+        T ResolveDependencies(PipelineExecutionContext executionContext);
     }
 }

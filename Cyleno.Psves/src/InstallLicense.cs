@@ -36,7 +36,7 @@ namespace Cyleno.Psves
 
 			// Only runs if the terminating read error stopped the cmdlet; otherwise licenseBytes
 			// would still be null.
-			ExcecutionContext.ClApiInterface.GetInvoker<LicenseDataContract>("InstallLicense")
+			ExecutionContext.ClApiInterface.GetInvoker<LicenseDataContract>("InstallLicense")
 				.Arg("licenseByteArray", licenseBytes)
 				.Invoke();
 			WriteObject(Resources.InstallLicenseSuccessMsg);

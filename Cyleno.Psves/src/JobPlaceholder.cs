@@ -17,14 +17,14 @@ namespace Cyleno.Psves
         /// group's own dependencies. If the group is missing, the error goes to the owning cmdlet's
         /// handler.
         /// </summary>
-        public JobPlaceholder ResolveDependencies(PipelineExcecutionContext excecutionContext)
+        public JobPlaceholder ResolveDependencies(PipelineExecutionContext executionContext)
         {
             this._monGroup = new MonitoringGroup(
-                excecutionContext.ClApiInterface.GetInstances<MonGroupDataContract>(
+                executionContext.ClApiInterface.GetInstances<MonGroupDataContract>(
                     new ClApiMonGroupSelector(this._monitoringTarget.GetData().MonitoringGroup),
-                    excecutionContext.OwnerCmdlet.ErrorHandler));
+                    executionContext.OwnerCmdlet.ErrorHandler));
 
-            this._monGroup.ResolveDependencies(excecutionContext);
+            this._monGroup.ResolveDependencies(executionContext);
             return this;
         }
 

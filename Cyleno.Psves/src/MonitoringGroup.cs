@@ -31,7 +31,7 @@ namespace Cyleno.Psves
 			return GetData().Name;
 		}
 	
-		internal PipelineExcecutionContext CreationContext
+		internal PipelineExecutionContext CreationContext
 		{
 			get
 			{
@@ -42,11 +42,11 @@ namespace Cyleno.Psves
 		/// <summary>
 		/// Must run before Collectors or GetEffectiveSettings are used; until then both are null.
 		/// </summary>
-		public MonitoringGroup ResolveDependencies(PipelineExcecutionContext excecutionContext)
+		public MonitoringGroup ResolveDependencies(PipelineExecutionContext executionContext)
 		{
-			var collectors = excecutionContext.ClApiInterface.GetInstances<CollectorDataContract>()
+			var collectors = executionContext.ClApiInterface.GetInstances<CollectorDataContract>()
 				.SelectToArray(coll =>
-					new Collector(coll).ResolveDependencies(excecutionContext));
+					new Collector(coll).ResolveDependencies(executionContext));
 
 			// A collector belongs to the group when its MonitoringGroup equals the group name,
 			// ignoring case.
@@ -57,7 +57,7 @@ namespace Cyleno.Psves
 
 			// Effective settings come from the server per group name, so this is one extra call
 			// for each group.
-			_effectiveSettings = excecutionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("GetEffectiveSetting")
+			_effectiveSettings = executionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("GetEffectiveSetting")
 				.Arg("monGroupName", GetData().Name).Invoke<ObjectSettingDataContract[]>()
 				.SelectToArray(setting => new ObjectProperty(setting));
 			return this;

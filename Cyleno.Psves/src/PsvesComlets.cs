@@ -169,7 +169,7 @@ namespace Cyleno.Psves
         CommonConnectionParameters m_commonConnectionParameters = new CommonConnectionParameters();
 
         PsvesPipelineContextVar m_psvesPipelineVar;
-        PipelineExcecutionContext m_excecutionContext;
+        PipelineExecutionContext m_executionContext;
 
         public CommonConnectionParametersCmdlet() { }
 
@@ -188,7 +188,7 @@ namespace Cyleno.Psves
 
 
         /// <summary> Get processing context </summary>
-        protected internal PipelineExcecutionContext ExcecutionContext { get { return m_excecutionContext; } }
+        protected internal PipelineExecutionContext ExecutionContext { get { return m_executionContext; } }
 
         protected virtual CommonConnectionParameters GetCommonConnectionParameters()
         {
@@ -215,7 +215,7 @@ namespace Cyleno.Psves
             // The base call must run first, because it sets the shell client mode that
             // GetVesConection reads.
             base.BeginProcessing();
-            m_excecutionContext = GetPipelineExcecutionContext();
+            m_executionContext = GetPipelineExecutionContext();
 
             BeginProcess();
             DebugLog.WriteDebug("End BeginProcessing");
@@ -263,7 +263,7 @@ namespace Cyleno.Psves
                 DebugLog.WriteDebug("Release context");
                 // If BeginProcessing failed before the context was set, this field is null and
                 // this call throws.
-                m_excecutionContext.Release();
+                m_executionContext.Release();
                 DebugLog.WriteDebug("Release Done");
                 DebugLog.WriteDebug("End FinaliseProcessing");
             }
@@ -275,14 +275,14 @@ namespace Cyleno.Psves
         /// The first cmdlet in the session creates the root context and publishes it. Later cmdlets
         /// append a context to the end of that chain.
         /// </summary>
-        PipelineExcecutionContext GetPipelineExcecutionContext()
+        PipelineExecutionContext GetPipelineExecutionContext()
         {
-            PipelineExcecutionContext processingContext = null;
+            PipelineExecutionContext processingContext = null;
             PsvesPipelineContextVar psvesPipelineVar = PsvesPipelineContextVar.Get(SessionState);
             if (psvesPipelineVar == null)
             {
                 DebugLog.WriteDebug("Create new processing context");
-                processingContext = new PipelineExcecutionContext(
+                processingContext = new PipelineExecutionContext(
                     this,
                     GetVesConection()).Init();
                 DebugLog.WriteDebug("Create processing context done");
@@ -299,13 +299,13 @@ namespace Cyleno.Psves
                 // each new context is append to previous
                 DebugLog.WriteDebug("Chain processing context");
                 // The new context is attached to the last link, so the chain stays linear.
-                processingContext = PipelineExcecutionContext.GetLastInChain(psvesPipelineVar.ProcessingContext);
+                processingContext = PipelineExecutionContext.GetLastInChain(psvesPipelineVar.ProcessingContext);
                 DebugLog.WriteDebug(
                     string.Format("Chain {0} <-> {1}",
                     processingContext.OwnerCmdlet.GetType().Name,
                     this.GetType().Name));
 
-                processingContext = PipelineExcecutionContext.ChainPipelineProcessingContext(
+                processingContext = PipelineExecutionContext.ChainPipelineProcessingContext(
                     this,
                     GetVesConection(),
                     processingContext,

@@ -16,7 +16,7 @@ namespace Cyleno.Psves
         internal const string VariableName = "__@psvespipelinecontextvar";
         private SessionState _sessionState;
 
-        internal PsvesPipelineContextVar(PipelineExcecutionContext processingContext, SessionState sessionState)
+        internal PsvesPipelineContextVar(PipelineExecutionContext processingContext, SessionState sessionState)
             :
             base(VariableName, processingContext, ScopedItemOptions.Private)
         {
@@ -26,7 +26,7 @@ namespace Cyleno.Psves
             this.Visibility = SessionStateEntryVisibility.Public;
         }
 
-        internal PipelineExcecutionContext ProcessingContext { get { return this.Value as PipelineExcecutionContext; } }
+        internal PipelineExecutionContext ProcessingContext { get { return this.Value as PipelineExecutionContext; } }
 
 
         /// <summary>

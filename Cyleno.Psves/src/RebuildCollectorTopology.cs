@@ -147,7 +147,7 @@ namespace Cyleno.Psves
 
         protected override void Process()
         {
-            IList<CollectorDataContract> collectors = ExcecutionContext.ClApiInterface.GetInstances<CollectorDataContract>();
+            IList<CollectorDataContract> collectors = ExecutionContext.ClApiInterface.GetInstances<CollectorDataContract>();
             List<RebuildTopologyTask> rebuildTasks = CreateRebuildTopologyTasks(collectors);
             rebuildTasks = ForceRebuidTasks(rebuildTasks);
             WriteTestResult(rebuildTasks);
@@ -180,7 +180,7 @@ namespace Cyleno.Psves
         {
             // The task list is read once and shared by all collectors; the name match ignores
             // case.
-            TaskDataContract[] rebuildCollectorTopologyTasks = ExcecutionContext.ClApiInterface.GetInstances<TaskDataContract>()
+            TaskDataContract[] rebuildCollectorTopologyTasks = ExecutionContext.ClApiInterface.GetInstances<TaskDataContract>()
                 .Where(task => RebuildTopologyTaskName.Equals(task.TaskName, StringComparison.OrdinalIgnoreCase));
 
             for (int i = 0; i < rebuildTasks.Count; i++)
@@ -196,7 +196,7 @@ namespace Cyleno.Psves
                 // running.
                 if (rebuildTasks[i].Status == RebuildTopologyTaskStatus.None)
                 {
-                    rebuildTasks[i].CreateTask(ExcecutionContext.ClApiInterface, ErrorHandler);
+                    rebuildTasks[i].CreateTask(ExecutionContext.ClApiInterface, ErrorHandler);
                 }
             }
 

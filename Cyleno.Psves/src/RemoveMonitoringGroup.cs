@@ -18,7 +18,7 @@ namespace Cyleno.Psves
 			WriteVerbose(Resources.RemoveMonitoringGroupHeaderMsg, GroupName);
 			// Removal goes through the server's "RemoveGroup"; failures are reported through
 			// ErrorHandler, and the success message is still written after the call.
-			ExcecutionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("RemoveGroup", ErrorHandler)
+			ExecutionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("RemoveGroup", ErrorHandler)
 				.Arg("groupName", GroupName).Invoke();
 			WriteVerbose(Resources.RemoveMonitoringGroupSuccessMsg);
 		}		

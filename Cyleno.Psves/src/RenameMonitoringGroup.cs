@@ -26,7 +26,7 @@ namespace Cyleno.Psves
             // GroupName comes from the pipeline, so each piped group is renamed to the same
             // NewName; the server's "ChangeGroupName" decides what happens when that name is
             // taken.
-            ExcecutionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("ChangeGroupName", ErrorHandler)
+            ExecutionContext.ClApiInterface.GetInvoker<MonGroupDataContract>("ChangeGroupName", ErrorHandler)
                 .Arg("groupName", GroupName)
                 .Arg("newGroupName", NewName)
                 .Invoke();

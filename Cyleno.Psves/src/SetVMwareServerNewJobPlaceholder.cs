@@ -33,12 +33,12 @@ namespace Cyleno.Psves
 				// server.
 				case "EnabledParamSet": 
 
-					ExcecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("SetNewJobPlaceholder")
+					ExecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("SetNewJobPlaceholder")
 					.Arg("hostName", ServerName).Arg("monitoringGroup", MonitoringGroup).Arg("enabled", Enabled ? 1 : 0).Invoke();
 					break;
 
 				case "MonGroupParamSet":
-					ExcecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("SetNewJobPlaceholder")
+					ExecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("SetNewJobPlaceholder")
 						.Arg("hostName", ServerName).Arg("monitoringGroup", MonitoringGroup).Arg("enabled", -1).Invoke();
 					break;
 			}

@@ -41,7 +41,7 @@ namespace Cyleno.Psves
 		protected override void Process()
 		{
 			var computerNames = ValidateServerNameParameter();
-			var methodResult = ExcecutionContext.ClApiInterface
+			var methodResult = ExecutionContext.ClApiInterface
 
 				.GetInvoker<TargetDataContract>("CheckVMwareServerConnectionAvailable")
 				.Arg("computerNames", computerNames)

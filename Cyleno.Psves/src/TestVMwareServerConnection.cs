@@ -128,10 +128,10 @@ namespace Cyleno.Psves
             // Tell the service to test connections with all available VMware servers
             if (Object.ReferenceEquals(m_VMwareServer, EmptyArray<string>.Instance))
             {
-                servers = EnumUtils.SelectToArray(ExcecutionContext.ClApiInterface.GetInstances<TargetDataContract>(), targ => targ.HostName);
+                servers = EnumUtils.SelectToArray(ExecutionContext.ClApiInterface.GetInstances<TargetDataContract>(), targ => targ.HostName);
             }
 
-            var jobs = ExcecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("CreateTestConnectionJob",
+            var jobs = ExecutionContext.ClApiInterface.GetInvoker<TargetDataContract>("CreateTestConnectionJob",
                 new CustomErrorHandler((err, term) =>
                 {
                     var ex = err.Exception as ClApiException<MethodFault>;

@@ -25,7 +25,7 @@ namespace Cyleno.Psves
         {
             // The id is passed to the server unchecked here; an unknown id is reported through
             // ErrorHandler.
-            ExcecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("Unregister", ErrorHandler)
+            ExecutionContext.ClApiInterface.GetInvoker<CollectorDataContract>("Unregister", ErrorHandler)
                 .Arg("collectorGuid", CollectorId)
                 .Invoke();
         }

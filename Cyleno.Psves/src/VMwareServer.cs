@@ -38,9 +38,9 @@ namespace Cyleno.Psves
         /// Recalculate information in all collection items in this Wrapper.
         /// may be useful for get fresh data.
         /// </summary>
-        public void Refresh(PipelineExcecutionContext excecutionContext)
+        public void Refresh(PipelineExecutionContext executionContext)
         {
-            var targets = excecutionContext.ClApiInterface.GetInstances<TargetDataContract>();
+            var targets = executionContext.ClApiInterface.GetInstances<TargetDataContract>();
             foreach (var target in targets)
             {
                 // The host name is compared with ==, so the match is exact and case-sensitive.
@@ -50,7 +50,7 @@ namespace Cyleno.Psves
                     RefreshData(target);
                     // The query uses the same escaping as GetVMwareServer, so both load the same
                     // set of topology elements.
-                    _topology = new Topology(new List<TopologyElementDataContract>(excecutionContext.ClApiConnection.GetConnector<TopologyElementDataContract>().Enumerate(string.Format("TargetId='{0}'", (target.HostName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")))), this);
+                    _topology = new Topology(new List<TopologyElementDataContract>(executionContext.ClApiConnection.GetConnector<TopologyElementDataContract>().Enumerate(string.Format("TargetId='{0}'", (target.HostName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")))), this);
                     SummaryInfo = new TargetSummaryInfo(this);
                 }
             }

@@ -31,7 +31,7 @@ namespace Cyleno.Psves
         /// </summary>
         protected override void Process()
         {
-            var targets = ExcecutionContext.ClApiInterface.GetInstances<TargetDataContract>();
+            var targets = ExecutionContext.ClApiInterface.GetInstances<TargetDataContract>();
             foreach (var vmwareServerInfo in targets)
             {
                 if (m_include.Match(vmwareServerInfo.HostName))
@@ -48,7 +48,7 @@ namespace Cyleno.Psves
             var wqlQuery = string.Format("TargetId='{0}'", (targetName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'"));
             // The enumeration is copied into a list so the topology builder gets a fixed list it
             // can index.
-            return new List<TopologyElementDataContract>(ExcecutionContext.ClApiConnection.GetConnector<TopologyElementDataContract>().Enumerate(wqlQuery));
+            return new List<TopologyElementDataContract>(ExecutionContext.ClApiConnection.GetConnector<TopologyElementDataContract>().Enumerate(wqlQuery));
         }
         private readonly IncludeParameter m_include = new IncludeParameter(WildcardOptions.IgnoreCase);
     }
@@ -93,7 +93,7 @@ namespace Cyleno.Psves
         protected override void Process()
         {
             WriteVerbose(Resources.SetVMwareServerConnectionSettingsHeaderMsg, Server);
-            ExcecutionContext.ClApiInterface
+            ExecutionContext.ClApiInterface
                 .GetInvoker<TargetDataContract>("SetTargetSettings")
                     .Arg("host", Server)
                         .Arg("port", Port)
@@ -154,7 +154,7 @@ namespace Cyleno.Psves
             m_serverNameList.Keys.CopyTo(serverNameList, 0);
 
             WriteHeaderVerbose(serverNameList);
-            ExcecutionContext.ClApiInterface
+            ExecutionContext.ClApiInterface
                 .GetInvoker<TargetDataContract>("RemoveMonitoringTarget", this.ErrorHandler)
                     .Arg("monitoringTargetId", serverNameList)
                         .Invoke();
@@ -217,7 +217,7 @@ namespace Cyleno.Psves
         #endregion
         protected override void Process()
         {
-            ExcecutionContext.ClApiInterface
+            ExecutionContext.ClApiInterface
                 .GetInvoker<TargetDataContract>("SetProxySettings")
                     .Arg("host", Server)
                         .Arg("proxyHost", ProxyServer)

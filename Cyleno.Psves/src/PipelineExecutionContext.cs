@@ -17,32 +17,32 @@ namespace Cyleno.Psves
     /// There is possibilty that more than one sessions are used - this a usual 
     /// situation when cmdlet works with spcific cyleno server and uses -Server parameter.
     /// </summary>
-    public sealed class PipelineExcecutionContext
+    public sealed class PipelineExecutionContext
     {
         #region Системные методы
         /// <summary>
         /// A local connection reuses the parent's connection object, so it also shares the parent's
         /// cache. Any other connection gets its own cache.
         /// </summary>
-        internal static PipelineExcecutionContext ChainPipelineProcessingContext(
+        internal static PipelineExecutionContext ChainPipelineProcessingContext(
             PsvesBaseCmdlet ownerCmdlet,
             VesConnection connection,
-            PipelineExcecutionContext parentContext,
+            PipelineExecutionContext parentContext,
             IDebugAssistant log)
         {
-            PipelineExcecutionContext context = null;
+            PipelineExecutionContext context = null;
 
             if (connection.Scope == ConnectionScope.Local)
             {
                 log.WriteDebug("Use connection from parent context. " + parentContext.OwnerCmdlet.GetType().Name);
 
                 // В данный момент выбираем контекст по последней комманде
-                context = new PipelineExcecutionContext(ownerCmdlet, parentContext._conn, parentContext, parentContext);
+                context = new PipelineExecutionContext(ownerCmdlet, parentContext._conn, parentContext, parentContext);
             }
 
-            context = Expr.FuncIfNull<PipelineExcecutionContext>(
+            context = Expr.FuncIfNull<PipelineExecutionContext>(
                 context,
-                () => new PipelineExcecutionContext(ownerCmdlet, connection, parentContext, parentContext));
+                () => new PipelineExecutionContext(ownerCmdlet, connection, parentContext, parentContext));
 
             return context;
         }
@@ -51,7 +51,7 @@ namespace Cyleno.Psves
         /// Opens a new session to the same computer and port, with the same identity when there is
         /// one. The result is a root context with no parent.
         /// </summary>
-        internal static PipelineExcecutionContext Clone(PipelineExcecutionContext clonedContext, PsvesBaseCmdlet owner)
+        internal static PipelineExecutionContext Clone(PipelineExecutionContext clonedContext, PsvesBaseCmdlet owner)
         {
             VemClientSession originSession = clonedContext._conn.ClApiRawConnection;
 
@@ -68,14 +68,14 @@ namespace Cyleno.Psves
 
             clapiShellObject.Connect();
 
-            PipelineExcecutionContext context =
-                new PipelineExcecutionContext(
+            PipelineExecutionContext context =
+                new PipelineExecutionContext(
                     owner,
                     new VesConnection(clapiShellObject, ConnectionScope.Local));
             return context;
         }
 
-        internal static PipelineExcecutionContext GetLastInChain(PipelineExcecutionContext context)
+        internal static PipelineExecutionContext GetLastInChain(PipelineExecutionContext context)
         {
             while (context.ChildContext != null)
             {
@@ -86,7 +86,7 @@ namespace Cyleno.Psves
         #endregion Системные методы
 
         #region Методы объекта
-        internal PipelineExcecutionContext(
+        internal PipelineExecutionContext(
             PsvesBaseCmdlet cmdlet,
             VesConnection conn)
         {
@@ -109,11 +109,11 @@ namespace Cyleno.Psves
         /// object as the one in parentContextCashe. Writing _child replaces any earlier child of
         /// the parent.
         /// </summary>
-        private PipelineExcecutionContext(
+        private PipelineExecutionContext(
             PsvesBaseCmdlet cmdlet,
             VesConnection conn,
-            PipelineExcecutionContext parentContext,
-            PipelineExcecutionContext parentContextCashe
+            PipelineExecutionContext parentContext,
+            PipelineExecutionContext parentContextCashe
             )
                 : this(cmdlet, conn)
         {
@@ -161,7 +161,7 @@ namespace Cyleno.Psves
             return this._cashe;
         }
 
-        public PipelineExcecutionContext ChildContext
+        public PipelineExecutionContext ChildContext
         {
             get
             {
@@ -172,7 +172,7 @@ namespace Cyleno.Psves
         /// <summary>
         /// Ссылка на родительский процессинговый контекст.
         /// </summary>
-        public PipelineExcecutionContext ParentContext
+        public PipelineExecutionContext ParentContext
         {
             get
             {
@@ -208,7 +208,7 @@ namespace Cyleno.Psves
         /// Connects, then requires the Open state, then creates a cache only if none was inherited.
         /// ThrowTerminatingError stops the pipeline, so _initialised stays false on failure.
         /// </summary>
-        internal PipelineExcecutionContext Init()
+        internal PipelineExecutionContext Init()
         {
             try
             {
@@ -286,12 +286,12 @@ namespace Cyleno.Psves
         /// <summary>
         /// <b>Ссылка на родительский контекст обработки. Не применять!</b>
         /// </summary>
-        private PipelineExcecutionContext _parent;
+        private PipelineExecutionContext _parent;
 
         /// <summary>
         /// <b>Ссылка на контекст обработки дочернего элемента обработки. Не применять!</b>
         /// </summary>
-        private PipelineExcecutionContext _child;
+        private PipelineExecutionContext _child;
 
         /// <summary>
         /// Ссылка на глобальный объект CLAPI
