@@ -99,7 +99,7 @@ namespace Cyleno.EMS.Core.ClientAPI
         private enum AddMonitoringTargetExOptions
         {
             None = 0,
-            Atomic = 1,
+            AddEvenIfError = 1,
             AddDelayed = 1 << 1
         }
         
@@ -144,15 +144,15 @@ namespace Cyleno.EMS.Core.ClientAPI
                 ? null
                 : new WebProxyInfo(proxyHost, proxyPort, Credential.Create(proxyUser, proxyPswd));
 
-            // The integer from the client is read as a flag set. Atomic is 1 and AddDelayed is 2,
-            // so 3 asks for both. The AddDelayed branch never looks at Atomic.
+            // The integer from the client is read as a flag set. AddEvenIfError is 1 and AddDelayed
+            // is 2, so 3 asks for both. The AddDelayed branch never looks at AddEvenIfError.
             AddMonitoringTargetExOptions opts = (AddMonitoringTargetExOptions) options;
 
             CompositeObject retResult = null;
 
             int timeout = SettingsUtil.GetTargetConnectionTimeoutMs(State);
             var targets = hosts.Select(host => new Target(host, port, userName, password ?? string.Empty, proxy)).ToList();
-            bool atomic = opts.HasFlag(AddMonitoringTargetExOptions.Atomic);
+            bool addEvenIfError = opts.HasFlag(AddMonitoringTargetExOptions.AddEvenIfError);
 
             // The delayed path stores every host at once without contacting it, and relies on a
             // later topology refresh to fill in the data.
@@ -190,10 +190,10 @@ namespace Cyleno.EMS.Core.ClientAPI
                     }
 
                     // Targets are stored only if at least one connected. Then either every host
-                    // has connected, or Atomic is set and the connected subset is stored. Without
-                    // Atomic, a single failed host means nothing is stored, and every host that
-                    // did connect is reported as Aborted.
-                    bool processTargets = (connectedTargets.Count == targets.Count || atomic) && connectedTargets.Count > 0;
+                    // has connected, or AddEvenIfError is set and the connected subset is stored.
+                    // Without AddEvenIfError, a single failed host means nothing is stored, and every
+                    // host that did connect is reported as Aborted.
+                    bool processTargets = (connectedTargets.Count == targets.Count || addEvenIfError) && connectedTargets.Count > 0;
                     if (processTargets)
                     {
                         ProcessMonitoringTargets(connectedTargets, monGroup, enableMonitoring);
