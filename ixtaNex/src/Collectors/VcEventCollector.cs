@@ -125,7 +125,7 @@ namespace ixtaNex.Collectors
                     // the local exception may only be the "Inhale" signal.
                     bool plannedInhale = _inhale && _waitTaskException == null;
                     disconnect(_waitTaskException ?? ex);
-                    if (!plannedInhale && !((_waitTaskException ?? ex) is ConnectionLostExeption))
+                    if (!plannedInhale && !((_waitTaskException ?? ex) is ConnectionLostException))
                     {
                         GenerateVcEventCollectorErrorEvent(_waitTaskException ?? ex);
                     }
@@ -940,7 +940,7 @@ namespace ixtaNex.Collectors
 
         private void ConnectionLostEvent(System.Exception e)
         {
-            if (e != null && e is ConnectionLostExeption)
+            if (e != null && e is ConnectionLostException)
             {
                 string oldStatus;
                 string status = "red";

@@ -298,7 +298,7 @@ namespace ixtaNex.Collectors
             }
             catch (WebException e)
             {
-                throw new ConnectionLostExeption(e.Message, e);
+                throw new ConnectionLostException(e.Message, e);
             }
         }
 
@@ -306,7 +306,7 @@ namespace ixtaNex.Collectors
         {
             if (_service == null)
             {
-                throw new ConnectionLostExeption("Not connected to " + (_target == null ? "a server" : _target.hostname), null);
+                throw new ConnectionLostException("Not connected to " + (_target == null ? "a server" : _target.hostname), null);
             }
         }
 
@@ -425,7 +425,7 @@ namespace ixtaNex.Collectors
             }
             catch (WebException e)
             {
-                throw new ConnectionLostExeption(e.Message, e);
+                throw new ConnectionLostException(e.Message, e);
             }
         }
 

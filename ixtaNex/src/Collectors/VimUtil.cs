@@ -810,7 +810,7 @@ namespace ixtaNex.Collectors
                 NTrace.post(3, TID, "buildTopology: successful, t=" + client.getTarget().hostname);
                 return topo;
             }
-            catch (ConnectionLostExeption e)          
+            catch (ConnectionLostException e)          
             {
                 NTrace.error("VU110", TID, client.getTarget(), "Cannot build Topology [@" + stagetag + "], " + NTrace.getMessage(e) + "\n" + e.StackTrace);
                 throw;

@@ -99,7 +99,7 @@ namespace zenleVan.Collectors {
                 versionUpdates(_client);
                 initializeCounters();
 
-            } catch (ConnectionLostExeption e) {
+            } catch (ConnectionLostException e) {
                 //use disconnectFromServer here instead of abort(), to clean sessionManager.
                 if (!_stopping) disconnectFromServer("connectToServer", e);
                 throw;
@@ -409,7 +409,7 @@ namespace zenleVan.Collectors {
                         _deletedNodeList.Remove(desiredHosts[index]);
                     }
                 }
-            } catch (ConnectionLostExeption) {
+            } catch (ConnectionLostException) {
                 _errorStorage.AddRetriveErrorObject(cluster.clusterName);
             } catch (Exception e) {
                 NTrace.post(1, TID, "CheckForMissedHostsInCluster failed, " + e);
@@ -625,7 +625,7 @@ namespace zenleVan.Collectors {
                     NTrace.post(4, TID, $"cluster.memoryUsedPct {cluster.memoryUsedPct}");
                     NTrace.post(4, TID, $"cluster.memoryUsedMB {cluster.memoryUsedMB}");
                 }
-            } catch (ConnectionLostExeption e) {
+            } catch (ConnectionLostException e) {
                 NTrace.post(1, TID, "CalculateMissedCountersForCluster failed, " + e);
                 // A lost connection is recorded as a retrieve error for every host in the batch,
                 // so the whole batch shows as not retrieved.

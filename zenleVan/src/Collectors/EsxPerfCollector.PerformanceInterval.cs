@@ -607,7 +607,7 @@ namespace zenleVan.Collectors {
                         NTrace.post(3, TID, "performanceDaemon: Ended, target: " + _t.hostname);
                     }
                 }
-            } catch (ConnectionLostExeption e) {
+            } catch (ConnectionLostException e) {
                 if (_stopping) {
                     NTrace.post(3, TID, "performanceDaemon: Interrupted");
                 } else {

@@ -379,7 +379,7 @@ namespace zenleVan.Collectors
                 topo = VimUtil.buildTopology(_client, true, _t._datastoreCollector);
                 topo.IsConnectionLost = false;
             }
-            catch (ConnectionLostExeption e)
+            catch (ConnectionLostException e)
             {
                 disconnectFromServer("buildTopology", e);
                 throw;

@@ -319,7 +319,7 @@ namespace zenleVan.Collectors
                         // A lost connection is rethrown unchanged so callers can tell it apart
                         // from other failures. Any other failure is replaced by a generic message
                         // below.
-                        if (_lastException is ConnectionLostExeption)
+                        if (_lastException is ConnectionLostException)
                         {
                             throw _lastException;
                         }

@@ -4,18 +4,18 @@ using System.Runtime.Serialization;
 namespace ixtaNex.Collectors
 {
     [Serializable]
-    public sealed class ConnectionLostExeption : Exception
+    public sealed class ConnectionLostException : Exception
     {
-        public ConnectionLostExeption(string message = null, Exception innerException = null) 
+        public ConnectionLostException(string message = null, Exception innerException = null) 
         : base(message, innerException)
         {}
         
-        public ConnectionLostExeption(string message) : this(message, null) 
+        public ConnectionLostException(string message) : this(message, null) 
         {}
 
         [System.Security.Permissions.SecurityPermission(
             System.Security.Permissions.SecurityAction.Demand, SerializationFormatter = true)]
-        private ConnectionLostExeption(SerializationInfo info, StreamingContext context) 
+        private ConnectionLostException(SerializationInfo info, StreamingContext context) 
         : base(info, context)
         {}
     }
