@@ -8,7 +8,7 @@ namespace ixtaNex.FrontEnds
     /// Caches performance data by class and collection interval. Items added during interval N are
     /// returned by RemoveItem once BeginInterval has moved to N+1.
     /// </summary>
-    public class PerfomanceDataCache
+    public class PerformanceDataCache
     {
         int intervalNumber;
         Dictionary<Configuration.bits, CacheDataItemCollection> perfDataDictionary;
@@ -25,7 +25,7 @@ namespace ixtaNex.FrontEnds
             get { return intervalNumber; }
         }
 
-        public PerfomanceDataCache()
+        public PerformanceDataCache()
         {
             perfDataDictionary = new Dictionary<Configuration.bits, CacheDataItemCollection>();
             // Adds an empty collection for every enum name, so the indexer never throws for a
@@ -91,7 +91,7 @@ namespace ixtaNex.FrontEnds
         }
 
         /// <summary>
-        /// Class represents a collection of cacheDataItems associated with a specific PerfomanceDataCache.
+        /// Class represents a collection of cacheDataItems associated with a specific PerformanceDataCache.
         /// Intended for internal use.
         /// </summary>
         internal class CacheDataItemCollection
