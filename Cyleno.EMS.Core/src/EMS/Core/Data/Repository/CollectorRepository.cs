@@ -11,7 +11,7 @@ namespace Cyleno.EMS.Core.Data.Repository
     /// </summary>
     class CollectorRepository : RepositoryBase<Collector>
     {
-        private IDependensyResolver<MonitoringGroup> m_mgResolver;
+        private IDependencyResolver<MonitoringGroup> m_mgResolver;
 
         public CollectorRepository(IDbContext context)
             : base(context)
@@ -21,7 +21,7 @@ namespace Cyleno.EMS.Core.Data.Repository
             m_mgResolver = new MonitoringGroupRepository(Context);
         }
 
-        public CollectorRepository(IDbContext context, IDependensyResolver<MonitoringGroup> monGroupResolver)
+        public CollectorRepository(IDbContext context, IDependencyResolver<MonitoringGroup> monGroupResolver)
             : base(context)
         {
             m_mgResolver = monGroupResolver;

@@ -10,7 +10,7 @@ namespace Cyleno.EMS.Core.Data.Repository
     /// Monitoring group repository that also resolves groups by ID for collectors, returning one
     /// shared instance per ID.
     /// </summary>
-    class MonitoringGroupRepository : RepositoryBase<MonitoringGroup>, IDependensyResolver<MonitoringGroup>
+    class MonitoringGroupRepository : RepositoryBase<MonitoringGroup>, IDependencyResolver<MonitoringGroup>
     {
         /// <summary>
         /// Cache keyed by row ID; entries stay until ClearCashe, so renamed rows keep returning the

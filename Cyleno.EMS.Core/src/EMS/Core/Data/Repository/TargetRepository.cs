@@ -10,7 +10,7 @@ namespace Cyleno.EMS.Core.Data.Repository
     /// </summary>
     class TargetRepository : RepositoryBase<Target>
     {
-        IDependensyResolver<MonitoringGroup> m_mgDependency;
+        IDependencyResolver<MonitoringGroup> m_mgDependency;
 
         /// <summary>
         /// Without a resolver a new monitoring group repository is created, so groups are not
@@ -22,7 +22,7 @@ namespace Cyleno.EMS.Core.Data.Repository
             m_mgDependency = new MonitoringGroupRepository(Context);
         }
 
-        public TargetRepository(IDbContext context, IDependensyResolver<MonitoringGroup> resolver)
+        public TargetRepository(IDbContext context, IDependencyResolver<MonitoringGroup> resolver)
             : base(context)
         {
             m_mgDependency = resolver;

@@ -8,9 +8,9 @@ namespace Cyleno.EMS.Core.Data.Repository
 {
     class TopologyRepository : RepositoryBase<TopologyElement>
     {
-        private IDependensyResolver<MonitoringGroup> m_monGroupDependency;
+        private IDependencyResolver<MonitoringGroup> m_monGroupDependency;
 
-        public TopologyRepository(IDbContext context, IDependensyResolver<MonitoringGroup> monGroupResolver) 
+        public TopologyRepository(IDbContext context, IDependencyResolver<MonitoringGroup> monGroupResolver) 
             : base(context)
         {
             m_monGroupDependency = monGroupResolver;
@@ -84,9 +84,9 @@ namespace Cyleno.EMS.Core.Data.Repository
         DataRow[] m_topologyData;
         Topology m_outTopology;
 
-        IDependensyResolver<MonitoringGroup> m_monGroupDependncy;
+        IDependencyResolver<MonitoringGroup> m_monGroupDependncy;
 
-        public DbTopologyConverter(DataRow[] data, Topology topology, IDependensyResolver<MonitoringGroup> monGroupDependncy)
+        public DbTopologyConverter(DataRow[] data, Topology topology, IDependencyResolver<MonitoringGroup> monGroupDependncy)
         {
             m_topologyData = data;
             m_outTopology = topology;
@@ -169,9 +169,9 @@ namespace Cyleno.EMS.Core.Data.Repository
         sealed class Factory : FlowGraphConstructor<DataRow, TopologyElement>.IGraphFactory
         {
             TopologyElement m_root;
-            IDependensyResolver<MonitoringGroup> m_monGroupDependncy;
+            IDependencyResolver<MonitoringGroup> m_monGroupDependncy;
 
-            public Factory(TopologyElement root, IDependensyResolver<MonitoringGroup> monGroupDependncy)
+            public Factory(TopologyElement root, IDependencyResolver<MonitoringGroup> monGroupDependncy)
             {
                 m_root = root;
                 m_monGroupDependncy = monGroupDependncy;

@@ -5,7 +5,7 @@ namespace Cyleno.EMS.Core.Data.Repository
     /// This is a service locator based on the repository factory.
     /// </summary>
     /// <typeparam name="T">Type of numerated object.</typeparam>
-    internal interface IDependensyResolver<T>
+    internal interface IDependencyResolver<T>
     {
         /// <summary>
         /// Resolves dependency and returns numerated object.
