@@ -184,7 +184,7 @@ namespace ClientApi.Tests
             FileDescriptor shared = new FileSharingService(Path.Combine(root, "share")).ShareFile(source, new SharedFileOptions(1), true);
             var downloader = new FileDownloader(shared);
             int lastPercent = 0;
-            downloader.DownloadPropress += (s, e) => lastPercent = e.CompletePersent;
+            downloader.DownloadProgress += (s, e) => lastPercent = e.CompletePercent;
             downloader.SaveTo(Path.Combine(root, "."));
 
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(root, "logs.zip")));

@@ -124,7 +124,7 @@ namespace Cyleno.Ves.UI.Operations
                     Exporter = repo.ExportLog();
                     foreach (string guid in collectorGUIDs)
                         Exporter.AddCollector(guid);
-                    Exporter.ExportProgress += new EventHandler<ExportLogPropressEventArgs>(exporter_ExportProgress);
+                    Exporter.ExportProgress += new EventHandler<ExportLogProgressEventArgs>(exporter_ExportProgress);
 
                     if (_cancelled)
                         Exporter.Cancel();
@@ -141,7 +141,7 @@ namespace Cyleno.Ves.UI.Operations
                     // Uses the field, not Exporter, so a failure before the exporter exists does
                     // not throw again inside finally.
                     if (_exporter != null)
-                        _exporter.ExportProgress -= new EventHandler<ExportLogPropressEventArgs>(exporter_ExportProgress);
+                        _exporter.ExportProgress -= new EventHandler<ExportLogProgressEventArgs>(exporter_ExportProgress);
                 }
             };
 
@@ -150,7 +150,7 @@ namespace Cyleno.Ves.UI.Operations
           docGenWorker.Start();
 		}
 
-        void exporter_ExportProgress(object sender, ExportLogPropressEventArgs e)
+        void exporter_ExportProgress(object sender, ExportLogProgressEventArgs e)
         {
             // Raised on the worker thread. The value is stored as reported, with no scaling.
             _progress = e.TotalProgress;

@@ -46,9 +46,9 @@ namespace Cyleno.EMS.ClientAPI
             _collectors.Add(collector);
         }
         #region Event signaling 
-        public event EventHandler<ExportLogPropressEventArgs> ExportProgress;
+        public event EventHandler<ExportLogProgressEventArgs> ExportProgress;
 
-        private void NotifyProgressChanged(ExportLogPropressEventArgs args)
+        private void NotifyProgressChanged(ExportLogProgressEventArgs args)
         {
             var handler = ExportProgress;
             if (handler != null) handler(this, args);
@@ -117,7 +117,7 @@ namespace Cyleno.EMS.ClientAPI
             string saveFile = string.Empty;
             using (job)
             {
-                ExportLogPropressEventArgs eventArgs = new ExportLogPropressEventArgs();
+                ExportLogProgressEventArgs eventArgs = new ExportLogProgressEventArgs();
                 ClApiJobStatus jobStatus;
                 while (IterateJobProgress(job, eventArgs, out jobStatus))
                 {
@@ -142,7 +142,7 @@ namespace Cyleno.EMS.ClientAPI
             return saveFile;
         }
 
-        private string DownloadFile(IFileHandle hfile, string folder, ExportLogPropressEventArgs evargs)
+        private string DownloadFile(IFileHandle hfile, string folder, ExportLogProgressEventArgs evargs)
         {
             string saveFile = string.Empty;
             saveFile = hfile.Name;
@@ -150,30 +150,30 @@ namespace Cyleno.EMS.ClientAPI
 
             evargs.Stage = ExportLogStage.COPY_ARCHIVE;
 
-            EventHandler<DownloadFilePropressEventArgs> progress = (sender, eventArgs) =>
+            EventHandler<DownloadFileProgressEventArgs> progress = (sender, eventArgs) =>
             {
                 evargs.Description = "Copy file ";
-                evargs.ProgressPercentage = eventArgs.CompletePersent;
+                evargs.ProgressPercentage = eventArgs.CompletePercent;
                 NotifyProgressChanged(evargs);
             };
             try
             {
-                fileDownload.DownloadPropress += progress;
+                fileDownload.DownloadProgress += progress;
                 fileDownload.SaveTo(folder);
 
             }
             finally
             {
-                fileDownload.DownloadPropress -= progress;
+                fileDownload.DownloadProgress -= progress;
             }
             return saveFile;
         }
 
-        private void ProgressInternal(object sender, ExportLogPropressEventArgs args)
+        private void ProgressInternal(object sender, ExportLogProgressEventArgs args)
         {
             args.Cancel = args.Cancel || _cancelPressed;
         }
-        private bool IterateJobProgress(ClApiJobWrapper job, ExportLogPropressEventArgs evargs, out ClApiJobStatus jobStatus)
+        private bool IterateJobProgress(ClApiJobWrapper job, ExportLogProgressEventArgs evargs, out ClApiJobStatus jobStatus)
         {
             JobProgressInfo[] jobProgress = job.GetProgressInfo(out jobStatus) ?? (EmptyJobProgress);
 
@@ -240,9 +240,9 @@ namespace Cyleno.EMS.ClientAPI
         private static readonly JobProgressInfo[] EmptyJobProgress = new JobProgressInfo[0];
         #endregion //Eof "Private stuff"
     }
-    public sealed class ExportLogPropressEventArgs : EventArgs
+    public sealed class ExportLogProgressEventArgs : EventArgs
     {
-        public ExportLogPropressEventArgs()
+        public ExportLogProgressEventArgs()
         {
         }
         public ExportLogStage Stage
@@ -264,15 +264,15 @@ namespace Cyleno.EMS.ClientAPI
          
         #region Private fields
         private int _totalProgressBar;
-        private int _progressPersent;
+        private int _progressPercent;
         private bool _cancel;
 
         #endregion
         public int ProgressPercentage
         {
-            get { return _progressPersent; }
+            get { return _progressPercent; }
             internal set { 
-                _progressPersent = value;
+                _progressPercent = value;
                 switch (Stage ) 
                 {
                     case ExportLogStage.ARCHIVE_LOGS:

@@ -165,12 +165,12 @@ namespace Cyleno.EMS.ClientAPI
             Trace.WriteLine("Download complete.", TID);
         }
 
-        public event EventHandler<DownloadFilePropressEventArgs> DownloadPropress;
+        public event EventHandler<DownloadFileProgressEventArgs> DownloadProgress;
          
         private IFileHandle m_fileHandler;
 
-        void NotifyProgressChanged(DownloadFilePropressEventArgs eventArgs) {
-            var handler = DownloadPropress;
+        void NotifyProgressChanged(DownloadFileProgressEventArgs eventArgs) {
+            var handler = DownloadProgress;
             if (handler != null) handler(this, eventArgs);
         }
         private void DownloadTo(string path) {
@@ -192,7 +192,7 @@ namespace Cyleno.EMS.ClientAPI
                     if (connectResult != null) connectResult.Close();
                 }
                 Trace.WriteLine("Connection established", TID);
-                DownloadFilePropressEventArgs eventArgs = new DownloadFilePropressEventArgs(fileSize, NotifyProgressChanged);
+                DownloadFileProgressEventArgs eventArgs = new DownloadFileProgressEventArgs(fileSize, NotifyProgressChanged);
                 
                 using (NetworkStream nstream = client.GetStream()) {
                     Trace.WriteLine("Start downloading...", TID);

@@ -8,7 +8,7 @@ namespace Cyleno.EMS.ClientAPI
 	/// Progress state for one file download; each chunk read updates the byte count and percentage,
 	/// calls the report callback, and lets the callback stop the transfer by setting Cancel.
 	/// </summary>
-	public sealed class DownloadFilePropressEventArgs : EventArgs, IProgressInspector
+	public sealed class DownloadFileProgressEventArgs : EventArgs, IProgressInspector
 	{
 		private bool m_canceled;
 
@@ -18,9 +18,9 @@ namespace Cyleno.EMS.ClientAPI
 
 		private long m_bytesTransferred;
 
-		private Action<DownloadFilePropressEventArgs> ReportProgress;
+		private Action<DownloadFileProgressEventArgs> ReportProgress;
 
-		public DownloadFilePropressEventArgs(long fileSizeInBytes, Action<DownloadFilePropressEventArgs> reportProgress)
+		public DownloadFileProgressEventArgs(long fileSizeInBytes, Action<DownloadFileProgressEventArgs> reportProgress)
 		{
 			// A zero size would divide by zero in the percentage step, so only positive sizes are
 			// accepted.
@@ -50,7 +50,7 @@ namespace Cyleno.EMS.ClientAPI
 			}
 		}
 
-		public int CompletePersent
+		public int CompletePercent
 		{
 			get
 			{
@@ -66,8 +66,8 @@ namespace Cyleno.EMS.ClientAPI
 		{
 			this.m_bytesTransferred += chankSize;
 			// Integer percent of bytes so far, rounded down: 150 of 400 bytes gives 37.
-			this.CompletePersent = (int)(this.m_bytesTransferred * 100 / this.m_fileSizeInBytes);
-			Trace.WriteLine(string.Concat((object)this.CompletePersent, (object)"%"), typeof(DownloadFilePropressEventArgs).FullName);
+			this.CompletePercent = (int)(this.m_bytesTransferred * 100 / this.m_fileSizeInBytes);
+			Trace.WriteLine(string.Concat((object)this.CompletePercent, (object)"%"), typeof(DownloadFileProgressEventArgs).FullName);
 			this.ReportProgress(this);
 			// Returning false tells the reader to stop; Cancel set inside the callback takes
 			// effect on this same chunk.
