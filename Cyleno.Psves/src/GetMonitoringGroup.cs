@@ -7,7 +7,7 @@ using Cyleno.EMS.ClientAPI;
 namespace Cyleno.Psves
 {
 	[Cmdlet(VerbsCommon.Get, "MonitoringGroup", DefaultParameterSetName = "LocalhostServerParamSet")]
-	public sealed class GetMonitopringGroup : CommonConnectionParametersCmdlet
+	public sealed class GetMonitoringGroup : CommonConnectionParametersCmdlet
 	{
 		IncludeParameter m_include = new IncludeParameter(WildcardOptions.IgnoreCase);
 
