@@ -196,7 +196,7 @@ namespace ixtaNex.CmdServer {
 
             // The scheduler steps through EnumProgress, which polls the server task until it
             // finishes and then completes the async result.
-            TaskEnumProcessSheduler.SheduleAsyncTaskEnum<String>(EnumProgress(datastoreSearchAr).GetEnumerator());
+            TaskEnumProcessScheduler.ScheduleAsyncTaskEnum<String>(EnumProgress(datastoreSearchAr).GetEnumerator());
             return datastoreSearchAr;
         }
 

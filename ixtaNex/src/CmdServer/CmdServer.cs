@@ -146,7 +146,7 @@ namespace ixtaNex.CmdServer
                 //first set task async enum interval after get a new value, otherwise if error while starting ipc the value will not be set
                 int asyncTaskInterval = reg.getInt("Collector", IPC_SERVER_ASYNC_ENUM_INTERVAL_REG_KEY, 5000);
                 if (asyncTaskInterval >= 1000)
-                    TaskEnumProcessSheduler.IterationTimeoutMs = asyncTaskInterval;
+                    TaskEnumProcessScheduler.IterationTimeoutMs = asyncTaskInterval;
                 else
                     NTrace.post(2, TID, String.Format($"{IPC_SERVER_ASYNC_ENUM_INTERVAL_REG_KEY} invalid value: {asyncTaskInterval}. Set default."));
 

@@ -15,7 +15,7 @@ namespace ixtaNex.CmdServer.Tasks
   /// Если после очередной итерации Q пуст, т.е. все задачи выполнились, то Timer уничтожается.
   /// Любая операция с Q синхронизируется.
   /// </summary>
-  internal static class TaskEnumProcessSheduler
+  internal static class TaskEnumProcessScheduler
   {
     private static readonly object Lock;
     private static readonly string TID;
@@ -32,7 +32,7 @@ namespace ixtaNex.CmdServer.Tasks
     private static int IterationTimeoutMilliseconds = DefaultIterationTimeout;
     private static LinkedList<TaskWrapper> TaskQ;
 
-    static TaskEnumProcessSheduler()
+    static TaskEnumProcessScheduler()
     {
       TID = "TSHED";
       TaskQ = new LinkedList<TaskWrapper>();
@@ -69,7 +69,7 @@ namespace ixtaNex.CmdServer.Tasks
     /// очередная итерация выполняется через интервал IterationTimeoutMs.
     /// </summary>
     /// <param name="taskEnum"></param>
-    public static void SheduleAsyncTaskEnum<T>(IEnumerator<int> taskEnum)
+    public static void ScheduleAsyncTaskEnum<T>(IEnumerator<int> taskEnum)
     {
       if(taskEnum == null)
       {
@@ -140,7 +140,7 @@ namespace ixtaNex.CmdServer.Tasks
           Timer.Change(iterationTimeout, Timeout.Infinite);
         } else
         {
-          // Clearing the field under the lock makes the next SheduleAsyncTaskEnum create a fresh
+          // Clearing the field under the lock makes the next ScheduleAsyncTaskEnum create a fresh
           // timer instead of reusing a disposed one.
           Timer timer = Timer;
           Timer = null;
@@ -229,7 +229,7 @@ namespace ixtaNex.CmdServer.Tasks
         {
           // An exception inside a task is logged and treated as completion, so one failing task
           // cannot stop the pass over the others.
-          NTrace.post(1, TaskEnumProcessSheduler.TID, e.ToString());
+          NTrace.post(1, TaskEnumProcessScheduler.TID, e.ToString());
           return false;
         }
       }
