@@ -346,46 +346,39 @@ namespace ixtaNex
         private void loadTriage(XmlTextReader reader)
         {
             String container = "triage";
-            try
+            while (reader.Read())
             {
-                while (reader.Read())
+
+                // look for root element and the version
+                if (reader.MoveToContent() == XmlNodeType.Element && reader.Name == container)
                 {
+                    reader.MoveToFirstAttribute();
+                    version = reader.Value.Trim();
 
-                    // look for root element and the version
-                    if (reader.MoveToContent() == XmlNodeType.Element && reader.Name == container)
-                    {
-                        reader.MoveToFirstAttribute();
-                        version = reader.Value.Trim();
-
-                        // look for field elements
-                    }
-                    else if (reader.NodeType == XmlNodeType.Element && reader.Name == "issue")
-                    {
-                        parseIssue(reader);
-
-                        // A true element at the root level indicates an unknown element
-                    }
-                    else if (reader.NodeType == XmlNodeType.Element)
-                    {
-                        throw new Exception("Unexpected element <" + reader.Name + "> found at " + reader.LineNumber);
-
-                        // Found the end element, all done
-                    }
-                    else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == container)
-                    {
-                        return;
-                    }
+                    // look for field elements
                 }
-                if (version == null)
+                else if (reader.NodeType == XmlNodeType.Element && reader.Name == "issue")
                 {
-                    throw new IOException("Invalid events file, no " + container);
+                    parseIssue(reader);
+
+                    // A true element at the root level indicates an unknown element
                 }
-                throw new IOException("Invalid events file, missing end to " + container + " element");
+                else if (reader.NodeType == XmlNodeType.Element)
+                {
+                    throw new Exception("Unexpected element <" + reader.Name + "> found at " + reader.LineNumber);
+
+                    // Found the end element, all done
+                }
+                else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == container)
+                {
+                    return;
+                }
             }
-            catch (Exception)
+            if (version == null)
             {
-                throw;
+                throw new IOException("Invalid events file, no " + container);
             }
+            throw new IOException("Invalid events file, missing end to " + container + " element");
         }
 
         //Parses a single <issue></issue> element.
