@@ -497,17 +497,10 @@ namespace Cyleno.EMS.Common.Logging
                     catch (Exception)
                     {
                     }
-                    try
-                    {
-                        CreateLog(_logName);
-                        // Points the listener at the new stream so later writes go to the fresh
-                        // file.
-                        _objTrace.Redirect(_logFile);
-                    }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    CreateLog(_logName);
+                    // Points the listener at the new stream so later writes go to the fresh
+                    // file.
+                    _objTrace.Redirect(_logFile);
 
                     PostInternal(traceAlways, " --", "Log file rolled, previous log: " + newFileName);
                     return true;
