@@ -376,7 +376,7 @@ namespace ixtaNex.Collectors
                                             eventCountInUpdateSet += _events.Length;
                                         NTrace.post(NTrace.LEVEL_DEBUGGING, TID, "Updateset return list of events");
                                         
-                                        processReceivedEvents((VimApi60.Event[])_c.val);
+                                        processReceivedEvents(_events);
                                     }
 
                                     if(string.Compare(_version, _updateSet.version) != 0)
