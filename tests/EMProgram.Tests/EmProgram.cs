@@ -3,7 +3,6 @@ using Cyleno.EMS.CollectorManager;
 using Cyleno.EMS.Core;
 using EMCore.Tests;
 using Microsoft.Win32;
-using Xunit;
 
 namespace EMProgram.Tests
 {
@@ -38,14 +37,5 @@ namespace EMProgram.Tests
         {
             get { return "tcp://127.0.0.1:" + Host.Port + "/Cyleno/LicenseServer"; }
         }
-    }
-
-    /// <summary>
-    /// The test classes that call the EM program share one: its client API and channel are the
-    /// process's.
-    /// </summary>
-    [CollectionDefinition(nameof(EmProgram))]
-    public sealed class EmProgramCollection : ICollectionFixture<EmProgram>
-    {
     }
 }
