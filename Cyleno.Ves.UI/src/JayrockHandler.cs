@@ -278,23 +278,23 @@ namespace Cyleno.Ves.UI
 			}
 		}
 		/// <summary>
-		/// Throttles failed logins. An empty string from CheckLoginData means success and skips
-		/// throttling. Each failure starts a new 3 s global lock, and a failure that arrives while
-		/// a lock is active first waits 3 s.
+		/// Throttles logins. A login that arrives while a lock is active first waits 3 s, before
+		/// its credentials are checked. An empty string from CheckLoginData means success; each
+		/// failure starts a new 3 s global lock.
 		/// </summary>
 		[JsonRpcMethod("CheckLoginData")]
 		public string CheckLoginData(JsonObject p)
 		{
+			bool flag2 = this.IsLoginLocked();
+			if (flag2)
+			{
+				// The wait blocks this request's worker thread.
+				Thread.Sleep(3000);
+			}
 			string text = new Login().CheckLoginData(p);
 			bool flag = text != "";
 			if (flag)
 			{
-				bool flag2 = this.IsLoginLocked();
-				if (flag2)
-				{
-					// The wait blocks this request's worker thread.
-					Thread.Sleep(3000);
-				}
 				this.LockLogin();
 			}
 			return text;
