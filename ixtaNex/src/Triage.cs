@@ -121,8 +121,11 @@ namespace ixtaNex
                 _templates = new Hashtable();
                 version = "";
 
-                Uri target = new Uri("http://vendor.example/support/triage.xml");
+                Uri target = new Uri("https://vendor.example/support/triage.xml");
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(target);
+                // The vendor's certificate is checked here, not by the trust-all policy that the
+                // collectors set for the hypervisors' own certificates.
+                req.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None;
                 HttpWebResponse resp = null;
                 XmlTextReader reader = null;
 
