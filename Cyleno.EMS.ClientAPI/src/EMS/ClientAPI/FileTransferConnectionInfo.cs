@@ -12,10 +12,13 @@ namespace Cyleno.EMS.ClientAPI
 
 		public readonly int Port;
 
-		public FileTransferConnectionInfo(string host, int port)
+		public readonly byte[] Token;
+
+		public FileTransferConnectionInfo(string host, int port, byte[] token)
 		{
 			this.Host = host;
 			this.Port = port;
+			this.Token = token;
 		}
 	}
 }

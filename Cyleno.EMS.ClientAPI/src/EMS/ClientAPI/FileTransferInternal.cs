@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Threading;
 using Cyleno.EMS.ClientAPI;
@@ -19,7 +20,13 @@ namespace Cyleno.EMS.ClientAPI
 
         public FileDescriptor(SharedFile fileInfoEntry) {
             m_sharedFile = fileInfoEntry;
-            m_connectionInfo = new FileTransferConnectionInfo(Environment.MachineName, 7257);
+            // The token goes to the client with the connection info; only a peer that sends it
+            // back gets the file.
+            byte[] token = new byte[16];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
+                rng.GetBytes(token);
+            }
+            m_connectionInfo = new FileTransferConnectionInfo(Environment.MachineName, 7257, token);
         }
         internal SharedFile File
         {
@@ -78,9 +85,16 @@ namespace Cyleno.EMS.ClientAPI
                     }
                     Trace.WriteLine("OK", TID);
                     try {
+                        client.ReceiveTimeout = 20000;
                         using (NetworkStream nstream = client.GetStream()) {
-                            sf.OpenRead(nstream);
-                            Trace.WriteLine("Transfer done", TID);
+                            byte[] token = new byte[m_connectionInfo.Token.Length];
+                            int read = 0, size;
+                            while (read < token.Length && (size = nstream.Read(token, read, token.Length - read)) > 0)
+                                read += size;
+                            if (read == token.Length && token.SequenceEqual(m_connectionInfo.Token)) {
+                                sf.OpenRead(nstream);
+                                Trace.WriteLine("Transfer done", TID);
+                            }
                         }
                         client.Close();
                     }
@@ -195,6 +209,7 @@ namespace Cyleno.EMS.ClientAPI
                 DownloadFileProgressEventArgs eventArgs = new DownloadFileProgressEventArgs(fileSize, NotifyProgressChanged);
                 
                 using (NetworkStream nstream = client.GetStream()) {
+                    nstream.Write(info.Token, 0, info.Token.Length);
                     Trace.WriteLine("Start downloading...", TID);
                     StreamForwarder forwarder = new StreamForwarder(nstream, StreamHelper._32K);
                     FileInfo finfo = null;
