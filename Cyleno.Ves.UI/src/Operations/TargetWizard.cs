@@ -14,9 +14,9 @@ namespace Cyleno.Ves.UI.Operations
     {
         public JsonWizardData GetTopology()
         {
-            // This appends to the list stored in the session, not to a copy. Calling it twice
-            // repeats the saved targets' jobs.
-            List<JsonWizardJob> jobs = SessionData.Jobs;
+            // A copy of the discovered jobs kept in the session, so calling it twice does not
+            // repeat the saved targets' jobs.
+            List<JsonWizardJob> jobs = new List<JsonWizardJob>(SessionData.Jobs);
             jobs.AddRange(GetJobs((VemTarget)null));
 
             var data = new JsonWizardData();
@@ -187,8 +187,8 @@ namespace Cyleno.Ves.UI.Operations
                     topology = (TopologyElementDataContract[])dynamic.Scripting.DiscoverTarget(data.connection.server, data.connection.port, data.connection.userName, 
                         password, data.proxy.server, data.proxy.port, data.proxy.userName, proxyPassword);
                 }
-                // Discovery results are kept in the session. GetTopology later appends the saved
-                // targets' jobs to this same list, so the session list grows with each call.
+                // Discovery results are kept in the session. GetTopology answers them with the
+                // saved targets' jobs appended to a copy of this list.
                 SessionData.Topology = topology;
                 // isNew nodes from a fresh add are put into SessionData.Jobs; when editing, the
                 // "already monitored" host check is skipped.
@@ -546,10 +546,10 @@ namespace Cyleno.Ves.UI.Operations
             foreach (VemMonGroup group in monGroups)
             {
                 MonGroupStatus status = VemApi.GetMonGroupStatus(group);
-                if (status == MonGroupStatus.Active)
+                if (status != MonGroupStatus.Active)
                 {
-                    // An active group is listed only when some target already uses it, compared
-                    // without regard to case. Groups that are not active are always listed.
+                    // A group that is not active is listed only when some target already uses it,
+                    // compared without regard to case. Active groups are always listed.
                     if (!VemApi.Targets.Any(t=>String.Compare(t.MonitoringGroup, group.Name, true) == 0))
                     {
                         continue;
