@@ -222,10 +222,8 @@ namespace Cyleno.Ves.UI.Operations
         result = CompareTrees(evtOldNodes, evtNewNodes, parentNodeId);
       }
 
-      // When the node itself is reported removed, an empty change set is returned, though the
-      // cached tree below is still updated.
-      if (result.removed.Contains(oldNodeId))
-        return new JsonCompareTrees();
+      // A node that is itself reported removed or changed is answered as found, and the cached
+      // tree below is updated to the new node.
 
 
 
