@@ -130,8 +130,8 @@ namespace Cyleno.Visualization.Library.DataQueries.HeatmapWidget
         }
 
         /// <summary>
-        /// Replays what the setters skipped while uninitialized, but only when a base type was
-        /// chosen before initialization.
+        /// Replays what the setters skipped while uninitialized: the query's base type when one
+        /// was chosen before initialization, and the relationship reload in any case.
         /// </summary>
         protected override void OnInitialized()
         {
@@ -141,8 +141,8 @@ namespace Cyleno.Visualization.Library.DataQueries.HeatmapWidget
                     ref _baseTypesForQuery,
                     _selectedBaseManagementPackType.ToDataObjectCollection(DataModelProvider.Default),
                     "BaseTypesForQuery");
-                RefreshRelationshipsManagementPackTypesProperty();
             }
+            RefreshRelationshipsManagementPackTypesProperty();
         }
 
         /// <summary>
