@@ -175,12 +175,12 @@ namespace zenleVan.Collectors
                         try
                         {
                             // The first dictionary key found in the serviceId renames the node. If
-                            // that key has no entry for this host, the name becomes an empty
-                            // string.
+                            // that key has no entry for this host, the name is kept.
                             if (vm.GetProperty(Topology.Property.serviceId).Contains(HostNames.Key))
                             {
                                 newName = GetMappedNameOfStorage(hostname, HostNames.Key);
-                                vm.Name = newName;
+                                if (newName != string.Empty)
+                                    vm.Name = newName;
                                 break;
                             }
                         }
