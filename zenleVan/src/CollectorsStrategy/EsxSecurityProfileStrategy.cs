@@ -220,11 +220,10 @@ namespace zenleVan.CollectorsStrategy
                     foreach (string statsId in param.hostStats.Keys)
                     {
                         VMwareHostStats hostStats = (VMwareHostStats)param.hostStats[statsId];
-                        // A host name that FindByName cannot resolve makes hostNode null. The
-                        // resulting exception is caught by the outer handler, which abandons the
-                        // remaining hosts.
+                        // A host name that FindByName cannot resolve makes hostNode null; that
+                        // host is skipped and the remaining hosts are still filled.
                         TopologyNode hostNode = topo.FindByName(hostStats.EntityID, TopologyNode.NodeTypeEnum.HostSystem);
-                        string entityId = hostNode.Id;
+                        string entityId = hostNode?.Id;
                         if (!string.IsNullOrEmpty(entityId))
                         {
                             // The "host" and "id" entries come first. The id takes the form of the
