@@ -253,11 +253,10 @@ namespace ixtaNex
 
         public static string encode(string s)
         {
-            // "&" is replaced after "'" and '"', so the ampersand of "&apos;" and "&quot;" is
-            // escaped again, giving "&amp;apos;".
+            // "&" is replaced first, so the entities added below are not escaped again.
+            s = s.Replace("&", "&amp;");
             s = s.Replace("'", "&apos;");
             s = s.Replace("\"", "&quot;");
-            s = s.Replace("&", "&amp;");
             s = s.Replace("<", "&lt;");
             s = s.Replace(">", "&gt;");
             return s;
