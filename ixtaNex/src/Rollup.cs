@@ -334,9 +334,7 @@ namespace ixtaNex
                         double sum = 0;
                         for(int i = 0; i < list.Count; i++) 
                             sum += (double)getField(list[i], fieldname);
-                        // For a double this stores the mean and not the total. For example, 2.0
-                        // and 4.0 give 3.0.
-                        setField(retval, fieldname, sum / (double)list.Count);
+                        setField(retval, fieldname, sum);
                     }
                     else if (fi.FieldType.FullName == "System.Int64") {
                         long sum = 0;
