@@ -361,9 +361,9 @@ public class StateManager : SettingsListener
                             // Stored values may be StateCodes (from mapToState) or raw strings.
                             // Both are written as their text.
                             String state = ht[subkey] is StateCodes ? this.mapCodeToState((StateCodes?)ht[subkey]) : ht[subkey] as String;
-							// Values go into the attributes without escaping, so a quote or '<' in
-							// an id or state gives a file that load cannot read.
-							writer.WriteLine("    <state key='{0}.{1}' value='{2}' last='{3}' />", f.ToString(), compKey, state, datetm);
+							// Values are escaped for the attributes, so a quote or '<' in an id or
+							// state reads back as it was.
+							writer.WriteLine("    <state key='{0}.{1}' value='{2}' last='{3}' />", f.ToString(), System.Security.SecurityElement.Escape(compKey), System.Security.SecurityElement.Escape(state), datetm);
 						}
 					}
 				}
@@ -548,9 +548,8 @@ public class StateManager : SettingsListener
 		if (_familyNames == null)
 		{
 			_familyNames = new ArrayList();
-			// Only families 0-7 are listed. Names from vmName onward fall through to misc when a
-			// file is loaded.
-			for (Family f= Family.hostConnect; (int)f<=7; f++)		// loop doesn't work well with tags
+			// Every family is listed, hostConnect (0) to dsUrl (15).
+			for (Family f= Family.hostConnect; f<=Family.dsUrl; f++)		// loop doesn't work well with tags
 			{
 				_familyNames.Add(f.ToString());
 			}
