@@ -63,7 +63,12 @@ namespace Cyleno.EMS.Core.ClientAPI
         /// </summary>
         ~JobEnviroment()
         {
-            Dispose(false);
+            // Nothing may escape the finalizer thread: a folder still in use stays on disk.
+            try
+            {
+                Dispose(false);
+            }
+            catch (Exception) { }
         }
 
         private void Dispose(bool disposing)
@@ -76,8 +81,13 @@ namespace Cyleno.EMS.Core.ClientAPI
                 if (disposing)
                 {
                     // The finalizer is suppressed only on explicit Dispose; otherwise the
-                    // finalizer thread also releases the number and deletes the folder.
+                    // finalizer thread deletes the folder, and the number is released by its own
+                    // finalizer.
                     GC.SuppressFinalize(this);
+                }
+                else
+                {
+                    _jobUniqueNumber = null;
                 }
                 Free();
             }
