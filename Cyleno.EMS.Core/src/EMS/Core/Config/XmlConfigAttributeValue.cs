@@ -78,9 +78,8 @@ namespace Cyleno.EMS.Core.Config
         {
             get
             {
-                // CanWrite returns the readOnly flag as given, so passing true to the constructor
-                // permits writes.
-                return this.readOnly;
+                // Passing true for readOnly to the constructor refuses writes.
+                return !this.readOnly;
             }
         }
     }
