@@ -660,15 +660,14 @@ namespace Cyleno.EMS.ClientAPI
 				}
 				if (val is IClApiJob[])
 				{
-					// One injection is shared by all jobs in the array; null entries are left as
+					// Each job in the array gets an injection of its own; null entries are left as
 					// they are.
-					IdentityInjection injection = new IdentityInjection(_identity);
 					IClApiJob[] obj = val as IClApiJob[];
 					for (int i = 0; i < obj.Length; i++)
 					{
 						if (obj[i] != null)
 						{
-							obj[i] = new RealProxyWrapper<IClApiJob>(obj[i], new RemoteMethodInterceptor(injection)).TransparentProxy;
+							obj[i] = new RealProxyWrapper<IClApiJob>(obj[i], new RemoteMethodInterceptor(new IdentityInjection(_identity))).TransparentProxy;
 						}
 					}
 					return obj;
