@@ -441,8 +441,12 @@ namespace Cyleno.EMS.Core.ClientAPI
 
                 //Taking the old password if not specified
                 string testPassword = password;
+                // The stored password is kept encrypted; the test takes it as entered.
+                string storedPasw = null;
                 if (user != null && password == null && topoEl != null)
-                    testPassword = SchemaV1.Host.Attributes.SshPasw.Get(topoEl, null);
+                    storedPasw = SchemaV1.Host.Attributes.SshPasw.Get(topoEl, null);
+                if (storedPasw != null)
+                    testPassword = Security.Decrypt(storedPasw);
 
                 // The element name is used as the host to connect to; a non-empty return string is
                 // treated as the failure message.
