@@ -256,11 +256,11 @@ namespace ixtaNex.FrontEnds
         {
             ByteBuffer buf = new ByteBuffer();
             putTag(buf, ASN1_OctetString);
-            // The length counts characters, and each character is converted to a single byte, so
-            // only characters up to 255 can be encoded.
-            putLength(buf, value.Length);
-            for (int i = 0; i < value.Length; i++)
-                buf.append(Convert.ToByte(value[i]));
+            // The octets are the string's UTF-8 bytes, so any character can be encoded.
+            byte[] octets = System.Text.Encoding.UTF8.GetBytes(value);
+            putLength(buf, octets.Length);
+            for (int i = 0; i < octets.Length; i++)
+                buf.append(octets[i]);
 
             return buf;
         }
