@@ -187,7 +187,7 @@ namespace ixtaNex
                 // entityId is written first by hand, because it is a property and GetFields does
                 // not return it.
                 buf = "<" + type.Name + ">" + NL +            
-                "  <field name='entityId'           value='" + this.EntityId + "' />" + NL;
+                "  <field name='entityId'           value='" + MetricClass.encode(this.EntityId) + "' />" + NL;
                 
                 for (int i = 0; i < fields.Length; i++)
                 {
