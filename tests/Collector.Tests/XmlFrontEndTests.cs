@@ -38,6 +38,21 @@ namespace Collector.Tests
         }
 
         [Fact]
+        public void FieldValueWithQuotesReadsBackAsWritten()
+        {
+            XMLFE xml = Start("Interval");
+            VMwareStatsCollection stats = new VMwareStatsCollection();
+            stats.sample = DateTime.Now;
+            stats.hostStats["esx01.lab.local"] = new VMwareHostStats { hostName = "Bob's \"lab\" host", cpuUsageMhz = 1000 };
+            xml.performanceInterval(stats);
+            xml.endPerformanceInterval();
+
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Directory.GetFiles(Path.Combine(StandIn.Dir, "Log"), "Interval.*.xml").Single());
+            Assert.Equal("Bob's \"lab\" host", doc.SelectSingleNode("//field[@name='hostName']/@value").Value);
+        }
+
+        [Fact]
         public void WeeklyRollupClosesOnSunday()
         {
             XMLFE xml = Start("Weekly");

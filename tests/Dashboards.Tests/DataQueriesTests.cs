@@ -5,6 +5,7 @@ using Cyleno.MP.Toolkit;
 using Cyleno.Visualization.Library.Common.SCOM;
 using Cyleno.Visualization.Library.DataQueries;
 using Cyleno.Visualization.Library.DataQueries.DiagramWidget;
+using Cyleno.Visualization.Library.DataQueries.HeatmapWidget;
 using Microsoft.EnterpriseManagement.Presentation.DataAccess;
 using Xunit;
 
@@ -117,6 +118,19 @@ namespace Dashboards.Tests
 
             var web01 = (IDataObject)((IEnumerable<IDataObject>)Heatmap(consolidator).First()["Children"]).First()["Data"];
             Assert.Equal(4096d, web01["TreemapNodeSize"]);
+        }
+
+        /// <summary>The heat map's type picker, bound to its base types before the engine initialises it and with no type chosen.</summary>
+        [Fact]
+        public void TypePickerBoundBeforeInitializationLoadsTheRelationshipClasses()
+        {
+            var model = new ObservableDataModel();
+            var picker = Dashboard.Component<FilteredSingleTypePickerController>();
+            picker.BaseManagementPackTypes = new[] { Type(model, "Cyleno.Virt.Library!Cyleno.Virt.VM") }.MakeCollection(model, true);
+
+            Dashboard.WaitFor(picker, "RelationshipsManagementPackTypes", picker.Notify);
+
+            Assert.NotEmpty(picker.RelationshipsManagementPackTypes);
         }
 
         [Fact]
