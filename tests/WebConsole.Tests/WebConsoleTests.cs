@@ -91,6 +91,23 @@ namespace WebConsole.Tests
             Assert.All(cluster["children"], h => Assert.False((bool)h["checked"]));
         }
 
+        /// <summary>A host renamed since the tree was sent: its data carries the change once.</summary>
+        [Fact]
+        public void HostDataCarriesTheHostsChangeSinceTheTreeWasSent()
+        {
+            HttpClient client = m_site.LoggedIn();
+            Target target = AddTarget("vc-tree.lab");
+            ConsoleSite.Result(client, "GetServersData");
+            ((Host)target.Topology.TopoElementsTable["host-9"]).Name = "esx9.vc-tree.lab";
+            string id = "vc-tree.lab\u0001host-9";
+
+            JToken changes = ConsoleSite.Result(client, "GetHostData", id)["treeChanges"];
+
+            Assert.Equal(new[] { id }, changes["removed"].Select(r => (string)r));
+            Assert.Equal("esx9.vc-tree.lab", (string)changes["added"].Single()["node"]["text"]);
+            Assert.Empty(ConsoleSite.Result(client, "GetHostData", id)["treeChanges"]["removed"]);
+        }
+
         /// <summary>The add-connection wizard: discovery on the vCenter stand-in, then the target saved with its jobs.</summary>
         [Fact]
         public void WizardChecksTheConnectionAndSavesTheTarget()
@@ -101,8 +118,15 @@ namespace WebConsole.Tests
             Assert.StartsWith("Cannot connect to \"127.0.0.1 on port " + m_site.VCenterPort + "\".", refused);
 
             Assert.Equal("", (string)ConsoleSite.Result(client, "CheckConnection", Wizard(m_site.VCenterPort, "vmware")));
+            AddTarget("vc-wizard.lab");
+            ConsoleSite.Result(client, "CreateFailoverGroup", "Wizard Group");
+            m_site.Em.State.Collectors.Add(new Collector("collector-wizard", "guid-wizard", true, "8.0.0.0", "/opt/collector") { MonitoringGroup = m_site.Em.State.MonitoringGroups.Single(g => g.Name == "Wizard Group") });
             JObject data = Wizard(m_site.VCenterPort, "vmware");
-            data["jobs"] = ConsoleSite.Result(client, "GetTopology")["jobs"];
+            JToken page = ConsoleSite.Result(client, "GetTopology");
+            // The page refreshed lists its jobs once; a group whose collector is live is offered though no target uses it yet.
+            Assert.Equal(page["jobs"].Count(), ConsoleSite.Result(client, "GetTopology")["jobs"].Count());
+            Assert.Contains(page["monGroups"], g => (string)g["name"] == "Wizard Group");
+            data["jobs"] = page["jobs"];
             Assert.Contains(data["jobs"], j => (string)j["id"] == "127.0.0.1\u0001domain-c20" && (bool)j["isNew"] && (int)j["sockets"] == 4);
             data["notes"] = "lab vCenter";
             ConsoleSite.Result(client, "SaveTarget", data);
